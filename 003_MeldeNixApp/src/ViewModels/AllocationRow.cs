@@ -1,0 +1,25 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace MeldeNix.App.ViewModels;
+
+public partial class AllocationRow : ObservableObject
+{
+    [ObservableProperty] private string _partMa = "";
+    [ObservableProperty] private string _skillMa = "";
+    /// <summary>
+    /// Question count this part and skill contributes.
+    /// </summary>
+    [ObservableProperty] private int    _soCau;
+    /// <summary>
+    /// Total question count, shown next to SoCau.
+    /// </summary>
+    [ObservableProperty] private int    _tongSoCau;
+
+    [ObservableProperty] private string _partName    = "";
+    [ObservableProperty] private string _skillName   = "";
+
+    /// <summary>
+    /// Set when this row fails validation, so the view can flag it.
+    /// </summary>
+    [ObservableProperty] private bool _hasValidationError = false;
+}
