@@ -1,8 +1,16 @@
+using System.ComponentModel;
+using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
 using MeldeNix.Core.Models;
+using MeldeNix.App.ViewModels;
 
 namespace MeldeNix.App.Views;
 
@@ -12,6 +20,79 @@ namespace MeldeNix.App.Views;
 /// </summary>
 public partial class TestBankView : UserControl
 {
+    /// <summary>
+    /// Shared by every item the template builds; each call creates a fresh TextBlock, so no
+    /// control instance is reused across items.
+    /// </summary>
+    private static readonly FuncDataTemplate<object> WrappedTextTemplate = new FuncDataTemplate<object>(
+        (item, scope) =>
+        {
+            var text = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap
+            };
+            // An empty Binding binds to the item's DataContext itself, so the entry is shown
+            // as its text.
+            text.Bind(TextBlock.TextProperty, new Binding());
+            // Bound to the resource lookup rather than read once, so the colour follows theme
+            // changes.
+            text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("Brush.Text1"));
+            return text;
+        });
+
+    private TestBankViewModel? _vm;
+
+    public TestBankView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// One count column per skill, after the fixed columns; rebuilt whenever the bank's skills
+    /// are replaced.
+    /// </summary>
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        if (_vm != null) _vm.PropertyChanged -= OnVmPropertyChanged;
+        _vm = DataContext as TestBankViewModel;
+        if (_vm != null) _vm.PropertyChanged += OnVmPropertyChanged;
+        BuildSkillColumns();
+        base.OnDataContextChanged(e);
+    }
+
+    private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(TestBankViewModel.Skills)) BuildSkillColumns();
+    }
+
+    private void BuildSkillColumns()
+    {
+        var grid = this.FindControl<DataGrid>("PartsGrid")!;
+        foreach (var old in grid.Columns.Where(c => c.Tag is Skill).ToList())
+            grid.Columns.Remove(old);
+        if (_vm == null) return;
+        foreach (var skill in _vm.Skills)
+        {
+            var ma = skill.Ma;
+            grid.Columns.Add(new DataGridTemplateColumn
+            {
+                Tag = skill,
+                Header = skill.Ten,
+                Width = new DataGridLength(90),
+                CellTemplate = new FuncDataTemplate<TestPart>((_, _) => new TextBlock
+                {
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    [!TextBlock.TextProperty] = new Binding
+                    {
+                        Converter = SkillCountConverter.Instance,
+                        ConverterParameter = ma,
+                    },
+                }),
+            });
+        }
+    }
+
     /// <summary>
     /// 自訂過濾樹的狀態橫幅顯示控制。
     /// </summary>
