@@ -1,6 +1,4 @@
 using ZalbeTra;
-using ZalbeTra.DocumentParser;
-using ZalbeTra.Features;
 using ZalbeTra.Words;
 using ZalbeTra.Words.Drawing;
 using ZalbeTra.Words.Tables;

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using NPOI.OpenXmlFormats;
 using ZalbeTra.Words;
 using ZalbeTra.Words.Tables;
-using MeldeNix.Core.Document;
 
 namespace MeldeNix.Core.DocumentEngine.Legacy
 {

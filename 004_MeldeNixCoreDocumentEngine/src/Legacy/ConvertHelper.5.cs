@@ -397,7 +397,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 // importer treats such a cell as one long prose item; split it
                 // before later normalization and export steps read it.
                 TestHelper.SplitQuestionGroupRows(table);
-                TestHelper.NormalizePassageRows(table, splitPassageStartGaps: !gGroup);
+                TestHelper.NormalizePassageRows(table, detectParts: !gGroup);
                 MarkMatchingRows(table);
             }
             return dest;

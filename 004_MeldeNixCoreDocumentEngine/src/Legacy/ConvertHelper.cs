@@ -8,9 +8,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MeldeNix.Core.DocumentEngine.Models.Question;
-using MeldeNix.Core.Helper;
-using static MeldeNix.Core.Helper.TestHelper;
 #pragma warning disable CS0612
 #pragma warning disable CS0618
 
@@ -70,8 +67,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             // space before the colon.
             Run FindAnswerLabel(string label, bool startWith, bool caseCompare)
             {
-                return FindRun(contentCell, $"{label}:", null, startWith, backQuestion: false, caseCompare)
-                    ?? FindRun(contentCell, $"{label} :", null, startWith, backQuestion: false, caseCompare);
+                return FindRun(contentCell, $"{label}:", null, startWith, spaceBefore: false, caseCompare)
+                    ?? FindRun(contentCell, $"{label} :", null, startWith, spaceBefore: false, caseCompare);
             }
 
             // prfExp holds the score read from a "(...)" group in the title, and jumps holds the

@@ -1066,7 +1066,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
 
                             // Rows that continue a vertical merge belong to the question above and
                             // are never read as questions.
-                            if (r.Cells[0].CellFormat.VerticalMerge != CellMerge.EndCell)
+                            if (r.Cells[0].CellFormat.VerticalMerge != CellMerge.Previous)
                             {
                                 string ndCauhoi = RemoveControlChar(r.Cells[1].Range.Text).Trim();
                                 string dapan = "";
@@ -1132,7 +1132,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     for (int k = i + 1; k <= sumEnd; k++)
                                     {
                                         Row kr = tableSrcQuestions.Rows[k];
-                                        if (kr.Cells[0].CellFormat.VerticalMerge == CellMerge.EndCell || IsEmptyEndRow(kr))
+                                        if (kr.Cells[0].CellFormat.VerticalMerge == CellMerge.Previous || IsEmptyEndRow(kr))
                                             continue;
                                         shcCode = LegacyShims.ConvertAsc(RemoveControlChar(kr.Cells[cotLoai].Range.Text).Trim().ToUpper());
                                         ndCauhoi = RemoveControlChar(kr.Cells[1].Range.Text).Trim();
@@ -1539,7 +1539,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                     Row? rowCon = tableSrcQuestions.Rows[conCount + i];
 
                                                     if ((rowCon.Cells[0].CellFormat.VerticalMerge == CellMerge.First & trans3Con)
-                                                        || rowCon.Cells[0].CellFormat.VerticalMerge == CellMerge.EndCell)
+                                                        || rowCon.Cells[0].CellFormat.VerticalMerge == CellMerge.Previous)
                                                     {
                                                         if (!trans3Con)
                                                         {
@@ -3029,15 +3029,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             for (int i = 1; i < listFiles.Count; i++)
             {
                 doc = new ZalbeTra.Words.Document(listFiles[i]);
-                doc.FirstSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFooterPrimary, false);
-                doc.FirstSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFooterFirstPage, false);
+                doc.FirstSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderPrimary, false);
+                doc.FirstSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFirst, false);
                 doc.FirstSection.PageSetup.RestartPageNumbering = true;
 
                 mainDoc.AppendDocument(doc, ImportFormatMode.KeepSourceFormatting);
 
                 //Unlink the appended section's header and footer from the previous section
-                mainDoc.LastSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFooterPrimary, false);
-                mainDoc.LastSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFooterFirstPage, false);
+                mainDoc.LastSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderPrimary, false);
+                mainDoc.LastSection.HeadersFooters.LinkToPrevious(HeaderFooterType.HeaderFirst, false);
             }
         }
         public static CompositeNode GetBody(ZalbeTra.Words.Document doc)
@@ -3242,14 +3242,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
 
             }
             // Rows vertically merged below the question row belong to its answer part.
-            if (contentCell.ParentRow != null && contentCell.ParentRow.NextSibling != null && contentCell.ParentRow.NextSibling is Row && ((Row)contentCell.ParentRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.EndCell)
+            if (contentCell.ParentRow != null && contentCell.ParentRow.NextSibling != null && contentCell.ParentRow.NextSibling is Row && ((Row)contentCell.ParentRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.Previous)
             {
                 Row nextRow = contentCell.ParentRow;
                 do
                 {
                     nextRow = (Row)nextRow.NextSibling;
                     content1[1].AddRange(((CompositeNode)nextRow.Cells[2]).GetChildNodes(NodeType.Any, false).ToArray());
-                } while (nextRow.NextSibling != null && nextRow.NextSibling is Row && ((Row)nextRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.EndCell);
+                } while (nextRow.NextSibling != null && nextRow.NextSibling is Row && ((Row)nextRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.Previous);
             }
             return content1;
         }
@@ -3444,10 +3444,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             if (isWholeStory)
             {
                 HeaderFooterCollection headersFooters = doc.FirstSection.HeadersFooters;
-                HeaderFooter headerFooter = headersFooters[HeaderFooterType.HeaderFooterFirstPage];
+                HeaderFooter headerFooter = headersFooters[HeaderFooterType.HeaderFirst];
                 if (headerFooter != null)
                     count += headerFooter.Range.Replace(findText, replaceText, opts);
-                HeaderFooter headerFooter1 = headersFooters[HeaderFooterType.HeaderFooterPrimary];
+                HeaderFooter headerFooter1 = headersFooters[HeaderFooterType.HeaderPrimary];
                 if (headerFooter1 != null)
                     count += headerFooter1.Range.Replace(findText, replaceText, opts);
             }

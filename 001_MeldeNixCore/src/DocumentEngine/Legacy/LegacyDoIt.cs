@@ -622,7 +622,7 @@ public class LegacyDoIt
                                                 // A passage or part header absorbs its following
                                                 // sub-question rows; ii jumps to passageEnd so those
                                                 // rows are not also added as standalone questions.
-                                                int end = TestHelper.ReadPassageGroup(q, ii, 4, ref passageLines, ref passageEnd);
+                                                int end = TestHelper.ReadPassageGroup(q, ii, 4, out passageLines, out passageEnd);
                                                 // When the header row has no level code, the level
                                                 // is taken from the first sub-question row so the
                                                 // group is filed under a real key.
