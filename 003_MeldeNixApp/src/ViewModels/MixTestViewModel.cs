@@ -10,7 +10,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MeldeNix.App.Models;
 using MeldeNix.App.Services;
 using MeldeNix.Core.DocumentEngine;
 using MeldeNix.Core.DocumentEngine.Legacy;
@@ -287,7 +286,7 @@ public partial class MixTestViewModel : ViewModelBase
         {
             // A successful count that finds zero questions is treated like a failure and goes on
             // to conversion, not only formats that cannot be read.
-            var counter = QuestionCounter.Count(file, headerRows: 1);
+            var counter = QuestionCounter.Count(file, 1);
             if (counter.Success && counter.Total > 0)
                 return new SourceAnalysis(file, counter.Total, null);
 
@@ -302,7 +301,7 @@ public partial class MixTestViewModel : ViewModelBase
             if (!converted.Success)
                 return new SourceAnalysis(file, 0, converted.Error ?? "Không chuyển đổi được tệp.");
 
-            var recount = QuestionCounter.Count(tempDocx, headerRows: 1);
+            var recount = QuestionCounter.Count(tempDocx, 1);
             // The recount of the converted file is preferred. The converter's own count is used
             // when the recount fails or finds nothing.
             var count = recount.Success && recount.Total > 0 ? recount.Total : converted.QuestionCount;

@@ -1,7 +1,6 @@
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MeldeNix.App.Messenger;
 
 namespace MeldeNix.App.ViewModels;
 
