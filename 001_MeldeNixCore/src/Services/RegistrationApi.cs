@@ -12,7 +12,7 @@ namespace MeldeNix.Core.Services
         /// <summary>Result of an online check (chk document: pos 0 = status, then optional dates).</summary>
         public enum CheckResult { Ok, EmailNotActivated, TrialExpired, EmailNotRegistered, LicenseExpired, }
 
-        public const string RegUrl = "https://registration.example/Register/Register.ashx";
+        public static string RegUrl => Environment.GetEnvironmentVariable("MELDENIX_REG_URL") ?? "https://registration.example/Register/Register.ashx";
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
