@@ -152,7 +152,7 @@ public partial class ConvertToolsViewModel : ViewModelBase
                 var outputPath = Path.Combine(OutputFolder, outputName);
                 var langCode   = LanguageData.Instance?.LanguageCode;
                 var r = await QuestionConverter
-                    .ConvertAsync(entry.Path, outputPath, entry.Prefix, KieuDapAn, langCode: langCode)
+                    .ConvertAsync(entry.Path, outputPath, entry.Prefix, KieuDapAn, lang: langCode)
                     .ConfigureAwait(true);
 
                 if (r.Success)

@@ -287,7 +287,7 @@ public partial class MixTestViewModel : ViewModelBase
         {
             // A successful count that finds zero questions is treated like a failure and goes on
             // to conversion, not only formats that cannot be read.
-            var counter = QuestionCounter.Count(file, headerRows: 1);
+            var counter = QuestionCounter.Count(file, loaiCH: 1);
             if (counter.Success && counter.Total > 0)
                 return new SourceAnalysis(file, counter.Total, null);
 
@@ -302,7 +302,7 @@ public partial class MixTestViewModel : ViewModelBase
             if (!converted.Success)
                 return new SourceAnalysis(file, 0, converted.Error ?? "Không chuyển đổi được tệp.");
 
-            var recount = QuestionCounter.Count(tempDocx, headerRows: 1);
+            var recount = QuestionCounter.Count(tempDocx, loaiCH: 1);
             // The recount of the converted file is preferred. The converter's own count is used
             // when the recount fails or finds nothing.
             var count = recount.Success && recount.Total > 0 ? recount.Total : converted.QuestionCount;
