@@ -70,4 +70,8 @@ public partial class StructureDetail : ObservableObject
     /// Interface-only flag, excluded from JSON so it never persists between sessions.
     /// </summary>
     [ObservableProperty][property: JsonIgnore]                  bool _hasValidationError;
+    /// <summary>
+    /// Interface-only: this section's share of the structure's questions, e.g. "40%".
+    /// </summary>
+    [ObservableProperty][property: JsonIgnore]                  string _percentText = "";
 }

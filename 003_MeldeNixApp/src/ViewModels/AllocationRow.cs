@@ -9,7 +9,7 @@ public partial class AllocationRow : ObservableObject
     /// <summary>
     /// Question count this part and skill contributes.
     /// </summary>
-    [ObservableProperty] private int    _soCau;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(RequestedInput))] private int _soCau;
     /// <summary>
     /// Total question count, shown next to SoCau.
     /// </summary>
@@ -22,4 +22,15 @@ public partial class AllocationRow : ObservableObject
     /// Set when this row fails validation, so the view can flag it.
     /// </summary>
     [ObservableProperty] private bool _hasValidationError = false;
+
+    /// <summary>
+    /// As a cell of the allocation matrix: another section of the structure already draws this
+    /// part and skill (OwnedByOther names it), or this section does.
+    /// </summary>
+    [ObservableProperty] private bool _isLockedByOther;
+    [ObservableProperty] private string _ownedByOther = "";
+    [ObservableProperty] private bool _inCurrentSection;
+
+    /// <summary>SoCau as the NumericUpDown edits it.</summary>
+    public decimal? RequestedInput { get => SoCau; set => SoCau = (int)(value ?? 0); }
 }

@@ -209,9 +209,11 @@ public partial class TestStructuresListViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Ok(Avalonia.Controls.Window? window)
+    private async Task Ok(Avalonia.Controls.Window? window)
     {
         if (SelectedStructure is null) { StatusMessage = "Chọn một cấu trúc đề trước."; return; }
+        // The structure editor opens over the list; its OK writes into the bank and closes the list.
+        if (window != null && !await new Views.TestStructureEditorWindow(new TestStructureEditorViewModel(_bank, _bankFolder, SelectedStructure)).ShowDialog<bool>(window)) return;
         // DialogResult is only set to true when a structure is selected.
         DialogResult = true;
         window?.Close(true);

@@ -141,7 +141,7 @@ public partial class AllocationMatrixDialog : Window
                     VerticalAlignment = VerticalAlignment.Center,
                     TextAlignment = TextAlignment.Center,
                     Foreground = Brushes.Black,
-                    [!TextBlock.TextProperty] = new Binding($"Cells[{skillIndex}].Requested") { StringFormat = "{0} câu" },
+                    [!TextBlock.TextProperty] = new Binding($"Cells[{skillIndex}].SoCau") { StringFormat = "{0} câu" },
                 };
                 return SurfaceCell(tb);
             }
@@ -154,7 +154,7 @@ public partial class AllocationMatrixDialog : Window
             // An input is hidden only when nothing is available and the cell is outside the
             // current section; a cell in the current section keeps its input even when the count
             // is zero.
-            if (cell.Available == 0 && !cell.InCurrentSection)
+            if (cell.TongSoCau == 0 && !cell.InCurrentSection)
             {
                 return SurfaceCell(MutedCellText(loc["matrix_cell_no_questions"]));
             }
@@ -184,7 +184,7 @@ public partial class AllocationMatrixDialog : Window
                 FontSize = 14,
                 Margin = new Avalonia.Thickness(5, 0, 0, 0),
                 Foreground = Brushes.Black,
-                [!TextBlock.TextProperty] = new Binding($"Cells[{skillIndex}].Available") { StringFormat = "/{0}" },
+                [!TextBlock.TextProperty] = new Binding($"Cells[{skillIndex}].TongSoCau") { StringFormat = "/{0}" },
             };
             // The availability label is docked right and added before the input, so with
             // LastChildFill the input takes the remaining width.

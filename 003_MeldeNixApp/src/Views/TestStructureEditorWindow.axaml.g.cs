@@ -52,7 +52,7 @@ namespace MeldeNix.App.Views
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
             card.Classes.Add("sectionCard");
-            card.BindClass("error", new Binding("HasError"), null);
+            card.BindClass("error", new Binding("HasValidationError"), null);
             card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("Brush.Border"));
             card.Bind(Border.BackgroundProperty, card.GetResourceObservable("Brush.Surface2"));
 
@@ -74,7 +74,7 @@ namespace MeldeNix.App.Views
             Grid.SetRowSpan(errorBar, 2);
             Grid.SetColumn(errorBar, 0);
             errorBar.Classes.Add("errorBar");
-            errorBar.BindClass("error", new Binding("HasError"), null);
+            errorBar.BindClass("error", new Binding("HasValidationError"), null);
             errorBar.Bind(Border.BackgroundProperty, errorBar.GetResourceObservable("Brush.Accent"));
             grid.Children.Add(errorBar);
 
@@ -93,7 +93,7 @@ namespace MeldeNix.App.Views
                 FontSize = 13d,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            warning.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            warning.Bind(Visual.IsVisibleProperty, new Binding("HasValidationError"));
             warning.Bind(TextBlock.ForegroundProperty, warning.GetResourceObservable("Brush.Danger"));
             SetLocalized(warning, ToolTip.TipProperty, "editor_alloc_row_error_tip");
             header.Children.Add(warning);
@@ -103,7 +103,7 @@ namespace MeldeNix.App.Views
                 FontWeight = FontWeight.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Ten"));
             header.Children.Add(name);
 
             var percent = new TextBlock
@@ -134,7 +134,7 @@ namespace MeldeNix.App.Views
 
             var scoreValue = new TextBlock();
             scoreValue.Classes.Add("caption");
-            scoreValue.Bind(TextBlock.TextProperty, new Binding("ScoreText"));
+            scoreValue.Bind(TextBlock.TextProperty, new Binding("Diem"));
             details.Children.Add(scoreValue);
 
             return card;
