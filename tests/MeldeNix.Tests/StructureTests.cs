@@ -1,0 +1,107 @@
+using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+using MeldeNix.App.ViewModels;
+using MeldeNix.Core.DocumentEngine.Legacy;
+using MeldeNix.Core.Models;
+using MeldeNix.Core.Services;
+
+namespace MeldeNix.Tests;
+
+/// <summary>Test structures: generating exams from the bank, the allocation matrix, the editor.</summary>
+public class StructureTests
+{
+    /// <summary>A bank folder with part p1 (3 questions P1Q1..3) and p2 (2 questions P2Q1..2), all of skill "1".</summary>
+    static (TestBank bank, string folder) MakeBank()
+    {
+        var folder = Directory.CreateTempSubdirectory("structtest").FullName;
+        var bank = new TestBank { Skills = { new Skill { Ma = "1", Ten = "Nhận biết" } } };
+        foreach (var (ma, n) in new[] { ("p1", 3), ("p2", 2) })
+        {
+            WriteQuestionTable(Path.Combine(folder, ma + ".docx"), ma.ToUpper(), n);
+            bank.Parts.Add(new TestPart { Ma = ma, Ten = "Part " + ma, TenTep = ma + ".docx", LoaiCH = 1, SoCau = n, SkillCounts = { ["1"] = n } });
+        }
+        return (bank, folder);
+    }
+
+    static void WriteQuestionTable(string file, string prefix, int count)
+    {
+        static W.TableCell Cell(params string[] paras) => new(paras.Select(p => new W.Paragraph(new W.Run(new W.Text(p)))));
+        var table = new W.Table(new W.TableRow(Cell("STT"), Cell("Mã"), Cell("Nội dung"), Cell("Đáp án"), Cell("Loại"), Cell("Mức độ")));
+        for (int i = 1; i <= count; i++)
+            table.Append(new W.TableRow(Cell(i.ToString()), Cell($"{prefix}.{i}"),
+                Cell($"{prefix}Q{i} stem", "A. one", "B. two", "C. three", "D. four"), Cell("A"), Cell(""), Cell("1")));
+        using var doc = WordprocessingDocument.Create(file, WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new W.Document(new W.Body(table));
+    }
+
+    static string[] Drawn(string file)
+    {
+        using var doc = WordprocessingDocument.Open(file, false);
+        return Regex.Matches(doc.MainDocumentPart!.Document!.Body!.InnerText, @"P\dQ\d").Select(m => m.Value).Distinct().Order().ToArray();
+    }
+
+    static TestStructure AddStructure(TestBank bank, params (string ten, string phan, int n)[] sections)
+    {
+        var s = new TestStructure { Ma = "s1", Ten = "KT", ThoiGian = 45, TieuDeCau = "Câu", MaDe = "3", SoDe = 2, SoDeHoanVi = 1, StartMaDe = 101 };
+        bank.Structures.Add(s);
+        foreach (var (ten, phan, n) in sections)
+            bank.Details.Add(new StructureDetail { Ma = s.Ma, Ten = ten, Phan = phan, SoLuong = n });
+        return s;
+    }
+
+    [Fact]
+    public void Generate_writes_original_versions_and_key_holding_the_drawn_questions()
+    {
+        var (bank, folder) = MakeBank();
+        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "p2^1^1", 1));
+        var output = Path.Combine(folder, "out");
+        Directory.CreateDirectory(output);
+
+        var job = LegacyDoItSetup.Create(bank, folder, s);
+        job.DoIt(output);
+
+        Assert.Null(job.FailureException);
+        Assert.False(job.isStop);
+        var original = Drawn(Path.Combine(output, "DeGoc_101.docx"));
+        Assert.Equal(2, original.Count(q => q.StartsWith("P1")));
+        Assert.Equal(1, original.Count(q => q.StartsWith("P2")));
+        Assert.True(File.Exists(Path.Combine(output, "DapAn", "DADeGoc_101.docx")));
+        Assert.Equal(2, job.ResultTestFiles.Count);
+        Assert.All(job.ResultTestFiles, f => Assert.Equal(original, Drawn(f)));
+    }
+
+    [Fact]
+    public void Matrix_locks_pairs_of_other_sections_refuses_too_many_and_writes_phan()
+    {
+        var (bank, _) = MakeBank();
+        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
+        var section = bank.Details[1];
+        var vm = new AllocationMatrixViewModel(bank, s, section);
+        var p1 = vm.Rows[0].Cells[0];
+        var p2 = vm.Rows[1].Cells[0];
+        Assert.True(p1.IsLockedByOther);
+        Assert.Equal("I", p1.OwnedByOther);
+
+        p2.RequestedInput = 3;
+        vm.ConfirmCommand.Execute(null);
+        Assert.NotEmpty(vm.ErrorMessage);
+        Assert.Equal("", section.Phan);
+
+        p2.RequestedInput = 1;
+        vm.ConfirmCommand.Execute(null);
+        Assert.Equal("p2^1^1", section.Phan);
+        Assert.Equal(1, section.SoLuong);
+    }
+
+    [Fact]
+    public void Editor_flags_a_section_without_questions()
+    {
+        var (bank, folder) = MakeBank();
+        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
+        var vm = new TestStructureEditorViewModel(bank, folder, s);
+        Assert.Equal(string.Format(Localizer.Instance["editor_msg_section_empty"], "II"), Assert.Single(vm.Messages));
+        Assert.True(vm.Sections[1].HasValidationError);
+    }
+}
