@@ -34,6 +34,7 @@ namespace ZalbeTra.Words
         Rtf,
         Html,
         Text,
+        Unknown,
     }
 
     /// <summary>
