@@ -1194,7 +1194,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     foreach (int key in dicParts.Keys)
                     {
                         procResult.Add(key, new List<QuestionRange>());
-                        statusText = string.Format("select_part_question", LegacyShims.Tr("Đề {0}: Chọn câu của phần {1}....", lang), t.ToString(), (key + 1).ToString());
+                        statusText = string.Format(LegacyShims.Tr("select_part_question", lang), t.ToString(), (key + 1).ToString());
                         logs.Add(statusText);
                         if (onReport != null)
                         {
