@@ -52,8 +52,10 @@ public sealed class Document : CompositeNode
             Package = WordprocessingDocument.Open(_stream, true);
             Xml = Package.MainDocumentPart.Document;
         }
-        else
+        else if (format is LoadFormat.Rtf or LoadFormat.Html)
             HtmlReader.Load(this, format == LoadFormat.Rtf ? HtmlReader.RtfToHtml(data) : HtmlReader.Decode(data));
+        else
+            throw new InvalidDataException($"Cannot load a document of format {format}: only .docx, RTF and HTML are read.");
     }
 
     private static byte[] ReadAll(Stream stream)

@@ -65,7 +65,13 @@ internal static class HtmlReader
                 if (n.NodeType == HtmlNodeType.Text) { Text(((HtmlTextNode)n).Text, fmt); continue; }
                 var name = n.Name.ToLowerInvariant();
                 var f = Style(n, fmt);
-                if (name == "br") { Para.AppendChild(new W.Run(new W.Break())); continue; }
+                if (name == "br")
+                {
+                    // A break that ends its block adds no line; alone it keeps the paragraph.
+                    var p = Para;
+                    if (n.NextSibling != null) p.AppendChild(new W.Run(new W.Break()));
+                    continue;
+                }
                 if (name == "table") { Break(); Table(n, f); Break(); continue; }
                 bool block = Blocks.Contains(name);
                 if (block) Break();
@@ -106,7 +112,7 @@ internal static class HtmlReader
         private void Table(HtmlNode table, Fmt fmt)
         {
             var rows = table.Descendants("tr").Where(tr => tr.Ancestors("table").First() == table).ToList();
-            int cols = Math.Max(1, rows.Select(r => r.Elements("td").Count() + r.Elements("th").Count()).DefaultIfEmpty(1).Max());
+            int cols = System.Math.Max(1, rows.Select(r => r.Elements("td").Count() + r.Elements("th").Count()).DefaultIfEmpty(1).Max());
             var border = () => new W.BorderType[]
             {
                 new W.TopBorder(), new W.LeftBorder(), new W.BottomBorder(), new W.RightBorder(),
