@@ -27,6 +27,7 @@ internal static class Factory
         FieldChar => NodeType.FieldStart,
         BookmarkStart => NodeType.BookmarkStart,
         BookmarkEnd => NodeType.BookmarkEnd,
+        TabChar => NodeType.Tab,
         _ => NodeType.Unknown
     };
 
@@ -35,7 +36,7 @@ internal static class Factory
     /// lookups skip them.
     /// </summary>
     public static bool IsProps(OpenXmlElement e) => e is
-        ParagraphProperties or RunProperties or ParagraphMarkRunProperties or
+        DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties or DocumentFormat.OpenXml.Wordprocessing.RunProperties or ParagraphMarkRunProperties or
         TableProperties or TableRowProperties or TableCellProperties or TableGrid or
         SectionProperties or TablePropertyExceptions;
 
@@ -53,7 +54,7 @@ internal static class Factory
             TableRow row => new Tables.Row(row, doc),
             TableCell cell => new Tables.Cell(cell, doc),
             DocumentFormat.OpenXml.Wordprocessing.Body b => new Body(b, doc),
-            DocumentFormat.OpenXml.Wordprocessing.Drawing or Picture or EmbeddedObject => new Shape(e, doc),
+            DocumentFormat.OpenXml.Wordprocessing.Drawing or Picture or EmbeddedObject => new Drawing.Shape(e, doc),
             DocumentFormat.OpenXml.Math.OfficeMath => new Math.OfficeMath(e, doc),
             _ => new GenericNode(e, doc),
         };

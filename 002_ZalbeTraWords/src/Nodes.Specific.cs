@@ -1,7 +1,6 @@
 using System.Collections;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ZalbeTra.Words.Formatting;
 using Run = ZalbeTra.Words.Run;
 
 namespace ZalbeTra.Words;

@@ -85,7 +85,7 @@ public abstract class Node
     /// children.
     /// </summary>
     public Node Clone(bool isCloneChildren) => Factory.Wrap(Xml.CloneNode(isCloneChildren), Document);
-    public Node ParentRow => this;
+    public Row ParentRow => GetAncestor(NodeType.Row) as Row;
 }
 
 public sealed class GenericNode : CompositeNode

@@ -61,6 +61,7 @@ namespace ZalbeTra.Words
         BookmarkEnd,
         SpecialChar,
         GroupShape,
+        Tab,
         Unknown,
     }
 

@@ -106,7 +106,7 @@ internal static class HtmlReader
         private void Table(HtmlNode table, Fmt fmt)
         {
             var rows = table.Descendants("tr").Where(tr => tr.Ancestors("table").First() == table).ToList();
-            int cols = Math.Max(1, rows.Select(r => r.Elements("td").Count() + r.Elements("th").Count()).DefaultIfEmpty(1).Max());
+            int cols = System.Math.Max(1, rows.Select(r => r.Elements("td").Count() + r.Elements("th").Count()).DefaultIfEmpty(1).Max());
             var border = () => new W.BorderType[]
             {
                 new W.TopBorder(), new W.LeftBorder(), new W.BottomBorder(), new W.RightBorder(),
