@@ -1,0 +1,80 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using MeldeNix.Core.DocumentEngine;
+using MeldeNix.Core.DocumentEngine.Legacy;
+using Xunit;
+
+namespace MeldeNix.Tests;
+
+public class CoreConvertTests
+{
+    static Paragraph Para(string text, bool underline = false)
+    {
+        var run = new Run(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
+        if (underline) run.PrependChild(new RunProperties(new Underline { Val = UnderlineValues.Single }));
+        return new Paragraph(run);
+    }
+
+    static void WriteDocx(string path, IEnumerable<Paragraph> paragraphs)
+    {
+        using var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new Document(new Body(paragraphs));
+    }
+
+    [Fact]
+    public void Convert_FreeFormQuestions_WritesQuestionTable()
+    {
+        var dir = Directory.CreateTempSubdirectory("core-convert").FullName;
+        string src = Path.Combine(dir, "src.docx"), dst = Path.Combine(dir, "out.docx");
+        WriteDocx(src, new[]
+        {
+            Para("PHẦN I. Câu trắc nghiệm nhiều phương án lựa chọn"),
+            Para("Câu 1: 2 + 2 = ?"), Para("A. 3"), Para("B. 4", underline: true), Para("C. 5"), Para("D. 6"),
+            Para("PHẦN II. Câu trắc nghiệm đúng sai"),
+            Para("Câu 2: Xét các mệnh đề:"), Para("a) 1 > 0"), Para("b) 2 < 1"), Para("c) 3 > 2"), Para("d) 0 > 1"), Para("ĐSĐS"),
+            Para("PHẦN III. Câu trắc nghiệm trả lời ngắn"),
+            Para("Câu 3: 3 × 4 = ?"), Para("Đáp án: 12"),
+        });
+
+        var result = QuestionConverter.Convert(src, dst, "CH");
+
+        Assert.True(result.Success, result.Error);
+        using (var doc = WordprocessingDocument.Open(dst, false))
+        {
+            var rows = doc.MainDocumentPart!.Document.Body!.Descendants<Table>().First().Elements<TableRow>()
+                .Select(r => r.Elements<TableCell>().Select(c => c.InnerText.Trim()).ToArray()).ToList();
+            Assert.All(rows, r => Assert.Equal(6, r.Length));
+            var questions = rows.Where(r => r[1].StartsWith("CH.")).Select(r => (r[1], r[3], r[4])).ToList();
+            Assert.Equal(new[] { ("CH.0001", "B", ""), ("CH.0002", "ĐSĐS", "ĐS"), ("CH.0003", "12", "ĐT") }, questions);
+            var first = rows.Single(r => r[1] == "CH.0001")[2];
+            Assert.StartsWith("2 + 2 = ?", first);
+            Assert.Contains("B. 4", first);
+        }
+        Assert.Equal(3, QuestionCounter.Count(dst, 1).Total);
+    }
+
+    [Fact]
+    public void Convert_MissingInput_Fails()
+    {
+        var result = QuestionConverter.Convert(Path.Combine(Path.GetTempPath(), "no-such-file.docx"), Path.GetTempFileName());
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrEmpty(result.Error));
+    }
+
+    [Theory]
+    [InlineData("ĐS", "DS")]
+    [InlineData("Đáp án đúng", "Dap an dung")]
+    [InlineData("hết", "het")]
+    public void ConvertAsc_FoldsVietnamese(string text, string expected) =>
+        Assert.Equal(expected, LegacyShims.ConvertAsc(text));
+
+    [Fact]
+    public void Tr_ReadsEachLanguageFile_AndFallsBackToTheKey()
+    {
+        Assert.Equal("DapAn", LegacyShims.Tr("answer_key", "vi"));
+        Assert.Equal("AnswerKey", LegacyShims.Tr("answer_key", "en"));
+        Assert.Equal("Có lỗi xảy ra: x", string.Format(LegacyShims.Tr("error_message", "vi"), "x"));
+        Assert.Equal("no_such_key", LegacyShims.Tr("no_such_key", "vi"));
+    }
+}
