@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using ZalbeTra.Words.Loading;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace ZalbeTra.Words;
@@ -102,7 +103,12 @@ public sealed class Document : CompositeNode
         Relationships.Copy(copy, srcPart, Package.MainDocumentPart, map);
         ImportStyles(copy, src);
         ImportLists(copy, src);
+        // Drawing ids must be unique within the document.
+        foreach (var dp in copy.Descendants<DW.DocProperties>())
+            dp.Id = _drawingId = (_drawingId ?? Xml.Descendants<DW.DocProperties>().Select(d => d.Id?.Value ?? 0).DefaultIfEmpty(0u).Max()) + 1;
     }
+
+    private uint? _drawingId;
 
     private void ImportStyles(OpenXmlElement copy, Document src)
     {
