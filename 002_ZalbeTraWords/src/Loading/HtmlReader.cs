@@ -92,8 +92,9 @@ internal static class HtmlReader
 
         private void Text(string raw, Fmt fmt)
         {
-            var text = Regex.Replace(HtmlEntity.DeEntitize(raw), @"\s+", " ");
-            if (_para == null || !_para.Elements<W.Run>().Any()) text = text.TrimStart();
+            // Only markup whitespace collapses; a non-breaking space stays.
+            var text = Regex.Replace(HtmlEntity.DeEntitize(raw), @"[ \t\r\n\f]+", " ");
+            if (_para == null || !_para.Elements<W.Run>().Any()) text = text.TrimStart(' ');
             if (text.Length == 0) return;
             var run = new W.Run();
             if (fmt != default)
