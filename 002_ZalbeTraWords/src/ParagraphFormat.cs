@@ -48,8 +48,8 @@ namespace ZalbeTra.Words
         {
             set
             {
-                Ind.FirstLine = value >= 0 ? Tw(value) : null;
-                Ind.Hanging = value < 0 ? Tw(-value) : null;
+                Ind.FirstLine = value >= 0 ? new StringValue(Tw(value)) : null;
+                Ind.Hanging = value < 0 ? new StringValue(Tw(-value)) : null;
             }
         }
 
