@@ -220,7 +220,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         private static readonly Regex RegTagThenPassageTag = new Regex(@"^(<[^<>]*>)\s*<(pr|mpr|dvt)>");
         private static readonly Regex TrueFalseKeyLine = new Regex(@"^\s*[ĐđDdSsTtFf]{2,8}\s*$");
         private static readonly Regex TrueFalseAnswerLine = new Regex(@"^\s*(?:→\s*)?(?:Đáp\s*án|Trả\s*lời|Key|Answer)\s*[:.]?", RegexOptions.IgnoreCase);
-        private static readonly Regex TrueFalseVerdict = new Regex(@"([a-dA-D][a-dA-D\s,;.&/]*?)\s*[-:–—]?\s*(Đúng|Sai|True|False)", RegexOptions.IgnoreCase);
+        private static readonly Regex TrueFalseVerdict = new Regex(@"([a-dA-D][a-dA-D\s,;.&/]*?)\s*[-:–—)]?\s*(Đúng|Sai|True|False)", RegexOptions.IgnoreCase);
         private static readonly string[] PartRomanNumbers = new[] { "i", "ii", "iii", "iv", "v", "vi" };
         private static readonly string[] ExamHeaderPrefixes = new[]
         {
