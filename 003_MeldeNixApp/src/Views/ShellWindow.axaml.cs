@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Threading;
 using MeldeNix.App.Services;
 using MeldeNix.App.ViewModels;
@@ -19,5 +20,16 @@ public partial class ShellWindow : Window
             // Toast overlay hosting.
             ToastService.AttachTo(this);
         };
+    }
+
+    /// <summary>F1 opens the help section of the current page (ShellViewModel.HelpSection).</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        if (e.Key == Key.F1 && DataContext is ShellViewModel vm)
+        {
+            HelpLinks.Open(vm.HelpSection);
+            e.Handled = true;
+        }
+        base.OnKeyDown(e);
     }
 }
