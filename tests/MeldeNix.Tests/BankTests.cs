@@ -1,0 +1,160 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+using MeldeNix.App.Services;
+using MeldeNix.App.ViewModels;
+using MeldeNix.App.Views;
+using MeldeNix.Core.Models;
+
+namespace MeldeNix.Tests;
+
+/// <summary>The question bank page, driven through its view model and the dialogs it opens.</summary>
+public class BankTests
+{
+    static Window Owner()
+    {
+        var w = new Window { Width = 900, Height = 600 };
+        w.Show();
+        return w;
+    }
+
+    static async Task<TestBankViewModel> Open(string folder)
+    {
+        var vm = new TestBankViewModel(folder);
+        await vm.InitializeAsync();
+        return vm;
+    }
+
+    /// <summary>Runs a command that opens a modal dialog over <paramref name="owner"/>, answers it, and waits for the command.</summary>
+    static async Task Answer<TDialog, TVm>(Window owner, Func<Task> command, Action<TDialog, TVm> answer) where TDialog : Window
+    {
+        var task = command();
+        Dispatcher.UIThread.RunJobs();
+        var dialog = owner.OwnedWindows.OfType<TDialog>().Single();
+        answer(dialog, (TVm)dialog.DataContext!);
+        await task;
+    }
+
+    static Task Confirm(Window owner, Func<Task> command) =>
+        Answer<Window, object?>(owner, command, (d, _) => d.Close(true));
+
+    static Task NameDialog(Window owner, Func<Task> command, string name) =>
+        Answer<EditPartDialog, EditPartViewModel>(owner, command, (d, v) => { v.Ten = name; v.OkCommand.Execute(d); });
+
+    /// <summary>A converted question table: header row, then one question row per skill code (column 5).</summary>
+    static void WriteQuestionTable(string file, params string[] skills)
+    {
+        static W.TableCell Cell(string text) => new(new W.Paragraph(new W.Run(new W.Text(text))));
+        var table = new W.Table(new W.TableRow(Cell("STT"), Cell("Mã"), Cell("Nội dung"), Cell("Đáp án"), Cell("Loại"), Cell("Mức độ")));
+        for (int i = 0; i < skills.Length; i++)
+            table.Append(new W.TableRow(Cell($"{i + 1}"), Cell($"CH{i + 1}"), Cell($"Câu hỏi {i + 1}"), Cell("A"), Cell(""), Cell(skills[i])));
+        using var doc = WordprocessingDocument.Create(file, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new W.Document(new W.Body(table));
+    }
+
+    [AvaloniaFact]
+    public async Task Bank_job_add_rename_move_to_new_group_save_and_reopen_keeps_all()
+    {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
+        var file = Path.Combine(folder, "chuong1.docx");
+        WriteQuestionTable(file, "1", "1", "2");
+        var owner = Owner();
+        var vm = await Open(folder);
+
+        await Answer<NewPartDialog, NewPartDialogViewModel>(owner, () => vm.AddPartCommand.ExecuteAsync(owner),
+            (d, v) => { v.Ten = "Chương 1"; v.TenTep = file; v.OkCommand.Execute(d); });
+        var part = Assert.Single(vm.Parts);
+        Assert.Equal((3, 2, 1), (part.SoCau, part.SkillCounts["1"], part.SkillCounts["2"]));
+        await NameDialog(owner, () => vm.RenamePartCommand.ExecuteAsync(owner), "Chương một");
+        await NameDialog(owner, () => vm.AddGroupCommand.ExecuteAsync(owner), "Đại số");
+        Assert.Empty(vm.Parts);
+        vm.SelectedGroup = vm.GroupTree[0];
+        vm.SelectedPart = part;
+        await Answer<SelectGroupDialog, SelectGroupViewModel>(owner, () => vm.MoveToGroupCommand.ExecuteAsync(owner),
+            (d, v) => { v.SelectedNode = v.Tree[0].Children.Single(); v.OkCommand.Execute(d); });
+        vm.SaveCommand.Execute(null);
+
+        var again = await Open(folder);
+        Assert.True(again.TryRecoverAutosaveAsync(owner).IsCompleted);
+        var group = Assert.Single(again.Bank.Groups);
+        var kept = Assert.Single(again.Bank.Parts);
+        Assert.Equal(("Đại số", "Chương một", group.Ma, 3, 1), (group.Ten, kept.Ten, kept.Nhom, kept.SoCau, kept.SkillCounts["2"]));
+        again.SelectedGroup = again.GroupTree[0].Children.Single();
+        Assert.Single(again.Parts);
+        Assert.True(again.IsCategoryBannerVisible);
+        Assert.Contains("Đại số", again.CategoryBannerText);
+    }
+
+    [AvaloniaFact]
+    public async Task Autosave_is_offered_at_reopen_and_yes_brings_the_change_back()
+    {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
+        var owner = Owner();
+        var vm = await Open(folder);
+        await NameDialog(owner, () => vm.AddGroupCommand.ExecuteAsync(owner), "Hình học");
+
+        var again = await Open(folder);
+        Assert.Empty(again.Bank.Groups);
+        await Confirm(owner, () => again.TryRecoverAutosaveAsync(owner));
+        Assert.Equal("Hình học", Assert.Single(again.Bank.Groups).Ten);
+    }
+
+    [AvaloniaFact]
+    public async Task Restore_backup_brings_back_an_earlier_saved_state()
+    {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
+        var owner = Owner();
+        var vm = await Open(folder);
+        await NameDialog(owner, () => vm.AddGroupCommand.ExecuteAsync(owner), "A");
+        vm.SaveCommand.Execute(null);
+        await NameDialog(owner, () => vm.AddGroupCommand.ExecuteAsync(owner), "B");
+        vm.SaveCommand.Execute(null);
+
+        await Answer<RestoreBackupDialog, RestoreBackupViewModel>(owner, () => vm.RestoreBackupCommand.ExecuteAsync(owner),
+            (d, v) => { v.Selected = v.Backups[^1]; v.RestoreCommand.Execute(d); });
+        Assert.Equal(new[] { "A" }, vm.Bank.Groups.Select(g => g.Ten));
+    }
+
+    [AvaloniaFact]
+    public async Task Removing_a_structure_and_undoing_restores_its_details()
+    {
+        var bank = new TestBank();
+        var s = new TestStructure { Ma = "s1", Ten = "Giữa kỳ" };
+        bank.Structures.Add(s);
+        bank.Details.AddRange(new[] { new StructureDetail { Ma = "s1", Ten = "I", SoLuong = 2 }, new StructureDetail { Ma = "s1", Ten = "II", SoLuong = 1 } });
+        var owner = Owner();
+        ToastService.AttachTo(owner);
+        var vm = new TestStructuresListViewModel(bank, Directory.CreateTempSubdirectory("banktest").FullName) { SelectedStructure = s };
+
+        await Confirm(owner, () => vm.RemoveStructureCommand.ExecuteAsync(owner));
+        Assert.Empty(bank.Structures);
+        Assert.Empty(bank.Details);
+
+        Dispatcher.UIThread.RunJobs();
+        var card = owner.GetVisualDescendants().OfType<NotificationCard>().Single();
+        owner.MouseDown(card.TranslatePoint(new(card.Bounds.Width / 2, card.Bounds.Height / 2), owner)!.Value, MouseButton.Left);
+        Assert.Same(s, Assert.Single(vm.Structures));
+        Assert.Equal(new[] { "I", "II" }, bank.Details.Select(d => d.Ten));
+    }
+
+    [AvaloniaFact]
+    public async Task An_empty_bank_asks_for_skills_and_Bloom_seeding_fills_five_columns()
+    {
+        var owner = Owner();
+        var vm = await Open(Directory.CreateTempSubdirectory("banktest").FullName);
+        var view = new TestBankView { DataContext = vm };
+        Assert.True(vm.NeedsSkillDeclaration);
+
+        await Answer<SkillManagerDialog, SkillManagerViewModel>(owner, () => vm.ManageSkillsCommand.ExecuteAsync(owner),
+            (d, v) => { v.SeedBloomCommand.Execute(null); v.OkCommand.Execute(d); });
+        Assert.Equal(5, vm.Skills.Count);
+        Assert.False(vm.NeedsSkillDeclaration);
+        Assert.Equal(5, view.FindControl<DataGrid>("PartsGrid")!.Columns.Count(c => c.Tag is Skill));
+    }
+}
