@@ -34,6 +34,7 @@ namespace ZalbeTra.Words
         Rtf,
         Html,
         Text,
+        Unknown,
     }
 
     /// <summary>
@@ -60,6 +61,7 @@ namespace ZalbeTra.Words
         BookmarkEnd,
         SpecialChar,
         GroupShape,
+        Tab,
         Unknown,
     }
 
