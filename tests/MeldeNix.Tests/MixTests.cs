@@ -20,6 +20,7 @@ public sealed class MixTests : IDisposable
     };
     const string TfStem = "Xét các mệnh đề sau:";
     static readonly string[] TfStatements = { "1 > 0", "2 < 1", "3 > 2", "0 > 1" };
+    const string TfKey = "ĐSĐS";
 
     readonly string _dir = Directory.CreateTempSubdirectory("mix").FullName;
     public void Dispose() => Directory.Delete(_dir, true);
@@ -44,7 +45,7 @@ public sealed class MixTests : IDisposable
                 Mcq[i].Options.Select((o, k) => $"{(char)('A' + k)}. {o}").Prepend(Mcq[i].Stem).ToArray(),
                 new[] { ((char)('A' + Mcq[i].Correct)).ToString() }, new[] { "" }, new[] { "1" } });
         cells.Add(new[] { new[] { "4" }, new[] { "Q.0004" }, TfStatements.Select((s, k) => $"{(char)('a' + k)}) {s}").Prepend(TfStem).ToArray(),
-            new[] { "ĐSĐS" }, new[] { "ĐS" }, new[] { "1" } });
+            new[] { TfKey }, new[] { "ĐS" }, new[] { "1" } });
         var source = Path.Combine(_dir, "bang.docx");
         WriteDocx(source, Table(cells));
         var output = Path.Combine(_dir, "out");
@@ -54,6 +55,48 @@ public sealed class MixTests : IDisposable
 
         Assert.True(result.Success, result.Error);
         Assert.NotEmpty(reports);
+        AssertMixed(output);
+    }
+
+    [Fact]
+    public async Task FreeTextQuestions_AreConvertedAndMixed()
+    {
+        var paragraphs = new List<W.Paragraph> { Para("PHẦN I. Câu trắc nghiệm nhiều phương án lựa chọn") };
+        for (int i = 0; i < Mcq.Length; i++)
+        {
+            paragraphs.Add(Para($"Câu {i + 1}: {Mcq[i].Stem}"));
+            paragraphs.AddRange(Mcq[i].Options.Select((o, k) => Para($" {o}", $"{(char)('A' + k)}.", k == Mcq[i].Correct)));
+        }
+        paragraphs.Add(Para("PHẦN II. Câu trắc nghiệm đúng sai"));
+        paragraphs.Add(Para($"Câu 4: {TfStem}"));
+        paragraphs.AddRange(TfStatements.Select((s, k) => Para($"{(char)('a' + k)}) {s}")));
+        paragraphs.Add(Para(TfKey));
+        var source = Path.Combine(_dir, "tudo.docx");
+        WriteDocx(source, paragraphs.ToArray());
+        var output = Path.Combine(_dir, "out");
+
+        var result = await MeldeNixer.MixAsync(Options(source, output));
+
+        Assert.True(result.Success, result.Error);
+        AssertMixed(output);
+    }
+
+    [Fact]
+    public async Task SourceWithoutQuestions_OrMissing_FailsWithMessage()
+    {
+        var source = Path.Combine(_dir, "trong.docx");
+        WriteDocx(source, Para("Đề cương ôn tập học kỳ"), Para("Không có câu hỏi nào ở đây."));
+        foreach (var file in new[] { source, Path.Combine(_dir, "khongco.docx") })
+        {
+            var result = await MeldeNixer.MixAsync(Options(file, Path.Combine(_dir, "out")));
+            Assert.False(result.Success);
+            Assert.False(string.IsNullOrWhiteSpace(result.Error));
+        }
+    }
+
+    /// <summary>Both versions exist with their code in the header and the keys (docx, xlsx) are written.</summary>
+    static void AssertMixed(string output)
+    {
         var keyFolder = Path.Combine(output, LegacyShims.Tr("answer_key", "vi"));
         Assert.NotEmpty(Directory.GetFiles(keyFolder, "*.docx"));
         var keys = ReadVerticalKeys(Path.Combine(keyFolder, LegacyShims.Tr("vertical_answer_key", "vi") + ".xlsx"));
@@ -71,20 +114,23 @@ public sealed class MixTests : IDisposable
     /// option's new place. Returns the options in printed order.</summary>
     static string CheckVersion(List<string> paragraphs, Dictionary<int, string> keys)
     {
+        int Number(int at) => int.Parse(Regex.Match(paragraphs[at], @"Câu (\d+)").Groups[1].Value);
         var order = "";
         foreach (var q in Mcq)
         {
             var at = paragraphs.FindIndex(p => p.Contains(q.Stem));
             Assert.Equal(at, paragraphs.FindLastIndex(p => p.Contains(q.Stem)));
-            var number = int.Parse(Regex.Match(paragraphs[at], @"Câu (\d+)").Groups[1].Value);
             var options = paragraphs.Skip(at + 1).Select(p => Regex.Match(p.Trim(), @"^([A-D])\.\s*(.+)$"))
                 .TakeWhile(m => m.Success).ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value.Trim());
             Assert.Equal(q.Options.Order(), options.Values.Order());
-            Assert.Equal(q.Options[q.Correct], options[keys[number]]);
+            Assert.Equal(q.Options[q.Correct], options[keys[Number(at)]]);
             order += string.Join("|", options.Values);
         }
-        Assert.Single(paragraphs, p => p.Contains(TfStem));
-        Assert.All(TfStatements, s => Assert.Single(paragraphs, p => p.Contains(s)));
+        var tf = paragraphs.FindIndex(p => p.Contains(TfStem));
+        Assert.Equal(tf, paragraphs.FindLastIndex(p => p.Contains(TfStem)));
+        var statements = paragraphs.Skip(tf + 1).Take(TfStatements.Length).Select(p => Regex.Match(p, @"^[a-d]\) (.+)$").Groups[1].Value).ToList();
+        Assert.Equal(TfStatements.Order(), statements.Order());
+        Assert.Equal(string.Concat(statements.Select(st => TfKey[Array.IndexOf(TfStatements, st)])), keys[Number(tf)]);
         return order;
     }
 
@@ -101,11 +147,14 @@ public sealed class MixTests : IDisposable
     static W.Table Table(IEnumerable<string[][]> rows) => new(rows.Select(cells =>
         new W.TableRow(cells.Select(paras => new W.TableCell(paras.Select(t => Para(t)))))));
 
-    static W.Paragraph Para(string text, bool red = false)
+    /// <summary>A paragraph of <paramref name="text"/> after <paramref name="label"/>, the label red when it marks the correct option.</summary>
+    static W.Paragraph Para(string text, string label = "", bool red = false)
     {
-        var run = new W.Run(new W.Text(text) { Space = SpaceProcessingModeValues.Preserve });
-        if (red) run.PrependChild(new W.RunProperties(new W.Color { Val = "FF0000" }));
-        return new W.Paragraph(run);
+        var paragraph = new W.Paragraph();
+        if (label != "")
+            paragraph.AppendChild(new W.Run(red ? new W.RunProperties(new W.Color { Val = "FF0000" }) : new W.RunProperties(), new W.Text(label)));
+        paragraph.AppendChild(new W.Run(new W.Text(text) { Space = SpaceProcessingModeValues.Preserve }));
+        return paragraph;
     }
 
     static void WriteDocx(string path, params OpenXmlElement[] body)
@@ -117,7 +166,7 @@ public sealed class MixTests : IDisposable
     static List<string> ReadParagraphs(string path)
     {
         using var doc = WordprocessingDocument.Open(path, false);
-        return doc.MainDocumentPart!.Document.Body!.Descendants<W.Paragraph>().Select(p => p.InnerText).ToList();
+        return doc.MainDocumentPart!.Document!.Body!.Descendants<W.Paragraph>().Select(p => p.InnerText).ToList();
     }
 
     sealed class SyncProgress(Action<string> report) : IProgress<string>
