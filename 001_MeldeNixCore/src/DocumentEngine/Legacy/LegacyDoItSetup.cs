@@ -8,7 +8,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
 /// <summary>
 /// Fills a LegacyDoIt from the bank and one of its structures: the DataSet (parts, groups,
 /// sections, settings, structure row) and the fields the engine reads. The bank folder holds the
-/// part files and the TEST_/KEY_TEMPLATE_&lt;Ma&gt;.docx templates.
+/// part files and the TEST_/KEY_TEMPLATE_&lt;Ma&gt;.docx templates, created here when missing.
 /// </summary>
 public static class LegacyDoItSetup
 {
@@ -56,13 +56,16 @@ public static class LegacyDoItSetup
         structures.Columns.Add("BatDauLai", typeof(string));
         var row = structures.Rows.Add(s.Ma, s.ThoiGian, s.Tron, s.RestartIndex ? "1" : "0");
 
+        var testTemplate = Path.Combine(bankFolder, "TEST_TEMPLATE_" + s.Ma + ".docx");
+        var keyTemplate = Path.Combine(bankFolder, "KEY_TEMPLATE_" + s.Ma + ".docx");
+        TestTemplateProvisioner.EnsureTemplates(testTemplate, keyTemplate);
         return new LegacyDoIt
         {
             ds = ds,
             currentCauTrucRow = row,
             path = bankFolder,
-            txtMauDeThiText = Path.Combine(bankFolder, "TEST_TEMPLATE_" + s.Ma + ".docx"),
-            txtMauDapAnText = Path.Combine(bankFolder, "KEY_TEMPLATE_" + s.Ma + ".docx"),
+            txtMauDeThiText = testTemplate,
+            txtMauDapAnText = keyTemplate,
             txtTieuDeCauText = s.TieuDeCau,
             txtTieuDeCauSauText = s.TieuDeCauSau,
             txtTuCauText = s.TuCau.ToString(),
