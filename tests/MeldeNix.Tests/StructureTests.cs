@@ -3,7 +3,13 @@ using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using W = DocumentFormat.OpenXml.Wordprocessing;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using MeldeNix.App.Services;
 using MeldeNix.App.ViewModels;
+using MeldeNix.App.Views;
 using MeldeNix.Core.DocumentEngine.Legacy;
 using MeldeNix.Core.Models;
 using MeldeNix.Core.Services;
@@ -73,36 +79,44 @@ public class StructureTests
         Assert.All(job.ResultTestFiles, f => Assert.Equal(original, Drawn(f)));
     }
 
-    [Fact]
-    public void Matrix_locks_pairs_of_other_sections_refuses_too_many_and_writes_phan()
+    [AvaloniaFact]
+    public void Matrix_shows_pairs_of_other_sections_locked_refuses_too_many_and_writes_phan()
     {
+        AppServices.LoadLanguage("vi");
         var (bank, _) = MakeBank();
         var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
         var section = bank.Details[1];
         var vm = new AllocationMatrixViewModel(bank, s, section);
+        var dlg = new AllocationMatrixDialog(vm);
+        dlg.Show();
+        Dispatcher.UIThread.RunJobs();
         var p1 = vm.Rows[0].Cells[0];
-        var p2 = vm.Rows[1].Cells[0];
         Assert.True(p1.IsLockedByOther);
-        Assert.Equal("I", p1.OwnedByOther);
+        Assert.Contains(dlg.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "I");
 
-        p2.RequestedInput = 3;
-        vm.ConfirmCommand.Execute(null);
+        vm.Rows[1].Cells[0].RequestedInput = 3;
+        vm.ConfirmCommand.Execute(dlg);
         Assert.NotEmpty(vm.ErrorMessage);
         Assert.Equal("", section.Phan);
 
-        p2.RequestedInput = 1;
-        vm.ConfirmCommand.Execute(null);
+        vm.Rows[1].Cells[0].RequestedInput = 1;
+        vm.ConfirmCommand.Execute(dlg);
         Assert.Equal("p2^1^1", section.Phan);
         Assert.Equal(1, section.SoLuong);
+        Assert.False(dlg.IsVisible);
     }
 
-    [Fact]
-    public void Editor_flags_a_section_without_questions()
+    [AvaloniaFact]
+    public void Editor_shows_the_message_of_a_section_without_questions()
     {
+        AppServices.LoadLanguage("vi");
         var (bank, folder) = MakeBank();
         var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
-        var vm = new TestStructureEditorViewModel(bank, folder, s);
-        Assert.Equal(string.Format(Localizer.Instance["editor_msg_section_empty"], "II"), Assert.Single(vm.Messages));
-        Assert.True(vm.Sections[1].HasValidationError);
+        var w = new TestStructureEditorWindow(new TestStructureEditorViewModel(bank, folder, s));
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+        var message = string.Format(Localizer.Instance["editor_msg_section_empty"], "II");
+        Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == message);
+        Assert.True(((TestStructureEditorViewModel)w.DataContext!).Sections[1].HasValidationError);
     }
 }
