@@ -135,7 +135,7 @@ public partial class AllocationMatrixViewModel : ViewModelBase
 public partial class PartRow : ObservableObject
 {
     public TestPart? Part { get; init; }
-    public int Index { get; set; }
+    public int? Index { get; set; }
     public string Name { get; init; } = "";
     public bool IsTotal { get; init; }
     public IList<AllocationRow> Cells { get; } = new List<AllocationRow>();
