@@ -54,6 +54,23 @@ public class CoreConvertTests
         Assert.Equal(3, QuestionCounter.Count(dst, 1).Total);
     }
 
+    [Theory]
+    [InlineData("ĐSĐS")]
+    [InlineData("Đáp án: a) Đúng, b) Sai, c) Đúng, d) Sai")]
+    public void Convert_TrueFalseKeyLine_GivesKey(string keyLine)
+    {
+        var dir = Directory.CreateTempSubdirectory("core-convert").FullName;
+        string src = Path.Combine(dir, "src.docx"), dst = Path.Combine(dir, "out.docx");
+        WriteDocx(src, new[] { Para("PHẦN II. Câu trắc nghiệm đúng sai"), Para("Câu 1: Xét:"),
+            Para("a) 1 > 0"), Para("b) 2 < 1"), Para("c) 3 > 2"), Para("d) 0 > 1"), Para(keyLine) });
+
+        Assert.True(QuestionConverter.Convert(src, dst).Success);
+        using var doc = WordprocessingDocument.Open(dst, false);
+        var row = doc.MainDocumentPart!.Document.Body!.Descendants<TableRow>().Last().Elements<TableCell>().Select(c => c.InnerText).ToArray();
+        Assert.Equal(("ĐSĐS", "ĐS"), (row[3], row[4]));
+        Assert.DoesNotContain("Đúng", row[2]);
+    }
+
     [Fact]
     public void Convert_MissingInput_Fails()
     {
