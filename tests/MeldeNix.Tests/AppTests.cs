@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -71,7 +72,10 @@ public class AppTests
         Assert.Equal(new[] { b, a }, start.Recent.Select(r => r.Path).Take(2));
         Assert.Contains(shell.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == a);
 
-        Application.Current!.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = shell };
+        // The headless platform has no desktop lifetime and refuses one after setup; the start screen takes its
+        // dialogs' owner from the lifetime's MainWindow, so one is put in place for this test.
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = shell });
         try
         {
             var removing = start.RemoveRecentCommand.ExecuteAsync(start.Recent[1]);
@@ -81,7 +85,7 @@ public class AppTests
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await removing;
         }
-        finally { Application.Current.ApplicationLifetime = null; }
+        finally { lifetime.SetValue(Application.Current, null); }
 
         store.Load();
         Assert.DoesNotContain(a, store.Entries);
@@ -103,6 +107,7 @@ public class AppTests
             vm.SelectedLanguage = vm.Languages.Single(l => l.Code == "en");
             vm.Organization = "Trường THPT Số 1";
             vm.OkCommand.Execute(window);
+            Dispatcher.UIThread.RunJobs();
 
             using var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppServices.SettingPath, "configs.json")));
             Assert.Equal("en", saved.RootElement.GetProperty("Language").GetString());
@@ -115,6 +120,7 @@ public class AppTests
             AppServices.Configs.Save("configs.json");
             AppServices.LoadLanguage("vi");
         }
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal("MeldeNix - Trộn đề thi", shell.Title);
     }
 
