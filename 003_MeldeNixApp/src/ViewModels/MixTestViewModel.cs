@@ -10,7 +10,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MeldeNix.App.Models;
 using MeldeNix.App.Services;
 using MeldeNix.Core.DocumentEngine;
 using MeldeNix.Core.DocumentEngine.Legacy;
