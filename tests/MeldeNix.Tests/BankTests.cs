@@ -1,8 +1,12 @@
+using Xunit;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DocumentFormat.OpenXml.Packaging;
@@ -41,8 +45,10 @@ public class BankTests
         await task;
     }
 
+    /// <summary>Answers a ConfirmDialog with its default (yes) button.</summary>
     static Task Confirm(Window owner, Func<Task> command) =>
-        Answer<Window, object?>(owner, command, (d, _) => d.Close(true));
+        Answer<Window, object?>(owner, command, (d, _) => d.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
 
     static Task NameDialog(Window owner, Func<Task> command, string name) =>
         Answer<EditPartDialog, EditPartViewModel>(owner, command, (d, v) => { v.Ten = name; v.OkCommand.Execute(d); });
