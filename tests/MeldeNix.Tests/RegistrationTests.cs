@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using MeldeNix.App.ViewModels;
 using MeldeNix.Core.Services;
 using Xunit;
 
@@ -42,12 +43,13 @@ public sealed class RegistrationServerFixture : IDisposable
 public class RegistrationTests : IClassFixture<RegistrationServerFixture>
 {
     [Fact]
-    public async Task RegistrationRequest_IsRefused_AndOnlineCheckMapsNotRegistered()
+    public async Task GetKey_ShowsTheServersRefusal_AndOnlineCheckMapsNotRegistered()
     {
-        var reply = await RegistrationApi.RequestRegisterKeyAsync("Nguyễn Văn A", "Trường THPT", "", "a@example.com",
-            Security.GetRequestCode(), "vi");
-        Assert.Contains("refused", reply);
-        Assert.NotEqual("ok", reply.ToLowerInvariant());
+        var vm = new RegisterViewModel(Path.Combine(Path.GetTempPath(), "meldenix-unused.lic"))
+        { UserName = "Nguyễn Văn A", Organization = "Trường THPT", Email = "a@example.com" };
+        await vm.GetKeyCommand.ExecuteAsync(null);
+        Assert.StartsWith("Có lỗi xảy ra: ", vm.StatusMessage);
+        Assert.Contains("refused", vm.StatusMessage);
 
         Assert.Equal(RegistrationApi.CheckResult.EmailNotRegistered,
             await RegistrationApi.CheckOnlineAsync("a@example.com", null));
