@@ -60,7 +60,9 @@ public partial class TestStructureEditorViewModel : ViewModelBase
 
     partial void OnHeaderTextChanged(string value)
     {
-        if (SelectedSection != null) SelectedSection.NoiDung = value.Trim().Length == 0 ? "" : TextToRtf(value);
+        // Only typed changes are written, so a header's own RTF formatting stays until its text is edited.
+        if (SelectedSection != null && RtfToText(SelectedSection.NoiDung) != value)
+            SelectedSection.NoiDung = value.Trim().Length == 0 ? "" : TextToRtf(value);
     }
 
     /// <summary>LegacyDoIt inserts a section header only when it is RTF.</summary>
@@ -81,11 +83,12 @@ public partial class TestStructureEditorViewModel : ViewModelBase
     private static string RtfToText(string rtf)
     {
         if (!rtf.StartsWith(@"{\rtf")) return rtf;
-        rtf = Regex.Replace(rtf, @"\{\\fonttbl(\{[^}]*\}|[^{}])*\}|\{\\\*[^}]*\}", "");
-        return Regex.Replace(rtf, @"\\par\b ?|\\u(-?\d+)\??|\\([\\{}])|\\[a-z]+-?\d* ?|[{}\r\n]", m =>
+        rtf = Regex.Replace(rtf, @"\{\\(fonttbl|colortbl|stylesheet)(\{[^}]*\}|[^{}])*\}|\{\\\*[^}]*\}", "");
+        return Regex.Replace(rtf, @"\\par\b ?|\\u(-?\d+) ?(\\'[0-9a-f]{2}|\?)?|\\([\\{}])|\\'([0-9a-f]{2})|\\[a-z]+-?\d* ?|[{}\r\n]", m =>
             m.Groups[1].Success ? ((char)(short)int.Parse(m.Groups[1].Value)).ToString()
-            : m.Groups[2].Success ? m.Groups[2].Value
-            : m.Value.StartsWith(@"\par") ? "\n" : "").TrimEnd('\n');
+            : m.Groups[3].Success ? m.Groups[3].Value
+            : m.Groups[4].Success ? ((char)Convert.ToInt32(m.Groups[4].Value, 16)).ToString()
+            : m.Value.TrimEnd() == @"\par" ? "\n" : "").TrimEnd('\n');
     }
 
     /// <summary>
