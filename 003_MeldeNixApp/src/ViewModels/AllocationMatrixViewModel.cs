@@ -102,7 +102,6 @@ public partial class AllocationMatrixViewModel : ViewModelBase
 
     private void Recalc()
     {
-        if (_totalRow == null) return;
         for (int i = 0; i < Skills.Count; i++)
         {
             _totalRow.Cells[i].SoCau = _partRows.Sum(r => r.Cells[i].SoCau);
