@@ -32,8 +32,8 @@ public sealed class MixTests : IDisposable
         DurationMinutes = 45, QuestionTitle = "Câu ", QuestionTitleSuffix = ": ", AnswerInTable = true,
     };
 
-    [Fact]
-    public async Task QuestionTable_MixesIntoCodedVersionsWithKeys()
+    /// <summary>The 6-column question table: a GR part row with its score, three multiple-choice questions, one true/false.</summary>
+    string WriteQuestionTable()
     {
         var cells = new List<string[][]>
         {
@@ -48,13 +48,20 @@ public sealed class MixTests : IDisposable
             new[] { TfKey }, new[] { "ĐS" }, new[] { "1" } });
         var source = Path.Combine(_dir, "bang.docx");
         WriteDocx(source, Table(cells));
+        return source;
+    }
+
+    [Fact]
+    public async Task QuestionTable_MixesIntoCodedVersionsWithKeys()
+    {
+        var source = WriteQuestionTable();
         var output = Path.Combine(_dir, "out");
         var reports = new List<string>();
 
         var result = await MeldeNixer.MixAsync(Options(source, output), new SyncProgress(reports.Add));
 
         Assert.True(result.Success, result.Error);
-        Assert.NotEmpty(reports);
+        Assert.Equal(LegacyShims.Tr("generate_test_success_message", "vi"), reports.Last());
         AssertMixed(output);
     }
 
@@ -82,16 +89,24 @@ public sealed class MixTests : IDisposable
     }
 
     [Fact]
-    public async Task SourceWithoutQuestions_OrMissing_FailsWithMessage()
+    public async Task NoQuestions_MissingSource_OrTemplateWithoutContentPlace_FailWithMessage()
     {
-        var source = Path.Combine(_dir, "trong.docx");
-        WriteDocx(source, Para("Đề cương ôn tập học kỳ"), Para("Không có câu hỏi nào ở đây."));
-        foreach (var file in new[] { source, Path.Combine(_dir, "khongco.docx") })
+        var empty = Path.Combine(_dir, "trong.docx");
+        WriteDocx(empty, Para("Đề cương ôn tập học kỳ"), Para("Không có câu hỏi nào ở đây."));
+        foreach (var file in new[] { empty, Path.Combine(_dir, "khongco.docx") })
         {
             var result = await MeldeNixer.MixAsync(Options(file, Path.Combine(_dir, "out")));
             Assert.False(result.Success);
             Assert.False(string.IsNullOrWhiteSpace(result.Error));
         }
+
+        // A user's own test template without {NOIDUNG}: the engine's failure comes back as the result.
+        var options = Options(WriteQuestionTable(), Path.Combine(_dir, "out2"));
+        Directory.CreateDirectory(options.TemplateFolder);
+        WriteDocx(Path.Combine(options.TemplateFolder, MeldeNixer.TestTemplateName), Para("{MADE}"));
+        var failed = await MeldeNixer.MixAsync(options);
+        Assert.False(failed.Success);
+        Assert.StartsWith(LegacyShims.Tr("error_message", "vi").Split('{')[0], failed.Error);
     }
 
     /// <summary>Both versions exist with their code in the header and the keys (docx, xlsx) are written.</summary>
