@@ -203,6 +203,7 @@ public class AppTests
         Assert.Equal("Mã đăng ký không đúng, bạn hãy nhập lại", vm.StatusMessage);
         Assert.True(shown.IsVisible);
         Assert.False(File.Exists(AppServices.LicensePath));
+        Assert.False(Security.IsRegistered);
         Assert.False(starting.IsCompleted);
     }
 }
