@@ -12,7 +12,7 @@ public static class AppServices
     /// Settings, languages and recent folders all share this per-user folder.
     /// </summary>
     public static string SettingPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalbeTra");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ZalbeTra");
 
     public static string TemplatesFolder { get; } = Path.Combine(
         AppContext.BaseDirectory, "Resources", "Templates");
