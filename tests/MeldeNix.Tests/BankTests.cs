@@ -88,8 +88,8 @@ public class BankTests
 
         var again = await Open(folder);
         Assert.True(again.TryRecoverAutosaveAsync(owner).IsCompleted);
-        var group = Assert.Single(again.Bank.Groups);
-        var kept = Assert.Single(again.Bank.Parts);
+        var group = Assert.Single(again.GroupTree[0].Children);
+        var kept = Assert.Single(again.Parts);
         Assert.Equal(("Đại số", "Chương một", group.Ma, 3, 1), (group.Ten, kept.Ten, kept.Nhom, kept.SoCau, kept.SkillCounts["2"]));
         again.SelectedGroup = again.GroupTree[0].Children.Single();
         Assert.Single(again.Parts);
@@ -106,9 +106,9 @@ public class BankTests
         await NameDialog(owner, () => vm.AddGroupCommand.ExecuteAsync(owner), "Hình học");
 
         var again = await Open(folder);
-        Assert.Empty(again.Bank.Groups);
+        Assert.Empty(again.GroupTree[0].Children);
         await Confirm(owner, () => again.TryRecoverAutosaveAsync(owner));
-        Assert.Equal("Hình học", Assert.Single(again.Bank.Groups).Ten);
+        Assert.Equal("Hình học", Assert.Single(again.GroupTree[0].Children).Ten);
     }
 
     [AvaloniaFact]
@@ -124,7 +124,7 @@ public class BankTests
 
         await Answer<RestoreBackupDialog, RestoreBackupViewModel>(owner, () => vm.RestoreBackupCommand.ExecuteAsync(owner),
             (d, v) => { v.Selected = v.Backups[^1]; v.RestoreCommand.Execute(d); });
-        Assert.Equal(new[] { "A" }, vm.Bank.Groups.Select(g => g.Ten));
+        Assert.Equal(new[] { "A" }, vm.GroupTree[0].Children.Select(g => g.Ten));
     }
 
     [AvaloniaFact]

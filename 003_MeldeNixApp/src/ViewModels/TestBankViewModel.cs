@@ -25,7 +25,6 @@ public partial class TestBankViewModel : ViewModelBase
     private TestBank _bank = new();
 
     public string Folder { get; }
-    public TestBank Bank => _bank;
     public List<Skill> Skills => _bank.Skills;
     public bool NeedsSkillDeclaration => _bank.Skills.Count == 0;
 
@@ -50,8 +49,7 @@ public partial class TestBankViewModel : ViewModelBase
         var loc = Localizer.Instance;
         var yes = await ConfirmDialog.ShowAsync(owner,
             loc.T("bank_autosave_title", "Khôi phục dữ liệu"),
-            loc.T("bank_autosave_body", "Có thay đổi chưa lưu từ lần làm việc trước. Bạn có muốn khôi phục không?"),
-            "Có", "Không");
+            loc.T("bank_autosave_body", "Có thay đổi chưa lưu từ lần làm việc trước. Bạn có muốn khôi phục không?"));
         if (yes && _store.LoadAutosave() is { } saved) Apply(saved);
         else if (!yes) _store.DeleteAutosave();
     }
@@ -74,7 +72,6 @@ public partial class TestBankViewModel : ViewModelBase
     private void Apply(TestBank bank)
     {
         _bank = bank;
-        OnPropertyChanged(nameof(Bank));
         OnPropertyChanged(nameof(Skills));
         OnPropertyChanged(nameof(NeedsSkillDeclaration));
         RebuildTree(SelectedGroup?.Ma);
@@ -148,8 +145,7 @@ public partial class TestBankViewModel : ViewModelBase
         if (SelectedPart is not { } part) return;
         var loc = Localizer.Instance;
         if (!await ConfirmDialog.ShowAsync(window, loc.T("bank_confirm_remove_part_title", "Xoá thành phần"),
-                string.Format(loc.T("bank_confirm_remove_part_body", "Bạn thực sự muốn xoá \"{0}\"?"), part.Ten),
-                "Có", "Không")) return;
+                string.Format(loc.T("bank_confirm_remove_part_body", "Bạn thực sự muốn xoá \"{0}\"?"), part.Ten))) return;
         _bank.Parts.Remove(part);
         Parts.Remove(part);
         Changed();
