@@ -66,7 +66,7 @@ public partial class TestStructureEditorViewModel : ViewModelBase
     }
 
     /// <summary>LegacyDoIt inserts a section header only when it is RTF.</summary>
-    public static string TextToRtf(string text)
+    private static string TextToRtf(string text)
     {
         var sb = new StringBuilder(@"{\rtf1\ansi\deff0{\fonttbl{\f0 Times New Roman;}}\f0\fs26 ");
         foreach (var ch in text.Replace("\r\n", "\n"))
@@ -95,7 +95,7 @@ public partial class TestStructureEditorViewModel : ViewModelBase
     /// Messages: a section drawing no question, or more than the bank holds for a part and skill.
     /// Each section's share of the questions is refreshed too.
     /// </summary>
-    public void Validate()
+    private void Validate()
     {
         var loc = Localizer.Instance;
         Messages.Clear();
@@ -179,13 +179,13 @@ public partial class TestStructureEditorViewModel : ViewModelBase
         _original.TotalQuestions = Sections.Sum(d => d.SoLuong);
     }
 
-    /// <summary>Draws the exams off the UI thread; true when LegacyDoIt finished without failure or stop.</summary>
+    /// <summary>Draws the exams off the UI thread.</summary>
     [RelayCommand]
-    public async Task<bool> Generate()
+    private async Task Generate()
     {
         var loc = Localizer.Instance;
         Validate();
-        if (Messages.Count > 0 || string.IsNullOrWhiteSpace(OutputFolder) || IsGenerating) return false;
+        if (Messages.Count > 0 || string.IsNullOrWhiteSpace(OutputFolder) || IsGenerating) return;
         Apply();
         Directory.CreateDirectory(OutputFolder);
         var job = LegacyDoItSetup.Create(_bank, _bankFolder, _original);
@@ -208,13 +208,12 @@ public partial class TestStructureEditorViewModel : ViewModelBase
         {
             StatusMessage = job.FailureException?.Message ?? loc["editor_msg_generate_failed"];
             ToastService.ShowError(StatusMessage);
-            return false;
+            return;
         }
         StatusMessage = string.Format(loc["editor_msg_generated"], OutputFolder);
         ToastService.ShowSuccess(StatusMessage);
         try { Process.Start(new ProcessStartInfo(OutputFolder) { UseShellExecute = true }); }
         catch { }
-        return true;
     }
 
     [RelayCommand]
