@@ -7,7 +7,7 @@ namespace MeldeNix.App.Services;
 /// <summary>Opens the program's help page in the browser, at a section ("tron-de", "ngan-hang", …) when one is given.</summary>
 public static class HelpLinks
 {
-    public const string HelpUrl = "https://downloads.example/huong-dan";
+    private const string HelpUrl = "https://downloads.example/huong-dan";
 
     public static ICommand OpenCommand { get; } = new RelayCommand<string?>(Open);
 
