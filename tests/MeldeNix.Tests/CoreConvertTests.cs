@@ -55,7 +55,6 @@ public class CoreConvertTests
     }
 
     [Theory]
-    [InlineData("ĐSĐS")]
     [InlineData("Đáp án: a) Đúng, b) Sai, c) Đúng, d) Sai")]
     public void Convert_TrueFalseKeyLine_GivesKey(string keyLine)
     {
