@@ -6,8 +6,8 @@ using MeldeNix.Core.Models;
 namespace MeldeNix.Core.DocumentEngine.Legacy;
 
 /// <summary>
-/// Fills a LegacyDoIt from the bank and one of its structures: the DataSet (parts, groups,
-/// sections, settings, structure row) and the fields the engine reads. The bank folder holds the
+/// Fills a LegacyDoIt from the bank and one of its structures: the DataSet (parts, empty
+/// groups, sections, settings, structure row) and the fields the engine reads. The bank folder holds the
 /// part files and the TEST_/KEY_TEMPLATE_&lt;Ma&gt;.docx templates, created here when missing.
 /// </summary>
 public static class LegacyDoItSetup
@@ -19,20 +19,14 @@ public static class LegacyDoItSetup
         parts.Columns.Add("Ma", typeof(string));
         parts.Columns.Add("TenTep", typeof(string));
         parts.Columns.Add("LoaiCH", typeof(int));
-        parts.Columns.Add("Ten", typeof(string));
-        foreach (var p in bank.Parts) parts.Rows.Add(p.Ma, p.TenTep, p.LoaiCH, p.Ten);
+        foreach (var p in bank.Parts) parts.Rows.Add(p.Ma, p.TenTep, p.LoaiCH);
 
-        var groups = ds.Tables.Add("Groups");
-        groups.Columns.Add("TT", typeof(int));
-        groups.Columns.Add("Ma", typeof(string));
-        groups.Columns.Add("Ten", typeof(string));
-        groups.Columns.Add("Cha", typeof(string));
-        foreach (var g in bank.Groups) groups.Rows.Add(g.TT, g.Ma, g.Ten, g.Cha);
+        // The engine never reads the groups table; it only keeps the sections at index 2.
+        ds.Tables.Add("Groups");
 
         var details = ds.Tables.Add("Details");
         details.Columns.Add("Ma", typeof(string));
         details.Columns.Add("Ten", typeof(string));
-        details.Columns.Add("SoLuong", typeof(int));
         details.Columns.Add("Phan", typeof(string));
         details.Columns.Add("Diem", typeof(string));
         details.Columns.Add("Tron", typeof(bool));
@@ -41,7 +35,7 @@ public static class LegacyDoItSetup
         details.Columns.Add("NoiDung", typeof(string));
         // An empty group or a sub-part count of 0 means "none", which the engine reads as null.
         foreach (var d in bank.Details.Where(d => d.Ma == s.Ma))
-            details.Rows.Add(d.Ma, d.Ten, d.SoLuong, d.Phan, d.Diem, d.Tron,
+            details.Rows.Add(d.Ma, d.Ten, d.Phan, d.Diem, d.Tron,
                 string.IsNullOrEmpty(d.NhomTron) ? null : d.NhomTron,
                 d.SoPhanCon == 0 ? null : d.SoPhanCon, d.NoiDung);
 
@@ -53,8 +47,7 @@ public static class LegacyDoItSetup
         structures.Columns.Add("Ma", typeof(string));
         structures.Columns.Add("ThoiGian", typeof(int));
         structures.Columns.Add("Tron", typeof(bool));
-        structures.Columns.Add("BatDauLai", typeof(string));
-        var row = structures.Rows.Add(s.Ma, s.ThoiGian, s.Tron, s.RestartIndex ? "1" : "0");
+        var row = structures.Rows.Add(s.Ma, s.ThoiGian, s.Tron);
 
         var testTemplate = Path.Combine(bankFolder, "TEST_TEMPLATE_" + s.Ma + ".docx");
         var keyTemplate = Path.Combine(bankFolder, "KEY_TEMPLATE_" + s.Ma + ".docx");
