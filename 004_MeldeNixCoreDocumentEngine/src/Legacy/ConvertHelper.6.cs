@@ -15,15 +15,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         public const int PartMixedPr = 102;
 
         /// <summary>Adds count cells, each with one paragraph. The header text of the question table is
-        /// written into Runs[0], so comprehensionTypeHeader adds an empty run to each paragraph; a
-        /// symbol column is centred.</summary>
+        /// written into Runs[0], so comprehensionTypeHeader adds an empty run to each paragraph. No
+        /// caller sets isSymbolColumn.</summary>
         private static void AddCells(Row row, int count, bool isSymbolColumn, bool comprehensionTypeHeader)
-        {
-            int first = row.Cells.Count;
-            TestHelper.AddCells(row, count, true, comprehensionTypeHeader);
-            for (int i = first; isSymbolColumn && i < row.Cells.Count; i++)
-                row.Cells[i].FirstParagraph.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-        }
+            => TestHelper.AddCells(row, count, true, comprehensionTypeHeader);
 
         /// <summary>The concatenated text of the paragraph's runs, which CutRunText indexes.</summary>
         private static string RunText(Paragraph p) => string.Concat(p.Runs.Cast<Run>().Select(r => r.Text));
