@@ -33,7 +33,6 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         /// <summary>Vietnamese text without diacritics; Đ/đ become D/d, so "ĐS" reads "DS".</summary>
         public static string ConvertAsc(string s)
         {
-            if (string.IsNullOrEmpty(s)) return s;
             var sb = new StringBuilder(s.Length);
             foreach (char c in s.Normalize(NormalizationForm.FormD))
             {
