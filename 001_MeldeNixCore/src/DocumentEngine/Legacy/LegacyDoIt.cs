@@ -2592,7 +2592,7 @@ public class LegacyDoIt
 
     static class StaticIO
     {
-        public static string SettingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ZalbeTra");
+        public static string SettingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalbeTra");
 
         public class _ConfigsType
         {
