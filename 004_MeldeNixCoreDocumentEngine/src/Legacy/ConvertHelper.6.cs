@@ -20,24 +20,6 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         private static void AddCells(Row row, int count, bool isSymbolColumn, bool comprehensionTypeHeader)
             => TestHelper.AddCells(row, count, true, comprehensionTypeHeader);
 
-        /// <summary>The concatenated text of the paragraph's runs, which CutRunText indexes.</summary>
-        private static string RunText(Paragraph p) => string.Concat(p.Runs.Cast<Run>().Select(r => r.Text));
-
-        /// <summary>Deletes [start, start+length) of the runs' text, across runs, keeping each run's format.</summary>
-        private static void CutRunText(Paragraph p, int start, int length)
-        {
-            int pos = 0;
-            foreach (Run run in p.Runs.Cast<Run>().ToList())
-            {
-                string text = run.Text;
-                int runStart = pos;
-                pos += text.Length;
-                int from = Math.Max(start, runStart), to = Math.Min(start + length, pos);
-                if (from < to)
-                    run.Text = text.Substring(0, from - runStart) + text.Substring(to - runStart);
-            }
-        }
-
         /// <summary>The node itself when it is a paragraph, else its first paragraph with text.</summary>
         private static Paragraph TextParagraph(Node node) =>
             node as Paragraph ?? (node as CompositeNode)?.GetChildNodes(NodeType.Paragraph, true).Cast<Paragraph>()
@@ -50,7 +32,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         {
             Paragraph p = TextParagraph(node);
             if (p == null) return false;
-            string text = RunText(p);
+            string text = TestHelper.RunsText(p);
             int lead = text.Length - text.TrimStart().TrimStart('\u0015').Length;
             Match m = regex.Match(text.Substring(lead));
             if (!m.Success) return false;
@@ -60,7 +42,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 start = 0;
                 while (end < text.Length && char.IsWhiteSpace(text[end])) end++;
             }
-            CutRunText(p, start, end - start);
+            TestHelper.ReplaceRunSpan(p, start, end - start, "");
             return true;
         }
 
@@ -70,12 +52,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         {
             Paragraph p = TextParagraph(node);
             if (p == null) return;
-            string all = RunText(p);
+            string all = TestHelper.RunsText(p);
             int end = all.IndexOf(text, StringComparison.Ordinal);
             if (end < 0) return;
             end += text.Length;
             while (trimStart && end < all.Length && char.IsWhiteSpace(all[end])) end++;
-            CutRunText(p, 0, end);
+            TestHelper.ReplaceRunSpan(p, 0, end, "");
         }
 
         /// <summary>Splits every paragraph of the cell where regex matches after some text: the match
@@ -87,7 +69,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 Paragraph p = para;
                 while (true)
                 {
-                    string text = RunText(p);
+                    string text = TestHelper.RunsText(p);
                     Match m = regex.Match(text);
                     if (!m.Success || text.Substring(0, m.Index).Trim().Length == 0) break;
                     // The run holding the split point is cut in two; it and everything after it move.
@@ -114,7 +96,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         next.AppendChild(n);
                         n = following;
                     }
-                    CutRunText(next, 0, m.Value.Length - m.Value.TrimStart().Length);
+                    TestHelper.ReplaceRunSpan(next, 0, m.Value.Length - m.Value.TrimStart().Length, "");
                     p = next;
                 }
             }
@@ -128,18 +110,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         /// so "  A.   text" reads "A.text" and the label rewrite gives "A. text".</summary>
         private static void RemoveSpace(Paragraph p)
         {
-            string text = RunText(p);
+            string text = TestHelper.RunsText(p);
             int lead = text.Length - text.TrimStart().Length;
             if (lead > 0)
             {
-                CutRunText(p, 0, lead);
+                TestHelper.ReplaceRunSpan(p, 0, lead, "");
                 text = text.Substring(lead);
             }
             Match m = OptionLabelStart.Match(text);
             if (!m.Success) return;
             int end = m.Length;
             while (end < text.Length && char.IsWhiteSpace(text[end])) end++;
-            CutRunText(p, m.Length, end - m.Length);
+            TestHelper.ReplaceRunSpan(p, m.Length, end - m.Length, "");
         }
 
         /// <summary>The key of a text answer line such as "Đáp án: B" or "Answer: A, C" (the last one

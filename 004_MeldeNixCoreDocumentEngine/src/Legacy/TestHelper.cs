@@ -265,7 +265,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             }
         }
 
-        static string RunsText(Paragraph para)
+        internal static string RunsText(Paragraph para)
         {
             return string.Concat(para.Runs.Cast<Run>().Select(r => r.Text));
         }
@@ -276,7 +276,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
         /// that overlaps, and the overlapped part of every later run is removed, so the formatting
         /// of each run is kept.
         /// </summary>
-        static void ReplaceRunSpan(Paragraph para, int start, int length, string replacement)
+        internal static void ReplaceRunSpan(Paragraph para, int start, int length, string replacement)
         {
             int pos = 0;
             bool replaced = false;
