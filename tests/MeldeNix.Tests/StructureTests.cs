@@ -107,7 +107,7 @@ public class StructureTests
     }
 
     [AvaloniaFact]
-    public void Editor_shows_the_message_of_a_section_without_questions()
+    public void Editor_shows_the_message_of_a_section_without_questions_and_moves_a_section_keeping_it_selected()
     {
         AppServices.LoadLanguage("vi");
         var (bank, folder) = MakeBank();
@@ -117,6 +117,12 @@ public class StructureTests
         Dispatcher.UIThread.RunJobs();
         var message = string.Format(Localizer.Instance["editor_msg_section_empty"], "II");
         Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == message);
-        Assert.True(((TestStructureEditorViewModel)w.DataContext!).Sections[1].HasValidationError);
+        var vm = (TestStructureEditorViewModel)w.DataContext!;
+        Assert.True(vm.Sections[1].HasValidationError);
+
+        vm.SelectedSection = vm.Sections[1];
+        vm.MoveSectionUpCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("II", "II"), (vm.Sections[0].Ten, vm.SelectedSection?.Ten));
     }
 }

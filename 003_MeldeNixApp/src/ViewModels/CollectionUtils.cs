@@ -18,6 +18,9 @@ public static class CollectionUtils
         // A move past either end does nothing, so the first item cannot move up and the last
         // cannot move down.
         if (target < 0 || target >= collection.Count) return;
-        collection.Move(idx, target);
+        // Taken out and put back rather than ObservableCollection.Move: the DataGrid ignores a
+        // Move change. Callers select the item again, as its removal clears a bound selection.
+        collection.RemoveAt(idx);
+        collection.Insert(target, item);
     }
 }

@@ -73,13 +73,17 @@ public partial class SkillManagerViewModel : ViewModelBase
     [RelayCommand]
     private void MoveUp()
     {
-        CollectionUtils.Move(Skills, SelectedSkill, -1);
+        var s = SelectedSkill;
+        CollectionUtils.Move(Skills, s, -1);
+        SelectedSkill = s;
     }
 
     [RelayCommand]
     private void MoveDown()
     {
-        CollectionUtils.Move(Skills, SelectedSkill, +1);
+        var s = SelectedSkill;
+        CollectionUtils.Move(Skills, s, +1);
+        SelectedSkill = s;
     }
 
     /// <summary>

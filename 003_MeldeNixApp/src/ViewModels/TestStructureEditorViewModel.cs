@@ -147,10 +147,17 @@ public partial class TestStructureEditorViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void MoveSectionUp() => CollectionUtils.Move(Sections, SelectedSection, -1);
+    private void MoveSectionUp() => MoveSection(-1);
 
     [RelayCommand]
-    private void MoveSectionDown() => CollectionUtils.Move(Sections, SelectedSection, 1);
+    private void MoveSectionDown() => MoveSection(1);
+
+    private void MoveSection(int delta)
+    {
+        var d = SelectedSection;
+        CollectionUtils.Move(Sections, d, delta);
+        SelectedSection = d;
+    }
 
     [RelayCommand]
     private async Task EditAllocation(Window? owner)

@@ -190,6 +190,7 @@ public partial class TestStructuresListViewModel : ViewModelBase
         var s = SelectedStructure;
         // Only the view list is reordered; the bank order is then rebuilt from it.
         CollectionUtils.Move(Structures, s, -1);
+        SelectedStructure = s;
         SyncOrderToBank();
     }
 
@@ -198,6 +199,7 @@ public partial class TestStructuresListViewModel : ViewModelBase
     {
         var s = SelectedStructure;
         CollectionUtils.Move(Structures, s, 1);
+        SelectedStructure = s;
         SyncOrderToBank();
     }
 
