@@ -128,25 +128,69 @@ public class BankTests
     }
 
     [AvaloniaFact]
-    public async Task Removing_a_structure_and_undoing_restores_its_details()
+    public async Task Parts_grid_shows_a_moved_part_in_place_selected_and_counts_capitalised_skill_codes()
     {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
+        var bank = new TestBank { Skills = { new Skill { Ma = "NB", Ten = "Nhận biết" } } };
+        bank.Parts.Add(new TestPart { Ma = "1", Ten = "A" });
+        bank.Parts.Add(new TestPart { Ma = "2", Ten = "B", SoCau = 9, SkillCounts = { ["nb"] = 7 } });
+        new MeldeNix.Core.Persistence.TestBankStore(folder).Save(bank);
+        var vm = await Open(folder);
+        var window = new Window { Width = 900, Height = 600, Content = new TestBankView { DataContext = vm } };
+        window.Show();
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().Single(g => g.Name == "PartsGrid");
+        string[] Shown()
+        {
+            Dispatcher.UIThread.RunJobs();
+            return grid.GetVisualDescendants().OfType<DataGridRow>().Where(r => r.IsVisible).OrderBy(r => r.Bounds.Y)
+                .Select(r => ((TestPart)r.DataContext!).Ten).ToArray();
+        }
+        Assert.Equal(new[] { "A", "B" }, Shown());
+
+        grid.SelectedItem = vm.Parts[1];
+        vm.MovePartUpCommand.Execute(null);
+        Assert.Equal(new[] { "B", "A" }, Shown());
+        Assert.Equal("B", ((TestPart)grid.SelectedItem!).Ten);
+        vm.MovePartDownCommand.Execute(null);
+        Assert.Equal(new[] { "A", "B" }, Shown());
+        Assert.Equal(new[] { "A", "B" }, new MeldeNix.Core.Persistence.TestBankStore(folder).LoadAutosave()!.Parts.Select(p => p.Ten));
+
+        var row = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => ((TestPart)r.DataContext!).Ten == "B");
+        Assert.Contains(row.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "7");
+    }
+
+    [AvaloniaFact]
+    public async Task Removing_a_structure_shows_undo_in_the_list_and_undo_brings_it_back_into_the_bank()
+    {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
         var bank = new TestBank();
         var s = new TestStructure { Ma = "s1", Ten = "Giữa kỳ" };
         bank.Structures.Add(s);
         bank.Details.AddRange(new[] { new StructureDetail { Ma = "s1", Ten = "I", SoLuong = 2 }, new StructureDetail { Ma = "s1", Ten = "II", SoLuong = 1 } });
+        new MeldeNix.Core.Persistence.TestBankStore(folder).Save(bank);
         var owner = Owner();
         ToastService.AttachTo(owner);
-        var vm = new TestStructuresListViewModel(bank, Directory.CreateTempSubdirectory("banktest").FullName) { SelectedStructure = s };
+        var vm = await Open(folder);
 
-        await Confirm(owner, () => vm.RemoveStructureCommand.ExecuteAsync(owner));
-        Assert.Empty(bank.Structures);
-        Assert.Empty(bank.Details);
+        var opened = vm.TestStructuresCommand.ExecuteAsync(owner);
+        Dispatcher.UIThread.RunJobs();
+        var list = owner.OwnedWindows.OfType<TestStructuresListDialog>().Single();
+        var lvm = (TestStructuresListViewModel)list.DataContext!;
+        lvm.SelectedStructure = lvm.Structures[0];
+        await Confirm(list, () => lvm.RemoveStructureCommand.ExecuteAsync(list));
+        Assert.Empty(lvm.Structures);
 
         Dispatcher.UIThread.RunJobs();
-        var card = owner.GetVisualDescendants().OfType<NotificationCard>().Single();
-        owner.MouseDown(card.TranslatePoint(new(card.Bounds.Width / 2, card.Bounds.Height / 2), owner)!.Value, MouseButton.Left);
-        Assert.Same(s, Assert.Single(vm.Structures));
-        Assert.Equal(new[] { "I", "II" }, bank.Details.Select(d => d.Ten));
+        Assert.Empty(owner.GetVisualDescendants().OfType<NotificationCard>());
+        var card = list.GetVisualDescendants().OfType<NotificationCard>().Single();
+        list.MouseDown(card.TranslatePoint(new(card.Bounds.Width / 2, card.Bounds.Height / 2), list)!.Value, MouseButton.Left);
+        Assert.Equal("Giữa kỳ", Assert.Single(lvm.Structures).Ten);
+        lvm.CancelCommand.Execute(list);
+        await opened;
+
+        var saved = new MeldeNix.Core.Persistence.TestBankStore(folder).LoadAutosave()!;
+        Assert.Equal("s1", Assert.Single(saved.Structures).Ma);
+        Assert.Equal(new[] { "I", "II" }, saved.Details.Select(d => d.Ten));
     }
 
     [AvaloniaFact]

@@ -51,7 +51,8 @@ public partial class TestBankView : UserControl
         if (_vm == null) return;
         foreach (var skill in _vm.Skills)
         {
-            var ma = skill.Ma;
+            // QuestionCounter keeps the counts under trimmed, lower-cased skill codes.
+            var ma = skill.Ma.Trim().ToLowerInvariant();
             grid.Columns.Add(new DataGridTemplateColumn
             {
                 Tag = skill,

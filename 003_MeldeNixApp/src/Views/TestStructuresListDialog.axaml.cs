@@ -14,6 +14,8 @@ public partial class TestStructuresListDialog : Window
     public TestStructuresListDialog()
     {
         InitializeComponent();
+        // The modal list disables the window below it, so its undo notices show here.
+        Opened += (_, _) => Services.ToastService.AttachTo(this);
     }
 
     /// <summary>
