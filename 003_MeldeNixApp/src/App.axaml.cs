@@ -24,7 +24,7 @@ public partial class App : Application
 
     /// <summary>
     /// Language first, then (first run only) language choice and the welcome tour, then the licence
-    /// check; only a registered copy gets the ShellWindow, otherwise the program ends.
+    /// check, local then online; only a registered copy gets the ShellWindow, otherwise the program ends.
     /// </summary>
     public static async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
@@ -41,7 +41,9 @@ public partial class App : Application
             await ShowAndWaitAsync(new WelcomeTourWindow(new WelcomeTourViewModel()));
         }
 
-        if (!Security.CheckRegister(AppServices.LicensePath))
+        // A licence that passes here is checked online too; any answer but Ok counts as not registered.
+        if (!Security.CheckRegister(AppServices.LicensePath)
+            || await RegistrationApi.CheckOnlineAsync(Security.RegisteredEmail, AppServices.LicensePath) != RegistrationApi.CheckResult.Ok)
         {
             var register = new RegisterViewModel(AppServices.LicensePath);
             await ShowAndWaitAsync(new RegisterWindow(register));
