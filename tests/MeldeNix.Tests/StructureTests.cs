@@ -19,15 +19,15 @@ namespace MeldeNix.Tests;
 /// <summary>Test structures: generating exams from the bank, the allocation matrix, the editor.</summary>
 public class StructureTests
 {
-    /// <summary>A bank folder with part p1 (3 questions P1Q1..3) and p2 (2 questions P2Q1..2), all of skill "1".</summary>
+    /// <summary>A bank folder with part p1 (3 questions P1Q1..3) and p2 (2 questions P2Q1..2), all of skill "NB".</summary>
     static (TestBank bank, string folder) MakeBank()
     {
         var folder = Directory.CreateTempSubdirectory("structtest").FullName;
-        var bank = new TestBank { Skills = { new Skill { Ma = "1", Ten = "Nhận biết" } } };
+        var bank = new TestBank { Skills = { new Skill { Ma = "NB", Ten = "Nhận biết" } } };
         foreach (var (ma, n) in new[] { ("p1", 3), ("p2", 2) })
         {
             WriteQuestionTable(Path.Combine(folder, ma + ".docx"), ma.ToUpper(), n);
-            bank.Parts.Add(new TestPart { Ma = ma, Ten = "Part " + ma, TenTep = ma + ".docx", LoaiCH = 1, SoCau = n, SkillCounts = { ["1"] = n } });
+            bank.Parts.Add(new TestPart { Ma = ma, Ten = "Part " + ma, TenTep = ma + ".docx", LoaiCH = 1, SoCau = n, SkillCounts = { ["nb"] = n } });
         }
         return (bank, folder);
     }
@@ -38,7 +38,7 @@ public class StructureTests
         var table = new W.Table(new W.TableRow(Cell("STT"), Cell("Mã"), Cell("Nội dung"), Cell("Đáp án"), Cell("Loại"), Cell("Mức độ")));
         for (int i = 1; i <= count; i++)
             table.Append(new W.TableRow(Cell(i.ToString()), Cell($"{prefix}.{i}"),
-                Cell($"{prefix}Q{i} stem", "A. one", "B. two", "C. three", "D. four"), Cell("A"), Cell(""), Cell("1")));
+                Cell($"{prefix}Q{i} stem", "A. one", "B. two", "C. three", "D. four"), Cell("A"), Cell(""), Cell("NB")));
         using var doc = WordprocessingDocument.Create(file, WordprocessingDocumentType.Document);
         doc.AddMainDocumentPart().Document = new W.Document(new W.Body(table));
     }
@@ -62,7 +62,7 @@ public class StructureTests
     public void Generate_writes_original_versions_and_key_holding_the_drawn_questions()
     {
         var (bank, folder) = MakeBank();
-        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "p2^1^1", 1));
+        var s = AddStructure(bank, ("I", "p1^NB^2", 2), ("II", "p2^NB^1", 1));
         var output = Path.Combine(folder, "out");
         Directory.CreateDirectory(output);
 
@@ -84,7 +84,7 @@ public class StructureTests
     {
         AppServices.LoadLanguage("vi");
         var (bank, _) = MakeBank();
-        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
+        var s = AddStructure(bank, ("I", "p1^NB^2", 2), ("II", "", 0));
         var section = bank.Details[1];
         var vm = new AllocationMatrixViewModel(bank, s, section);
         var dlg = new AllocationMatrixDialog(vm);
@@ -101,7 +101,7 @@ public class StructureTests
 
         vm.Rows[1].Cells[0].RequestedInput = 1;
         vm.ConfirmCommand.Execute(dlg);
-        Assert.Equal("p2^1^1", section.Phan);
+        Assert.Equal("p2^NB^1", section.Phan);
         Assert.Equal(1, section.SoLuong);
         Assert.False(dlg.IsVisible);
     }
@@ -111,7 +111,7 @@ public class StructureTests
     {
         AppServices.LoadLanguage("vi");
         var (bank, folder) = MakeBank();
-        var s = AddStructure(bank, ("I", "p1^1^2", 2), ("II", "", 0));
+        var s = AddStructure(bank, ("I", "p1^NB^2", 2), ("II", "", 0));
         var w = new TestStructureEditorWindow(new TestStructureEditorViewModel(bank, folder, s));
         w.Show();
         Dispatcher.UIThread.RunJobs();

@@ -605,11 +605,11 @@ public class LegacyDoIt
                                             {
                                                 type = LegacyShims.ConvertAsc(RemoveControlChar(row.Cells[4].Range.Text).Trim());
                                                 if (row.Cells.Count >= 6)
-                                                    keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim();
+                                                    keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim().ToLower();
                                             }
                                             else
                                             {
-                                                keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim();
+                                                keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim().ToLower();
                                                 if (q.Rows[ii].Cells.Count >= 7)
                                                     answerHint = RemoveControlChar(row.Cells[6].Range.Text).Trim();
                                             }
@@ -628,7 +628,7 @@ public class LegacyDoIt
                                                 // group is filed under a real key.
                                                 if (keyDicGroup.Length == 0 && end > ii && q.Rows[ii + 1].Cells.Count >= 6)
                                                 {
-                                                    keyDicGroup = RemoveControlChar(q.Rows[ii + 1].Cells[5].Range.Text).Trim();
+                                                    keyDicGroup = RemoveControlChar(q.Rows[ii + 1].Cells[5].Range.Text).Trim().ToLower();
                                                     if (!dicGroup.ContainsKey(keyDicGroup)) dicGroup.Add(keyDicGroup, new List<object[]>());
                                                 }
                                                 dicGroup[keyDicGroup].Add(new object[] { ii, end, ma, loaiCauHoi, answerHint, type });
