@@ -156,8 +156,8 @@ namespace ZalbeTra.Words
             // "auto", values shorter than six characters and non-hex text all read as Color.Empty.
             get => ParseHex(Effective<W.Color>()?.Val?.Value);
             // Alpha is dropped, so the value is written as six-digit RRGGBB. For example,
-            // (255,128,0) becomes "FF8000".
-            set => Rpr.Color = new W.Color { Val = $"{value.R:X2}{value.G:X2}{value.B:X2}" };
+            // (255,128,0) becomes "FF8000"; Color.Empty is written back as "auto".
+            set => Rpr.Color = new W.Color { Val = value.IsEmpty ? "auto" : $"{value.R:X2}{value.G:X2}{value.B:X2}" };
         }
 
         // ── Font.HighlightColor ─────────────────────────────────────────────

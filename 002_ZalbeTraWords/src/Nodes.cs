@@ -159,7 +159,7 @@ public abstract class CompositeNode : Node, IEnumerable<Node>
         return newChild;
     }
 
-    public void RemoveAllChildren() => Xml.RemoveAllChildren();
+    public void RemoveAllChildren() { foreach (var e in ScopeElements.ToList()) e.Remove(); }
     private static OpenXmlElement Detach(OpenXmlElement e)
     {
         if (e.Parent != null) e.Remove();

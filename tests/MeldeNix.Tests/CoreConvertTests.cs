@@ -92,5 +92,7 @@ public class CoreConvertTests
         Assert.Equal("AnswerKey", LegacyShims.Tr("answer_key", "en"));
         Assert.Equal("Có lỗi xảy ra: x", string.Format(LegacyShims.Tr("error_message", "vi"), "x"));
         Assert.Equal("no_such_key", LegacyShims.Tr("no_such_key", "vi"));
+        var vi = new MeldeNix.Core.Services.LanguageData("vi", Path.Combine(AppContext.BaseDirectory, "Resources", "Languages", "vi.json"));
+        Assert.Equal("DapAn", vi.Get("Answer_Key", "x"));
     }
 }

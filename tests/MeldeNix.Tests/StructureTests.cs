@@ -79,6 +79,55 @@ public class StructureTests
         Assert.All(job.ResultTestFiles, f => Assert.Equal(original, Drawn(f)));
     }
 
+    [Fact]
+    public void Generate_labels_options_in_the_chosen_style_and_numbers_a_restarted_key_from_one()
+    {
+        var (bank, folder) = MakeBank();
+        var s = AddStructure(bank, ("I", "p1^NB^2", 2));
+        (s.KieuDapAn, s.RestartIndex) = (3, true);
+        var output = Path.Combine(folder, "out");
+
+        var job = LegacyDoItSetup.Create(bank, folder, s);
+        job.DoIt(output);
+
+        Assert.Null(job.FailureException);
+        using (var doc = WordprocessingDocument.Open(Path.Combine(output, "DeGoc_101.docx"), false))
+            Assert.Contains("a) one", doc.MainDocumentPart!.Document!.Body!.InnerText);
+        var key = Path.Combine(output, "DapAn", "DapAn_101.xlsx");
+        Assert.Equal(new[] { "1", "2" }, ExcelHelper.ReadSheetData(key, Assert.Single(ExcelHelper.ReadSheets(key)), "dd/MM/yyyy").Select(r => r[1]));
+    }
+
+    [Fact]
+    public void Generate_with_essay_parts_keeps_each_originals_question_list()
+    {
+        var (bank, folder) = MakeBank();
+        foreach (var part in bank.Parts) part.LoaiCH = 0;
+        var s = AddStructure(bank, ("I", "p1^NB^1", 1));
+        s.SoDeHoanVi = 2;
+        var output = Path.Combine(folder, "out");
+
+        var job = LegacyDoItSetup.Create(bank, folder, s);
+        job.DoIt(output);
+
+        Assert.Null(job.FailureException);
+        foreach (var i in new[] { 101, 102 })
+            Assert.NotEmpty(File.ReadAllText(Path.Combine(output, "CauHoiDaChon", $"DS_CauHoi_{i}.txt")));
+    }
+
+    [Fact]
+    public void Scores_are_read_and_scaled_alike_with_dots_or_commas_in_a_comma_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("vi-VN");
+        try
+        {
+            Assert.Equal(0.5, AppHelper.GetScoreFromText("0.5."));
+            Assert.Equal("(0,5 đ)", AppHelper.MultipleScoreInText("(0.25 đ)", 2));
+            Assert.Equal("Điểm 0,3", AppHelper.MultipleScoreInText("Điểm 0,1", 3));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
     [AvaloniaFact]
     public void Matrix_shows_pairs_of_other_sections_locked_refuses_too_many_and_writes_phan()
     {

@@ -118,5 +118,8 @@ public class WordsDocumentTests
         var ps = back.LastSection.PageSetup;
         Assert.Equal((Orientation.Landscape, 36.5, true), (ps.Orientation, ps.LeftMargin, ps.RestartPageNumbering));
         Assert.True(ps.PageWidth > 800);
+
+        back.LastSection.Body.RemoveAllChildren();
+        Assert.Equal((2, "one", ""), (back.Sections.Count, back.FirstSection.Body.GetText(), back.LastSection.Body.GetText()));
     }
 }

@@ -40,7 +40,7 @@ namespace MeldeNix.Core.Services
         }
 
         public string Get(string key, string defaultValue) =>
-            _languages.TryGetValue(key, out var v) ? v : defaultValue;
+            _languages.TryGetValue(key.ToLowerInvariant(), out var v) ? v : defaultValue;
 
         /// <summary>Per-form dictionary: keys are ControlName.PropertyName</summary>
         public Dictionary<string, string>? GetControlLanguages(string key) =>

@@ -167,9 +167,8 @@ public partial class ConvertToolsViewModel : ViewModelBase
                 }
             }
 
-            // Uses Files.Count, which can differ from ProgressTotal if the list changed during the
-            // run.
-            var finalMsg = string.Format(loc["convert_msg_done"], ok, Files.Count, errors);
+            // Uses ProgressTotal, the size of the snapshot, even if the list changed during the run.
+            var finalMsg = string.Format(loc["convert_msg_done"], ok, ProgressTotal, errors);
             StatusMessage = finalMsg;
             if (errors == 0)
                 ToastService.ShowSuccess(finalMsg);

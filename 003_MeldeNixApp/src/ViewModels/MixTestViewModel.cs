@@ -239,8 +239,10 @@ public partial class MixTestViewModel : ViewModelBase
 
         if (string.IsNullOrWhiteSpace(file) || !File.Exists(file))
         {
-            // Chỉ xóa trạng thái khi chưa có tệp hợp lệ.
+            // Chỉ xóa trạng thái khi chưa có tệp hợp lệ; lượt phân tích cũ (nếu còn) không còn
+            // là mới nhất nên cờ bận được hạ ở đây.
             SourceInfo = "";
+            IsAnalyzing = false;
             return;
         }
 

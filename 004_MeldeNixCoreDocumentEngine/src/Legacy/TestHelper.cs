@@ -2878,7 +2878,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 }
                 else if (st[i] == CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0])
                 {
-                    dot++;
+                    if (++dot > 0)
+                        return double.Parse(st.Substring(start, i - start));
                 }
                 else if (!char.IsDigit(st[i]) || st[i] < '0' || st[i] > '9')
                 {
@@ -2909,15 +2910,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 else if (!char.IsDigit(st[i]) && st[i] != ',' && st[i] != '.')
                 {
                     double d = 0;
-                    double.TryParse(st.Substring(start, i - start).Replace(",", "."), out d);
+                    double.TryParse(st.Substring(start, i - start).Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
                     return st.Substring(0, start) + Math.Round(d * factor, 2) + st.Substring(i);
                 }
             }
             if (start >= 0)
             {
                 double d = 0;
-                double.TryParse(st.Substring(start), out d);
-                return (start > 0 ? st.Substring(0, start) : "") + d * factor;
+                double.TryParse(st.Substring(start).Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+                return (start > 0 ? st.Substring(0, start) : "") + Math.Round(d * factor, 2);
             }
             return st;
         }

@@ -39,10 +39,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 }
                 else
                 {
-                    // The separator count is never checked, so "1.2.3" reaches double.Parse whole.
+                    // A second separator ends the number, so "1.2.3" gives 1.2.
                     if (st[i] == System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0])
                     {
-                        decimalSeparatorCout++;
+                        if (++decimalSeparatorCout > 0) return double.Parse(st.Substring(startIndexScore, i - startIndexScore));
                     }
                     else
                         if (!char.IsDigit(st[i]) || st[i] < '0' || st[i] > '9') //Chỉ cho phép chữ số bình thường 
@@ -89,9 +89,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     if (!char.IsDigit(st[i]) && st[i] != ',' && st[i] != '.')
                     {
                         double val = 0;
-                        // Commas become dots before TryParse, which uses the current culture; a
-                        // failed parse leaves val at 0, so the score becomes 0.
-                        double.TryParse(st.Substring(startIndexScore, i - startIndexScore).Replace(",", "."), out val);
+                        // Commas become dots before an invariant TryParse; a failed parse leaves
+                        // val at 0, so the score becomes 0.
+                        double.TryParse(st.Substring(startIndexScore, i - startIndexScore).Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
                         return st.Substring(0, startIndexScore) + System.Math.Round(val * factor, 2) + st.Substring(i);
                     }
                 }
@@ -99,10 +99,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             if (startIndexScore >= 0)
             {
                 double val = 0;
-                // A number that runs to the end of the string has no comma replacement and no
-                // rounding, unlike the branch above.
-                double.TryParse(st.Substring(startIndexScore), out val);
-                return (startIndexScore > 0 ? st.Substring(0, startIndexScore) : "") + (val * factor);
+                // A number that runs to the end of the string is read and rounded as above.
+                double.TryParse(st.Substring(startIndexScore).Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
+                return (startIndexScore > 0 ? st.Substring(0, startIndexScore) : "") + System.Math.Round(val * factor, 2);
             }
             return st;
         }

@@ -258,9 +258,8 @@ public class LegacyDoIt
             {
 
                 DateTime ddt = DateTime.Now;
-                // Reseeded per original from the millisecond clock, so two runs inside the same
-                // millisecond draw identical papers.
-                this.rand = new Random(ddt.Millisecond);
+                // Reseeded per original from a fresh random seed.
+                this.rand = new Random();
                 DataTable tblTronCauHoi = new DataTable();
                 tblTronCauHoi.Columns.Add("MAMON").Caption = LanguageData.Instance.Get("subject_col", "MAMON");
                 tblTronCauHoi.Columns.Add("MADE").Caption = LanguageData.Instance.Get("test_col", "MADE");
@@ -1393,7 +1392,7 @@ public class LegacyDoIt
                             if (isStop) break;
                             DataRow dtr = tblDapAnAll.NewRow();
                             dtr["MAMON"] = "TN";
-                            dtr["CAUHOI"] = ii + (restartEachCauTruc ? 0 : tuCau);
+                            dtr["CAUHOI"] = ii + (restartEachCauTruc ? 1 : tuCau);
                             dtr["DAPAN"] = lsDapAn[ii][0];
                             tblDapAnAll.Rows.Add(dtr);
                         }
@@ -1446,7 +1445,7 @@ public class LegacyDoIt
                     }
                     if (!originalSaved) throw new IOException($"Không thể lưu đề gốc '{docGocPath}' sau 4 lần thử.", lastSaveException);
                     generatedPaths.Remove(docGocPath);
-                    File.WriteAllText(Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join(",", testUsed.ToArray()));
+                    File.WriteAllText(Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("question_list", "DS_CauHoi") + "_" + i.ToString() + ".txt"), string.Join(",", testUsed.ToArray()));
 
                     docSavePath = Path.Combine(dapAnPath.ToString(), LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + i.ToString() + ".docx");
                     generatedPaths.Add(docSavePath);
@@ -1581,7 +1580,7 @@ public class LegacyDoIt
                         indexProduct += divPath;
                     }
                 }
-                File.WriteAllText(Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("original_test", "DS_CauHoi") + ".txt"), string.Join("\r\n", QUESTION_USED_DONE_RESULT.ToArray()));
+                File.WriteAllText(Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join("\r\n", QUESTION_USED_DONE_RESULT.ToArray()));
                 if (listQuestionErrorDone.Count > 0)
                 {
                     sbQuestionError.Append("</table></body>");
@@ -1935,7 +1934,7 @@ public class LegacyDoIt
             for (int iSub = iFirstSta; iSub < iFirst; iSub++)
             {
                 if (isStop) break;
-                OnStatusText?.Invoke(string.Format(LanguageData.Instance.Get("mix_test_number", "Trộn đề {0}-{1}:{2} - Câu: {3}"), iMaDe, iMaDe, stMaDeCon, cauHoi));
+                OnStatusText?.Invoke(string.Format(LanguageData.Instance.Get("mix_test_number", "Trộn đề {0}-{1}:{2} - Câu: {3}"), iMaDe, iMaDeCon, stMaDeCon, cauHoi));
                 OnProgressValue?.Invoke(_progressValue++);
                 int id = data[iOneTest].id;
                 bool isHaveParaQuestion = qdata[iSub].contents.Count > 0;
@@ -2054,7 +2053,7 @@ public class LegacyDoIt
                 {
                     List<AnswerContent> answerPositions = qdata[iSub].answers;
                     int colsCount = CalculateAnswerColumnCount(answerPositions, answerTableWeight, indentA, qdata[iSub].qtype);
-                    int charIndex = 65;
+                    int charIndex = bullet;
                     int answerColumns = 0;
                     int rowIndex = 0;
                     List<int> listPreAnswerIndex = new List<int>();
@@ -2264,7 +2263,7 @@ public class LegacyDoIt
                             }
 
                             Run runBullet = new Run(paragraph3.Document);
-                            runBullet.Text = qdata[iSub].qtype != "DS" ? (char)charIndex + ". " : (char)(charIndex + (charIndex >= 97 ? 0 : 32)) + ") ";
+                            runBullet.Text = qdata[iSub].qtype != "DS" ? (char)charIndex + (txtKieuDapAnSelectedIndex % 2 == 0 ? ". " : ") ") : (char)(charIndex + (charIndex >= 97 ? 0 : 32)) + ") ";
                             runBullet.Font.Bold = true;
                             paragraph3.GetChildNodes(NodeType.Any, false).Insert(0, runBullet);
                             // Trailing empty runs are trimmed, descending into nested nodes, but
