@@ -65,6 +65,41 @@ public sealed class MixTests : IDisposable
         AssertMixed(output);
     }
 
+    /// <summary>A part kept in order (FGR) with numbering reset: the option citing "A và B" keeps A, B and itself
+    /// in place, the passage's "câu 1 … câu 2" follow its questions printed as 2 and 3, and the round's key counts from 1.</summary>
+    [Fact]
+    public async Task KeptOrderPart_KeepsCitedOptions_RenumbersPassage_KeysFromOne()
+    {
+        string[][] Mc(string code, string stem, string[] options, char key) => new[] { new[] { "" }, new[] { code },
+            options.Select((o, k) => $"{(char)('A' + k)}. {o}").Prepend(stem).ToArray(), new[] { key.ToString() }, new[] { "" }, new[] { "1" } };
+        var source = Path.Combine(_dir, "giunguyen.docx");
+        WriteDocx(source, Table(new List<string[][]>
+        {
+            Row("STT", "Mã", "Nội dung", "Đáp án", "Loại", "Mức độ"),
+            Row("", "", "PHẦN I. Đọc hiểu", "", "FGR", ""),
+            Mc("Q.0001", "Số nào là số nguyên tố?", new[] { "Số 2", "Số 3", "Cả A và B", "Số 4" }, 'C'),
+            Row("", "Q.0002", "Đọc đoạn văn và trả lời từ câu 1 đến câu 2.", "", "PR", ""),
+            Mc("Q.0003", Mcq[0].Stem, Mcq[0].Options, 'B'),
+            Mc("Q.0004", Mcq[1].Stem, Mcq[1].Options, 'B'),
+        }));
+        var output = Path.Combine(_dir, "out");
+        var options = Options(source, output);
+        options.ResetIndexAtPart = true;
+
+        var result = await MeldeNixer.MixAsync(options);
+
+        Assert.True(result.Success, result.Error);
+        foreach (var (code, k) in new[] { ("101", 1), ("102", 2) })
+        {
+            var paragraphs = ReadParagraphs(Path.Combine(output, $"1.{k}_{code}.docx"));
+            var at = paragraphs.FindIndex(p => p.Contains("Số nào là số nguyên tố?"));
+            Assert.Equal(new[] { "A. Số 2", "B. Số 3", "C. Cả A và B" }, paragraphs.Skip(at + 1).Take(3).Select(p => p.Trim()));
+            Assert.Contains(paragraphs, p => p.Contains("từ câu 2 đến câu 3"));
+        }
+        var keyFile = Path.Combine(output, LegacyShims.Tr("answer_key", "vi"), LegacyShims.Tr("answer_key", "vi") + "_1.xlsx");
+        Assert.Equal(new[] { "1", "2", "3" }, ExcelHelper.ReadSheetData(keyFile, ExcelHelper.ReadSheets(keyFile)[0], "dd/MM/yyyy").Select(r => r[1]));
+    }
+
     [Fact]
     public async Task FreeTextQuestions_AreConvertedAndMixed()
     {

@@ -817,8 +817,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     : "(all|answer).+([A-Z])[ ,&].*?([A-Z])[ ,&]?.*?([A-Z]?)";
                 string textMaxAnswerAll = lang == "vi"
                     ? "tất.*(phương|đáp)\\sán|các.*(phương|đáp)\\sán.*trên|cả.*(phương|đáp)\\sán|cả.*(phương|đáp)\\sán.*đều.*"
-                    : "All.*(above|others)";
-                Regex regexMaxAnswer = new Regex(textMaxAnswer.ToLower());
+                    : "all.*(above|others)";
+                Regex regexMaxAnswer = new Regex(textMaxAnswer);
                 Regex regexMaxAnswerAll = new Regex(textMaxAnswerAll);
 
                 string constQustionStr = qsTitle; //"Câu ";
@@ -1014,15 +1014,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     AddCells(rowa, 3, true, true);
                     ndPara = (Paragraph)rowa.Cells[0].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("question_col_index", lang);
-                    ndPara.ParagraphFormat.Style.Font.Bold = true;
+                    ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
                     ndPara = (Paragraph)rowa.Cells[1].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("correct_col_label", lang);
-                    ndPara.ParagraphFormat.Style.Font.Bold = true;
+                    ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
                     ndPara = (Paragraph)rowa.Cells[2].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("score", lang);
-                    ndPara.ParagraphFormat.Style.Font.Bold = true;
+                    ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
                     BorderCell(rowa.Cells[0]);
                     BorderCell(rowa.Cells[1]);
@@ -1642,8 +1642,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             string testCode = resultIndex < testCodes.Count ? testCodes[resultIndex] : FixLength(cc.ToString(), 3, 0, new List<int>());
                             resultIndex++;
                             string columnName = "Đề " + testCode;
-                            // Duplicate codes get a "_subTest" suffix on the column name. Later
-                            // writes still go to the plain "Đề " + code column.
+                            // Duplicate codes get a "_subTest" suffix on the column name, and
+                            // this variant's keys are written to that column.
                             if (dtAnswerHorizontal.Columns.Contains(columnName))
                             {
                                 columnName = columnName + "_" + subTest.ToString();
@@ -2018,13 +2018,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                 }
                                             }
                                         }
+                                        // Two-phase replacement through "#MPRm#" placeholders,
+                                        // largest old number first, so a new number is never
+                                        // rewritten again and "Câu 1" never hits "Câu 12".
+                                        for (int m = oldNumbers.Count - 1; m >= 0; m--)
+                                        {
+                                            ReplaceTextInNodes(passageNodes, "Câu " + oldNumbers[m], "Câu #MPR" + m + "#");
+                                            ReplaceTextInNodes(passageNodes, "câu " + oldNumbers[m], "câu #MPR" + m + "#");
+                                        }
                                         for (int m = 0; m < oldNumbers.Count; m++)
                                         {
-                                            // Each replacement runs on the text produced by the
-                                            // one before it, so an old number that equals an
-                                            // earlier new number can be rewritten twice.
-                                            ReplaceTextInNodes(passageNodes, "Câu " + oldNumbers[m], "Câu " + newNumbers[m]);
-                                            ReplaceTextInNodes(passageNodes, "câu " + oldNumbers[m], "câu " + newNumbers[m]);
+                                            ReplaceTextInNodes(passageNodes, "Câu #MPR" + m + "#", "Câu " + newNumbers[m]);
+                                            ReplaceTextInNodes(passageNodes, "câu #MPR" + m + "#", "câu " + newNumbers[m]);
                                         }
                                     }
                                     FillClozeBlanks(passageNodes, subQuestions.Skip(1).Select((q, index) => (q.code, STT + index + tuCau - 1)));
@@ -2303,10 +2308,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                             words[w] = words[w].ToUpper();
                                                         }
                                                     }
-                                                    // Single letters a–m are upper-cased only for the
-                                                    // test on the next lines. The regex was built
-                                                    // lower-case, so upper-cased letters do not match
-                                                    // inside it.
+                                                    // Single letters a–m are upper-cased, so the
+                                                    // regex's [A-Z] groups match only cited letters.
                                                     answerText = string.Join(" ", words).Trim().TrimStart((char)(a + 97)).TrimStart('.');
                                                     Match match = regexMaxAnswer.Match(answerText);
                                                     if (match.Success)
@@ -2315,9 +2318,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                         {
                                                             for (int g = 0; g < match.Groups.Count; g++)
                                                             {
-                                                                if (match.Groups[g].Value.Length == 1 && match.Groups[g].Value[0] >= 'a' && match.Groups[g].Value[0] <= 'm')
+                                                                if (match.Groups[g].Value.Length == 1 && match.Groups[g].Value[0] >= 'A' && match.Groups[g].Value[0] <= 'M')
                                                                 {
-                                                                    fixedAnswers.Add(match.Groups[g].Value[0] - 97);
+                                                                    fixedAnswers.Add(match.Groups[g].Value[0] - 65);
                                                                     fixedAnswers.Add(a);
                                                                 }
                                                             }
@@ -2625,7 +2628,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                 if (LegacyShims.ConvertAsc(questionInfo[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(questionInfo[1]).ToUpper() == "CAL")
                                 {
                                     mixedAnswers[mixedNo - offset] = questionInfo[0];
-                                    dtAnswerHorizontal.Rows[mixedNo - offset]["Đề " + testCode] = questionInfo[0];
+                                    dtAnswerHorizontal.Rows[mixedNo - offset][columnName] = questionInfo[0];
                                 }
                                 else
                                 {
@@ -2675,7 +2678,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         // ASCII normalisation.
                                         mixedKey = mixedKey.Replace("D", "Đ");
                                         mixedAnswers[mixedNo - offset] = mixedKey;
-                                        dtAnswerHorizontal.Rows[mixedNo - offset]["Đề " + testCode] = mixedKey;
+                                        dtAnswerHorizontal.Rows[mixedNo - offset][columnName] = mixedKey;
                                     }
                                     else
                                     {
@@ -2704,7 +2707,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             }
                                         }
                                         mixedAnswers[mixedNo - offset] = correctLetters.Count > 0 ? correctLetters[0] : "";
-                                        dtAnswerHorizontal.Rows[mixedNo - offset]["Đề " + testCode] = mixedAnswers[mixedNo - offset];
+                                        dtAnswerHorizontal.Rows[mixedNo - offset][columnName] = mixedAnswers[mixedNo - offset];
                                     }
                                 }
                                 DataRow answerRow = dtAnswerVertical.NewRow();
@@ -2752,7 +2755,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             }
                             DataRow keyRow = dt2.NewRow();
                             keyRow["MAMON"] = "TN";
-                            keyRow["CAUHOI"] = i + (resetIndex ? 0 : tuCau);
+                            keyRow["CAUHOI"] = i + (resetIndex ? 1 : tuCau);
                             keyRow["DAPAN"] = orderedQuestions[i][0];
                             dt2.Rows.Add(keyRow);
                         }
@@ -2788,6 +2791,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     if (converted.Count > 0)
                     {
                         sbError.Append("</table></body>");
+                        System.IO.File.WriteAllText(System.IO.Path.Combine(directoryExport, LegacyShims.Tr("error", lang) + ".html"), sbError.ToString());
                     }
                     if (isOneFileOutput && resultTestFiles.Count > 0 && !isStop)
                     {
@@ -3370,9 +3374,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         item = new AnswerContent();
                         item.contents = new List<Node>();
                         lsAnswerPos.Add(item);
-                        // The fixed check here looks for the form without the space, so "# A ."
-                        // options are not marked fixed.
-                        if (para.Range.Text.Trim().StartsWith("#" + srcBullet))
+                        // "# A ." marks the option fixed, and the '#' goes with the spacing.
+                        if (para.Range.Text.Trim().StartsWith("#" + srcIndBullet))
                         {
                             item.isFixed = true;
                             ((Paragraph)sourceNodes[j]).Range.Replace(new Regex(@"^" + Regex.Escape("#" + charBullet + " " + dapAnEnd)), srcBullet);
