@@ -70,6 +70,47 @@ public class CoreConvertTests
         Assert.DoesNotContain("Đúng", row[2]);
     }
 
+    static List<string[]> ConvertRows(params Paragraph[] paragraphs)
+    {
+        var dir = Directory.CreateTempSubdirectory("core-convert").FullName;
+        string src = Path.Combine(dir, "src.docx"), dst = Path.Combine(dir, "out.docx");
+        WriteDocx(src, paragraphs);
+        var result = QuestionConverter.Convert(src, dst, "CH");
+        Assert.True(result.Success, result.Error);
+        using var doc = WordprocessingDocument.Open(dst, false);
+        return doc.MainDocumentPart!.Document.Body!.Descendants<Table>().First().Elements<TableRow>()
+            .Select(r => r.Elements<TableCell>().Select(c => c.InnerText.Trim()).ToArray()).ToList();
+    }
+
+    [Fact]
+    public void Convert_PartAndPassageEdgeCases_KeepEachBlock()
+    {
+        Paragraph[] TrueFalse(string title) => new[] { Para("PHẦN II"), Para("Câu trắc nghiệm đúng sai"), Para(title + " Xét:"),
+            Para("a) 1 > 0"), Para("b) 2 < 1"), Para("c) 3 > 2"), Para("d) 0 > 1"), Para("ĐSĐS") };
+        Paragraph[] Passage(string title) => new[] { Para("<pr>Đoạn văn nói về mùa thu."), Para(title + " Mùa nào?"),
+            Para("A. Xuân"), Para("B. Hạ"), Para("C. Thu", underline: true), Para("D. Đông"), Para("</pr>") };
+
+        // A second heading line names the part type; text after an end-of-test line is dropped; a
+        // short-answer label in its own run keeps the question text before it.
+        var rows = ConvertRows(Passage("Câu 1:").Concat(TrueFalse("Câu 2:")).Concat(new[] {
+            Para("PHẦN III. Câu trắc nghiệm trả lời ngắn"), new Paragraph(new Run(new Text("Câu 3: Tính 3 × 4. ") { Space = SpaceProcessingModeValues.Preserve }), new Run(new Text("Trả lời: 12"))),
+            Para("--- HẾT ---"), Para("Câu 4: Bỏ đi?"), Para("A. 1"), Para("B. 2", underline: true) }).ToArray());
+        Assert.Equal(("ĐSĐS", "ĐS"), rows.Where(r => r[2].StartsWith("Xét:")).Select(r => (r[3], r[4])).Single());
+        Assert.Equal(("Tính 3 × 4.", "ĐT"), rows.Where(r => r[3] == "12").Select(r => (r[2], r[4])).Single());
+        Assert.DoesNotContain(rows, r => r[2].Contains("Bỏ đi") || r[2].Contains("HẾT"));
+
+        // The same in the "#" format, where a group tag line is followed by a passage.
+        rows = ConvertRows(Enumerable.Range(3, 9).Select(i => Para($"#Câu {i}: {i} + {i} = ?"))
+            .Concat(new[] { Para("<g>Đọc và trả lời") }).Concat(Passage("#Câu 1:")).Concat(TrueFalse("#Câu 2:")).ToArray());
+        Assert.Contains(rows, r => r[2] == "Đoạn văn nói về mùa thu." && r[4] == "PR");
+        Assert.Contains(rows, r => r[2] == "Đọc và trả lời" && r[4] == "GR");
+        Assert.Equal(("ĐSĐS", "ĐS"), rows.Where(r => r[2].EndsWith("Xét:a) 1 > 0b) 2 < 1c) 3 > 2d) 0 > 1")).Select(r => (r[3], r[4])).Single());
+
+        // A "<ud>" group opening a symbol-tagged source loses its tag.
+        rows = ConvertRows(Para("<ud>Đọc đoạn sau"), Para("<1> 2 + 2 = ?"), Para("<$> 3"), Para("<Đ> 4"));
+        Assert.Contains(rows, r => r[2] == "Đọc đoạn sau");
+    }
+
     [Fact]
     public void Convert_MissingInput_Fails()
     {

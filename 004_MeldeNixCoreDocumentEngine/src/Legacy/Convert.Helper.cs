@@ -545,10 +545,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
             foreach (Paragraph para in paragraphs)
             {
-                if (para.Runs.Count == 0)
-                    continue;
                 if (startParagraph != null && startParagraph == para)
                     started = true;
+                if (para.Runs.Count == 0)
+                    continue;
                 if (!started)
                     continue;
 
@@ -590,7 +590,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         index = -1;
                     if ((index == 0 && SpacedBefore(run))
                         || (index > 0 && (!spaceBefore
-                                          || (index > 3 && lineText[index - 1] == ' ' && lineText[index - 2] == ' ' && lineText[index - 3] == ' ')
+                                          || (index >= 3 && lineText[index - 1] == ' ' && lineText[index - 2] == ' ' && lineText[index - 3] == ' ')
                                           || lineText[index - 1] == '\t')))
                         return run;
                     if (trimmed.Length > 0 && text.StartsWith(trimmed, comparison))

@@ -170,7 +170,7 @@ public partial class ConvertHelper
             new Regex("^\\s?[#]?D[ ]?\\."),
             new Regex("^\\s?[#]?E[ ]?\\."),
             new Regex("^\\s?[#]?F[ ]?\\."),
-            new Regex("^\\s?[#]?F[ ]?\\."),
+            new Regex("^\\s?[#]?G[ ]?\\."),
             new Regex("^\\s?[#]?a[ ]?[\\.|)]"),
             new Regex("^\\s?[#]?b[ ]?[\\.|)]"),
             new Regex("^\\s?[#]?c[ ]?[\\.|)]"),
@@ -225,7 +225,7 @@ public partial class ConvertHelper
         {
             if (IsEndOfTestLine(NormalizeSpacing(nodeList1[index])))
             {
-                int i = nodeList1.FindIndex(index, n => IsEndOfTestLine(n.GetText().TrimStart().TrimStart('\u0015')));
+                int i = nodeList1.FindIndex(index + 1, n => IsEndOfTestLine(n.GetText().TrimStart().TrimStart('\u0015')));
                 nodeList1.RemoveRange(index, (i < 0 ? nodeList1.Count : i) - index);
             }
         }
@@ -485,6 +485,11 @@ public partial class ConvertHelper
                                             break;
                                         ++index3;
                                         lower1 = nodeList1[index3].GetText().Trim();
+                                        // A later heading line can name the part type too. A
+                                        // question or pr tag line keeps the old text, so it is left
+                                        // to the checks above.
+                                        if (!regex1.IsMatch(lower1) && !IsPrOpenTag(lower1) && !IsPrCloseTag(lower1))
+                                            lower2 = LegacyShims.ConvertAsc(lower1).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                     }
 
                                     last_part_type = intArrayList[intArrayList.Count - 1][1];

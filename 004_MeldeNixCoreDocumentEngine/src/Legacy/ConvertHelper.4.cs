@@ -296,14 +296,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             // This scan moves i2 forward through the heading text. A True/False or
                             // short-answer wording found before the first "#" question overrides
                             // type 1, and the nodes scanned become part of this range. On reaching
-                            // a question, i2 steps back so the outer loop records that question as
-                            // its own range.
+                            // a question or a pr open tag, i2 steps back so the outer loop records
+                            // it as its own range.
                             while (true)
                             {
                                 var asc = LegacyShims.ConvertAsc(rawText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                 if (IsPartDungSai(asc)) { ranges[ranges.Count - 1][1] = 2; break; }
                                 else if (IsPartTraLoiNgan(asc)) { ranges[ranges.Count - 1][1] = 3; break; }
-                                else if (regTestName.IsMatch(rawText)) { i2--; break; }
+                                else if (regTestName.IsMatch(rawText) || IsPrOpenTag(rawText)) { i2--; break; }
                                 else if (i2 < nodes.Count - 1) { i2++; rawText = nodes[i2].GetText().Trim(); }
                                 else break;
                             }
@@ -433,6 +433,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     accumulatedText += rawText;
                                     if (i2 < nodes.Count - 1) { i2++; rawText = nodes[i2].GetText().Trim(); }
                                     else break;
+                                    // A later heading line can name the part type too. A question or
+                                    // pr tag line keeps the old text, so it is left to the checks above.
+                                    if (!regTestName.IsMatch(rawText) && !IsPrOpenTag(rawText) && !IsPrCloseTag(rawText)) unsignedText = LegacyShims.ConvertAsc(rawText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                 }
                             }
                         }

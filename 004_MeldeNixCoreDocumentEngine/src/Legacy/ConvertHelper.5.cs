@@ -108,8 +108,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             // The tag body between "<" and the first ">" is split on '#'. For
                             // example "<g3#2>" gives ["g3", "2"] and becomes part type 2.
                             string[] parts = nodeText.Substring(1, iEnd - 1).Split('#');
-                            // Part type 1 is the default for "<g>", "<gr>", "<ud>", an unmatched
-                            // "<g3#n>" and a bare "<g3>". Only type 1 goes on to the scan below.
+                            // Part type 1 is the default for "<g>", "<gr>", an unmatched "<g3#n>"
+                            // and a bare "<g3>". Only type 1 goes on to the scan below.
                             int partType = 1;
 
                             if (parts.Length == 2)
@@ -139,6 +139,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 {
                                     partType = PartMixedPr; // mixed pr (tr/c/dc/qm)
                                 }
+                                else if (parts[0] == "ud")
+                                    partType = 99;
                             }
 
                             listStart.Add(new int[] { i, partType });
@@ -179,6 +181,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                                     i++;
                                     nodeText = srcItems[i].GetText().Trim();
+                                    // A tag line keeps the old text, so the check above stops there.
+                                    if (!nodeText.ToLower().StartsWith("<"))
+                                        t1 = LegacyShims.ConvertAsc(nodeText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                 }
                             }
                         }

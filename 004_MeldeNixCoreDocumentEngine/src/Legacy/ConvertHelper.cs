@@ -115,7 +115,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         {
                             hadRemoveTitle = true;
                             logs.Add("Regex: regtitle2");
-                            Match m12 = regexTitle2.Match(nodeTmp.Range.Text.Trim().TrimStart((char)(int)21));
+                            Match m12 = regexTitle2 != null ? regexTitle2.Match(nodeTmp.Range.Text.Trim().TrimStart((char)(int)21)) : Match.Empty;
                             if (m12.Success)
                             {
                                 // The score sits between the first "(" and the following ")" of
@@ -131,7 +131,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             }
                             else
                             {
-                                Match jumpMatch = regexTitle3.Match(nodeTmp.Range.Text.Trim().TrimStart('\u0015'));
+                                Match jumpMatch = regexTitle3 != null ? regexTitle3.Match(nodeTmp.Range.Text.Trim().TrimStart('\u0015')) : Match.Empty;
                                 if (jumpMatch.Success)
                                 {
                                     logs.Add("Remove first: regtitle3");
@@ -386,8 +386,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         if (run1 != null)
                         {
                             // Collects text from the label run onward, removing each node as it
-                            // goes, until it reaches the end of a paragraph. An emptied parent
-                            // paragraph is removed as well.
+                            // goes, until it reaches the end of a paragraph. A parent paragraph
+                            // left with nothing visible is removed as well.
                             Node nodeTmp = run1;
                             Paragraph refParent = nodeTmp.As<Run>().ParentParagraph;
                             while (nodeTmp != null)
@@ -418,7 +418,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     nodeTmp2.Remove();
                                 }
                             }
-                            if (refParent.ParentNode != null)
+                            if (refParent.ParentNode != null && !HasVisibleNode(refParent))
                             {
                                 refParent.Remove();
                             }
@@ -1119,10 +1119,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 }
                                 else if (endTag >= 0)
                                 {
-                                    // When ">" is the last character, the first three characters
-                                    // are dropped, which assumes a three-character tag such as
-                                    // "<S>".
-                                    r.Text = $"{cc}. " + r.Text.TrimStart(' ').TrimStart('\t').Substring(3);
+                                    // When ">" is the last character, no option text follows the
+                                    // tag in this run, so only the label is left.
+                                    r.Text = $"{cc}. ";
                                 }
 
                                 //true, false
