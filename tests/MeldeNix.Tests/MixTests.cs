@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using MeldeNix.Core.DocumentEngine;
 using MeldeNix.Core.DocumentEngine.Legacy;
+using NPOI.XSSF.UserModel;
 using Xunit;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -107,6 +108,36 @@ public sealed class MixTests : IDisposable
         var failed = await MeldeNixer.MixAsync(options);
         Assert.False(failed.Success);
         Assert.StartsWith(LegacyShims.Tr("error_message", "vi").Split('{')[0], failed.Error);
+    }
+
+    /// <summary>ExcelHelper on a workbook made here: a formula's value, a fixed cell and a blank last row,
+    /// a second sheet without the header row, a row that starts past column A, and the file left free when it cannot be opened.</summary>
+    [Fact]
+    public void ExcelHelper_ReadsFormulaValuesFixedCellsOtherSheetsAndOffsetRows()
+    {
+        var file = Path.Combine(_dir, "data.xlsx");
+        var book = new XSSFWorkbook();
+        var a = book.CreateSheet("A");
+        a.CreateRow(0).CreateCell(0).SetCellValue("Mã");
+        a.GetRow(0).CreateCell(1).SetCellValue("Điểm");
+        a.CreateRow(1).CreateCell(0).SetCellValue("x");
+        a.GetRow(1).CreateCell(1).SetCellValue(2);
+        a.GetRow(1).CreateCell(3).SetCellValue("Toán");
+        a.CreateRow(2).CreateCell(0).SetCellValue("y");
+        a.GetRow(2).CreateCell(1).SetCellFormula("B2*2");
+        a.CreateRow(3).CreateCell(0);
+        book.CreateSheet("B").CreateRow(1).CreateCell(0).SetCellValue("z");
+        book.CreateSheet("C").CreateRow(0).CreateCell(2).SetCellValue("p");
+        book.GetSheet("C").GetRow(0).CreateCell(3).SetCellValue("q");
+        book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
+        using (var stream = File.Create(file)) book.Write(stream);
+
+        var rows = ExcelHelper.ReadSheetData(file, ExcelHelper.ReadSheets(file)[0], "dd/MM/yyyy", new() { 1 }, new() { "D2" });
+        Assert.Equal(new[] { "x 2 Toán", "y 4 Toán", "z  " }, rows.Select(r => string.Join(" ", r)));
+        Assert.Equal(new[] { null, null, "p", "q" }, ExcelHelper.ReadSheetData(file, 2, "dd/MM/yyyy").Single().Take(4));
+        File.WriteAllText(file, "không phải bảng tính");
+        Assert.ThrowsAny<Exception>(() => ExcelHelper.OpenWorkBook(file));
+        new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     /// <summary>Both versions exist with their code in the header and the keys (docx, xlsx) are written.</summary>

@@ -13,13 +13,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 	public class ExcelHelper
 	{
 		/// <summary>
-		/// The stream is not disposed here because the returned workbook is built from it.
+		/// The workbook reads the whole file while it is built, so the stream is closed on return and
+		/// when the file cannot be read.
 		/// Extensions other than .xlsx are read as the older binary format.
 		/// </summary>
 		public static IWorkbook OpenWorkBook(string FileName)
 		{
 			IWorkbook workbook;
-			FileStream fileStream = new FileStream(FileName, FileMode.Open);
+			using FileStream fileStream = new FileStream(FileName, FileMode.Open);
 			fileStream.Position = 0;
 			if (Path.GetExtension(FileName).ToLower() == ".xlsx")
 			{
@@ -112,8 +113,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 		}
 
 		/// <summary>
-		/// Unreadable or null cells yield "". Date-formatted numbers use dateFormat and fall back
-		/// to the cell's default text.
+		/// Unreadable or null cells yield "". A formula cell yields its last computed value. Date-formatted
+		/// numbers use dateFormat and fall back to the cell's default text.
 		/// </summary>
 		static string GetCellValue(ICell cell, string dateFormat)
 		{
@@ -121,19 +122,16 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 			{
 				try
 				{
-					if (cell.CellType == CellType.String)
+					CellType cellType = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
+					if (cellType == CellType.String)
 					{
 						return cell.StringCellValue.ToString();
 					}
-					else if (cell.CellType == CellType.Boolean)
+					else if (cellType == CellType.Boolean)
 					{
 						return cell.BooleanCellValue.ToString();
 					}
-					else if (cell.CellType == CellType.Formula)
-					{
-						return cell.ToString();
-					}
-					else if (cell.CellType == CellType.Numeric)
+					else if (cellType == CellType.Numeric)
 					{
 						if (DateUtil.IsCellDateFormatted(cell))
 						{
@@ -191,10 +189,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 				var columnDict = new Dictionary<int, int[]>();
 				for (var i = 0; i < sheetInfo.Columns.Count; i++)
 				{
-					var cell = sheet.GetRow(sheetInfo.StartRowIndex - 1).GetCell(sheetInfo.Columns[i].Index);
+					var cell = sheet.GetRow(sheetInfo.StartRowIndex - 1)?.GetCell(sheetInfo.Columns[i].Index);
 					// A header merged across several columns maps to all of its columns. Their
 					// values are later joined with spaces.
-					if (cell.IsMergedCell)
+					if (cell != null && cell.IsMergedCell)
 					{
 						for (var mr = 0; mr < sheet.NumMergedRegions; mr++)
 						{
@@ -213,7 +211,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 					}
 					else
 					{
-						columnDict.Add(i, new int[] { cell.ColumnIndex });
+						columnDict.Add(i, new int[] { sheetInfo.Columns[i].Index });
 					}
 				}
 
@@ -232,9 +230,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 								var cell = row.GetCell(index2);
 								temp.Add(GetCellValue(cell, dateFormat));
 							}
-							// Only the first empty value is removed, so later blanks still add
-							// extra spaces to the join.
-							temp.Remove("");
+							// Empty values are removed, so blanks add no extra spaces to the join.
+							temp.RemoveAll(v => v == "");
 							nowData[i] = string.Join(" ", temp);
 						}
 						subList.Add(nowData);
@@ -263,7 +260,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 								break;
 							}
 						}
-						var value = GetCellValue(sheet.GetRow(indexr).GetCell(Math.Max(indexc - 1, 0)), dateFormat);
+						var value = GetCellValue(sheet.GetRow(indexr)?.GetCell(Math.Max(indexc - 1, 0)), dateFormat);
 						foreach (var data in subList)
 						{
 							// Every data row receives the same fixed cell value in the columns
@@ -273,11 +270,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 					}
 				}
 
-				// Trailing rows that are entirely empty are trimmed. Inner empty rows are kept.
+				// Trailing rows whose header columns are all empty are trimmed, whatever fixed cell values
+				// they got. Inner empty rows are kept.
 				while (subList.Count > 0)
 				{
 					bool flag = false;
-					for (int i = 0; i < subList[subList.Count - 1].Length; i++)
+					for (int i = 0; i < sheetInfo.Columns.Count; i++)
 					{
 						if (!string.IsNullOrEmpty(subList[subList.Count - 1][i]))
 						{
@@ -307,9 +305,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 					var row = sheet.GetRow(i);
 					if (row != null)
 					{
-						// Indexing uses the raw cell number, so the array fits only when
-						// FirstCellNum is 0.
-						string[] subList = new string[row.LastCellNum - row.FirstCellNum + 1];
+						// Indexing uses the raw cell number, so cells before FirstCellNum stay null.
+						string[] subList = new string[row.LastCellNum + 1];
 						for (var j = row.FirstCellNum; j < row.LastCellNum; j++)
 						{
 							subList[j] = GetCellValue(row.GetCell(j), dateFormat);
