@@ -56,7 +56,8 @@ public static class QuestionCounter
 					}
 
 				// Type 1 counts only real question rows that have a skill column. Other types
-				// count every row with more than 5 cells, without calling IsQuestionRow.
+				// count every row with more than 5 cells, or more than 3 in a table of 4 or 5
+				// columns (counted under ""), without calling IsQuestionRow.
 				if (loaiCH == 1)
 				{
 					if (row.Cells.Count > CotMTN)
@@ -73,9 +74,9 @@ public static class QuestionCounter
 					continue;
 				}
 
-				if (row.Cells.Count > CotMTN)
+				if (row.Cells.Count > CotMTN || maxCell <= CotMTN && row.Cells.Count > 3)
 				{
-					var maMTN = RemoveControlChars(row.Cells[CotMTN].Range.Text).ToLowerInvariant().Trim();
+					var maMTN = row.Cells.Count > CotMTN ? RemoveControlChars(row.Cells[CotMTN].Range.Text).ToLowerInvariant().Trim() : "";
 					Increment(dict, maMTN);
 					total++;
 				}

@@ -98,6 +98,23 @@ public class BankTests
     }
 
     [AvaloniaFact]
+    public async Task Adding_an_essay_part_counts_the_rows_of_a_four_column_table()
+    {
+        var folder = Directory.CreateTempSubdirectory("banktest").FullName;
+        var file = Path.Combine(folder, "tuluan.docx");
+        static W.TableCell Cell(string text) => new(new W.Paragraph(new W.Run(new W.Text(text))));
+        using (var doc = WordprocessingDocument.Create(file, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Table(new[] { "STT", "1", "2" }
+                .Select(n => new W.TableRow(Cell(n), Cell("TL" + n), Cell("Câu hỏi " + n), Cell("Đáp án"))))));
+        var owner = Owner();
+        var vm = await Open(folder);
+
+        await Answer<NewPartDialog, NewPartDialogViewModel>(owner, () => vm.AddPartCommand.ExecuteAsync(owner),
+            (d, v) => { v.Ten = "Tự luận"; v.TenTep = file; v.SelectedLoai = v.LoaiOptions[0]; v.OkCommand.Execute(d); });
+        Assert.Equal(2, Assert.Single(vm.Parts).SoCau);
+    }
+
+    [AvaloniaFact]
     public async Task Autosave_is_offered_at_reopen_and_yes_brings_the_change_back()
     {
         var folder = Directory.CreateTempSubdirectory("banktest").FullName;
