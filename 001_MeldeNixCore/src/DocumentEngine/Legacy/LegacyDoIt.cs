@@ -608,7 +608,8 @@ public class LegacyDoIt
                                             }
                                             else
                                             {
-                                                keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim().ToLower();
+                                                if (row.Cells.Count >= 6)
+                                                    keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim().ToLower();
                                                 if (q.Rows[ii].Cells.Count >= 7)
                                                     answerHint = RemoveControlChar(row.Cells[6].Range.Text).Trim();
                                             }
