@@ -95,6 +95,8 @@ public class StructureTests
             Assert.Contains("a) one", doc.MainDocumentPart!.Document!.Body!.InnerText);
         var key = Path.Combine(output, "DapAn", "DapAn_101.xlsx");
         Assert.Equal(new[] { "1", "2" }, ExcelHelper.ReadSheetData(key, Assert.Single(ExcelHelper.ReadSheets(key)), "dd/MM/yyyy").Select(r => r[1]));
+        var vertical = Path.Combine(output, "DapAn", "DapAn_DeTron_Doc.xlsx");
+        Assert.All(ExcelHelper.ReadSheetData(vertical, Assert.Single(ExcelHelper.ReadSheets(vertical)), "dd/MM/yyyy"), r => Assert.Matches("^[A-D]$", r[2]));
     }
 
     [Fact]

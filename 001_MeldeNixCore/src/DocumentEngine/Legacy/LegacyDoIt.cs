@@ -2419,7 +2419,7 @@ public class LegacyDoIt
                     }
                     if (drt["TRONCL" + ii1].ToString().Length > 0)
                     {
-                        int index = drt["TRONCL" + ii1].ToString()[0] - 'A';
+                        int index = char.ToUpper(drt["TRONCL" + ii1].ToString()[0]) - 'A';
                         output[ii1 - 1] = caX[index];
                     }
                 }
@@ -2444,7 +2444,7 @@ public class LegacyDoIt
                     {
                         tblTronDe.Columns.Add("TRONCL" + ii1);
                     }
-                    if (pa[0].Contains(drt["TRONCL" + ii1].ToString()))
+                    if (pa[0].ToUpper().Contains(drt["TRONCL" + ii1].ToString().ToUpper()))
                     {
                         diemoi.Add(((char)(ii1 + 64)).ToString());
                     }
