@@ -77,6 +77,8 @@ public class StructureTests
         Assert.True(File.Exists(Path.Combine(output, "DapAn", "DADeGoc_101.docx")));
         Assert.Equal(2, job.ResultTestFiles.Count);
         Assert.All(job.ResultTestFiles, f => Assert.Equal(original, Drawn(f)));
+        using var table = WordprocessingDocument.Open(Path.Combine(output, "DeGoc_Trong_Bang101.docx"), false);
+        Assert.False(table.MainDocumentPart!.StyleDefinitionsPart?.Styles?.Descendants<W.Bold>().Any() ?? false);
     }
 
     [Fact]

@@ -208,8 +208,8 @@ public class LegacyDoIt
             var deGocparagraph = new Paragraph(deGocDanhSachCauHoi);
             deGocbody.AppendChild(deGocparagraph);
             deGocparagraph.AppendChild(new Run(deGocDanhSachCauHoi, LanguageData.Instance.Get("question_used", "DANH SÁCH CÂU HỎI TRONG ĐỀ THI")));
-            deGocparagraph.ParagraphFormat.Style.Font.Bold = true;
-            deGocparagraph.ParagraphFormat.Style.Font.Size = 14;
+            deGocparagraph.Runs[0].Font.Bold = true;
+            deGocparagraph.Runs[0].Font.Size = 14;
             deGocparagraph.ParagraphFormat.Alignment = ParagraphAlignment.Center;
             int startMaDe = 1;
             int.TryParse(txtStartMaDeText, out startMaDe);
@@ -291,8 +291,8 @@ public class LegacyDoIt
                 var paragraph2 = new Paragraph(docDeGocContent);
                 body2.AppendChild(paragraph2);
                 paragraph2.AppendChild(new Run(docDeGocContent, LanguageData.Instance.Get("question_used", "DANH SÁCH CÂU HỎI TRONG ĐỀ THI")));
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
-                paragraph2.ParagraphFormat.Style.Font.Size = 14;
+                paragraph2.Runs[0].Font.Bold = true;
+                paragraph2.Runs[0].Font.Size = 14;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 Table dsCauHoiTable = new Table(docDeGocContent);
@@ -303,32 +303,32 @@ public class LegacyDoIt
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[0].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("index_col_label", "STT");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[1].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("code_col_label", "Mã");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[2].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("content_col_label", "Nội dung");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[3].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("key_col_label", "Đáp án");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[4].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("type_col_label", "Loại");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 paragraph2 = (Paragraph)firstCauRow.Cells[5].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("level_col_label", "Mức độ");
-                paragraph2.ParagraphFormat.Style.Font.Bold = true;
+                paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                 AppHelper.BorderCell(firstCauRow.Cells[0]);
