@@ -2791,7 +2791,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     if (converted.Count > 0)
                     {
                         sbError.Append("</table></body>");
-                        System.IO.File.WriteAllText(System.IO.Path.Combine(directoryExport, LegacyShims.Tr("error", lang) + ".html"), sbError.ToString());
+                        using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(sbError.ToString())))
+                            new Document(ms, new ZalbeTra.Words.Loading.HtmlLoadOptions() { LoadFormat = LoadFormat.Html }).Save(System.IO.Path.Combine(directoryExport, LegacyShims.Tr("error_question_list", lang) + ".docx"));
                     }
                     if (isOneFileOutput && resultTestFiles.Count > 0 && !isStop)
                     {
