@@ -33,8 +33,7 @@ namespace MeldeNix.Core.DocumentEngine
             {
                 // A non-null type only shows that the ProgID is registered; creating the instance
                 // can still fail later.
-                var t = Type.GetTypeFromProgID("Word.Application");
-                return t != null;
+                return Type.GetTypeFromProgID("Word.Application") != null;
             }
             catch
             {

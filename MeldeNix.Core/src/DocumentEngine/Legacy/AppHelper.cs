@@ -26,7 +26,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             st = st.Replace(" ", "").Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator).
                     Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator);
             int startIndexScore = -1;
-            int decimalSeparatorCout = -1;
+            int decimalSeparatorCount = -1;
 
             for (int i = 0; i < st.Length; i++)
             {
@@ -42,7 +42,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     // A second separator ends the number, so "1.2.3" gives 1.2.
                     if (st[i] == System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0])
                     {
-                        if (++decimalSeparatorCout > 0) return double.Parse(st.Substring(startIndexScore, i - startIndexScore));
+                        if (++decimalSeparatorCount > 0) return double.Parse(st.Substring(startIndexScore, i - startIndexScore));
                     }
                     else
                         if (!char.IsDigit(st[i]) || st[i] < '0' || st[i] > '9') //Chỉ cho phép chữ số bình thường 
@@ -234,8 +234,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 childShapes = com.GetChildNodes(NodeType.OfficeMath, true);
                 foreach (Node item in childShapes)
                 {
-                    OfficeMath shape = (OfficeMath)item;
-                    shapes.Add(shape.GetMathRenderer().BoundsInPoints);
+                    OfficeMath math = (OfficeMath)item;
+                    shapes.Add(math.GetMathRenderer().BoundsInPoints);
                 }
             }
         }

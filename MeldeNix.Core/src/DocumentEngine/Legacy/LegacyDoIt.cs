@@ -39,7 +39,7 @@ public class LegacyDoIt
     public Action<string> OnMessage;
 
     // Stand-ins for the host form's step panels; nothing renders them.
-    _PanelStub step1 = new(), step2 = new(), step3 = new();
+    PanelStub step1 = new(), step2 = new(), step3 = new();
     int _progressValue = 0;
 
     /// <summary>The exception that aborted the worker, or null if it finished. After a
@@ -81,12 +81,12 @@ public class LegacyDoIt
         EnableControl(false);
         bool isDoIt = true;
         int currentTestNum = 0;
-        Document docDeGoc = null, docDapAnDeGoc = null, docDapAnGocDemo = null, docAdd = null;
+        Document docDeGoc = null, docDapAnDeGoc = null, docLoiGiai = null, docAdd = null;
         ResultTestFiles.Clear();
         ResultAnswerFiles.Clear();
         List<string> listMadeThiHoanChinh = ResultTestFiles, listMadeThiKhongTronDapAnHoanChinh = ResultAnswerFiles;
         int tuCau = 1;
-        bool restartIndex = !cbkAnswerInTableChecked;
+        bool removeTable = !cbkAnswerInTableChecked;
         int.TryParse(txtTuCauText, out tuCau);
         Dictionary<string, Document> dicFileAdd = new Dictionary<string, Document>();
         HashSet<string> generatedPaths = new HashSet<string>(StringComparer.Ordinal);
@@ -171,7 +171,7 @@ public class LegacyDoIt
                     {
                         string[] phan = pt.Split('^');
                         DataRow[] drds = ds.Tables[0].Select("Ma='" + phan[0] + "'");
-                        if (drds.Length > 0 && Convert.ToInt32(drds[0]["LoaiCH"]) == 1)
+                        if (drds.Length > 0 && Convert.ToInt32(drds[0]["LoaiCH"]) == (int)MeldeNix.Core.Models.QuestionType.MultipleChoice)
                         {
                             isMergeDapAn = false;
                             break;
@@ -217,11 +217,11 @@ public class LegacyDoIt
             string dsCauHoiPath = Path.Combine(folder.ToString(), LanguageData.Instance.Get("picked_questions", "CauHoiDaChon"));
             if (!Directory.Exists(dapAnPath)) Directory.CreateDirectory(dapAnPath);
             if (!Directory.Exists(dsCauHoiPath)) Directory.CreateDirectory(dsCauHoiPath);
-            string _UsedRandomList = "";
+            string usedRandomListText = "";
             List<int> usedRandomList = new List<int>();
-            if (!string.IsNullOrEmpty(_UsedRandomList))
+            if (!string.IsNullOrEmpty(usedRandomListText))
             {
-                foreach (string s in _UsedRandomList.Split(','))
+                foreach (string s in usedRandomListText.Split(','))
                 {
                     int ii;
                     if (int.TryParse(s, out ii))
@@ -257,7 +257,6 @@ public class LegacyDoIt
             for (int i = startMaDe; i < startMaDe + soLuongTuong; i++)
             {
 
-                DateTime ddt = DateTime.Now;
                 // Reseeded per original from a fresh random seed.
                 this.rand = new Random();
                 DataTable tblTronCauHoi = new DataTable();
@@ -297,51 +296,51 @@ public class LegacyDoIt
 
                 Table dsCauHoiTable = new Table(docDeGocContent);
                 paragraph2.ParentNode.InsertAfter(dsCauHoiTable, paragraph2);
-                Row firstCauRow = new Row(docDeGocContent);
-                dsCauHoiTable.Rows.Add(firstCauRow);
-                TestHelper.AddCells(firstCauRow, 6, true, true);
+                Row dsCauHoiRow = new Row(docDeGocContent);
+                dsCauHoiTable.Rows.Add(dsCauHoiRow);
+                TestHelper.AddCells(dsCauHoiRow, 6, true, true);
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[0].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[0].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("index_col_label", "STT");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[1].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[1].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("code_col_label", "Mã");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[2].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[CONTENT_COL].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("content_col_label", "Nội dung");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[3].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[3].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("key_col_label", "Đáp án");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[4].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[4].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("type_col_label", "Loại");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                paragraph2 = (Paragraph)firstCauRow.Cells[5].FirstChild;
+                paragraph2 = (Paragraph)dsCauHoiRow.Cells[5].FirstChild;
                 paragraph2.Runs[0].Text = LanguageData.Instance.Get("level_col_label", "Mức độ");
                 paragraph2.Runs[0].Font.Bold = true;
                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
-                AppHelper.BorderCell(firstCauRow.Cells[0]);
-                AppHelper.BorderCell(firstCauRow.Cells[1]);
-                AppHelper.BorderCell(firstCauRow.Cells[2]);
-                AppHelper.BorderCell(firstCauRow.Cells[3]);
-                AppHelper.BorderCell(firstCauRow.Cells[4]);
-                AppHelper.BorderCell(firstCauRow.Cells[5]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[0]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[1]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[2]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[3]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[4]);
+                AppHelper.BorderCell(dsCauHoiRow.Cells[5]);
 
-                firstCauRow.Cells[0].CellFormat.Width = 40;
-                firstCauRow.Cells[1].CellFormat.Width = 60;
-                firstCauRow.Cells[4].CellFormat.Width = 60;
-                firstCauRow.Cells[5].CellFormat.Width = 60;
+                dsCauHoiRow.Cells[0].CellFormat.Width = 40;
+                dsCauHoiRow.Cells[1].CellFormat.Width = 60;
+                dsCauHoiRow.Cells[4].CellFormat.Width = 60;
+                dsCauHoiRow.Cells[5].CellFormat.Width = 60;
 
                 dsCauHoiTable.PreferredWidth = PreferredWidth.FromPercent(100);
 
@@ -351,17 +350,17 @@ public class LegacyDoIt
                 generatedPaths.Add(docGocPath);
                 docDeGoc = new Document(docGocPath);
 
-                string dapAnGocPath = Path.Combine(dapAnPath.ToString(), LanguageData.Instance.Get("original_test_key", "DADeGoc_") + i + ".docx");
-                if (File.Exists(dapAnGocPath.ToString())) File.Delete(dapAnGocPath.ToString());
-                File.Copy(txtMauDapAnText, dapAnGocPath.ToString());
+                string dapAnGocPath = Path.Combine(dapAnPath, LanguageData.Instance.Get("original_test_key", "DADeGoc_") + i + ".docx");
+                if (File.Exists(dapAnGocPath)) File.Delete(dapAnGocPath);
+                File.Copy(txtMauDapAnText, dapAnGocPath);
                 generatedPaths.Add(dapAnGocPath);
                 docDapAnDeGoc = new Document(dapAnGocPath);
-                docDapAnGocDemo = new Document(dapAnGocPath);
+                docLoiGiai = new Document(dapAnGocPath);
 
                 if (isMergeDapAn)
                 {
                     listMadeThiHoanChinh.Add(docGocPath);
-                    listMadeThiKhongTronDapAnHoanChinh.Add(dapAnGocPath.ToString());
+                    listMadeThiKhongTronDapAnHoanChinh.Add(dapAnGocPath);
                 }
 
                 var madethi = AppHelper.FixLength(i.ToString(), 0, 0);
@@ -378,21 +377,21 @@ public class LegacyDoIt
                 body = paragraph2.ParentNode;
                 // Content is inserted before the node after the marker, so removing the marker
                 // paragraph keeps the insertion point.
-                Node nodeInsertBefor1 = paragraph2.NextSibling;
+                Node paperInsertPoint = paragraph2.NextSibling;
 
                 paragraph2.Remove();
 
-                var body1 = AppHelper.GetBody(docDapAnGocDemo);
+                var bodyLoiGiai = AppHelper.GetBody(docLoiGiai);
 
-                AppHelper.ReplaceAll(docDapAnGocDemo, "{MADE}", madethi, true);
-                AppHelper.ReplaceAll(docDapAnGocDemo, "{CODE}", madethi, true);
-                AppHelper.ReplaceAll(docDapAnGocDemo, "{DURATION}", duration, true);
-                AppHelper.ReplaceAll(docDapAnGocDemo, "{THOI_GIAN}", duration, true);
-                BlankSubjectTokens(docDapAnGocDemo);
-                paragraph2 = AppHelper.GetParagraph(docDapAnGocDemo, "{NOIDUNG}");
-                if (paragraph2 == null) paragraph2 = AppHelper.GetParagraph(docDapAnGocDemo, "{CONTENT}");
-                body1 = paragraph2.ParentNode;
-                Node nodeInsertBefor2 = paragraph2.NextSibling;
+                AppHelper.ReplaceAll(docLoiGiai, "{MADE}", madethi, true);
+                AppHelper.ReplaceAll(docLoiGiai, "{CODE}", madethi, true);
+                AppHelper.ReplaceAll(docLoiGiai, "{DURATION}", duration, true);
+                AppHelper.ReplaceAll(docLoiGiai, "{THOI_GIAN}", duration, true);
+                BlankSubjectTokens(docLoiGiai);
+                paragraph2 = AppHelper.GetParagraph(docLoiGiai, "{NOIDUNG}");
+                if (paragraph2 == null) paragraph2 = AppHelper.GetParagraph(docLoiGiai, "{CONTENT}");
+                bodyLoiGiai = paragraph2.ParentNode;
+                Node solutionInsertPoint = paragraph2.NextSibling;
 
                 paragraph2.Remove();
 
@@ -413,11 +412,11 @@ public class LegacyDoIt
                 paragraph2 = AppHelper.GetParagraph(docDapAnDeGoc, "{NOIDUNG}");
                 if (paragraph2 == null) paragraph2 = AppHelper.GetParagraph(docDapAnDeGoc, "{CONTENT}");
                 var bodyDsCauHoi = paragraph2.ParentNode;
-                Node nodeInsertBefor3 = paragraph2.NextSibling;
+                Node keyInsertPoint = paragraph2.NextSibling;
                 paragraph2.Remove();
 
                 Table cauhoitable = new Table(docDapAnDeGoc);
-                bodyDsCauHoi.InsertBefore(cauhoitable, nodeInsertBefor3);
+                bodyDsCauHoi.InsertBefore(cauhoitable, keyInsertPoint);
                 Row cauhoirow = new Row(docDapAnDeGoc);
                 cauhoitable.Rows.Add(cauhoirow);
                 TestHelper.AddCells(cauhoirow, 3, true, true);
@@ -447,8 +446,8 @@ public class LegacyDoIt
                 cauhoitable.PreferredWidth = PreferredWidth.FromPercent(100);
 
                 List<string[]> lsDapAn = new List<string[]>();
-                int odlIQuestionCan = 0;
-                Dictionary<string, List<string>> dicTypeUsed = new Dictionary<string, List<string>>();
+                int headerPartIndex = 0;
+                Dictionary<string, List<string>> dicAnswerHintUsed = new Dictionary<string, List<string>>();
                 foreach (DataRow drs in srows)
                 {
                     if (isStop) break;
@@ -475,7 +474,7 @@ public class LegacyDoIt
                     if (iThuTuPhanCau < dtChon.Rows.Count) UUtiencauhoi = new List<string>(dtChon.Rows[iThuTuPhanCau]["CH"].ToString().ToLower().Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
                     if (!all)
                     {
-                        odlIQuestionCan = iThuTuPhanCau;
+                        headerPartIndex = iThuTuPhanCau;
                         if (i == startMaDe && !dicHeader.ContainsKey(iThuTuPhanCau)) dicHeader.Add(iThuTuPhanCau, drs["NoiDung"].ToString());
                     }
 
@@ -517,28 +516,27 @@ public class LegacyDoIt
                     {
                         // The part header is written once per part, before its questions, into the
                         // paper, the solution file and the question list.
-                        if (!all && dicHeader.ContainsKey(odlIQuestionCan) && dicHeader[odlIQuestionCan].Trim() != "")
+                        if (!all && dicHeader.ContainsKey(headerPartIndex) && dicHeader[headerPartIndex].Trim() != "")
                         {
-                            AppHelper.InsertRTFIntoDocument(body, dicHeader[odlIQuestionCan], nodeInsertBefor1, lineHeight);
-                            AppHelper.InsertRTFIntoDocument(body1, dicHeader[odlIQuestionCan], nodeInsertBefor2, lineHeight);
+                            AppHelper.InsertRTFIntoDocument(body, dicHeader[headerPartIndex], paperInsertPoint, lineHeight);
+                            AppHelper.InsertRTFIntoDocument(bodyLoiGiai, dicHeader[headerPartIndex], solutionInsertPoint, lineHeight);
 
-                            firstCauRow = new Row(dsCauHoiTable.Document);
-                            dsCauHoiTable.Rows.Add(firstCauRow);
-                            TestHelper.AddCells(firstCauRow, 6, true, true);
+                            dsCauHoiRow = new Row(dsCauHoiTable.Document);
+                            dsCauHoiTable.Rows.Add(dsCauHoiRow);
+                            TestHelper.AddCells(dsCauHoiRow, 6, true, true);
 
-                            foreach (Cell cell in firstCauRow.Cells)
+                            foreach (Cell cell in dsCauHoiRow.Cells)
                             {
                                 AppHelper.BorderCell(cell);
                             }
 
-                            ((CompositeNode)firstCauRow.Cells[CONTENT_COL]).GetChildNodes(NodeType.Any, false).Clear();
-                            AppHelper.InsertRTFIntoDocument(firstCauRow.Cells[CONTENT_COL], dicHeader[odlIQuestionCan], null, lineHeight);
+                            dsCauHoiRow.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false).Clear();
+                            AppHelper.InsertRTFIntoDocument(dsCauHoiRow.Cells[CONTENT_COL], dicHeader[headerPartIndex], null, lineHeight);
 
-                            ((Paragraph)((CompositeNode)firstCauRow.Cells[3]).FirstChild).Runs[0].Text = drs["Diem"].ToString();
-                            ((Paragraph)((CompositeNode)firstCauRow.Cells[4]).FirstChild).Runs[0].Text = "GR";
+                            ((Paragraph)dsCauHoiRow.Cells[3].FirstChild).Runs[0].Text = drs["Diem"].ToString();
+                            ((Paragraph)dsCauHoiRow.Cells[4].FirstChild).Runs[0].Text = "GR";
                         }
 
-                        int index2 = 0;
                         foreach (var keyTopic in dicQuestion.Keys)
                         {
                             if (isStop) break;
@@ -610,7 +608,7 @@ public class LegacyDoIt
                                             {
                                                 if (row.Cells.Count >= 6)
                                                     keyDicGroup = RemoveControlChar(row.Cells[5].Range.Text).Trim().ToLower();
-                                                if (q.Rows[ii].Cells.Count >= 7)
+                                                if (row.Cells.Count >= 7)
                                                     answerHint = RemoveControlChar(row.Cells[6].Range.Text).Trim();
                                             }
 
@@ -688,24 +686,24 @@ public class LegacyDoIt
                                             List<int> listIndexHaveInQuestionRst = new List<int>();
                                             for (int odl = 0; odl < dicGroup[key].Count; odl++)
                                             {
-                                                string type = dicGroup[key][odl][2].ToString().ToLower();
-                                                if (QUESTION_USED_FIXED.Contains(type))
+                                                string questionCode = dicGroup[key][odl][2].ToString().ToLower();
+                                                if (QUESTION_USED_FIXED.Contains(questionCode))
                                                 {
-                                                    UUtiencauhoi.Add(type);
+                                                    UUtiencauhoi.Add(questionCode);
                                                 }
 
                                                 // A question goes into the random pool when it is
                                                 // absent from a non-empty UUTIEN or KHONGUUTIEN
                                                 // list; with both lists empty the pool stays empty
                                                 // and the fallback below fills it with every index.
-                                                if (UUTIEN.Count > 0 && !UUTIEN.Contains(type) || KHONGUUTIEN.Count > 0 && !KHONGUUTIEN.Contains(type))
+                                                if (UUTIEN.Count > 0 && !UUTIEN.Contains(questionCode) || KHONGUUTIEN.Count > 0 && !KHONGUUTIEN.Contains(questionCode))
                                                 {
                                                     listIndexRst.Add(odl);
                                                 }
-                                                if (UUtiencauhoi.Count > 0 && UUtiencauhoi.Contains(type))
+                                                if (UUtiencauhoi.Count > 0 && UUtiencauhoi.Contains(questionCode))
                                                 {
                                                     listIndexHaveInQuestion.Add(odl);
-                                                    listIndexHaveInQuestionRst.Add(UUtiencauhoi.IndexOf(type));
+                                                    listIndexHaveInQuestionRst.Add(UUtiencauhoi.IndexOf(questionCode));
                                                 }
                                             }
 
@@ -717,21 +715,21 @@ public class LegacyDoIt
                                             {
                                                 for (int odl = 0; odl < dicGroup[key].Count; odl++)
                                                 {
-                                                    string type = dicGroup[key][odl][2].ToString().ToLower();
-                                                    UUTIEN.RemoveAll(s => type.Equals(s));
+                                                    string questionCode = dicGroup[key][odl][2].ToString().ToLower();
+                                                    UUTIEN.RemoveAll(s => questionCode.Equals(s));
                                                     listIndexRst.Add(odl);
                                                 }
                                             }
                                             // Prefer questions whose answer hint has not been used
                                             // yet in this paper; if that would leave nothing, the
                                             // unfiltered pool is kept.
-                                            if (dicTypeUsed.Count > 0)
+                                            if (dicAnswerHintUsed.Count > 0)
                                             {
                                                 var tempListIndexRst = new List<int>(listIndexRst);
                                                 for (int odl = 0; odl < tempListIndexRst.Count; odl++)
                                                 {
                                                     object[] o = dicGroup[key][tempListIndexRst[odl]];
-                                                    if (o[4].ToString() != "" && dicTypeUsed.ContainsKey(o[4].ToString()))
+                                                    if (o[4].ToString() != "" && dicAnswerHintUsed.ContainsKey(o[4].ToString()))
                                                     {
                                                         // Removing while iterating, so the index is stepped
                                                         // back to avoid skipping the next element.
@@ -772,47 +770,47 @@ public class LegacyDoIt
                                             {
                                                 if (isStop) break;
                                                 string matCauHoi = "";
-                                                int index2rd = 0;
+                                                int pickedIndex = 0;
                                                 // Drawn up front as the last-resort choice; it is
                                                 // overridden when a priority or pool candidate
                                                 // exists.
                                                 int indexSelect = rand.Next(listIndex.Count);
-                                                index2rd = listIndex[indexSelect];
+                                                pickedIndex = listIndex[indexSelect];
 
                                                 if (listIndexHaveInQuestion.Count > 0)
                                                 {
                                                     isTronInGroup = true;
-                                                    index2rd = listIndexHaveInQuestion[0];
-                                                    matCauHoi = dicGroup[key][index2rd][2].ToString().Trim();
-                                                    listIndexHaveInQuestion.Remove(index2rd);
-                                                    listIndexRst.Remove(index2rd);
-                                                    listIndex.Remove(index2rd);
+                                                    pickedIndex = listIndexHaveInQuestion[0];
+                                                    matCauHoi = dicGroup[key][pickedIndex][2].ToString().Trim();
+                                                    listIndexHaveInQuestion.Remove(pickedIndex);
+                                                    listIndexRst.Remove(pickedIndex);
+                                                    listIndex.Remove(pickedIndex);
                                                 }
                                                 else if (listIndexRst.Count > 0)
                                                 {
-                                                    int index3rd = rand.Next(listIndexRst.Count);
-                                                    index2rd = listIndexRst[index3rd];
-                                                    matCauHoi = dicGroup[key][index2rd][2].ToString().Trim();
-                                                    listIndexRst.Remove(index2rd);
-                                                    listIndex.Remove(index2rd);
+                                                    int poolPick = rand.Next(listIndexRst.Count);
+                                                    pickedIndex = listIndexRst[poolPick];
+                                                    matCauHoi = dicGroup[key][pickedIndex][2].ToString().Trim();
+                                                    listIndexRst.Remove(pickedIndex);
+                                                    listIndex.Remove(pickedIndex);
                                                 }
                                                 else
                                                 {
-                                                    matCauHoi = dicGroup[key][index2rd][2].ToString().Trim();
-                                                    listIndex.Remove(index2rd);
+                                                    matCauHoi = dicGroup[key][pickedIndex][2].ToString().Trim();
+                                                    listIndex.Remove(pickedIndex);
                                                 }
                                                 testMaterialUsed.Add(matCauHoi);
-                                                testUsed.Add(dicGroup[key][index2rd][2].ToString().Trim());
+                                                testUsed.Add(dicGroup[key][pickedIndex][2].ToString().Trim());
 
                                                 List<QuestionRangeContent> listData = new List<QuestionRangeContent>();
 
-                                                if (!dicTypeUsed.ContainsKey(dicGroup[key][index2rd][4].ToString().Trim()))
+                                                if (!dicAnswerHintUsed.ContainsKey(dicGroup[key][pickedIndex][4].ToString().Trim()))
                                                 {
-                                                    dicTypeUsed.Add(dicGroup[key][index2rd][4].ToString().Trim(), new List<string>());
+                                                    dicAnswerHintUsed.Add(dicGroup[key][pickedIndex][4].ToString().Trim(), new List<string>());
                                                 }
                                                 // Start < end marks a passage group: its header row
                                                 // is not numbered and has no answers of its own.
-                                                bool isTronGroup = ((int)dicGroup[key][index2rd][0] < (int)dicGroup[key][index2rd][1]);
+                                                bool isTronGroup = ((int)dicGroup[key][pickedIndex][0] < (int)dicGroup[key][pickedIndex][1]);
 
                                                 int fdSegment = 1;
                                                 if (isTronGroup)
@@ -820,19 +818,19 @@ public class LegacyDoIt
                                                     // For a group, the requested count drops by the
                                                     // number of sub-rows, not by one; e.g. a passage at
                                                     // rows 10..13 consumes 3 of socauyeucau.
-                                                    fdSegment = (int)dicGroup[key][index2rd][1] - (int)dicGroup[key][index2rd][0];
+                                                    fdSegment = (int)dicGroup[key][pickedIndex][1] - (int)dicGroup[key][pickedIndex][0];
                                                 }
 
-                                                for (int odl = (int)dicGroup[key][index2rd][0]; odl <= (int)dicGroup[key][index2rd][1]; odl++)
+                                                for (int odl = (int)dicGroup[key][pickedIndex][0]; odl <= (int)dicGroup[key][pickedIndex][1]; odl++)
                                                 {
                                                     if (isStop) break;
                                                     QuestionRangeContent qrc = new QuestionRangeContent();
                                                     // The header row's type was read while parsing;
                                                     // sub-rows read theirs from column 4.
-                                                    string qtype = odl == (int)dicGroup[key][index2rd][0] ? (string)dicGroup[key][index2rd][5] : LegacyShims.ConvertAsc(RemoveControlChar(q.Rows[odl].Cells[4].Range.Text).Trim());
+                                                    string qtype = odl == (int)dicGroup[key][pickedIndex][0] ? (string)dicGroup[key][pickedIndex][5] : LegacyShims.ConvertAsc(RemoveControlChar(q.Rows[odl].Cells[4].Range.Text).Trim());
                                                     qrc.qtype = TestHelper.IsEndCode(qtype) ? "" : qtype;
                                                     listData.Add(qrc);
-                                                    cauhoirow = new Row(((Table)cauhoitable).Document);
+                                                    cauhoirow = new Row(cauhoitable.Document);
                                                     cauhoitable.Rows.Add(cauhoirow);
                                                     TestHelper.AddCells(cauhoirow, 3, true, true);
                                                     if (!isTronGroup)
@@ -840,16 +838,16 @@ public class LegacyDoIt
                                                         iMaCauCha++;
                                                         if (loaiCauHoi == "1")
                                                         {
-                                                            paragraph2 = (Paragraph)((CompositeNode)cauhoirow.Cells[0]).FirstChild;
+                                                            paragraph2 = (Paragraph)cauhoirow.Cells[0].FirstChild;
                                                             paragraph2.Runs[0].Text = tieuDeCau + (iMaCauCha + tuCau - 1) + diem;
                                                             paragraph2.ParagraphFormat.Style.Font.Bold = true;
                                                         }
                                                         else
                                                         {
-                                                            paragraph2 = ((CompositeNode)cauhoirow.Cells[0]).FirstParagraph;
+                                                            paragraph2 = cauhoirow.Cells[0].FirstParagraph;
                                                             paragraph2.Runs[0].Text = tieuDeCau + (iMaCauCha + tuCau - 1);
                                                             paragraph2.Runs[0].Font.Bold = true;
-                                                            paragraph2 = ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph;
+                                                            paragraph2 = cauhoirow.Cells[2].FirstParagraph;
                                                             paragraph2.Runs[0].Text = diem;
                                                             paragraph2.Runs[0].Font.Bold = true;
                                                         }
@@ -858,16 +856,16 @@ public class LegacyDoIt
                                                         AppHelper.BorderCell(cauhoirow.Cells[1]);
                                                         AppHelper.BorderCell(cauhoirow.Cells[2]);
 
-                                                        paragraph2 = AppHelper.AddParagraph(body, tieuDeCau + (iMaCauCha + tuCau - 1) + diem + tieuDeCauSau, nodeInsertBefor1);
+                                                        paragraph2 = AppHelper.AddParagraph(body, tieuDeCau + (iMaCauCha + tuCau - 1) + diem + tieuDeCauSau, paperInsertPoint);
                                                         paragraph2.Runs[0].Font.Bold = true;
                                                         paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                                                     }
                                                     Row rowAdd = q.Rows[odl];
 
-                                                    firstCauRow = new Row(dsCauHoiTable.Document);
-                                                    dsCauHoiTable.Rows.Add(firstCauRow);
-                                                    TestHelper.AddCells(firstCauRow, 6, false, false);
-                                                    foreach (Cell cell in firstCauRow.Cells)
+                                                    dsCauHoiRow = new Row(dsCauHoiTable.Document);
+                                                    dsCauHoiTable.Rows.Add(dsCauHoiRow);
+                                                    TestHelper.AddCells(dsCauHoiRow, 6, false, false);
+                                                    foreach (Cell cell in dsCauHoiRow.Cells)
                                                     {
                                                         AppHelper.BorderCell(cell);
                                                     }
@@ -877,33 +875,33 @@ public class LegacyDoIt
                                                         foreach (Node nd in rowAdd.Cells[cellIdx].GetChildNodes(NodeType.Any, false))
                                                         {
                                                             var node = docDeGocContent.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting);
-                                                            ((CompositeNode)firstCauRow.Cells[cellIdx]).GetChildNodes(NodeType.Any, false).Add(node);
+                                                            dsCauHoiRow.Cells[cellIdx].GetChildNodes(NodeType.Any, false).Add(node);
                                                         }
                                                     }
 
-                                                    List<List<Node>> listPa = TestHelper.ParseQuestionContent(rowAdd.Cells[2]);
+                                                    List<List<Node>> listPa = TestHelper.ParseQuestionContent(rowAdd.Cells[CONTENT_COL]);
 
                                                     List<Node> listQuestions = new List<Node>();
                                                     foreach (Node item in listPa[0])
                                                     {
-                                                        Node importedNde = TestHelper.ImportNode(body, item, nodeInsertBefor1);
+                                                        Node importedNde = TestHelper.ImportNode(body, item, paperInsertPoint);
                                                         listQuestions.Add(importedNde);
                                                     }
 
                                                     if (!isTronGroup)
                                                     {
                                                         List<AnswerContent> answers = new List<AnswerContent>();
-                                                        string answerHint = ((Node)rowAdd.Cells[4]).GetText().Trim(new char[] { '\u0007', '\r', '\n', ' ', '\t' });
+                                                        string rowType = rowAdd.Cells[4].GetText().Trim(new char[] { '\u0007', '\r', '\n', ' ', '\t' });
                                                         // Solution file: everything before the first answer
                                                         // bullet is the stem; the answers are laid out in a
                                                         // borderless table.
-                                                        int defaultAnswerStart = FindAnswerFromSource(listPa[0], fixDapAn, answerEnd, answerHint, answers);
+                                                        int defaultAnswerStart = FindAnswerFromSource(listPa[0], fixDapAn, answerEnd, rowType, answers);
                                                         if (defaultAnswerStart >= 0)
                                                         {
                                                             for (int iNode = 0; iNode < defaultAnswerStart; iNode++)
                                                             {
                                                                 Node item = listPa[0][iNode];
-                                                                Node node = TestHelper.ImportNode(body1, item, nodeInsertBefor2);
+                                                                Node node = TestHelper.ImportNode(bodyLoiGiai, item, solutionInsertPoint);
                                                                 if (iNode == 0)
                                                                 {
                                                                     if (node.NodeType == NodeType.Paragraph)
@@ -915,7 +913,7 @@ public class LegacyDoIt
                                                                     }
                                                                     else
                                                                     {
-                                                                        paragraph2 = AppHelper.AddParagraph(body1, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, node);
+                                                                        paragraph2 = AppHelper.AddParagraph(bodyLoiGiai, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, node);
                                                                         paragraph2.Runs[0].Font.Bold = true;
                                                                         paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                                                                     }
@@ -926,22 +924,22 @@ public class LegacyDoIt
                                                             // line is added.
                                                             if (defaultAnswerStart == 0)
                                                             {
-                                                                paragraph2 = AppHelper.AddParagraph(body1, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, nodeInsertBefor2);
+                                                                paragraph2 = AppHelper.AddParagraph(bodyLoiGiai, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, solutionInsertPoint);
                                                                 paragraph2.Runs[0].Font.Bold = true;
                                                                 paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                                                             }
                                                             int odl2 = 0;
                                                             double tableWeight = answerTableWeight;
-                                                            int colsCount = CalculateAnswerColumnCount(answers, tableWeight, indentDapAn, answerHint);
+                                                            int colsCount = CalculateAnswerColumnCount(answers, tableWeight, indentDapAn, rowType);
                                                             // Rows rounded up so every answer gets a cell; e.g.
                                                             // 5 answers in 2 columns needs 3 rows.
                                                             double rowsCount = Math.Ceiling(answers.Count * tableWeight / colsCount);
-                                                            Table newTableAdded = new Table(body1.Document);
+                                                            Table newTableAdded = new Table(bodyLoiGiai.Document);
 
                                                             for (int odlRow = 0; odlRow < rowsCount; odlRow++)
                                                             {
                                                                 if (odl2 >= answers.Count) break;
-                                                                Row rowNew = new Row(body1.Document);
+                                                                Row rowNew = new Row(bodyLoiGiai.Document);
                                                                 newTableAdded.Rows.Add(rowNew);
                                                                 TestHelper.AddCells(rowNew, colsCount, false, true);
                                                                 foreach (Cell cell in rowNew.Cells)
@@ -993,37 +991,37 @@ public class LegacyDoIt
                                                             {
                                                                 newTableAdded.PreferredWidth = PreferredWidth.FromPercent(100);
                                                             }
-                                                            body1.InsertBefore(newTableAdded, nodeInsertBefor2);
+                                                            bodyLoiGiai.InsertBefore(newTableAdded, solutionInsertPoint);
                                                         }
                                                         else
                                                         {
-                                                            paragraph2 = AppHelper.AddParagraph(body1, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, nodeInsertBefor2);
+                                                            paragraph2 = AppHelper.AddParagraph(bodyLoiGiai, tieuDeCau + (iMaCauCha + tuCau - 1) + tieuDeCauSau, solutionInsertPoint);
                                                             paragraph2.Runs[0].Font.Bold = true;
                                                             paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                                                             foreach (Node item in listPa[0])
                                                             {
-                                                                TestHelper.ImportNode(body1, item, nodeInsertBefor2);
+                                                                TestHelper.ImportNode(bodyLoiGiai, item, solutionInsertPoint);
                                                             }
                                                         }
-                                                        paragraph2 = AppHelper.AddParagraph(body1, "Lời giải:", nodeInsertBefor2);
+                                                        paragraph2 = AppHelper.AddParagraph(bodyLoiGiai, "Lời giải:", solutionInsertPoint);
                                                         paragraph2.Runs[0].Font.Bold = true;
                                                         paragraph2.ParagraphFormat.Alignment = ParagraphAlignment.Center;
                                                         foreach (Node item in listPa[1])
                                                         {
-                                                            TestHelper.ImportNode(body1, item, nodeInsertBefor2);
+                                                            TestHelper.ImportNode(bodyLoiGiai, item, solutionInsertPoint);
                                                         }
                                                     }
                                                     else
                                                     {
                                                         foreach (Node item in listPa[0])
                                                         {
-                                                            TestHelper.ImportNode(body1, item, nodeInsertBefor2);
+                                                            TestHelper.ImportNode(bodyLoiGiai, item, solutionInsertPoint);
                                                         }
                                                     }
 
                                                     // Answers are parsed for every row except essay
                                                     // types and the header row of a group.
-                                                    if (loaiCauHoi != "0" && (!isTronGroup || odl != (int)dicGroup[key][index2rd][0]))
+                                                    if (loaiCauHoi != "0" && (!isTronGroup || odl != (int)dicGroup[key][pickedIndex][0]))
                                                     {
                                                         qrc.answers = new List<AnswerContent>();
                                                         int answerStart = FindAnswerFromSource(listQuestions, fixDapAn, answerEnd, qrc.qtype, qrc.answers);
@@ -1104,7 +1102,7 @@ public class LegacyDoIt
                                                                     // to 4 gives a factor of 0.5.
                                                                     diemChiaDapAn = sumDiem / sumDiemDapAn;
                                                                 }
-                                                                ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph.Runs[0].Text = string.Format(LanguageData.Instance.Get("score_format", "{0} điểm"), sumDiem);
+                                                                cauhoirow.Cells[2].FirstParagraph.Runs[0].Text = string.Format(LanguageData.Instance.Get("score_format", "{0} điểm"), sumDiem);
                                                             }
 
                                                             for (int iAns = 0; iAns < answerTable.Rows.Count; iAns++)
@@ -1113,7 +1111,7 @@ public class LegacyDoIt
                                                                 if (answerRow.Cells.Count == 2 && iAns == 0)
                                                                 {
                                                                     ZalbeTra.Words.Range rg = answerRow.Cells[answerRow.Cells.Count - 1].Range;
-                                                                    ((CompositeNode)cauhoirow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
+                                                                    cauhoirow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
                                                                     foreach (Node nd in answerRow.Cells[0].GetChildNodes(NodeType.Any, false))
                                                                     {
                                                                         TestHelper.ImportNode(cauhoirow.Cells[1], nd, null);
@@ -1132,45 +1130,45 @@ public class LegacyDoIt
                                                                     }
                                                                     else if (diemChiaDapAn != 1)
                                                                     {
-                                                                        ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph.Runs[0].Text = AppHelper.MultipleScoreInText(rg.Text, diemChiaDapAn);
+                                                                        cauhoirow.Cells[2].FirstParagraph.Runs[0].Text = AppHelper.MultipleScoreInText(rg.Text, diemChiaDapAn);
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph.Runs[0].Text = rg.Text;
+                                                                        cauhoirow.Cells[2].FirstParagraph.Runs[0].Text = rg.Text;
 
                                                                     }
                                                                 }
                                                                 else
                                                                 {
-                                                                    cauhoirow = new Row(((Table)cauhoitable).Document);
+                                                                    cauhoirow = new Row(cauhoitable.Document);
                                                                     cauhoitable.Rows.Add(cauhoirow);
                                                                     TestHelper.AddCells(cauhoirow, 3, true, true);
                                                                     if (answerRow.Cells.Count == 3)
                                                                     {
-                                                                        ((CompositeNode)cauhoirow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                                                        foreach (Node nd in ((CompositeNode)answerRow.Cells[1]).GetChildNodes(NodeType.Any, false))
+                                                                        cauhoirow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                                                        foreach (Node nd in answerRow.Cells[1].GetChildNodes(NodeType.Any, false))
                                                                         {
-                                                                            ((CompositeNode)cauhoirow.Cells[1]).AppendChild(((Table)cauhoitable).Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
+                                                                            cauhoirow.Cells[1].AppendChild(cauhoitable.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
                                                                         }
 
-                                                                        ((CompositeNode)cauhoirow.Cells[0]).GetChildNodes(NodeType.Any, false).Clear();
-                                                                        foreach (Node nd in ((CompositeNode)answerRow.Cells[0]).GetChildNodes(NodeType.Any, false))
+                                                                        cauhoirow.Cells[0].GetChildNodes(NodeType.Any, false).Clear();
+                                                                        foreach (Node nd in answerRow.Cells[0].GetChildNodes(NodeType.Any, false))
                                                                         {
-                                                                            ((CompositeNode)cauhoirow.Cells[0]).AppendChild(((Table)cauhoitable).Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
+                                                                            cauhoirow.Cells[0].AppendChild(cauhoitable.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
                                                                         }
                                                                     }
                                                                     if (!string.IsNullOrEmpty(answerRow.Cells[answerRow.Cells.Count - 1].Range.Text))
                                                                     {
                                                                         if (diemChiaDapAn != 1)
                                                                         {
-                                                                            ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph.Runs[0].Text = AppHelper.MultipleScoreInText(answerRow.Cells[answerRow.Cells.Count - 1].Range.Text, diemChiaDapAn);
+                                                                            cauhoirow.Cells[2].FirstParagraph.Runs[0].Text = AppHelper.MultipleScoreInText(answerRow.Cells[answerRow.Cells.Count - 1].Range.Text, diemChiaDapAn);
                                                                         }
                                                                         else
                                                                         {
-                                                                            ((CompositeNode)cauhoirow.Cells[2]).GetChildNodes(NodeType.Any, false).Clear();
-                                                                            foreach (Node nd in ((CompositeNode)answerRow.Cells[answerRow.Cells.Count - 1]).GetChildNodes(NodeType.Any, false))
+                                                                            cauhoirow.Cells[2].GetChildNodes(NodeType.Any, false).Clear();
+                                                                            foreach (Node nd in answerRow.Cells[answerRow.Cells.Count - 1].GetChildNodes(NodeType.Any, false))
                                                                             {
-                                                                                ((CompositeNode)cauhoirow.Cells[2]).AppendChild(((Table)cauhoitable).Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
+                                                                                cauhoirow.Cells[2].AppendChild(cauhoitable.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
                                                                             }
                                                                         }
                                                                     }
@@ -1192,28 +1190,28 @@ public class LegacyDoIt
                                                         }
                                                         else
                                                         {
-                                                            cauhoirow = new Row(((Table)cauhoitable).Document);
+                                                            cauhoirow = new Row(cauhoitable.Document);
                                                             cauhoitable.Rows.Add(cauhoirow);
                                                             TestHelper.AddCells(cauhoirow, 3, true, true);
 
-                                                            ((CompositeNode)cauhoirow.Cells[0]).FirstParagraph.Runs[0].Text = "1";
+                                                            cauhoirow.Cells[0].FirstParagraph.Runs[0].Text = "1";
 
-                                                            ((CompositeNode)cauhoirow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
+                                                            cauhoirow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
                                                             for (int iSol = 1; iSol < listPa[1].Count; iSol++)
                                                             {
-                                                                ((CompositeNode)cauhoirow.Cells[1]).AppendChild(cauhoirow.Document.ImportNode(listPa[1][iSol], true, ImportFormatMode.KeepSourceFormatting));
+                                                                cauhoirow.Cells[1].AppendChild(cauhoirow.Document.ImportNode(listPa[1][iSol], true, ImportFormatMode.KeepSourceFormatting));
                                                             }
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        if (dicGroup[key][index2rd][3].ToString() == "1")
+                                                        if (dicGroup[key][pickedIndex][3].ToString() == "1")
                                                         {
-                                                            ((CompositeNode)cauhoirow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
+                                                            cauhoirow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
 
-                                                            foreach (Node nd in ((CompositeNode)rowAdd.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                            foreach (Node nd in rowAdd.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                             {
-                                                                ((CompositeNode)cauhoirow.Cells[1]).AppendChild(cauhoirow.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
+                                                                cauhoirow.Cells[1].AppendChild(cauhoirow.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
                                                             }
                                                         }
                                                         else
@@ -1232,11 +1230,11 @@ public class LegacyDoIt
                                                                     {
                                                                         if (!isNotGroup)
                                                                         {
-                                                                            cauhoirow = new Row(((Table)cauhoitable).Document);
+                                                                            cauhoirow = new Row(cauhoitable.Document);
                                                                             cauhoitable.Rows.Add(cauhoirow);
                                                                             TestHelper.AddCells(cauhoirow, 3, true, true);
 
-                                                                            ((CompositeNode)cauhoirow.Cells[0]).FirstParagraph.Runs[0].Text = addIndex.ToString();
+                                                                            cauhoirow.Cells[0].FirstParagraph.Runs[0].Text = addIndex.ToString();
                                                                         }
                                                                         else
                                                                         {
@@ -1244,13 +1242,13 @@ public class LegacyDoIt
                                                                             cauhoirow = cauhoitable.Rows[cauhoitable.Rows.Count - 1];
                                                                         }
 
-                                                                        ((CompositeNode)cauhoirow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                                                        foreach (Node nd in ((CompositeNode)addedRow.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                                        cauhoirow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                                                        foreach (Node nd in addedRow.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                                         {
-                                                                            ((CompositeNode)cauhoirow.Cells[1]).AppendChild(cauhoirow.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
+                                                                            cauhoirow.Cells[1].AppendChild(cauhoirow.Document.ImportNode(nd, true, ImportFormatMode.KeepSourceFormatting));
                                                                         }
 
-                                                                        ((CompositeNode)cauhoirow.Cells[2]).FirstParagraph.Runs[0].Text = addedRow.Cells[3].Range.Text;
+                                                                        cauhoirow.Cells[2].FirstParagraph.Runs[0].Text = addedRow.Cells[3].Range.Text;
                                                                     }
                                                                     else
                                                                     {
@@ -1267,10 +1265,8 @@ public class LegacyDoIt
                                                     }
                                                     if (!isTronGroup)
                                                     {
-                                                        string QuestionDiem;
-
-                                                        QuestionDiem = dicGroup[key][index2rd][5].ToString().ToUpper();
-                                                        lsDapAn.Add(new string[] { RemoveControlChar(rowAdd.Cells[3].Range.Text).Trim(), QuestionDiem, dicPart[iThuTuPhanCau]["Diem"].ToString(), qrc.answers.Count.ToString() });
+                                                        string questionType = dicGroup[key][pickedIndex][5].ToString().ToUpper();
+                                                        lsDapAn.Add(new string[] { RemoveControlChar(rowAdd.Cells[3].Range.Text).Trim(), questionType, dicPart[iThuTuPhanCau]["Diem"].ToString(), qrc.answers.Count.ToString() });
                                                     }
                                                     isTronGroup = false;
                                                 }
@@ -1283,7 +1279,7 @@ public class LegacyDoIt
                                                     {
                                                         id = rangeId,
                                                         subQuestions = listData,
-                                                        type = (string)dicGroup[key][index2rd][3],
+                                                        type = (string)dicGroup[key][pickedIndex][3],
                                                         level = key,
                                                         topic = topic,
                                                         score = diem
@@ -1311,7 +1307,6 @@ public class LegacyDoIt
                                     }
                                 }
                             }
-                            index2++;
                         }
                     }
                     iThuTuPhanCau++;
@@ -1362,18 +1357,18 @@ public class LegacyDoIt
                             generatedPaths.Add(docSavePath);
                             // Each shuffled version takes the next code in order, so listMaDe must
                             // hold at least originals x versions entries.
-                            MixTest(docSavePath, currentTestNum, maDeCon, restartIndex, all, restartEachCauTruc, tuCau, tieuDeCau, tieuDeCauSau, spaceTieuDeCau, spaceDapAn, indentDapAn, lineHeight, fixDapAn, dicHeader, dicPart, dicRange, listMadeThiHoanChinh, lsDapAn, duration, i, tblTronCauHoi, tblDapAnXls, tblTronDe, removeQuestionRgNoAnswer, removeQuestionRg, usedRandomList);
+                            MixTest(docSavePath, currentTestNum, maDeCon, removeTable, all, restartEachCauTruc, tuCau, tieuDeCau, tieuDeCauSau, spaceTieuDeCau, spaceDapAn, indentDapAn, lineHeight, fixDapAn, dicHeader, dicPart, dicRange, listMadeThiHoanChinh, lsDapAn, duration, i, tblTronCauHoi, tblDapAnXls, tblTronDe, removeQuestionRgNoAnswer, removeQuestionRg, usedRandomList);
                             generatedPaths.Remove(docSavePath);
                         }
                         generatedPaths.Add(docGocPath);
                         // The original is rebuilt with the same layout but without shuffling
                         // (number 0), using copies so its rows do not enter the shared keys.
-                        MixTest(docGocPath, 0, madethi, restartIndex, all, restartEachCauTruc, tuCau, tieuDeCau, tieuDeCauSau, spaceTieuDeCau, spaceDapAn, indentDapAn, lineHeight, fixDapAn, dicHeader, dicPart, dicRange, listMadeThiHoanChinh, lsDapAn, duration, i, tblTronCauHoi, tblDapAnXls.Copy(), tblTronDe.Clone(), removeQuestionRgNoAnswer, removeQuestionRg, new List<int>());
+                        MixTest(docGocPath, 0, madethi, removeTable, all, restartEachCauTruc, tuCau, tieuDeCau, tieuDeCauSau, spaceTieuDeCau, spaceDapAn, indentDapAn, lineHeight, fixDapAn, dicHeader, dicPart, dicRange, listMadeThiHoanChinh, lsDapAn, duration, i, tblTronCauHoi, tblDapAnXls.Copy(), tblTronDe.Clone(), removeQuestionRgNoAnswer, removeQuestionRg, new List<int>());
                         generatedPaths.Remove(docGocPath);
 
                         docDeGocContent.UpdateFields();
 
-                        docDapAnGocDemo.Save(Path.Combine(Path.GetDirectoryName((string)dapAnGocPath.ToString()), "LoiGiai-" + madethi + ".docx"));
+                        docLoiGiai.Save(Path.Combine(Path.GetDirectoryName(dapAnGocPath), "LoiGiai-" + madethi + ".docx"));
                         docDeGocContent.UpdateFields();
                         generatedPaths.Add(docDeGocTablePath);
                         docDeGocContent.Save(docDeGocTablePath);
@@ -1404,12 +1399,12 @@ public class LegacyDoIt
                         if (tblTronCauHoi.Rows.Count > 0)
                         {
                             tblTronCauHoi.TableName = LanguageData.Instance.Get("mix_rule", "TronDe");
-                            ExcelHelper.SaveExcel(Path.Combine(dapAnPath.ToString(), LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + i.ToString() + ".xlsx"), tblTronCauHoi);
+                            ExcelHelper.SaveExcel(Path.Combine(dapAnPath, LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + i.ToString() + ".xlsx"), tblTronCauHoi);
                         }
                         if (tblDapAnAll.Rows.Count > 0)
                         {
                             tblDapAnAll.TableName = LanguageData.Instance.Get("answer_key", "DapAn");
-                            ExcelHelper.SaveExcel(Path.Combine(dapAnPath.ToString(), LanguageData.Instance.Get("answer_key", "DapAn") + "_" + i.ToString() + ".xlsx"), tblDapAnAll);
+                            ExcelHelper.SaveExcel(Path.Combine(dapAnPath, LanguageData.Instance.Get("answer_key", "DapAn") + "_" + i.ToString() + ".xlsx"), tblDapAnAll);
                         }
                         docDeGoc = null;
                         docDapAnDeGoc = null;
@@ -1448,7 +1443,7 @@ public class LegacyDoIt
                     generatedPaths.Remove(docGocPath);
                     File.WriteAllText(Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("question_list", "DS_CauHoi") + "_" + i.ToString() + ".txt"), string.Join(",", testUsed.ToArray()));
 
-                    docSavePath = Path.Combine(dapAnPath.ToString(), LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + i.ToString() + ".docx");
+                    docSavePath = Path.Combine(dapAnPath, LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + i.ToString() + ".docx");
                     generatedPaths.Add(docSavePath);
                     triesSave = 4;
                     lastSaveException = null;
@@ -1494,8 +1489,8 @@ public class LegacyDoIt
                 }
                 for (int ii = 0; ii < phanLe / 2; ii++)
                 {
-                    ((Run)((CompositeNode)danhSachCauHoiTable.Rows[0].Cells[2 * ii].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
-                    ((Run)((CompositeNode)danhSachCauHoiTable.Rows[0].Cells[2 * ii + 1].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
+                    ((Run)danhSachCauHoiTable.Rows[0].Cells[2 * ii].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
+                    ((Run)danhSachCauHoiTable.Rows[0].Cells[2 * ii + 1].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
                 }
                 phanLe = 0;
                 int phanMon2 = 1;
@@ -1506,9 +1501,8 @@ public class LegacyDoIt
                         TestHelper.AddCells(danhSachCauHoiTable.Rows[phanMon2], 2, true, true);
                     }
 
-                    Run cell = ((Run)((CompositeNode)danhSachCauHoiTable.Rows[phanMon2].Cells[phanLe].FirstParagraph).FirstChild);
-                    cell.Text = (ii + 1).ToString();
-                    ((Run)((CompositeNode)danhSachCauHoiTable.Rows[phanMon2].Cells[phanLe + 1].FirstParagraph).FirstChild).Text = testUsed[ii];
+                    ((Run)danhSachCauHoiTable.Rows[phanMon2].Cells[phanLe].FirstParagraph.FirstChild).Text = (ii + 1).ToString();
+                    ((Run)danhSachCauHoiTable.Rows[phanMon2].Cells[phanLe + 1].FirstParagraph.FirstChild).Text = testUsed[ii];
                     phanMon2++;
                     if (phanMon2 == phanMon + 1)
                     {
@@ -1546,8 +1540,8 @@ public class LegacyDoIt
                     List<string> madethiTmp = new List<string>();
                     foreach (DataRow dataRow in tblTronDe.Rows)
                     {
-                        string madethiTmpiTmp = dataRow["Mã đề"].ToString();
-                        if (!madethiTmp.Contains(madethiTmpiTmp)) madethiTmp.Add(madethiTmpiTmp);
+                        string maDe = dataRow["Mã đề"].ToString();
+                        if (!madethiTmp.Contains(maDe)) madethiTmp.Add(maDe);
                     }
 
                     // Codes are batched so each batch covers about 120 answer rows; e.g. 480 rows
@@ -1566,14 +1560,14 @@ public class LegacyDoIt
                             if (indexProduct + maxProductIndex >= madethiTmp.Count) break;
                             string code = madethiTmp[indexProduct + maxProductIndex];
                             listCode.Add(code);
-                            var pp = tblTronDe.Select("[Mã đề]='" + code + "'").ToList();
+                            var codeRows = tblTronDe.Select("[Mã đề]='" + code + "'").ToList();
                             List<string> detail = new List<string>();
-                            foreach (var pp2 in pp)
+                            foreach (var codeRow in codeRows)
                             {
-                                var pp3 = pp2["Đáp án"].ToString();
-                                if (pp3.Length == 0) detail.Add(" ");
-                                else if (pp3.Length > 1) detail.Add("|" + pp3 + "|");
-                                else detail.Add(pp3);
+                                var keyAnswer = codeRow["Đáp án"].ToString();
+                                if (keyAnswer.Length == 0) detail.Add(" ");
+                                else if (keyAnswer.Length > 1) detail.Add("|" + keyAnswer + "|");
+                                else detail.Add(keyAnswer);
                             }
                             output.Add("\"" + code + "\":\"" + string.Join("", detail.ToArray()).Replace("||", "|").TrimStart('|').TrimEnd('|') + "\"");
                         }
@@ -1591,7 +1585,7 @@ public class LegacyDoIt
                     }
                 }
 
-                var docMaTran = Path.Combine(dsCauHoiPath.ToString(), LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
+                var docMaTran = Path.Combine(dsCauHoiPath, LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
                 if (File.Exists(docMaTran)) File.Delete(docMaTran);
                 deGocDanhSachCauHoi.Save(docMaTran);
                 if (cbMergeToOneDocChecked && listMadeThiHoanChinh.Count > 0 && !isStop)
@@ -1642,7 +1636,6 @@ public class LegacyDoIt
                         dr["CHECKED"] = true;
                         dsTemp.Tables[1].Rows.Add(dr);
                     }
-                    DataSet ids = new DataSet();
                 }
                 catch { }
             }
@@ -1679,16 +1672,16 @@ public class LegacyDoIt
     /// Writes one paper from the picked ranges. Version 0 keeps the original order and answers;
     /// versions above 0 shuffle parts, questions and answers and record the mapping.
     /// </summary>
-    void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronDe, DataTable tblDapAnXls, DataTable tblDapAnAll, Regex regexFix, Regex regexFixOthers, List<int> usedRandomList)
+    void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronCauHoi, DataTable tblDapAnXls, DataTable tblTronDe, Regex regexFix, Regex regexFixOthers, List<int> usedRandomList)
     {
         // Each shuffled version adds its own column to the horizontal key.
         if (iMaDeCon > 0) tblDapAnXls.Columns.Add("Đề " + stMaDeCon).Caption = stMaDeCon;
 
         bool isTron = false;
         int cauHoi = 1;
-        File.Copy(txtMauDeThiText, stFile.ToString(), true);
+        File.Copy(txtMauDeThiText, stFile, true);
         Document docSave = new Document(stFile);
-        if (iMaDeCon > 0) listTestFiles.Add(stFile.ToString());
+        if (iMaDeCon > 0) listTestFiles.Add(stFile);
         Paragraph paragraph3;
         AppHelper.ReplaceAll(docSave, "{MADE}", stMaDeCon, true);
         AppHelper.ReplaceAll(docSave, "{CODE}", stMaDeCon, true);
@@ -1707,7 +1700,7 @@ public class LegacyDoIt
         List<int> phanNumberRandomIndex = new List<int>();
         // Rows for this version start after the ones already in the table; all row indexes below
         // are offset by it.
-        int dataLength = tblTronDe.Rows.Count;
+        int dataLength = tblTronCauHoi.Rows.Count;
 
         List<DataRow> dicTblTronCauHoiNg = new List<DataRow>();
         int maCauHoi = 1;
@@ -1803,8 +1796,8 @@ public class LegacyDoIt
                 for (int odl = 0; odl < len; odl++)
                 {
                     if (isStop) break;
-                    DataRow dataRowTmp = tblTronDe.NewRow();
-                    tblTronDe.Rows.Add(dataRowTmp);
+                    DataRow dataRowTmp = tblTronCauHoi.NewRow();
+                    tblTronCauHoi.Rows.Add(dataRowTmp);
                     dataRowTmp["MAMON"] = "TN";
                     dataRowTmp["MADE"] = iMaDeCon.ToString();
                     dataRowTmp["CAUHOI"] = maCauHoi + (restartIndex ? 0 : tuCau - 1);
@@ -1840,24 +1833,24 @@ public class LegacyDoIt
             {
                 // Parts without shuffling still shuffle within each topic and level, keeping the
                 // groups in order.
-                var aList = qr.GroupBy(x => x.topic + "_" + x.level);
+                var topicGroups = qr.GroupBy(x => x.topic + "_" + x.level);
                 List<QuestionRange> lsQuestion = new List<QuestionRange>();
                 List<int> cauTmp = new List<int>(questionSegments);
                 Random rnd2 = new Random(DateTime.Now.Millisecond);
-                foreach (var aa in aList)
+                foreach (var topicGroup in topicGroups)
                 {
-                    var aaa = aa.ToList();
-                    for (int bb = 0; bb < aaa.Count; bb++)
+                    var groupItems = topicGroup.ToList();
+                    for (int pos = 0; pos < groupItems.Count; pos++)
                     {
-                        int cc = rnd2.Next(aaa.Count);
-                        if (cc != bb)
+                        int swapIndex = rnd2.Next(groupItems.Count);
+                        if (swapIndex != pos)
                         {
-                            var j = aaa[cc];
-                            aaa[cc] = aaa[bb];
-                            aaa[bb] = j;
+                            var tmpItem = groupItems[swapIndex];
+                            groupItems[swapIndex] = groupItems[pos];
+                            groupItems[pos] = tmpItem;
                         }
                     }
-                    lsQuestion.AddRange(aaa);
+                    lsQuestion.AddRange(groupItems);
                 }
                 questionSegments = new List<int>();
                 foreach (QuestionRange item in lsQuestion)
@@ -1889,25 +1882,25 @@ public class LegacyDoIt
             data = lsQuestion;
         }
 
-        int iTmp = dataLength;
+        int tronRowIndex = dataLength;
         for (int ii = 0; ii < phanNumberRandomIndex.Count; ii++)
         {
             if (isStop) break;
             int index = phanNumberRandomIndex[ii];
             // Writes the question's original number into each of its rows in new order, so CAUHOI
             // maps new to old.
-            for (int odl = dicLenCauHoi[index], i = 0; i < odl; i++)
+            for (int subCount = dicLenCauHoi[index], i = 0; i < subCount; i++)
             {
                 if (isStop) break;
-                tblTronDe.Rows[iTmp]["CAUHOI"] = index + i + (restartIndex ? 0 : tuCau - 1);
-                iTmp++;
+                tblTronCauHoi.Rows[tronRowIndex]["CAUHOI"] = index + i + (restartIndex ? 0 : tuCau - 1);
+                tronRowIndex++;
             }
         }
 
         for (int iOneTest = 0; iOneTest < data.Count; iOneTest++)
         {
             if (isStop) break;
-            QuestionRange Range = data[iOneTest];
+            QuestionRange questionRange = data[iOneTest];
             List<QuestionRangeContent> qdata = data[iOneTest].subQuestions;
 
             if (!isTronAll && phanNumber.Contains(cauHoi))
@@ -1940,7 +1933,7 @@ public class LegacyDoIt
                 int id = data[iOneTest].id;
                 bool isHaveParaQuestion = qdata[iSub].contents.Count > 0;
 
-                Table checkTableFirstAnObject = null;
+                Table leadingTable = null;
                 if (qdata[iSub].contents.Count == 1)
                 {
                     if (qdata[iSub].contents[0] is Table)
@@ -1948,7 +1941,7 @@ public class LegacyDoIt
                         Table tbTmp = (Table)qdata[iSub].contents[0];
                         if (tbTmp.FirstRow.Cells.Count == 1 || tbTmp.FirstRow.Cells.Count == 2)
                         {
-                            checkTableFirstAnObject = tbTmp;
+                            leadingTable = tbTmp;
                         }
                     }
                     else if (qdata[iSub].contents[0] is CompositeNode)
@@ -1959,7 +1952,7 @@ public class LegacyDoIt
                             Table tbTmp = (Table)pTmp.FirstChild;
                             if (tbTmp.FirstRow.Cells.Count == 1 || tbTmp.FirstRow.Cells.Count == 2)
                             {
-                                checkTableFirstAnObject = tbTmp;
+                                leadingTable = tbTmp;
                             }
                         }
                     }
@@ -1968,7 +1961,7 @@ public class LegacyDoIt
                 bool isFirstInsert = true;
                 // A question that is only a 1- or 2-column table needs a blank line before it
                 // after shuffled content.
-                if (isTron && isHaveParaQuestion && checkTableFirstAnObject != null)
+                if (isTron && isHaveParaQuestion && leadingTable != null)
                 {
                     AppHelper.AddParagraph(parentNode, "", node);
                 }
@@ -1979,9 +1972,9 @@ public class LegacyDoIt
                     {
                         AppHelper.AddParagraph(parentNode, "", node);
                     }
-                    if (checkTableFirstAnObject == null)
+                    if (leadingTable == null)
                     {
-                        paragraph3 = AppHelper.AddParagraph(parentNode, tieuDeCau + (cauHoi + tuCau - 1) + (string.IsNullOrWhiteSpace(Range.score) ? "" : " " + Range.score.Trim()) + tieuDeCauSau, node);
+                        paragraph3 = AppHelper.AddParagraph(parentNode, tieuDeCau + (cauHoi + tuCau - 1) + (string.IsNullOrWhiteSpace(questionRange.score) ? "" : " " + questionRange.score.Trim()) + tieuDeCauSau, node);
                         paragraph3.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                         paragraph3.ParagraphFormat.SpaceBefore = (float)spaceQ;
                         paragraph3.ParagraphFormat.LineSpacingRule = LineSpacingRule.Exactly;
@@ -2032,22 +2025,22 @@ public class LegacyDoIt
                 string qtype = qdata[iSub].qtype.ToUpper();
                 if (qtype == "DT" || qtype == "CAL")
                 {
-                    List<string> answerTmpa = new List<string>();
+                    List<string> answerTexts = new List<string>();
                     foreach (AnswerContent content in qdata[iSub].answers)
                     {
                         foreach (Node node1 in content.contents)
                         {
-                            answerTmpa.Add(node1.Range.Text);
+                            answerTexts.Add(node1.Range.Text);
                         }
                     }
                     for (int ii = 0; ii < qdata[iSub].answers.Count; ii++)
                     {
                         if (isStop) break;
-                        if (!tblTronDe.Columns.Contains("TRONCL" + (ii + 1)))
+                        if (!tblTronCauHoi.Columns.Contains("TRONCL" + (ii + 1)))
                         {
-                            tblTronDe.Columns.Add("TRONCL" + (ii + 1));
+                            tblTronCauHoi.Columns.Add("TRONCL" + (ii + 1));
                         }
-                        tblTronDe.Rows[dataLength + cauHoi - 1]["TRONCL" + (ii + 1)] = ((char)(bullet + ii)).ToString();
+                        tblTronCauHoi.Rows[dataLength + cauHoi - 1]["TRONCL" + (ii + 1)] = ((char)(bullet + ii)).ToString();
                     }
                 }
                 else
@@ -2055,7 +2048,7 @@ public class LegacyDoIt
                     List<AnswerContent> answerPositions = qdata[iSub].answers;
                     int colsCount = CalculateAnswerColumnCount(answerPositions, answerTableWeight, indentA, qdata[iSub].qtype);
                     int charIndex = bullet;
-                    int answerColumns = 0;
+                    int answerColumn = 0;
                     int rowIndex = 0;
                     List<int> listPreAnswerIndex = new List<int>();
                     List<int> listAutoAnswerIndex = new List<int>();
@@ -2074,7 +2067,7 @@ public class LegacyDoIt
                             // With no stem, the first column holds the question number and answers
                             // start at column 1.
                             colsCount++;
-                            answerColumns = 1; // Cột đầu tiên là số thứ tự
+                            answerColumn = 1; // Cột đầu tiên là số thứ tự
                         }
                         newTableAdded2 = new Table(parentNode.Document);
                         if (node != null)
@@ -2200,16 +2193,16 @@ public class LegacyDoIt
                             if (isStop) break;
                             int answerIndex = listPreAnswerIndex[iAnswer];
                             listAutoAnswerIndex.Add(answerIndex);
-                            if (answerColumns >= colsCount)
+                            if (answerColumn >= colsCount)
                             {
-                                answerColumns = !isHaveParaQuestion ? 1 : 0;
+                                answerColumn = !isHaveParaQuestion ? 1 : 0;
                                 rowIndex++;
                                 if (!isHaveParaQuestion && rowIndex < newTableAdded2.Rows.Count)
                                 {
                                     newTableAdded2.Rows[rowIndex].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40);
                                 }
                             }
-                            Cell answerCell = newTableAdded2.Rows[rowIndex].Cells[answerColumns];
+                            Cell answerCell = newTableAdded2.Rows[rowIndex].Cells[answerColumn];
                             answerCell.CellFormat.VerticalAlignment = CellVerticalAlignment.Center;
                             if (!isHaveParaQuestion)
                             {
@@ -2288,7 +2281,7 @@ public class LegacyDoIt
                                 }
                             }
                             charIndex++;
-                            answerColumns++;
+                            answerColumn++;
                         }
 
                         // Table form turned into one tab-stopped paragraph per row, with tabs at
@@ -2358,7 +2351,7 @@ public class LegacyDoIt
                             }
                         }
 
-                        if (checkTableFirstAnObject == null || checkTableFirstAnObject.Rows[0].Cells.Count == 1)
+                        if (leadingTable == null || leadingTable.Rows[0].Cells.Count == 1)
                         {
                             isRandomQuestion = isHaveParaQuestion;
                         }
@@ -2371,12 +2364,12 @@ public class LegacyDoIt
                     for (int ii = 0; ii < listAutoAnswerIndex.Count; ii++)
                     {
                         if (isStop) break;
-                        if (!tblTronDe.Columns.Contains("TRONCL" + (ii + 1)))
+                        if (!tblTronCauHoi.Columns.Contains("TRONCL" + (ii + 1)))
                         {
-                            tblTronDe.Columns.Add("TRONCL" + (ii + 1));
+                            tblTronCauHoi.Columns.Add("TRONCL" + (ii + 1));
                         }
                         // TRONCLn holds the original letter now shown in position n.
-                        tblTronDe.Rows[dataLength + cauHoi - 1]["TRONCL" + (ii + 1)] = ((char)(bullet + listAutoAnswerIndex[ii])).ToString();
+                        tblTronCauHoi.Rows[dataLength + cauHoi - 1]["TRONCL" + (ii + 1)] = ((char)(bullet + listAutoAnswerIndex[ii])).ToString();
                     }
                 }
                 cauHoi++;
@@ -2397,7 +2390,7 @@ public class LegacyDoIt
             // Rows are indexed by question number less the start number; a numbering mismatch
             // throws here.
             string[] pa = lsDapAn[mi - cauhoibd];
-            string diem;
+            string trueFalseKey;
 
             if (LegacyShims.ConvertAsc(pa[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(pa[1]).ToUpper() == "CAL")
             {
@@ -2413,9 +2406,9 @@ public class LegacyDoIt
                 char[] output = new char[caX.Length];
                 for (int ii1 = 1; ii1 <= caX.Length; ii1++)
                 {
-                    if (!tblTronDe.Columns.Contains("TRONCL" + ii1))
+                    if (!tblTronCauHoi.Columns.Contains("TRONCL" + ii1))
                     {
-                        tblTronDe.Columns.Add("TRONCL" + ii1);
+                        tblTronCauHoi.Columns.Add("TRONCL" + ii1);
                     }
                     if (drt["TRONCL" + ii1].ToString().Length > 0)
                     {
@@ -2424,11 +2417,11 @@ public class LegacyDoIt
                     }
                 }
 
-                diem = new string(output);
-                diem = diem.Replace("D", "Đ");
-                answersForSave[mac - cauhoibd] = diem;
+                trueFalseKey = new string(output);
+                trueFalseKey = trueFalseKey.Replace("D", "Đ");
+                answersForSave[mac - cauhoibd] = trueFalseKey;
                 if (iMaDeCon > 0)
-                    tblDapAnXls.Rows[mac - cauhoibd]["Đề " + stMaDeCon] = diem;
+                    tblDapAnXls.Rows[mac - cauhoibd]["Đề " + stMaDeCon] = trueFalseKey;
             }
             else
             {
@@ -2440,21 +2433,21 @@ public class LegacyDoIt
                 {
                     if (isStop) break;
 
-                    if (!tblTronDe.Columns.Contains("TRONCL" + ii1))
+                    if (!tblTronCauHoi.Columns.Contains("TRONCL" + ii1))
                     {
-                        tblTronDe.Columns.Add("TRONCL" + ii1);
+                        tblTronCauHoi.Columns.Add("TRONCL" + ii1);
                     }
                     if (pa[0].ToUpper().Contains(drt["TRONCL" + ii1].ToString().ToUpper()))
                     {
                         diemoi.Add(((char)(ii1 + 64)).ToString());
                     }
                 }
-                answersForSave[mac - cauhoibd] = diemoi.Count > 0 ? diemoi[0].ToString() : "";
+                answersForSave[mac - cauhoibd] = diemoi.Count > 0 ? diemoi[0] : "";
                 if (iMaDeCon > 0)
                     tblDapAnXls.Rows[mac - cauhoibd]["Đề " + stMaDeCon] = answersForSave[mac - cauhoibd];
             }
 
-            DataRow drAnw = tblDapAnAll.NewRow();
+            DataRow drAnw = tblTronDe.NewRow();
             drAnw["Mã đề"] = stMaDeCon;
             drAnw["Câu hỏi"] = mac;
             drAnw["Đáp án"] = answersForSave[mac - cauhoibd];
@@ -2466,7 +2459,7 @@ public class LegacyDoIt
             {
                 drAnw["Điểm"] = pa[2];
             }
-            tblDapAnAll.Rows.Add(drAnw);
+            tblTronDe.Rows.Add(drAnw);
         }
 
         docSave.UpdateFields();
@@ -2510,7 +2503,7 @@ public class LegacyDoIt
         if (qtype != "DS")
         {
             float maxLengthAnsw = 0;
-            float minLengthAnsw = 0;
+            float avgLengthAnsw = 0;
             for (int ii = 0; ii < lsAnswerPos.Count; ii++)
             {
                 if (isStop) break;
@@ -2537,28 +2530,28 @@ public class LegacyDoIt
                     }
                 }
                 maxLengthAnsw = Math.Max(lengthAnswer, maxLengthAnsw);
-                minLengthAnsw += lengthAnswer;
+                avgLengthAnsw += lengthAnswer;
             }
             if (lsAnswerPos.Count > 0)
             {
-                minLengthAnsw = minLengthAnsw / lsAnswerPos.Count;
+                avgLengthAnsw = avgLengthAnsw / lsAnswerPos.Count;
             }
-            if (minLengthAnsw < 10) minLengthAnsw = 10;
+            if (avgLengthAnsw < 10) avgLengthAnsw = 10;
 
-            if (minLengthAnsw > 0)
+            if (avgLengthAnsw > 0)
             {
-                colsCount = (int)Math.Ceiling((80 * (double)answerTableWeight - indentA) / minLengthAnsw);
+                colsCount = (int)Math.Ceiling((80 * answerTableWeight - indentA) / avgLengthAnsw);
                 if (colsCount == 3)
                 {
                     colsCount = 2;
                 }
             }
 
-            if (maxLengthAnsw > 44 * (double)answerTableWeight - indentA)
+            if (maxLengthAnsw > 44 * answerTableWeight - indentA)
             {
                 colsCount = 1;
             }
-            else if (maxLengthAnsw >= 22 * (double)answerTableWeight - indentA / 2 && colsCount > 2)
+            else if (maxLengthAnsw >= 22 * answerTableWeight - indentA / 2 && colsCount > 2)
             {
                 colsCount = 2;
             }
@@ -2585,7 +2578,7 @@ public class LegacyDoIt
     }
 
     /// <summary>Mutable headless slot matching a panel's Visible property; nothing renders it.</summary>
-    class _PanelStub
+    class PanelStub
     {
         public bool Visible { get; set; }
     }
@@ -2594,7 +2587,7 @@ public class LegacyDoIt
     {
         public static string SettingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalbeTra");
 
-        public class _ConfigsType
+        public class ConfigsType
         {
             readonly Dictionary<string, string> _data = new Dictionary<string, string>();
             public string this[string key]
@@ -2604,9 +2597,9 @@ public class LegacyDoIt
             }
         }
 
-        public static readonly _ConfigsType Configs = new _ConfigsType();
+        public static readonly ConfigsType Configs = new ConfigsType();
 
-        public static void SaveConfigs(string file, _ConfigsType cfg)
+        public static void SaveConfigs(string file, ConfigsType cfg)
         {
         }
     }
