@@ -31,8 +31,7 @@ namespace ZalbeTra.Words.Saving
     }
 
     /// <summary>
-    /// Inline is 0, so it is the sheet type an unset option uses. External is the only mode that
-    /// needs a second output file besides the HTML.
+    /// External is the only mode that needs a second output file besides the HTML.
     /// </summary>
     public enum CssStyleSheetType
     {

@@ -55,7 +55,7 @@ internal static class HtmlReader
         private W.Paragraph Para => _para ??= _container.AppendChild(new W.Paragraph());
 
         /// <summary>Ends the open paragraph so the next content starts a new one.</summary>
-        private void Break() => _para = null;
+        private void EndParagraph() => _para = null;
 
         public void Walk(HtmlNode node, Fmt fmt)
         {
@@ -72,11 +72,11 @@ internal static class HtmlReader
                     if (n.NextSibling != null) p.AppendChild(new W.Run(new W.Break()));
                     continue;
                 }
-                if (name == "table") { Break(); Table(n, f); Break(); continue; }
+                if (name == "table") { EndParagraph(); Table(n, f); EndParagraph(); continue; }
                 bool block = Blocks.Contains(name);
-                if (block) Break();
+                if (block) EndParagraph();
                 Walk(n, f);
-                if (block) Break();
+                if (block) EndParagraph();
             }
         }
 

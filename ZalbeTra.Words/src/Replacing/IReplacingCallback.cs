@@ -1,7 +1,7 @@
 namespace ZalbeTra.Words.Replacing
 {
     /// <summary>
-    /// Options to use when replacing text.
+    /// Called for each match of a replace, to decide what happens to it.
     /// </summary>
     public interface IReplacingCallback
     {

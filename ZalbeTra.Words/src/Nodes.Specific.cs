@@ -8,24 +8,24 @@ namespace ZalbeTra.Words;
 public sealed class Body : CompositeNode
 {
     /// <summary>Children of this body that belong to it (null = use the native Body's children).</summary>
-    private readonly List<OpenXmlElement> _section;
+    private readonly List<OpenXmlElement> _slice;
 
     internal Body(DocumentFormat.OpenXml.Wordprocessing.Body b, Document doc) : base(b, doc) { }
     /// <summary>
     /// A section list restricts this body to a slice of the native body's children, so enumeration,
     /// counts and text cover only that slice.
     /// </summary>
-    internal Body(DocumentFormat.OpenXml.Wordprocessing.Body b, Document doc, List<OpenXmlElement> section)
-        : base(b, doc) { _section = section; }
+    internal Body(DocumentFormat.OpenXml.Wordprocessing.Body b, Document doc, List<OpenXmlElement> slice)
+        : base(b, doc) { _slice = slice; }
 
     public override NodeType NodeType => ZalbeTra.Words.NodeType.Body;
-    internal override IEnumerable<OpenXmlElement> ScopeElements => _section ?? base.ScopeElements;
+    internal override IEnumerable<OpenXmlElement> ScopeElements => _slice ?? base.ScopeElements;
     /// <summary>
     /// Each section element is included along with its descendants, so a top-level run or text
     /// element is counted too.
     /// </summary>
-    public override string GetText() => _section != null
-        ? Node.TextOf(_section.SelectMany(e => new[] { e }.Concat(e.Descendants()))) : base.GetText();
+    public override string GetText() => _slice != null
+        ? Node.TextOf(_slice.SelectMany(e => new[] { e }.Concat(e.Descendants()))) : base.GetText();
 }
 
 public sealed class Paragraph : CompositeNode

@@ -192,7 +192,7 @@ public abstract class CompositeNode : Node, IEnumerable<Node>
         // Deep mode includes each scope element itself plus all its descendants; shallow mode only
         // the scope elements.
         var pool = isDeep
-            ? ScopeElements.SelectMany(e => new[] { (OpenXmlElement)e }.Concat(e.Descendants()))
+            ? ScopeElements.SelectMany(e => new[] { e }.Concat(e.Descendants()))
             : ScopeElements;
         // Any keeps everything but property elements; a specific type already excludes them since
         // they map to Unknown.

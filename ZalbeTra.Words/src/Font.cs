@@ -20,7 +20,7 @@ namespace ZalbeTra.Words
         /// Lazily creates rPr on first write, so reading a run through its getters never adds an
         /// empty properties element.
         /// </summary>
-        private W.RunProperties Rpr => _r.RunProperties ?? (_r.RunProperties = _r.PrependChildSafe());
+        private W.RunProperties Rpr => _r.RunProperties ?? (_r.RunProperties = _r.PrependNewRunProperties());
 
         /// <summary>Direct property, else nearest ancestor style's value.</summary>
         private T? Effective<T>() where T : OpenXmlElement =>
@@ -235,14 +235,14 @@ namespace ZalbeTra.Words
     static class OoxmlExt
     {
         /// <summary>Prepending rPr is always schema-legal for a run.</summary>
-        public static W.RunProperties PrependChildSafe(this W.Run r)
+        public static W.RunProperties PrependNewRunProperties(this W.Run r)
         {
             var rpr = new W.RunProperties();
             // rPr must be a run's first child, so it is prepended rather than appended.
             r.PrependChild(rpr);
             return rpr;
         }
-        public static W.ParagraphProperties PrependChildSafePpr(this W.Paragraph p)
+        public static W.ParagraphProperties PrependNewParagraphProperties(this W.Paragraph p)
         {
             var pr = new W.ParagraphProperties();
             // pPr must be a paragraph's first child, so it is prepended rather than appended.

@@ -6,26 +6,26 @@ namespace ZalbeTra.Words;
 /// <summary>Collection of node wrappers backed by a list of elements.</summary>
 public sealed class NodeCollection : IEnumerable<Node>
 {
-    private readonly List<OpenXmlElement> _xml;
+    private readonly List<OpenXmlElement> _elements;
     private readonly Document _doc;
     private readonly OpenXmlElement _owner;
 
-    internal NodeCollection(List<OpenXmlElement> xml, Document doc, OpenXmlElement owner = null)
+    internal NodeCollection(List<OpenXmlElement> elements, Document doc, OpenXmlElement owner = null)
     {
-        _xml = xml;
+        _elements = elements;
         _doc = doc;
         _owner = owner;
     }
 
-    public int Count => _xml.Count;
-    public Node this[int i] => Factory.Wrap(_xml[i], _doc);
+    public int Count => _elements.Count;
+    public Node this[int i] => Factory.Wrap(_elements[i], _doc);
     /// <summary>
     /// Removes each element from the tree as well as from the list.
     /// </summary>
     public void Clear()
     {
-        foreach (var e in _xml.ToList()) e.Remove();
-        _xml.Clear();
+        foreach (var e in _elements.ToList()) e.Remove();
+        _elements.Clear();
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed class NodeCollection : IEnumerable<Node>
         if (e.Parent != null) e.Remove();
         _owner?.AppendChild(e);
         n.Document = _doc;
-        _xml.Add(e);
+        _elements.Add(e);
     }
 
     /// <summary>
@@ -48,23 +48,23 @@ public sealed class NodeCollection : IEnumerable<Node>
     {
         var e = n.Xml;
         if (e.Parent != null) e.Remove();
-        if (index >= 0 && index < _xml.Count)
-            _xml[index].InsertBeforeSelf(e);
+        if (index >= 0 && index < _elements.Count)
+            _elements[index].InsertBeforeSelf(e);
         else if (_owner != null)
             _owner.AppendChild(e);
-        else if (_xml.Count > 0)
-            _xml[^1].InsertAfterSelf(e);
+        else if (_elements.Count > 0)
+            _elements[^1].InsertAfterSelf(e);
         n.Document = _doc;
         // Clamping keeps the list order aligned with where the element went, e.g. index 9 on 3
         // items inserts at 3.
-        _xml.Insert(System.Math.Clamp(index, 0, _xml.Count), e);
+        _elements.Insert(System.Math.Clamp(index, 0, _elements.Count), e);
     }
 
-    public Node[] ToArray() => _xml.Select(e => Factory.Wrap(e, _doc)).ToArray();
+    public Node[] ToArray() => _elements.Select(e => Factory.Wrap(e, _doc)).ToArray();
 
     public IEnumerator<Node> GetEnumerator()
     {
-        foreach (var e in _xml.ToList()) yield return Factory.Wrap(e, _doc);
+        foreach (var e in _elements.ToList()) yield return Factory.Wrap(e, _doc);
     }
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

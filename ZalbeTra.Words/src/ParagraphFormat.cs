@@ -12,7 +12,7 @@ namespace ZalbeTra.Words
         private readonly W.Paragraph _p;
         internal ParagraphFormat(W.Paragraph p) => _p = p;
 
-        private W.ParagraphProperties Ppr => _p.ParagraphProperties ?? (_p.ParagraphProperties = _p.PrependChildSafePpr());
+        private W.ParagraphProperties Ppr => _p.ParagraphProperties ?? (_p.ParagraphProperties = _p.PrependNewParagraphProperties());
         private W.Indentation Ind => Ppr.Indentation ??= new W.Indentation();
         private W.SpacingBetweenLines Spacing => Ppr.SpacingBetweenLines ??= new W.SpacingBetweenLines();
 

@@ -30,9 +30,9 @@ namespace ZalbeTra.Words.Tables
         /// <summary>Outer and inner borders of the whole table; width in points.</summary>
         public void SetBorders(LineStyle lineStyle, double lineWidth, Color color)
         {
-            T B<T>() where T : W.BorderType, new() => BorderCollection.Set(new T(), lineStyle, lineWidth, color);
-            Tpr.TableBorders = new W.TableBorders(B<W.TopBorder>(), B<W.LeftBorder>(), B<W.BottomBorder>(),
-                B<W.RightBorder>(), B<W.InsideHorizontalBorder>(), B<W.InsideVerticalBorder>());
+            T NewBorder<T>() where T : W.BorderType, new() => BorderCollection.Set(new T(), lineStyle, lineWidth, color);
+            Tpr.TableBorders = new W.TableBorders(NewBorder<W.TopBorder>(), NewBorder<W.LeftBorder>(), NewBorder<W.BottomBorder>(),
+                NewBorder<W.RightBorder>(), NewBorder<W.InsideHorizontalBorder>(), NewBorder<W.InsideVerticalBorder>());
         }
 
         /// <summary>
