@@ -13,8 +13,7 @@ using MeldeNix.App.ViewModels;
 namespace MeldeNix.App.Views;
 
 /// <summary>
-/// 題庫管理頁。
-/// 包含左側科目樹、右側題目表格。
+/// The question-bank page: the group tree on the left, the parts grid on the right.
 /// </summary>
 public partial class TestBankView : UserControl
 {
@@ -73,13 +72,13 @@ public partial class TestBankView : UserControl
     }
 
     /// <summary>
-    /// 自訂過濾樹的狀態橫幅顯示控制。
+    /// Any key press refreshes the group-filter banner.
     /// </summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
         // Any key press shows the category banner; the key is not inspected and the event is not
         // marked handled.
-        if (DataContext is MeldeNix.App.ViewModels.TestBankViewModel vm)
+        if (DataContext is TestBankViewModel vm)
         {
             vm.ShowCategoryBanner();
         }

@@ -24,12 +24,12 @@ public partial class EditPartViewModel : ViewModelBase
     [RelayCommand]
     private void Ok(Window window)
     {
-        var L = Localizer.Instance;
+        var loc = Localizer.Instance;
         ErrorMessage = "";
         // A blank or whitespace-only name keeps the dialog open and shows the error instead.
         if (string.IsNullOrWhiteSpace(Ten))
         {
-            ErrorMessage = L.T("new_part_err_name_required", "Bạn phải nhập Tên.");
+            ErrorMessage = loc.T("new_part_err_name_required", "Bạn phải nhập Tên.");
             return;
         }
         // Set before closing so the result is already true when the caller resumes.

@@ -10,7 +10,7 @@ using MeldeNix.Core.Services;
 namespace MeldeNix.App.ViewModels;
 
 /// <summary>
-/// Ported from legacy/Part/FrmNewPart.cs. Collects a part's drafter-visible name (Ten), source
+/// Collects a part's drafter-visible name (Ten), source
 /// file (TenTep) and LoaiCH (post-mix handling type: 0 — TBP data from another test generator,
 /// 1 — general mixing format of this app).
 /// </summary>

@@ -4,10 +4,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace MeldeNix.App.ViewModels;
 
 /// <summary>
-/// One row in TraceModule's recent-folders list. Exists because both the recent-folders ListBox
-/// and its right-click context menu need a per-item selected state that survives losing keyboard
-/// focus — something ListBoxItem.SelectionCount (the only built-in signal) stops reflecting the
-/// instant focus moves to the menu itself.
+/// One row of the start screen's recent-folders list (an ItemsControl, which keeps no selection of
+/// its own): IsSelected marks the tapped row and shows its remove button.
 /// </summary>
 public partial class RecentFolderItem : ObservableObject
 {
@@ -30,6 +28,6 @@ public partial class RecentFolderItem : ObservableObject
     /// </summary>
     public bool DirectoryExists => Directory.Exists(Path);
 
-    /// <summary>True when this row is one of several the user has Ctrl+clicked/marked together.</summary>
+    /// <summary>True for the row the user last tapped; Select clears it on the others.</summary>
     [ObservableProperty] private bool _isSelected;
 }

@@ -6,7 +6,7 @@ using MeldeNix.App.ViewModels;
 namespace MeldeNix.App.Views;
 
 /// <summary>
-/// Bộ công cụ chuyển đổi CSV → JSON meldenix: thêm/bớt file, đặt tiền tố,
+/// Bộ công cụ chuyển tệp câu hỏi dạng tự do (.docx) sang dạng bảng câu hỏi: thêm/bớt file, đặt tiền tố,
 /// chọn thư mục đầu ra. Khi đang chuyển, thanh tiến trình hiện ra và các
 /// nút thao tác bị khoá.
 /// </summary>

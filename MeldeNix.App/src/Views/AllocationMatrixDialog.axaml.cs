@@ -25,18 +25,15 @@ public partial class AllocationMatrixDialog : Window
     {
         DataContext = vm;
 
-        // Thêm template column cho từng môn, mỗi cell là NumericUpDown
+        // Thêm template column cho từng mức độ, mỗi cell là NumericUpDown
         var grid = this.FindControl<DataGrid>("MatrixGrid")!;
         var localizer = Localizer.Instance;
         for (int si = 0; si < vm.Skills.Count; si++)
         {
-            // Copies the loop index so each column's template keeps its own skill index instead of
-            // the loop variable's final value.
-            var idx = si;
             var col = new DataGridTemplateColumn
             {
                 Header = BuildSkillHeader(vm.Skills[si].Ten, si),
-                CellTemplate = BuildSkillCellTemplate(idx, si),
+                CellTemplate = BuildSkillCellTemplate(si, si),
                 Width = new DataGridLength(132),
             };
             grid.Columns.Add(col);
@@ -71,7 +68,7 @@ public partial class AllocationMatrixDialog : Window
                 Foreground = Brushes.Black,
                 [!TextBlock.TextProperty] = new Binding("TotalSummary"),
             };
-        }) as Avalonia.Controls.Templates.IDataTemplate;
+        });
     }
 
     private void InitializeComponent()

@@ -6,7 +6,7 @@ namespace MeldeNix.App.ViewModels;
 
 public partial class WelcomeTourViewModel : ViewModelBase
 {
-    public record Step(string TitleKey, string BodyKey, string EmojiKey);
+    public record Step(string TitleKey, string BodyKey, string Emoji);
 
     public List<Step> Steps { get; } = new()
     {
@@ -21,7 +21,7 @@ public partial class WelcomeTourViewModel : ViewModelBase
     /// CurrentIndex must stay within 0 to Steps.Count - 1; Back and Next keep it in that range.
     /// </summary>
     public Step Current => Steps[CurrentIndex];
-    public string CurrentEmoji => Current.EmojiKey;
+    public string CurrentEmoji => Current.Emoji;
     public bool IsFirst => CurrentIndex == 0;
     public bool IsLast => CurrentIndex == Steps.Count - 1;
     public string ProgressLabel => $"{CurrentIndex + 1} / {Steps.Count}";

@@ -16,12 +16,12 @@ public class LoaiCHConverter : IValueConverter
         // Anything that is not an int is passed through unchanged.
         if (value is not int intVal) return value;
         
-        var L = Localizer.Instance;
+        var loc = Localizer.Instance;
         // Codes other than essay and multiple choice show as the plain number.
         return intVal switch
         {
-            (int)MeldeNix.Core.Models.QuestionType.Essay => L.T("bank_loai_essay", "Tự luận"),
-            (int)MeldeNix.Core.Models.QuestionType.MultipleChoice => L.T("bank_loai_mcq", "Trắc nghiệm"),
+            (int)MeldeNix.Core.Models.QuestionType.Essay => loc.T("bank_loai_essay", "Tự luận"),
+            (int)MeldeNix.Core.Models.QuestionType.MultipleChoice => loc.T("bank_loai_mcq", "Trắc nghiệm"),
             _ => intVal.ToString()
         };
     }

@@ -37,20 +37,20 @@ public partial class MixTestViewModel : ViewModelBase
                           && TestCount > 0 && !IsMixing && !IsAnalyzing;
 
     // --- Tệp nguồn & đầu ra ---
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _sourceFile = "";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _outputFolder = "";
+    [ObservableProperty] private string _sourceFile = "";
+    [ObservableProperty] private string _outputFolder = "";
 
     // --- Thông số đề ---
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private int _testCount = 4;
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _examTitle = "THI KẾT THÚC HỌC KỲ";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _subject = "";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _organization = "";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _parentOrg = "";
+    [ObservableProperty] private int _testCount = 4;
+    [ObservableProperty] private string _examTitle = "THI KẾT THÚC HỌC KỲ";
+    [ObservableProperty] private string _subject = "";
+    [ObservableProperty] private string _organization = "";
+    [ObservableProperty] private string _parentOrg = "";
     [ObservableProperty] private int _durationMinutes = 45;   // tính bằng phút
 
     // --- Mã đề ---
     [ObservableProperty] private int _codePrefixIndex = 10;   // 10 = (Mặc định)
-    [ObservableProperty] private int _codeLength = 3;          // 3 = Length3
+    [ObservableProperty] private int _codeLength = 3;
 
     /// <summary>Danh sách mã đề từng đề — có thể sửa riêng từng dòng.</summary>
     public System.Collections.ObjectModel.ObservableCollection<TestCodeRow> TestCodes { get; }
@@ -60,8 +60,8 @@ public partial class MixTestViewModel : ViewModelBase
     private List<int> _usedRandomList = new();
 
     // --- Tiêu đề câu hỏi ---
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _questionTitle = "Câu ";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _questionTitleSuffix = ": ";
+    [ObservableProperty] private string _questionTitle = "Câu ";
+    [ObservableProperty] private string _questionTitleSuffix = ": ";
 
     // --- Trình bày ---
     [ObservableProperty] private double _spaceQ;
@@ -79,14 +79,14 @@ public partial class MixTestViewModel : ViewModelBase
     [ObservableProperty] private bool _isMixing;
     [ObservableProperty] private bool _isAnalyzing;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private string _statusMessage = "";
 
     /// <summary>
     /// Kết quả phân tích tệp nguồn — hiển thị dòng "Tệp có x câu hỏi". Tách khỏi
     /// <see cref="StatusMessage"/> để thông báo phân tích không bị ghi đè bởi các thông báo khác.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _sourceInfo = "";
+    [ObservableProperty] private string _sourceInfo = "";
 
     /// <summary>
     /// Chặn việc sinh lại mã đề trong lúc nạp các giá trị đã nhớ ở constructor.
@@ -125,7 +125,7 @@ public partial class MixTestViewModel : ViewModelBase
 
         // Nội dung đề — nhớ giữa các lần dựng lại trang để tiêu đề/môn/thời gian/mẫu tiêu đề
         // người dùng đã gõ không bị đặt lại.
-        var cic = System.Globalization.CultureInfo.InvariantCulture;
+        var invariant = CultureInfo.InvariantCulture;
         // Empty or missing keys are skipped, so a blank saved value never overwrites a default
         // such as the exam title.
         void Rem(string key, Action<string> set) { var v = cfg[key]; if (!string.IsNullOrEmpty(v)) set(v); }
@@ -144,9 +144,9 @@ public partial class MixTestViewModel : ViewModelBase
             LineHeightIndex = mlRemembered;
 
         // Nhớ các tham số trình bày (khoảng cách/thụt lề/tùy chọn) giữa các lần mở trang.
-        if (double.TryParse(cfg["MIX_SPACEQ"], NumberStyles.Float, cic, out var sqR)) SpaceQ = sqR;
-        if (double.TryParse(cfg["MIX_SPACEA"], NumberStyles.Float, cic, out var saR)) SpaceA = saR;
-        if (double.TryParse(cfg["MIX_INDENTA"], NumberStyles.Float, cic, out var iaR)) IndentA = iaR;
+        if (double.TryParse(cfg["MIX_SPACEQ"], NumberStyles.Float, invariant, out var sqR)) SpaceQ = sqR;
+        if (double.TryParse(cfg["MIX_SPACEA"], NumberStyles.Float, invariant, out var saR)) SpaceA = saR;
+        if (double.TryParse(cfg["MIX_INDENTA"], NumberStyles.Float, invariant, out var iaR)) IndentA = iaR;
         // Only the exact strings "0" or "1" change a flag; any other stored text leaves the
         // default in place.
         if (cfg["MIX_ANSTBL"] is "0" or "1") AnswerInTable = cfg["MIX_ANSTBL"] == "1";
@@ -339,7 +339,7 @@ public partial class MixTestViewModel : ViewModelBase
         if (_suppressCodeRegen) return;
         // The list always has at least one row, even when TestCount is zero or negative.
         int count = Math.Max(1, TestCount);
-        int length = Math.Clamp(CodeLength, 1, 10);           // 10 = (Tùy chọn)
+        int length = Math.Clamp(CodeLength, 1, 10);
         // Clamping matches the ranges accepted at load time, so an out-of-range binding cannot
         // reach FixLength.
         int prefix = Math.Clamp(CodePrefixIndex, 0, 10);       // 0..9 = số đầu tiên, 10 = (Mặc định)
@@ -427,7 +427,7 @@ public partial class MixTestViewModel : ViewModelBase
             cfg["CODE_PREFIX"] = CodePrefixIndex.ToString();
             cfg["CODE_LEN"] = CodeLength.ToString();
             cfg.UsedRandomList = string.Join(",", _usedRandomList);
-            var ci = CultureInfo.InvariantCulture;
+            var invariant = CultureInfo.InvariantCulture;
             cfg["MIX_TITLE"] = ExamTitle ?? "";
             cfg["MIX_SUBJECT"] = Subject ?? "";
             cfg.Organization = Organization ?? "";
@@ -437,9 +437,9 @@ public partial class MixTestViewModel : ViewModelBase
             cfg["MIX_QSUFFIX"] = QuestionTitleSuffix ?? "";
             // Invariant culture keeps the decimal separator stable for the load in the
             // constructor.
-            cfg["MIX_SPACEQ"] = SpaceQ.ToString(ci);
-            cfg["MIX_SPACEA"] = SpaceA.ToString(ci);
-            cfg["MIX_INDENTA"] = IndentA.ToString(ci);
+            cfg["MIX_SPACEQ"] = SpaceQ.ToString(invariant);
+            cfg["MIX_SPACEA"] = SpaceA.ToString(invariant);
+            cfg["MIX_INDENTA"] = IndentA.ToString(invariant);
             cfg["MIX_LINEH"] = LineHeightIndex.ToString();
             cfg["MIX_ANSTBL"] = AnswerInTable ? "1" : "0";
             cfg["MIX_RESETIDX"] = ResetIndexAtPart ? "1" : "0";

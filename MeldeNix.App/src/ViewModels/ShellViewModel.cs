@@ -15,7 +15,7 @@ public partial class ShellViewModel : ViewModelBase
     [ObservableProperty] private bool _isHome = true;
     [ObservableProperty] private string _pageTitle = "";
 
-    /// <summary>Section id hiện tại — để MainWindow biết nhấn phím F1 thì mở section nào.</summary>
+    /// <summary>Section id hiện tại — để ShellWindow biết nhấn phím F1 thì mở section nào.</summary>
     [ObservableProperty] private string _helpSection = "";
 
     public ShellViewModel()

@@ -17,7 +17,7 @@ namespace MeldeNix.App.Views
             var text = new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
-                FontSize = 13d
+                FontSize = 13
             };
             text.Bind(TextBlock.TextProperty, new Binding());
             text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("Brush.Text1"));
@@ -25,14 +25,14 @@ namespace MeldeNix.App.Views
         }
 
         /// <summary>
-        /// Second wrapped text line bound to the item itself.
+        /// Hint line: wrapped text bound to the item itself.
         /// </summary>
         private static Control BuildHintItem()
         {
             var text = new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
-                FontSize = 13d
+                FontSize = 13
             };
             text.Bind(TextBlock.TextProperty, new Binding());
             text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("Brush.Text1"));
@@ -46,10 +46,10 @@ namespace MeldeNix.App.Views
         {
             var card = new Border
             {
-                BorderThickness = new Thickness(1d, 1d, 1d, 1d),
-                CornerRadius = new CornerRadius(4d, 4d, 4d, 4d),
-                Padding = new Thickness(10d, 8d, 10d, 8d),
-                Margin = new Thickness(0d, 0d, 0d, 6d)
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(4),
+                Padding = new Thickness(10, 8),
+                Margin = new Thickness(0, 0, 0, 6)
             };
             card.Classes.Add("sectionCard");
             card.BindClass("error", new Binding("HasValidationError"), null);
@@ -60,15 +60,15 @@ namespace MeldeNix.App.Views
             {
                 ColumnDefinitions = new ColumnDefinitions("4,*,Auto"),
                 RowDefinitions = new RowDefinitions("Auto,Auto"),
-                ColumnSpacing = 8d,
-                RowSpacing = 5d
+                ColumnSpacing = 8,
+                RowSpacing = 5
             };
             card.Child = grid;
 
             var errorBar = new Border
             {
-                Width = 4d,
-                CornerRadius = new CornerRadius(2d, 2d, 2d, 2d)
+                Width = 4,
+                CornerRadius = new CornerRadius(2)
             };
             Grid.SetRow(errorBar, 0);
             Grid.SetRowSpan(errorBar, 2);
@@ -81,7 +81,7 @@ namespace MeldeNix.App.Views
             var header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 5d
+                Spacing = 5
             };
             Grid.SetRow(header, 0);
             Grid.SetColumn(header, 1);
@@ -90,7 +90,7 @@ namespace MeldeNix.App.Views
             var warning = new TextBlock
             {
                 Text = "⚠",
-                FontSize = 13d,
+                FontSize = 13,
                 VerticalAlignment = VerticalAlignment.Center
             };
             warning.Bind(Visual.IsVisibleProperty, new Binding("HasValidationError"));
@@ -108,7 +108,7 @@ namespace MeldeNix.App.Views
 
             var percent = new TextBlock
             {
-                MinWidth = 42d,
+                MinWidth = 42,
                 TextAlignment = TextAlignment.Right,
                 FontWeight = FontWeight.SemiBold
             };
@@ -120,7 +120,7 @@ namespace MeldeNix.App.Views
             var details = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 8d
+                Spacing = 8
             };
             Grid.SetRow(details, 1);
             Grid.SetColumn(details, 1);

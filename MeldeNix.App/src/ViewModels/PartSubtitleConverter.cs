@@ -7,8 +7,8 @@ using Avalonia.Data.Converters;
 namespace MeldeNix.App.ViewModels;
 
 /// <summary>
-/// Ported from legacy/Part/FrmListOfPart.cs DgvPart_CellFormatting: GroupChuongExam's bare code is
-/// mapped to a display name via the definition's GroupNames, joined with CategoryName by "  ·  ".
+/// A part's subtitle in the bank grid: its group code (Nhom), shown by name from GroupNames, joined
+/// with the question-type text by "  ·  ".
 /// </summary>
 public class PartSubtitleConverter : IMultiValueConverter
 {
@@ -19,14 +19,14 @@ public class PartSubtitleConverter : IMultiValueConverter
     {
         // Missing or non-string bindings are treated as empty rather than throwing.
         string? group = values.Count > 0 ? values[0] as string : null;
-        string? category = values.Count > 1 ? values[1] as string : null;
+        string? loaiText = values.Count > 1 ? values[1] as string : null;
         // A group code with no entry in GroupNames is shown as the raw code.
         string groupDisplay = string.IsNullOrWhiteSpace(group) ? ""
             : GroupNames.TryGetValue(group, out var name) ? name : group;
 
         // Blank pieces are dropped so no dangling separator appears; a group "G1" with an empty
-        // category gives just "G1", and both empty give "".
-        var parts = new[] { groupDisplay, category }.Where(s => !string.IsNullOrWhiteSpace(s));
+        // question-type text gives just "G1", and both empty give "".
+        var parts = new[] { groupDisplay, loaiText }.Where(s => !string.IsNullOrWhiteSpace(s));
         return string.Join("  ·  ", parts);
     }
 }

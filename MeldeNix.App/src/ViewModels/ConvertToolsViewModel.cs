@@ -203,7 +203,7 @@ public partial class ConvertToolsViewModel : ViewModelBase
     // ── helpers ───────────────────────────────────────────────────────
 
     /// <summary>
-    /// If baseFileName is taken, find the next free name by appending -1, -2, …
+    /// If fileName is taken, find the next free name by appending -1, -2, …
     /// e.g. "Chuong01.docx" → "Chuong01-1.docx"
     /// </summary>
     private static string NextAvailableName(string folder, string fileName)
