@@ -10,7 +10,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 {
     public partial class ConvertHelper
     {
-        // Part types of the converter's ranges, after 0-4 and 99 (ConvertHelper.4.cs).
+        // Part types of the converter's ranges, after 0-4 and 99 (ConvertHelper.HashFormat.cs).
         public const int PartPr = 100;
         public const int PartMixedPr = 102;
 
