@@ -61,7 +61,7 @@ public static class MeldeNixer
 					options.MergeToOneDoc, options.ResetIndexAtPart, options.QuestionTitle, options.QuestionTitleSuffix,
 					options.SpaceQ, options.SpaceA, options.IndentA, EngineLineHeight(options.LineHeight),
 					options.TestCount, options.Language, options.TestCodes);
-				if (!helper.isSuccessed)
+				if (!helper.isSucceeded)
 					return new Result { Success = false, Error = helper.statusText };
 				// The engine reports success even when it found no questions and wrote no versions.
 				if (!VariantsWritten(options, helper))

@@ -244,7 +244,7 @@ public static class QuestionConverter
 		foreach (string candidate in candidates)
 		{
 			var regex = new Regex("^" + Regex.Escape(candidate) + @"[ | |\s|	]+[0-9]");
-			if (TestHelper.FindRange(src, regex) != null)
+			if (TestHelper.FindParagraph(src, regex) != null)
 				return candidate;
 		}
 		return "";

@@ -15,7 +15,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             string csTestNameMark = "#";
             string testPrefix = "^" + csTestNameMark;
             var regTestName = new Regex(testPrefix);
-            int index = 1;
+            int questionNumber = 1;
             var dst = new ZalbeTra.Words.Document();
 
             // These run replacements must run before SplitPrTagLines
@@ -25,9 +25,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             src.Range.Replace("&l\t<g", "&p<g");
             src.Range.Replace("&l <g", "&p<g");
 
-            // Split lines on open tags only. Close tags stay attached to the
-            // preceding paragraph so the passage text merges with continuation
-            // lines in one parse pass (no kept text on the close-tag paragraph).
+            // Put every pr/mpr/dvt open and close tag on its own line.
             SplitPrTagLines(src, false);
 
             var bodyCollection = src.GetChildNodes(NodeType.Body, true);
@@ -37,15 +35,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             {
                 // The table list is a snapshot taken before any table is removed, so removals do
                 // not disturb the iteration.
-                var childNodes = ((Body)bodyCollection[b]).GetChildNodes(NodeType.Table, true).ToList();
-                for (int t = 0; t < childNodes.Count; t++)
+                var tables = ((Body)bodyCollection[b]).GetChildNodes(NodeType.Table, true).ToList();
+                for (int t = 0; t < tables.Count; t++)
                 {
-                    int questionCellCount = 0;
+                    int optionCellCount = 0;
                     // Answer-cell labels must appear in order from the current letter, for example
                     // "A." then "B.". Lowercase letters are used when asTitle is non-zero. Only
                     // in-order matches advance the letter.
                     char labelPos = (asTitle == 0) ? 'A' : 'a';
-                    var table = childNodes[t] as Table;
+                    var table = tables[t] as Table;
 
                     for (int r = 0; r < table.Rows.Count; r++)
                     {
@@ -54,12 +52,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             string cellText = cell.Range.Text.Trim();
                             if (!string.IsNullOrEmpty(cellText))
                             {
-                                var text = cellText;
-                                var labelChar = labelPos;
-                                if (text.StartsWith(labelChar + asSign))
+                                if (cellText.StartsWith(labelPos + asSign))
                                 {
                                     labelPos++;
-                                    questionCellCount++;
+                                    optionCellCount++;
                                 }
                             }
                         }
@@ -67,7 +63,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                     // At least four in-order labels (A. to D.) mark the table as an answer grid to
                     // unwrap. Other tables are left in place.
-                    if (questionCellCount > 3)
+                    if (optionCellCount > 3)
                     {
                         for (int r = 0; r < table.Rows.Count; r++)
                         {
@@ -124,26 +120,26 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 headerRow.Cells[i].CellFormat.Borders.LineWidth = 0.5;
             }
 
-            int index2 = 1;
+            int subNumber = 1;
             string[] romanNumeral = { "i", "ii", "iii", "iv", "v", "vi" };
-            bool hasTaggedParts = TestHelper.FindRange(dst, new Regex("^" + Regex.Escape("<g"))) != null;
+            bool hasTaggedParts = TestHelper.FindParagraph(dst, new Regex("^" + Regex.Escape("<g"))) != null;
             if (!hasTaggedParts)
-                hasTaggedParts = TestHelper.FindRange(dst, RegPrOpenTag) != null;
+                hasTaggedParts = TestHelper.FindParagraph(dst, RegPrOpenTag) != null;
             if (!hasTaggedParts)
             {
-                hasTaggedParts = TestHelper.FindRange(dst, new Regex("^" + Regex.Escape("<ud"))) != null;
+                hasTaggedParts = TestHelper.FindParagraph(dst, new Regex("^" + Regex.Escape("<ud"))) != null;
             }
-            var regQuestion1 = new Regex(@"^\s?[#]?A[ ]?\.");
-            var regQuestion2 = new Regex(@"^\s?[#]?B[ ]?\.");
-            var regQuestion3 = new Regex(@"^\s?[#]?C[ ]?\.");
-            var regQuestion4 = new Regex(@"^\s?[#]?D[ ]?\.");
+            var regOptionA = new Regex(@"^\s?[#]?A[ ]?\.");
+            var regOptionB = new Regex(@"^\s?[#]?B[ ]?\.");
+            var regOptionC = new Regex(@"^\s?[#]?C[ ]?\.");
+            var regOptionD = new Regex(@"^\s?[#]?D[ ]?\.");
 
             var regPhuong1 = new Regex(@"^\s?[#]?a[ ]?[\.|)]");
             var regPhuong2 = new Regex(@"^\s?[#]?b[ ]?[\.|)]");
             var regPhuong3 = new Regex(@"^\s?[#]?c[ ]?[\.|)]");
             var regPhuong4 = new Regex(@"^\s?[#]?d[ ]?[\.|)]");
             // Matches a numbered mark such as "(3)" or "(12)" anywhere in the text.
-            var regRun = new Regex(@".*\((0|[1-9][0-9]*)\).*");
+            var regNumberedMark = new Regex(@".*\((0|[1-9][0-9]*)\).*");
 
             bool isMcqPart = true;
             bool isInPart = false;
@@ -176,12 +172,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     continue;
                 }
                 int countReplace = 0;
-                // The literal is a tab character, and tabs become spaces before double spaces are
-                // collapsed. rawText is already trimmed, so a tab can never sit at position 0, and
-                // the "> 0" test is enough. The loop stops after 30 passes.
-                while (rawText.IndexOf("	") > 0)
+                // Tabs become spaces before double spaces are collapsed. rawText is already trimmed,
+                // so a tab can never sit at position 0, and the "> 0" test is enough. The loop stops
+                // after 30 passes.
+                while (rawText.IndexOf("\t") > 0)
                 {
-                    rawText = rawText.Replace("	", " ");
+                    rawText = rawText.Replace("\t", " ");
                     countReplace++;
                     if (countReplace > 30)
                     {
@@ -248,40 +244,40 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     int gtPos = rawText.IndexOf(">");
                     if (gtPos > 0)
                     {
-                        string[] temp;
+                        string[] tagParts;
                         int questionType = 1;
                         // Take the tag name between "<" and ">" and split it on "#". For example,
                         // "<g3#2>" gives ["g3","2"], which is type 2, and "<g3#3>" is type 3. Any
                         // other tag stays type 1 unless matched below.
-                        temp = rawText.Substring(1, gtPos - 1).Split('#');
-                        if (temp.Length == 2)
+                        tagParts = rawText.Substring(1, gtPos - 1).Split('#');
+                        if (tagParts.Length == 2)
                         {
-                            if (temp[0].Trim() == "g3" && temp[1].Trim() == "2")
+                            if (tagParts[0].Trim() == "g3" && tagParts[1].Trim() == "2")
                             {
                                 questionType = 2;
                             }
-                            else if (temp[0].Trim() == "g3" && temp[1].Trim() == "3")
+                            else if (tagParts[0].Trim() == "g3" && tagParts[1].Trim() == "3")
                             {
                                 questionType = 3;
                             }
                         }
-                        else if (temp[0].Trim() == "g2")
+                        else if (tagParts[0].Trim() == "g2")
                         {
                             questionType = 2;
                         }
-                        else if (temp[0].Trim() == "g1")
+                        else if (tagParts[0].Trim() == "g1")
                         {
                             questionType = 3;
                         }
-                        else if (temp.Length == 1 && temp[0] == "pr")
+                        else if (tagParts.Length == 1 && tagParts[0] == "pr")
                         {
                             questionType = PartPr;
                         }
-                        else if (temp.Length == 1 && (temp[0] == "mpr" || temp[0] == "dvt"))
+                        else if (tagParts.Length == 1 && (tagParts[0] == "mpr" || tagParts[0] == "dvt"))
                         {
                             questionType = PartMixedPr;
                         }
-                        else if (temp.Length == 1 && temp[0] == "ud")
+                        else if (tagParts.Length == 1 && tagParts[0] == "ud")
                         {
                             questionType = 99;
                         }
@@ -322,42 +318,42 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     // A line opening with an answer label (A.–D. or a.–d. / a)–d)) is an option
                     // line of a question, not a heading. It keeps isMcqPart set so Roman-numeral
                     // headings are recognised later.
-                    bool matchTestNumber = false;
-                    if (regQuestion1.IsMatch(rawText))
+                    bool isOptionLine = false;
+                    if (regOptionA.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
-                    else if (regQuestion2.IsMatch(rawText))
+                    else if (regOptionB.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
-                    else if (regQuestion3.IsMatch(rawText))
+                    else if (regOptionC.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
-                    else if (regQuestion4.IsMatch(rawText))
+                    else if (regOptionD.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
                     else if (regPhuong1.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
                     else if (regPhuong2.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
                     else if (regPhuong3.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
                     else if (regPhuong4.IsMatch(rawText))
                     {
-                        matchTestNumber = true; isMcqPart = true;
+                        isOptionLine = true; isMcqPart = true;
                     }
-                    if (!matchTestNumber)
+                    if (!isOptionLine)
                     {
-                        bool matchTestNumber2 = false;
+                        bool isPartHeading = false;
                         string testPart = "";
                         if (rawText.ToLower().StartsWith("phần ") || rawText.ToLower().StartsWith("part "))
                         {
@@ -394,7 +390,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             {
                                 if (rawText.StartsWith(rs.ToUpper() + ":") || rawText.StartsWith(rs.ToUpper() + ".") || rawText.StartsWith(rs.ToUpper() + "/") || rawText.StartsWith(rs.ToUpper() + " :") || rawText.StartsWith(rs.ToUpper() + " .") || rawText.StartsWith(rs.ToUpper() + " /"))
                                 {
-                                    matchTestNumber2 = true; break;
+                                    isPartHeading = true; break;
                                 }
                             }
                         }
@@ -404,9 +400,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         // token after "phần"/"part" is a number or a listed Roman numeral.
                         if (rawText.Length > 300 || IsPartCauHoiLuaChon(unsignedText) || IsPartDungSai(unsignedText) || IsPartTraLoiNgan(unsignedText) || int.TryParse(testPart, out _) || romanNumeral.Contains(testPart))
                         {
-                            matchTestNumber2 = true;
+                            isPartHeading = true;
                         }
-                        if (matchTestNumber2)
+                        if (isPartHeading)
                         {
                             isInPart = true; ranges.Add(new int[] { i2, 1 });
                             string accumulatedText = "";
@@ -421,7 +417,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 else if (regTestName.IsMatch(rawText))
                                 {
                                     // A long block holding a numbered mark like (1) is treated as a passage.
-                                    if (accumulatedText.Length > 50 && ranges[ranges.Count - 1][1] == 1 && regRun.IsMatch(accumulatedText))
+                                    if (accumulatedText.Length > 50 && ranges[ranges.Count - 1][1] == 1 && regNumberedMark.IsMatch(accumulatedText))
                                     {
                                         ranges[ranges.Count - 1][1] = PartPr;
                                     }
@@ -447,7 +443,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 }
             }
 
-            int sound = 1;
+            int currentPartType = 1;
             bool isInPr = false; // a <pr> passage is open, awaiting its question(s)
             for (int i2 = 0; i2 < ranges.Count; i2++)
             {
@@ -470,7 +466,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 else if (questionType == 0)
                 {
                     // Question block
-                    headerRow = AddQuestionRow(sound, asTitle, asSign, indexTable, nodes.GetRange(startNodeIndex, countNodes), regTestName, null, null, null, ref index, ref index2);
+                    headerRow = AddQuestionRow(currentPartType, asTitle, asSign, indexTable, nodes.GetRange(startNodeIndex, countNodes), regTestName, null, null, null, ref questionNumber, ref subNumber);
                 }
                 else
                 {
@@ -555,7 +551,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         // Questions after a part heading take the part's type. Passages leave the
                         // current type unchanged, so their questions keep the enclosing part's
                         // type.
-                        sound = questionType; // the passage's inner questions use this type
+                        currentPartType = questionType; // the passage's inner questions use this type
                     }
                 }
             }

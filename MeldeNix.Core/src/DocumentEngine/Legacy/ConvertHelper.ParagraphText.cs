@@ -15,10 +15,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         public const int PartMixedPr = 102;
 
         /// <summary>Adds count cells, each with one paragraph. The header text of the question table is
-        /// written into Runs[0], so comprehensionTypeHeader adds an empty run to each paragraph. No
+        /// written into Runs[0], so addRun adds an empty run to each paragraph. No
         /// caller sets isSymbolColumn.</summary>
-        private static void AddCells(Row row, int count, bool isSymbolColumn, bool comprehensionTypeHeader)
-            => TestHelper.AddCells(row, count, true, comprehensionTypeHeader);
+        private static void AddCells(Row row, int count, bool isSymbolColumn, bool addRun)
+            => TestHelper.AddCells(row, count, true, addRun);
 
         /// <summary>The node itself when it is a paragraph, else its first paragraph with text.</summary>
         private static Paragraph TextParagraph(Node node) =>
@@ -75,7 +75,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     // The run holding the split point is cut in two; it and everything after it move.
                     int pos = 0;
                     Run? splitAt = null;
-                    foreach (Run run in p.Runs.Cast<Run>())
+                    foreach (Run run in p.Runs)
                     {
                         int len = run.Text.Length;
                         if (m.Index < pos + len)

@@ -22,7 +22,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 new ZalbeTra.Words.Tables.Row(table.Document);
             table.Rows.Add(row);
             AddCells(row, 6, false, true);
-            ((ZalbeTra.Words.Paragraph)row.Cells[4].FirstParagraph).Runs[0].Text = "END";
+            row.Cells[4].FirstParagraph.Runs[0].Text = "END";
             CenterNarrowColumns(row);
         }
 
@@ -61,10 +61,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
             if (paragraph.GetChildNodes(ZalbeTra.Words.NodeType.Table, true).Count > 0) return true;
 
-            // A shape counts when it has an image or its shape type is non-zero.
+            // A shape counts when it has an image or its shape type is not TextBox.
             if (paragraph.GetChildNodes(ZalbeTra.Words.NodeType.Shape, true)
                     .OfType<ZalbeTra.Words.Drawing.Shape>()
-                    .Any(s => s.HasImage || ((int)s.ShapeType) != 0)) return true;
+                    .Any(s => s.HasImage || s.ShapeType != ShapeType.TextBox)) return true;
 
             if (paragraph.GetChildNodes(ZalbeTra.Words.NodeType.FieldStart, true).Count > 0) return true;
             return false;
@@ -77,7 +77,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             ZalbeTra.Words.Run afterRun = (ZalbeTra.Words.Run)run.Clone(true);
             afterRun.Text = run.Text.Substring(position);
             run.Text = run.Text.Substring(0, position);
-            ((CompositeNode)run.ParentNode).InsertAfter((Node)afterRun, (Node)run);
+            run.ParentNode.InsertAfter(afterRun, run);
             return afterRun;
         }
 

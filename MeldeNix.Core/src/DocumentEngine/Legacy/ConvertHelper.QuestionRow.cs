@@ -22,7 +22,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
         /// is short answer, 4 is written answer and 99 is "GC". When regexTitle is null, every
         /// marker-based search is skipped and only the "&lt;...&gt;" symbol-tag pass runs.
         /// </summary>
-        public Row AddQuestionRow(int type, int asTitle, string asSign, Table table, List<Node> importQuestionNodes, Regex regexTitle, Regex regexTitle0, Regex regexTitle2, Regex regexTitle3, ref int stt, ref int subSTT)
+        public Row AddQuestionRow(int type, int asTitle, string asSign, Table table, List<Node> importQuestionNodes, Regex regexTitle, Regex regexBareTitle, Regex regexScoredTitle, Regex regexJumpTitle, ref int stt, ref int subSTT)
         {
             Row row = new Row(table.Document);
             table.Rows.Add(row);
@@ -51,11 +51,11 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 // Only the first non-blank node decides the "#" prefix; blank leading paragraphs
                 // are skipped so they cannot hide it.
                 Node firstNotEmptyNode = importQuestionNodes.FirstOrDefault(n => n.Range.Text.Trim().Length > 0);
-                if (firstNotEmptyNode != null && firstNotEmptyNode.Range.Text.Trim().TrimStart((char)(int)'\u0015').StartsWith("#"))
+                if (firstNotEmptyNode != null && firstNotEmptyNode.Range.Text.Trim().TrimStart('\u0015').StartsWith("#"))
                 {
-                    if (regexTitle.IsMatch(firstNotEmptyNode.Range.Text.Trim().TrimStart((char)(int)'\u0015')) || regexTitle0 != null && regexTitle0.IsMatch(firstNotEmptyNode.Range.Text.Trim().TrimStart((char)(int)'\u0015')))
+                    if (regexTitle.IsMatch(firstNotEmptyNode.Range.Text.Trim().TrimStart('\u0015')) || regexBareTitle != null && regexBareTitle.IsMatch(firstNotEmptyNode.Range.Text.Trim().TrimStart('\u0015')))
                     {
-                        // A title that begins with "#" and matches regexTitle or regexTitle0 puts
+                        // A title that begins with "#" and matches regexTitle or regexBareTitle puts
                         // "#" in front of the code, giving "#Q.0007".
                         codeRun.Text = $"#{codeRun.Text}";
                     }
@@ -71,9 +71,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     ?? FindRun(contentCell, $"{label} :", null, startWith, spaceBefore: false, caseCompare);
             }
 
-            // prfExp holds the score read from a "(...)" group in the title, and jumps holds the
+            // titleScore holds the score read from a "(...)" group in the title, and jumps holds the
             // text between "<" and ">" in the title. Both are appended to the answer key cell.
-            string prfExp = "";
+            string titleScore = "";
             string jumps = "";
 
             foreach (Node importNode in importQuestionNodes)
@@ -98,7 +98,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     logs.Add("Regex: regtitle");
                     // hadRemoveTitle makes sure only the first node that matches a title pattern
                     // loses its title text; later matches inside the body are left alone.
-                    if (!hadRemoveTitle && regexTitle.IsMatch(nodeTmp.Range.Text.Trim().TrimStart((char)(int)'\u0015')))
+                    if (!hadRemoveTitle && regexTitle.IsMatch(nodeTmp.Range.Text.Trim().TrimStart('\u0015')))
                     {
                         hadRemoveTitle = true;
                         logs.Add("Remove first: regtitle");
@@ -108,30 +108,29 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     else
                     {
                         logs.Add("Regex: regtitle0");
-                        // regexTitle0 and regexTitle3 are tested against the trimmed text, but
-                        // what is removed depends on which pattern matches next: regexTitle2, then
-                        // regexTitle3, then regexTitle0.
-                        if (!hadRemoveTitle && ((regexTitle0 != null && regexTitle0.IsMatch(nodeTmp.Range.Text.Trim().TrimStart((char)(int)21))) || (regexTitle3 != null && regexTitle3.IsMatch(nodeTmp.Range.Text.Trim().TrimStart('\u0015')))))
+                        // regexBareTitle and regexJumpTitle are tested against the trimmed text, but
+                        // what is removed depends on which pattern matches next: regexScoredTitle, then
+                        // regexJumpTitle, then regexBareTitle.
+                        if (!hadRemoveTitle && ((regexBareTitle != null && regexBareTitle.IsMatch(nodeTmp.Range.Text.Trim().TrimStart('\u0015'))) || (regexJumpTitle != null && regexJumpTitle.IsMatch(nodeTmp.Range.Text.Trim().TrimStart('\u0015')))))
                         {
                             hadRemoveTitle = true;
                             logs.Add("Regex: regtitle2");
-                            Match m12 = regexTitle2 != null ? regexTitle2.Match(nodeTmp.Range.Text.Trim().TrimStart((char)(int)21)) : Match.Empty;
-                            if (m12.Success)
+                            Match scoreMatch = regexScoredTitle != null ? regexScoredTitle.Match(nodeTmp.Range.Text.Trim().TrimStart('\u0015')) : Match.Empty;
+                            if (scoreMatch.Success)
                             {
                                 // The score sits between the first "(" and the following ")" of
-                                // the regexTitle2 match. The substring keeps the "(" and drops the
+                                // the regexScoredTitle match. The substring keeps the "(" and drops the
                                 // ")", so "(0.5)" passes "(0.5" to GetScoreFromText.
-                                int po = m12.Value.IndexOf("(");
-                                int q = m12.Value.IndexOf(")", po);
-                                double ds = TestHelper.GetScoreFromText(m12.Value.Substring(po, q - po));
-                                prfExp = ds.ToString();
+                                int openIndex = scoreMatch.Value.IndexOf("(");
+                                int closeIndex = scoreMatch.Value.IndexOf(")", openIndex);
+                                titleScore = TestHelper.GetScoreFromText(scoreMatch.Value.Substring(openIndex, closeIndex - openIndex)).ToString();
                                 logs.Add("Remove first: regtitle2");
-                                RemoveFirstText(nodeTmp, regexTitle2, true);
+                                RemoveFirstText(nodeTmp, regexScoredTitle, true);
                                 logs.Add("End rm");
                             }
                             else
                             {
-                                Match jumpMatch = regexTitle3 != null ? regexTitle3.Match(nodeTmp.Range.Text.Trim().TrimStart('\u0015')) : Match.Empty;
+                                Match jumpMatch = regexJumpTitle != null ? regexJumpTitle.Match(nodeTmp.Range.Text.Trim().TrimStart('\u0015')) : Match.Empty;
                                 if (jumpMatch.Success)
                                 {
                                     logs.Add("Remove first: regtitle3");
@@ -141,12 +140,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     int indx2 = jumpMatch.Value.IndexOf(">", indx1);
 
                                     jumps = jumpMatch.Value.Substring(indx1 + 1, indx2 - indx1 - 1);
-                                    RemoveFirstText(nodeTmp, regexTitle3, true);
+                                    RemoveFirstText(nodeTmp, regexJumpTitle, true);
                                 }
                                 else
                                 {
                                     logs.Add("Remove first: regtitle0");
-                                    RemoveFirstText(nodeTmp, regexTitle0, true);
+                                    RemoveFirstText(nodeTmp, regexBareTitle, true);
                                     logs.Add("End rm");
                                 }
                             }
@@ -160,7 +159,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             // the space-based patterns below can match.
             contentCell.Range.Replace("\u00A0", " ");
             contentCell.Range.Replace(".", ".");
-            List<Node> removedNodes = new List<Node>();
+            List<Node> contentNodes = new List<Node>();
             string ans = "";
 
             #region Answers
@@ -196,10 +195,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     MoveToNewParagraph(contentCell, new Regex(@"\s+(?:Đáp án|ĐÁP ÁN|Đáp Án|Đáp số)\s*:"));
                 }
 
-                var ha = 0;
-                var sawHighlight = false;
-                var highlightLetters = new List<string>();
-                var redLetters = new List<string>();
+                var boldOptionCount = 0;
+                var sawRedMark = false;
+                var redMarkedLetters = new List<string>();
+                var underlinedLetters = new List<string>();
                 // In multiple choice, red counts as the answer mark unless RedIsNotAMark decides
                 // red is used for other purposes in this cell. Other types always accept red.
                 bool keepRedAsMark = type != 1 || (!RedIsNotAMark(contentCell, fChar, lChar));
@@ -211,9 +210,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     Run run1 = FindRun(contentCell, cc + asSign, lastFound, true, false, true);
                     if (run1 == null)
                     {
-                        // The looser search is used only for letters up to D (or up to PartPr when
+                        // The looser search is used only for letters up to D (or up to d when
                         // labels are lowercase), which limits false hits on later letters.
-                        if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                        if (cc <= (asTitle == 0 ? 'D' : 'd'))
                         {
                             run1 = FindRun(contentCell, cc + asSign, lastFound, false, true, true);
                         }
@@ -244,7 +243,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                         lastFound = run1.ParentParagraph;
 
-                        var isUnderline = false;
+                        var isMarked = false;
                         // When the run begins with the sign itself, the letter is in an earlier
                         // run. mergeNode steps back over non-run nodes to that run, so mark checks
                         // look at the letter.
@@ -265,7 +264,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         var winsByRed = keepRedAsMark && RedMarker(run1);
                         if (run1.Font.Underline != 0 || winsByRed)
                         {
-                            isUnderline = true;
+                            isMarked = true;
                             if (type != 2)
                             {
                                 // Mark formatting is cleared from the letter and from a short run
@@ -301,9 +300,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         }
                         if (fTmp != null && fTmp.Font.Bold)
                         {
-                            ha++;
+                            boldOptionCount++;
                         }
-                        if (isUnderline)
+                        if (isMarked)
                         {
                             if (type == 2)
                             {
@@ -311,27 +310,27 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             }
                             else
                             {
-                                (winsByRed ? highlightLetters : redLetters).Add(cc.ToString());
-                                if (winsByRed || !sawHighlight)
+                                (winsByRed ? redMarkedLetters : underlinedLetters).Add(cc.ToString());
+                                if (winsByRed || !sawRedMark)
                                 {
                                     ans = cc.ToString();
-                                    sawHighlight |= winsByRed;
+                                    sawRedMark |= winsByRed;
                                 }
                             }
                             if (type != 2)
                             {
-                                // ratio/total is the share of non-blank characters that are
+                                // underlinedLength/total is the share of non-blank characters that are
                                 // underlined. At 0.9 or more, the whole line is treated as marked
                                 // and every underline on it is cleared. If total is 0 the division
                                 // gives NaN, the test fails and nothing is cleared.
-                                var ratio = 0;
+                                var underlinedLength = 0;
                                 var total = 0;
 
                                 foreach (Run run2 in run1.ParentParagraph.Runs)
                                 {
                                     if (run2.Font.Underline != Underline.None)
                                     {
-                                        ratio += run2.Text.Trim().Length;
+                                        underlinedLength += run2.Text.Trim().Length;
                                     }
                                     total += run2.Text.Trim().Length;
                                     run2.Font.Color = run2.Document.Styles.DefaultFont.Color;
@@ -344,7 +343,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 {
                                     run1.Font.Underline = Underline.None;
                                 }
-                                else if ((double)ratio / (double)total >= 0.9)
+                                else if ((double)underlinedLength / (double)total >= 0.9)
                                 {
                                     foreach (var run in run1.ParentParagraph.Runs)
                                     {
@@ -425,8 +424,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                             // Everything up to and including the first colon is dropped, along
                             // with a "Lời giải:" label. For example, "Đáp án: 12" gives "12".
-                            int dp = ans.IndexOf(":");
-                            ans = ans.Substring(dp + 1);
+                            int colonIndex = ans.IndexOf(":");
+                            ans = ans.Substring(colonIndex + 1);
                             ans = ans.Replace("Lời giải:", "").Trim();
                         }
                         break;
@@ -441,7 +440,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 // than options are marked; marks on every option are not taken as a key.
                 if (type == 1)
                 {
-                    var preferred = highlightLetters.Count > 0 ? highlightLetters : redLetters;
+                    var preferred = redMarkedLetters.Count > 0 ? redMarkedLetters : underlinedLetters;
                     if (preferred.Count > 1 && preferred.Count < ansCnt)
                     {
                         ans = string.Join(",", preferred);
@@ -556,14 +555,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             Run run1 = FindRun(contentCell, cc + asSign, lastFound, true, false, true);
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, cc + asSign, lastFound, false, true, true);
                                 }
                             }
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, "#" + cc + asSign, lastFound, false, true, true);
                                 }
@@ -587,16 +586,16 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 {
                                     totalCnt += run2.Text.Length;
                                     // A run counts as highlighted when its R, G and B channels
-                                    // differ by more than PartPr, which means it is not a grey,
+                                    // differ by more than 100, which means it is not a grey,
                                     // white or black shade. Highlighting must cover at least 30%
                                     // of the characters in the line.
-                                    if (Math.Abs(run2.Font.HighlightColor.R - run2.Font.HighlightColor.G) <= PartPr && Math.Abs(run2.Font.HighlightColor.R - run2.Font.HighlightColor.B) <= PartPr)
+                                    if (Math.Abs(run2.Font.HighlightColor.R - run2.Font.HighlightColor.G) <= 100 && Math.Abs(run2.Font.HighlightColor.R - run2.Font.HighlightColor.B) <= 100)
                                     {
                                         continue;
                                     }
                                     hlCnt += run2.Text.Length;
                                 }
-                                if (IsMultiOptionParagraph(run1.ParentParagraph) ? (run1.Font.Underline == Underline.None && !(Math.Abs(run1.Font.HighlightColor.R - run1.Font.HighlightColor.G) <= PartPr && Math.Abs(run1.Font.HighlightColor.R - run1.Font.HighlightColor.B) <= PartPr)) : (double)hlCnt / (double)totalCnt >= 0.3)
+                                if (IsMultiOptionParagraph(run1.ParentParagraph) ? (run1.Font.Underline == Underline.None && !(Math.Abs(run1.Font.HighlightColor.R - run1.Font.HighlightColor.G) <= 100 && Math.Abs(run1.Font.HighlightColor.R - run1.Font.HighlightColor.B) <= 100)) : (double)hlCnt / (double)totalCnt >= 0.3)
                                 {
                                     ans = type == 2 ? ans + "Đ" : cc.ToString();
                                     foreach (Run run2 in run1.ParentParagraph.Runs)
@@ -630,14 +629,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             Run run1 = FindRun(contentCell, cc + asSign, lastFound, true, false, true);
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, cc + asSign, lastFound, false, true, true);
                                 }
                             }
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, "#" + cc + asSign, lastFound, false, true, true);
                                 }
@@ -706,14 +705,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             Run run1 = FindRun(contentCell, cc + asSign, lastFound, true, false, true);
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, cc + asSign, lastFound, false, true, true);
                                 }
                             }
                             if (run1 == null)
                             {
-                                if (cc <= (asTitle == 0 ? 'D' : PartPr))
+                                if (cc <= (asTitle == 0 ? 'D' : 'd'))
                                 {
                                     run1 = FindRun(contentCell, "#" + cc + asSign, lastFound, false, true, true);
                                 }
@@ -731,8 +730,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     mergeNode = mergeNode.PreviousSibling;
                                 }
                                 run1 = (Run)mergeNode;
-                                var isRedMarked = UnderlinedMarker(run1, cc, asSign);
-                                var isMultiLine = IsMultiOptionParagraph(run1.ParentParagraph);
+                                var isUnderlinedLabel = UnderlinedMarker(run1, cc, asSign);
+                                var isMultiOption = IsMultiOptionParagraph(run1.ParentParagraph);
 
                                 int hlCnt = 0, totalCnt = 0;
                                 foreach (Run run2 in run1.ParentParagraph.Runs)
@@ -747,10 +746,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                                 // An underlined marker as judged by UnderlinedMarker is enough;
                                 // otherwise underlining must cover at least 75% of the line.
-                                if (isRedMarked || (double)hlCnt / (double)totalCnt >= 0.75)
+                                if (isUnderlinedLabel || (double)hlCnt / (double)totalCnt >= 0.75)
                                 {
                                     ans = type == 2 ? ans + "Đ" : cc.ToString();
-                                    if (isMultiLine)
+                                    if (isMultiOption)
                                     {
                                         run1.Font.Underline = Underline.None;
                                         run1.Font.HighlightColor = Color.White;
@@ -781,7 +780,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         // the key.
                         if (ans.Length == 0 && type != 2)
                         {
-                            char lastChar = Char.ToUpper(fChar);
+                            char firstChar = Char.ToUpper(fChar);
                             char stopChar = Char.ToUpper(lChar);
                             foreach (Run run in contentCell.GetChildNodes(NodeType.Run, true))
                             {
@@ -791,7 +790,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     if (letter.Length == 1)
                                     {
                                         char c = Char.ToUpper(letter[0]);
-                                        if (c >= lastChar && c <= stopChar)
+                                        if (c >= firstChar && c <= stopChar)
                                         {
                                             ans = letter.ToUpper();
                                             logs.Add("Find underline (tab-grid):" + ans);
@@ -867,7 +866,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                                 // When some but not all options were bold, bold is taken as a mark
                                 // and is cleared from the option lines.
-                                if (ansCnt > ha && ha > 0)
+                                if (ansCnt > boldOptionCount && boldOptionCount > 0)
                                 {
                                     foreach (Run run in p.As<Paragraph>().Runs.ToArray())
                                     {
@@ -899,14 +898,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     MoveToNewParagraph(contentCell, new Regex(vtab + @"d\."));
 
                     var dsChar = 'a';
-                    removedNodes = contentCell.GetChildNodes(NodeType.Any, false).ToList();
-                    var tmpCnt = removedNodes.Count;
+                    contentNodes = contentCell.GetChildNodes(NodeType.Any, false).ToList();
+                    var topLevelCount = contentNodes.Count;
                     List<Table> tables = new List<Table>();
                     var ansTmp = ans;
                     ans = "";
-                    for (int inx = 0; inx < removedNodes.Count; inx++)
+                    for (int inx = 0; inx < contentNodes.Count; inx++)
                     {//check current paragraph contains only a,b,c,d
-                        var cnode = removedNodes[inx];
+                        var cnode = contentNodes[inx];
                         if (cnode.NodeType == NodeType.Paragraph || cnode.NodeType == NodeType.Run)
                         {
                             // Statements are counted in label order a, b, c and so on, so a
@@ -919,24 +918,24 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             if (mark.StartsWith(dsChar + ")") || mark.StartsWith(dsChar + ".") || mark.StartsWith(dsChar.ToString().ToUpper() + ")") || mark.StartsWith(dsChar.ToString().ToUpper() + "."))
 
                             {
-                                bool isFalse = false;
+                                bool isMarkedTrue = false;
                                 if (cnode.NodeType == NodeType.Paragraph)
                                 {
                                     Paragraph p = (Paragraph)cnode;
                                     Run r = p.Runs[0];
                                     if (r.Font.Underline != Underline.None || RedMarker(r))
                                     {
-                                        isFalse = true;
+                                        isMarkedTrue = true;
                                     }
-                                    if (!isFalse && r.NextSibling != null && r.NextSibling.NodeType == NodeType.Run)
+                                    if (!isMarkedTrue && r.NextSibling != null && r.NextSibling.NodeType == NodeType.Run)
                                     {
                                         r = (Run)r.NextSibling;
                                         if (r.Font.Underline != Underline.None || RedMarker(r))
                                         {
-                                            isFalse = true;
+                                            isMarkedTrue = true;
                                         }
                                     }
-                                    if (isFalse)
+                                    if (isMarkedTrue)
                                     {
                                         r.Font.Underline = Underline.None;
                                         r.Font.Color = r.Document.Styles.DefaultFont.Color;
@@ -959,9 +958,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     }
                                 }
                                 // An underlined or red statement is true ("Đ"), otherwise false
-                                // ("S"). The variable isFalse holds the true case despite its
-                                // name.
-                                ans += isFalse ? "Đ" : "S";
+                                // ("S").
+                                ans += isMarkedTrue ? "Đ" : "S";
                                 dsChar = (char)(dsChar + 1);
                             }
                         }
@@ -973,7 +971,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                         // When no statement is found at the top level, paragraphs from nested
                         // tables are added to the list right after the current position, so the
                         // same loop goes on to scan them.
-                        if (ans.Length == 0 && inx == tmpCnt - 1)
+                        if (ans.Length == 0 && inx == topLevelCount - 1)
                         {
                             int index = inx + 1;
                             foreach (Table table2 in tables)
@@ -982,9 +980,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 {
                                     foreach (Cell cell2 in row2.Cells)
                                     {
-                                        Node[] toInCnt = cell2.GetChildNodes(NodeType.Paragraph, false).ToArray();
-                                        removedNodes.InsertRange(index, toInCnt);
-                                        index += toInCnt.Length;
+                                        Node[] nestedParagraphs = cell2.GetChildNodes(NodeType.Paragraph, false).ToArray();
+                                        contentNodes.InsertRange(index, nestedParagraphs);
+                                        index += nestedParagraphs.Length;
                                     }
                                 }
                             }
@@ -1097,7 +1095,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             var t = p.GetText().TrimStart(' ').TrimStart('\t');
                             if (t.StartsWith("<$>") || t.StartsWith("<Đ>") || t.StartsWith("<D>") || t.StartsWith("<T>") || t.StartsWith("<F>") || t.StartsWith("<S>"))
                             {
-                                Node nodeTmp = (Node)p.FirstChild;
+                                Node nodeTmp = p.FirstChild;
                                 Run r = (Run)nodeTmp;
                                 int endTag = -1;
                                 // Runs before the one that holds ">" are removed, so a tag split
@@ -1125,13 +1123,13 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 }
 
                                 //true, false
-                                var isFalse = t.StartsWith("<Đ>") || t.StartsWith("<D>") || t.StartsWith("<T>");
+                                var isMarkedTrue = t.StartsWith("<Đ>") || t.StartsWith("<D>") || t.StartsWith("<T>");
 
                                 if (r.Font.Underline != Underline.None || RedMarker(r))
                                 {
-                                    isFalse = true;
+                                    isMarkedTrue = true;
                                 }
-                                if (isFalse)
+                                if (isMarkedTrue)
                                 {
                                     r.Font.Underline = Underline.None;
                                     r.Font.Color = p.Document.Styles.DefaultFont.Color;
@@ -1143,11 +1141,11 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                                 if (type == 2)
                                 {
-                                    ans += isFalse ? "Đ" : "S";
+                                    ans += isMarkedTrue ? "Đ" : "S";
                                 }
                                 else if (type == 1)
                                 {
-                                    if (isFalse)
+                                    if (isMarkedTrue)
                                     {
                                         ans += $"{(ans.Length > 0 ? "," : "")}{cc}";
                                     }
@@ -1157,7 +1155,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             }
                             else if (t.StartsWith("<"))
                             {
-                                Node nodeTmp = (Node)p.FirstChild;
+                                Node nodeTmp = p.FirstChild;
                                 Run r = (Run)nodeTmp;
                                 int endTag = -1;
                                 while (nodeTmp != null && nodeTmp.NodeType == NodeType.Run)
@@ -1197,17 +1195,17 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             // ===================== End answer ========================
 
             Paragraph[] paragraphs = contentCell.Paragraphs.ToArray();
-            bool hadRemoveEmpty = false;
+            bool reachedOptions = false;
             // From the first paragraph starting with "A." onward, paragraphs that hold only blank
             // runs and no shapes are removed; blank lines before the options stay.
             for (int i = 0; i < paragraphs.Length; i++)
             {
                 if (paragraphs[i].GetText().Trim().StartsWith("A."))
                 {
-                    hadRemoveEmpty = true;
+                    reachedOptions = true;
                 }
 
-                if (hadRemoveEmpty)
+                if (reachedOptions)
                 {
                     var isNotEmptyPara = false;
                     for (int j = 0; j < paragraphs[i].GetChildNodes(NodeType.Any, false).Count; j++)
@@ -1229,19 +1227,19 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     }
                 }
             }
-            List<Node> removedNodesTmp = contentCell.GetChildNodes(NodeType.Any, false).ToList();
+            List<Node> cellNodes = contentCell.GetChildNodes(NodeType.Any, false).ToList();
             logs.Add("Trim end");
             // Trailing blank runs are trimmed from the end of the cell backward. Indents and tab
             // stops are cleared from each paragraph reached, and the loop stops at the first
             // visible content or at a non-paragraph node.
-            for (int i = removedNodesTmp.Count - 1; i >= 0; i--)
+            for (int i = cellNodes.Count - 1; i >= 0; i--)
             {
-                if (removedNodesTmp[i].NodeType != NodeType.Paragraph)
+                if (cellNodes[i].NodeType != NodeType.Paragraph)
                 {
                     break;
                 }
 
-                Paragraph p = (Paragraph)removedNodesTmp[i];
+                Paragraph p = (Paragraph)cellNodes[i];
                 p.ParagraphFormat.LeftIndent = 0;
                 p.ParagraphFormat.FirstLineIndent = 0;
                 p.ParagraphFormat.TabStops.Clear();
@@ -1290,12 +1288,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                     // longer of the existing key and the highest letter found. For example,
                     // verdicts for a and c, with a true, give "ĐSS".
                     var trueLetters = new HashSet<int>();
-                    var minLen = -1;
+                    var maxLetterIndex = -1;
                     foreach (Match vm in TrueFalseVerdict.Matches(lastPara.GetText()))
                     {
                         foreach (var lt in vm.Groups[1].Value.ToLowerInvariant().Where(ch => ch >= 'a' && ch <= 'd'))
                         {
-                            minLen = Math.Max(minLen, lt - 'a');
+                            maxLetterIndex = Math.Max(maxLetterIndex, lt - 'a');
                             if (vm.Groups[2].Value.Equals("Đúng", StringComparison.OrdinalIgnoreCase)
                                 || vm.Groups[2].Value.Equals("True", StringComparison.OrdinalIgnoreCase))
                             {
@@ -1303,7 +1301,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             }
                         }
                     }
-                    var count = Math.Max(ans.Trim().Length, minLen + 1);
+                    var count = Math.Max(ans.Trim().Length, maxLetterIndex + 1);
                     ans = new string(Enumerable.Range(0, count).Select(i => trueLetters.Contains(i) ? 'Đ' : 'S').ToArray());
                     lastPara.Remove();
                 }
@@ -1344,7 +1342,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
             cell.AppendChild(paragraph);
             // Answer key format: key, then ":score" when a title score was read, then "<jumps>".
             // For example, "B:0.5<3>".
-            paragraph.AppendChild(new Run(table.Document, ans + (prfExp.Length > 0 ? ":" + prfExp : "") + (jumps.Length > 0 ? "<" + jumps + ">" : "")));
+            paragraph.AppendChild(new Run(table.Document, ans + (titleScore.Length > 0 ? ":" + titleScore : "") + (jumps.Length > 0 ? "<" + jumps + ">" : "")));
 
 
             cell = new Cell(table.Document);

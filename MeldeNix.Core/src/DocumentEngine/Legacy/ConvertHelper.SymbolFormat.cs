@@ -14,21 +14,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
     {
         ZalbeTra.Words.Document ConvertDeThiSymbol(ZalbeTra.Words.Document src, string qsTitle, int asTitle, string asSign, string lang)
         {
-            int idx = 1;
+            int questionNumber = 1;
 
             var dest = new ZalbeTra.Words.Document();
 
             SplitPrTagLines(src, true);
-
-            src.GetChildNodes(NodeType.Body, true);
-
 
             var tbl = new ZalbeTra.Words.Tables.Table(dest);
             dest.FirstSection.Body.AppendChild(tbl);
 
             var row = new ZalbeTra.Words.Tables.Row(dest);
             tbl.Rows.Add(row);
-            AddCells(row, 6, isSymbolColumn: false, comprehensionTypeHeader: true);
+            AddCells(row, 6, isSymbolColumn: false, addRun: true);
 
             tbl.PreferredWidth = PreferredWidth.FromPercent(100);
 
@@ -56,10 +53,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 row.Cells[i].CellFormat.Borders.LineWidth = 0.5;
             }
 
-            int qNo = 1;
-            bool inPrPart = false;   // true while inside a PR/MPR printing-essay block
+            int subNumber = 1;
+            bool inPrPart = false;   // true while inside a PR/MPR passage block
             // Each source section is scanned and emitted on its own, so a group or question never
-            // spans a section boundary; inPrPart alone carries over, so a printing-essay block
+            // spans a section boundary; inPrPart alone carries over, so a passage block
             // still open closes in the next section or at the end.
             foreach (Section srcSection in src.Sections)
             {
@@ -114,12 +111,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                             if (parts.Length == 2)
                             {
-                                // <g3#2>...<g> — passage + 2 sentences.
+                                // <g3#2>: true/false part (type 2).
                                 if (parts[0].Trim() == "g3" && parts[1].Trim() == "2")
                                 {
                                     partType = 2;
                                 }
-                                // <g3#3>...<g> — passage + 3 sentences variant.
+                                // <g3#3>: short-answer part (type 3).
                                 else if (parts[0].Trim() == "g3" && parts[1].Trim() == "3")
                                 {
                                     partType = 3;
@@ -131,7 +128,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                 partType = 3;
                             else if (parts.Length == 1 && parts[0] == "pr")
                             {
-                                partType = PartPr;   // printing essay, no clue/labels
+                                partType = PartPr;   // passage, no clue/labels
                             }
                             else if (parts.Length == 1)
                             {
@@ -152,17 +149,17 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             {
                                 // if doan hoi dap
                                 // tim xem doan ket thuc hay chua
-                                string t1 = LegacyShims.ConvertAsc(nodeText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
+                                string asciiKey = LegacyShims.ConvertAsc(nodeText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                 int iStart = i;
                                 while (true)
                                 {
-                                    if (IsPartDungSai(t1))
+                                    if (IsPartDungSai(asciiKey))
                                     {
                                         listStart[listStart.Count - 1][1] = 2;
                                         break;
                                     }
 
-                                    if (IsPartTraLoiNgan(t1))
+                                    if (IsPartTraLoiNgan(asciiKey))
                                     {
                                         listStart[listStart.Count - 1][1] = 3;
                                         break;
@@ -183,7 +180,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                                     nodeText = srcItems[i].GetText().Trim();
                                     // A tag line keeps the old text, so the check above stops there.
                                     if (!nodeText.ToLower().StartsWith("<"))
-                                        t1 = LegacyShims.ConvertAsc(nodeText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
+                                        asciiKey = LegacyShims.ConvertAsc(nodeText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                 }
                             }
                         }
@@ -251,9 +248,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 {
                     int qStart = listStart[i][0];
                     int qType = listStart[i][1];
-                    // Despite its name, qEnd is the item count of the range, which is what
-                    // GetRange takes. For example, starts 3 and 7 give a count of 4.
-                    int qEnd = (i == listStart.Count - 1 ? srcItems.Count : listStart[i + 1][0]) - qStart;
+                    // qCount is the item count of the range, which is what GetRange takes. For
+                    // example, starts 3 and 7 give a count of 4.
+                    int qCount = (i == listStart.Count - 1 ? srcItems.Count : listStart[i + 1][0]) - qStart;
                     // Part types never take the value 0 in the scan above, so every entry goes
                     // through the group branch.
                     if (qType == 0)
@@ -264,39 +261,39 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                             asTitle,
                             asSign,
                             tbl,
-                            srcItems.GetRange(qStart, qEnd),
+                            srcItems.GetRange(qStart, qCount),
                             null,
                             null,
                             null,
                             null,
-                            ref idx,
-                            ref qNo);
+                            ref questionNumber,
+                            ref subNumber);
                     }
                     else
                     {
-                        // Closing row of the previous printing-essay block, if any.
+                        // Closing row of the previous passage block, if any.
                         if (inPrPart) AddPassageEndRow(tbl);
 
                         // Import vào cột thứ 2
                         row = new ZalbeTra.Words.Tables.Row(dest);
                         tbl.Rows.Add(row);
-                        AddCells(row, 6, isSymbolColumn: false, comprehensionTypeHeader: true);
+                        AddCells(row, 6, isSymbolColumn: false, addRun: true);
                         row.Cells[2].GetChildNodes(NodeType.Any, false).Clear();
 
                         // Only the first imported paragraph that holds the opening tag is
                         // stripped. Paragraphs after it keep any "<g"-like text.
                         bool tagPending = true;
 
-                        foreach (Node dNode in srcItems.GetRange(qStart, qEnd))
+                        foreach (Node srcNode in srcItems.GetRange(qStart, qCount))
                         {
-                            Node dNode2 = dest.ImportNode(dNode, true, ImportFormatMode.KeepSourceFormatting);
-                            row.Cells[2].GetChildNodes(NodeType.Any, false).Add(dNode2);
+                            Node importedNode = dest.ImportNode(srcNode, true, ImportFormatMode.KeepSourceFormatting);
+                            row.Cells[2].GetChildNodes(NodeType.Any, false).Add(importedNode);
 
                             // Nodes are imported with KeepSourceFormatting so the passage keeps
                             // the look it has in the source document.
-                            if (tagPending && dNode2.NodeType == NodeType.Paragraph)
+                            if (tagPending && importedNode.NodeType == NodeType.Paragraph)
                             {
-                                var tagPara = (ZalbeTra.Words.Paragraph)dNode2;
+                                var tagPara = (ZalbeTra.Words.Paragraph)importedNode;
                                 // Strip the group tag at run level: the printed
                                 // essay can start with other markup in the same
                                 // paragraph, and deleting the node would lose it.
@@ -366,7 +363,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 }
             }
 
-            // Close a printing-essay block still open at the end of the source.
+            // Close a passage block still open at the end of the source.
             if (inPrPart) AddPassageEndRow(tbl);
 
             // The page setup and width are applied a second time after all rows are added, keeping
@@ -387,7 +384,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
             // The format is detected after NormalizeTags, so mixed-case group tags are already
             // lowercased. Passage-start gaps are split only when no group tag exists anywhere.
-            bool gGroup = TestHelper.FindRange(src,
+            bool hasGroupTags = TestHelper.FindParagraph(src,
                 new Regex(@"^\s*<(#?g|pr|mpr|dvt|ud)", RegexOptions.IgnoreCase)) != null;
             Document dest = ConvertDeThiByFormat(src, qsTitle, asTitle, asSign, lang);
             ClearRedText(dest);
@@ -402,7 +399,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 // importer treats such a cell as one long prose item; split it
                 // before later normalization and export steps read it.
                 TestHelper.SplitQuestionGroupRows(table);
-                TestHelper.NormalizePassageRows(table, detectParts: !gGroup);
+                TestHelper.NormalizePassageRows(table, detectParts: !hasGroupTags);
                 MarkMatchingRows(table);
             }
             return dest;

@@ -17,27 +17,27 @@ public partial class ConvertHelper
     /// </summary>
     private Document ConvertDeThiNormal(Document src, string qsTitle, int asTitle, string asSign, string lang)
     {
-        string str1 = qsTitle.TrimEnd();
-        string str2 = "[ |\u00A0|\\s|\t]";
-        string str3 = str1.Length > 0 ? "(?:#" + str2 + "*)?" : "";
+        string titlePrefix = qsTitle.TrimEnd();
+        string spaceClass = "[ |\u00A0|\\s|\t]";
+        string hashPrefix = titlePrefix.Length > 0 ? "(?:#" + spaceClass + "*)?" : "";
         // A trailing space on qsTitle makes whitespace between prefix and number mandatory ("+");
         // without one it is optional ("?"). When qsTitle is non-empty, an optional "#" and spaces
         // may come before it.
-        string pattern1 = str3 + Regex.Escape(str1) + str2 + (str1.Length != qsTitle.Length ? "+" : "?") + "[0-9]+";
-        string pattern2 = pattern1 + "[" + Regex.Escape(":") + "|" + Regex.Escape(".") + "]";
-        Regex regex1 = new Regex("^" + pattern1);
-        Regex TitlePattern = new Regex("^" + pattern2);
-        Regex AltTitlePattern = new Regex("^" + Regex.Escape("<") + "[0-9]+" + Regex.Escape(">") + pattern2);
+        string numberedTitle = hashPrefix + Regex.Escape(titlePrefix) + spaceClass + (titlePrefix.Length != qsTitle.Length ? "+" : "?") + "[0-9]+";
+        string numberedTitleSep = numberedTitle + "[" + Regex.Escape(":") + "|" + Regex.Escape(".") + "]";
+        Regex bareTitlePattern = new Regex("^" + numberedTitle);
+        Regex titlePattern = new Regex("^" + numberedTitleSep);
+        Regex jumpTitlePattern = new Regex("^" + Regex.Escape("<") + "[0-9]+" + Regex.Escape(">") + numberedTitleSep);
         // Matches a question heading followed by a bracketed score before the ":" or ".", e.g.
         // "Question 3 (0.5):".
-        Regex regex3 = new Regex("^" + pattern1 + str2 + "?\\(.*[0-9][,|\\.]?[0-9]?.*\\)[" + Regex.Escape(":") + "|" + Regex.Escape(".") + "]");
-        int iIndex = 1;
+        Regex scoredTitlePattern = new Regex("^" + numberedTitle + spaceClass + "?\\(.*[0-9][,|\\.]?[0-9]?.*\\)[" + Regex.Escape(":") + "|" + Regex.Escape(".") + "]");
+        int questionNumber = 1;
         // "&l" marks a line break and "&p" a paragraph break. Turning line breaks before question
         // titles and part tags into paragraph breaks puts each on its own paragraph, which the
         // line-by-line scan below needs.
-        src.Range.Replace("&l" + str1, "&p" + str1);
-        if (str1.Length > 0)
-            src.Range.Replace("&l#" + str1, "&p#" + str1);
+        src.Range.Replace("&l" + titlePrefix, "&p" + titlePrefix);
+        if (titlePrefix.Length > 0)
+            src.Range.Replace("&l#" + titlePrefix, "&p#" + titlePrefix);
         src.Range.Replace("&l<g", "&p<g");
         src.Range.Replace("&l\t<g", "&p<g");
         src.Range.Replace("&l <g", "&p<g");
@@ -49,18 +49,18 @@ public partial class ConvertHelper
         src.Range.Replace("&l <ud", "&p<ud");
         Document doc = new Document();
         // convert word table to text
-        NodeCollection childNodes = ((CompositeNode) src).GetChildNodes(NodeType.Body, true);
+        NodeCollection bodies = src.GetChildNodes(NodeType.Body, true);
         logs.Add("Convert answer table to text");
-        for (int j = 0; j < childNodes.Count; j++)
+        for (int j = 0; j < bodies.Count; j++)
         {
-            List<Node> list1 = ((CompositeNode) childNodes[j]).GetChildNodes(NodeType.Table, true).ToList();
-            for (int i = 0; i < list1.Count; i++)
+            List<Node> tables = ((CompositeNode) bodies[j]).GetChildNodes(NodeType.Table, true).ToList();
+            for (int i = 0; i < tables.Count; i++)
             {
-                int num = 0;
-                // Option letters are walked in order from 'A' or 'a'. ch1 only moves forward when
+                int optionCount = 0;
+                // Option letters are walked in order from 'A' or 'a'. expectedLabel only moves forward when
                 // the next expected letter is found, so options out of order are not counted.
-                char ch1 = asTitle == 0 ? 'A' : (char)97;
-                Table table = list1[i] as Table;
+                char expectedLabel = asTitle == 0 ? 'A' : 'a';
+                Table table = tables[i] as Table;
                 for (int index1 = 0; index1 < table.Rows.Count; ++index1)
                 {
                     foreach (Cell cell in table.Rows[index1].Cells)
@@ -71,38 +71,38 @@ public partial class ConvertHelper
                             // A cell may hold one option at its start and up to three more after a
                             // tab or three spaces. That makes at most four increments per cell,
                             // e.g. "A. x\tB. y\tC. z\tD. w" counts 4.
-                            if (s.StartsWith(ch1 + asSign))
+                            if (s.StartsWith(expectedLabel + asSign))
                             {
-                                ++ch1;
-                                ++num;
+                                ++expectedLabel;
+                                ++optionCount;
                             }
-                            if (s.Contains("\t" + ch1 + asSign) || s.Contains("\t " + ch1 + asSign) || s.Contains("\t  " + ch1 + asSign) || s.Contains("   " + ch1 + asSign))
+                            if (s.Contains("\t" + expectedLabel + asSign) || s.Contains("\t " + expectedLabel + asSign) || s.Contains("\t  " + expectedLabel + asSign) || s.Contains("   " + expectedLabel + asSign))
                             {
-                                ++ch1;
-                                ++num;
+                                ++expectedLabel;
+                                ++optionCount;
                             }
-                            if (s.Contains("\t" + ch1 + asSign) || s.Contains("\t " + ch1 + asSign) || s.Contains("\t  " + ch1 + asSign) || s.Contains("   " + ch1 + asSign))
+                            if (s.Contains("\t" + expectedLabel + asSign) || s.Contains("\t " + expectedLabel + asSign) || s.Contains("\t  " + expectedLabel + asSign) || s.Contains("   " + expectedLabel + asSign))
                             {
-                                ++ch1;
-                                ++num;
+                                ++expectedLabel;
+                                ++optionCount;
                             }
-                            if (!s.Contains("\t" + ch1 + asSign) && !s.Contains("\t " + ch1 + asSign) && !s.Contains("\t  " + ch1 + asSign) && !s.Contains("   " + ch1 + asSign))
+                            if (!s.Contains("\t" + expectedLabel + asSign) && !s.Contains("\t " + expectedLabel + asSign) && !s.Contains("\t  " + expectedLabel + asSign) && !s.Contains("   " + expectedLabel + asSign))
                                 continue;
-                            ++ch1;
-                            ++num;
+                            ++expectedLabel;
+                            ++optionCount;
                         }
                     }
                 }
                 // Only tables with more than three options are unwrapped; smaller tables stay as
                 // tables. Cell contents are moved in front of the table in row, then cell order,
                 // so option order is kept before the table is dropped.
-                if (num > 3)
+                if (optionCount > 3)
                 {
                     for (int index2 = 0; index2 < table.Rows.Count; ++index2)
                     {
                         foreach (Cell cell in table.Rows[index2].Cells)
                         {
-                            foreach (Node node in ((CompositeNode) cell).GetChildNodes(NodeType.Any, false).ToArray())
+                            foreach (Node node in cell.GetChildNodes(NodeType.Any, false).ToArray())
                             {
                                 node.Remove();
                                 table.ParentNode.InsertBefore(node, table);
@@ -115,17 +115,17 @@ public partial class ConvertHelper
         }
 
         Table question = new Table(doc);
-        ((CompositeNode) doc.FirstSection.Body).AppendChild(question);
+        doc.FirstSection.Body.AppendChild(question);
         Row row1 = new Row(doc);
         question.Rows.Add(row1);
         AddCells(row1, 6, false, true);
         question.PreferredWidth = PreferredWidth.FromPercent(100.0);
-        ((CompositeNode) row1.Cells[0]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("index_col_label", lang);
-        ((CompositeNode) row1.Cells[1]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("code_col_label", lang);
-        ((CompositeNode) row1.Cells[2]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("content_col_label", lang);
-        ((CompositeNode) row1.Cells[3]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("key_col_label", lang);
-        ((CompositeNode) row1.Cells[4]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("type_col_label", lang);
-        ((CompositeNode) row1.Cells[5]).FirstParagraph.Runs[0].Text = LegacyShims.Tr("level_col_label", lang);
+        row1.Cells[0].FirstParagraph.Runs[0].Text = LegacyShims.Tr("index_col_label", lang);
+        row1.Cells[1].FirstParagraph.Runs[0].Text = LegacyShims.Tr("code_col_label", lang);
+        row1.Cells[2].FirstParagraph.Runs[0].Text = LegacyShims.Tr("content_col_label", lang);
+        row1.Cells[3].FirstParagraph.Runs[0].Text = LegacyShims.Tr("key_col_label", lang);
+        row1.Cells[4].FirstParagraph.Runs[0].Text = LegacyShims.Tr("type_col_label", lang);
+        row1.Cells[5].FirstParagraph.Runs[0].Text = LegacyShims.Tr("level_col_label", lang);
         SetQuestionTableWidths(row1);
         doc.FirstSection.PageSetup.Orientation = Orientation.Landscape;
         doc.FirstSection.PageSetup.TopMargin = 36.0;
@@ -142,27 +142,27 @@ public partial class ConvertHelper
             row1.Cells[index].CellFormat.Borders.LineStyle = LineStyle.Single;
             row1.Cells[index].CellFormat.Borders.LineWidth = 0.5;
         }
-        int num1 = 1;
-        int by = 0;
+        int subNumber = 1;
+        int maxQuestionNumber = 0;
         // Roman numerals up to vi are recognized as part headings, matched in upper case below.
-        string[] strArray = { "i", "ii", "iii", "iv", "v", "vi" };
-        bool flag1 = false;
+        string[] romanNumerals = { "i", "ii", "iii", "iv", "v", "vi" };
+        bool hasPartTags = false;
         foreach (Section section in src.Sections)
         {
-            // flag1 means the document uses explicit part tags ("<g", PR open or "<ud"). When it
+            // hasPartTags means the document uses explicit part tags ("<g", PR open or "<ud"). When it
             // is set, untagged heading guesses are suppressed further down.
-            flag1 = TestHelper.FindRange(section.Body, new Regex("^" + Regex.Escape("<g"))) != null;
-            if (flag1)
+            hasPartTags = TestHelper.FindParagraph(section.Body, new Regex("^" + Regex.Escape("<g"))) != null;
+            if (hasPartTags)
                 break;
         }
 
-        if (!flag1)
-            flag1 = TestHelper.FindRange(src, RegPrOpenTag) != null;
-        if (!flag1)
-            flag1 = TestHelper.FindRange(src, new Regex("^" + Regex.Escape("<ud"))) != null;
+        if (!hasPartTags)
+            hasPartTags = TestHelper.FindParagraph(src, RegPrOpenTag) != null;
+        if (!hasPartTags)
+            hasPartTags = TestHelper.FindParagraph(src, new Regex("^" + Regex.Escape("<ud"))) != null;
         // Option-line patterns: upper-case letters need ".", lower-case letters take "." or ")".
         // An optional leading "#" and space are allowed.
-        List<Regex> regexList = new List<Regex>
+        List<Regex> optionLinePatterns = new List<Regex>
         {
             new Regex("^\\s?[#]?A[ ]?\\."),
             new Regex("^\\s?[#]?B[ ]?\\."),
@@ -181,39 +181,39 @@ public partial class ConvertHelper
         };
         // Matches any text holding a whole number in brackets, e.g. "(20)". A long untagged part
         // intro with such a number is treated as a reading passage.
-        Regex regex4 = new Regex(".*\\((0|[1-9][0-9]*)\\).*");
-        bool flag2 = true;
-        bool flag3 = false;
-        bool flag4 = false;
-        List<Node> nodeList1 = new List<Node>();
+        Regex numberedMarkPattern = new Regex(".*\\((0|[1-9][0-9]*)\\).*");
+        bool headingMayFollow = true;
+        bool inQuestion = false;
+        bool isInPart = false;
+        List<Node> nodes = new List<Node>();
         foreach (Section section in src.Sections)
         {
             // Nested section nodes are flattened one level, so the scan works on a single ordered
             // node list.
-            foreach (Node node in ((CompositeNode) section.Body).GetChildNodes(NodeType.Any, false))
+            foreach (Node node in section.Body.GetChildNodes(NodeType.Any, false))
             {
                 if (node.NodeType == NodeType.Section)
-                    nodeList1.AddRange(((CompositeNode) node).GetChildNodes(NodeType.Any, false));
+                    nodes.AddRange(((CompositeNode) node).GetChildNodes(NodeType.Any, false));
                 else
-                    nodeList1.Add(node);
+                    nodes.Add(node);
             }
         }
         // Slide exam part title before first PR
-        int firstPrIndex = nodeList1.FindIndex(n => n is Paragraph p && p.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<gr ") || n is Paragraph p2 && p2.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<pr>") || n is Paragraph p3 && p3.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<ps>"));
+        int firstPrIndex = nodes.FindIndex(n => n is Paragraph p && p.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<gr ") || n is Paragraph p2 && p2.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<pr>") || n is Paragraph p3 && p3.GetText().TrimStart().TrimStart('\u0015').ToLower().StartsWith("<ps>"));
         int firstPrTitleCount = 0;
-        if (firstPrIndex > 0 && !flag1)
+        if (firstPrIndex > 0 && !hasPartTags)
         {
             // With no explicit tags, a numbered part title found before the first passage is kept
             // at the front together with the lines before it, minus exam header lines.
             // firstPrIndex is moved by the number of lines dropped.
-            int titleIndex = nodeList1.FindIndex(0, firstPrIndex, n => IsNumberedPartTitle(NormalizeSpacing(n)));
+            int titleIndex = nodes.FindIndex(0, firstPrIndex, n => IsNumberedPartTitle(NormalizeSpacing(n)));
             if (titleIndex > 0)
             {
-                List<Node> titleBlock = nodeList1.Take(titleIndex)
+                List<Node> titleBlock = nodes.Take(titleIndex)
                     .Where(n => !IsExamHeaderLine(NormalizeSpacing(n)))
                     .ToList();
-                nodeList1.RemoveRange(0, titleIndex);
-                nodeList1.InsertRange(0, titleBlock);
+                nodes.RemoveRange(0, titleIndex);
+                nodes.InsertRange(0, titleBlock);
                 firstPrIndex += titleBlock.Count - titleIndex;
                 firstPrTitleCount = titleBlock.Count;
             }
@@ -221,200 +221,200 @@ public partial class ConvertHelper
         // After the first passage, each end-of-test line starts a deletion that runs up to the
         // next end-of-test line, or to the end of the list. Everything in that span is left out of
         // the output.
-        for (int index = Math.Max(firstPrIndex, 0) + 1; firstPrIndex >= 0 && index < nodeList1.Count; ++index)
+        for (int index = Math.Max(firstPrIndex, 0) + 1; firstPrIndex >= 0 && index < nodes.Count; ++index)
         {
-            if (IsEndOfTestLine(NormalizeSpacing(nodeList1[index])))
+            if (IsEndOfTestLine(NormalizeSpacing(nodes[index])))
             {
-                int i = nodeList1.FindIndex(index + 1, n => IsEndOfTestLine(n.GetText().TrimStart().TrimStart('\u0015')));
-                nodeList1.RemoveRange(index, (i < 0 ? nodeList1.Count : i) - index);
+                int i = nodes.FindIndex(index + 1, n => IsEndOfTestLine(n.GetText().TrimStart().TrimStart('\u0015')));
+                nodes.RemoveRange(index, (i < 0 ? nodes.Count : i) - index);
             }
         }
 
         logs.Add("Add question nodes");
         // Each entry is {node index, kind}. Kind 0 is a question, 101 closes a passage, 99 is
         // "<ud", and other values are part types (1 to 4, PartPr, PartMixedPr).
-        List<int[]> intArrayList = new List<int[]>();
+        List<int[]> ranges = new List<int[]>();
         int last_part_type = 1;
-        for (int index3 = 0; index3 < nodeList1.Count; ++index3)
+        for (int nodeIndex = 0; nodeIndex < nodes.Count; ++nodeIndex)
         {
-            string lower1 = nodeList1[index3].GetText().TrimStart().TrimStart('\u0015');
-            if (lower1.Length != 0)
+            string lineText = nodes[nodeIndex].GetText().TrimStart().TrimStart('\u0015');
+            if (lineText.Length != 0)
             {
                 // The line just after the moved title block starts normal question scanning again.
-                if (firstPrTitleCount > 0 && index3 == firstPrTitleCount)
-                    flag4 = false;
-                while (lower1.IndexOf("\t") > 0)
-                    lower1 = lower1.Replace("\t", " ");
-                int num2 = 0;
+                if (firstPrTitleCount > 0 && nodeIndex == firstPrTitleCount)
+                    isInPart = false;
+                while (lineText.IndexOf("\t") > 0)
+                    lineText = lineText.Replace("\t", " ");
+                int passCount = 0;
                 // Double spaces are squeezed to single, with at most 51 passes.
-                while (lower1.IndexOf("  ") > 0)
+                while (lineText.IndexOf("  ") > 0)
                 {
-                    ++num2;
-                    lower1 = lower1.Replace("  ", " ");
-                    if (num2 > 50)
+                    ++passCount;
+                    lineText = lineText.Replace("  ", " ");
+                    if (passCount > 50)
                         break;
                 }
-                if (lower1.Trim() == "[<br>]")
+                if (lineText.Trim() == "[<br>]")
                 {
-                    nodeList1.RemoveAt(index3);
-                    --index3;
+                    nodes.RemoveAt(nodeIndex);
+                    --nodeIndex;
                 }
                 else
                 {
-                    // lower2 is an accent-free, lower-case form with spaces, hyphens, dashes and
+                    // asciiKey is an accent-free, lower-case form with spaces, hyphens, dashes and
                     // slashes removed, used for part-type keyword checks.
-                    string lower2 = LegacyShims.ConvertAsc(lower1).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
-                    if (Regex.IsMatch(lower1.Trim(), @"^</#?g[^>]*>$", RegexOptions.IgnoreCase))
+                    string asciiKey = LegacyShims.ConvertAsc(lineText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
+                    if (Regex.IsMatch(lineText.Trim(), @"^</#?g[^>]*>$", RegexOptions.IgnoreCase))
                     {
-                        nodeList1.RemoveAt(index3);
-                        --index3;
+                        nodes.RemoveAt(nodeIndex);
+                        --nodeIndex;
                     }
-                    else if (IsPrCloseTag(lower1))
+                    else if (IsPrCloseTag(lineText))
                     {
                         // A passage close is recorded before the tag is stripped. If text is left
                         // after the tag, the same node is scanned again.
-                        intArrayList.Add(new[] { index3, 101 });
-                        if (StripCloseTagKeepRest(nodeList1[index3], lower1))
-                            --index3;
+                        ranges.Add(new[] { nodeIndex, 101 });
+                        if (StripCloseTagKeepRest(nodes[nodeIndex], lineText))
+                            --nodeIndex;
                     }
-                    else if (lower1.StartsWith("<#g") || lower1.StartsWith("<g") || lower1.StartsWith("<g0") || lower1.StartsWith("<g2") || lower1.StartsWith("<g1") || lower1.StartsWith("<g3") || lower1.StartsWith("<gr>") || IsPrOpenTag(lower1) || lower1.StartsWith("<ud>"))
+                    else if (lineText.StartsWith("<#g") || lineText.StartsWith("<g") || lineText.StartsWith("<g0") || lineText.StartsWith("<g2") || lineText.StartsWith("<g1") || lineText.StartsWith("<g3") || lineText.StartsWith("<gr>") || IsPrOpenTag(lineText) || lineText.StartsWith("<ud>"))
                     {
-                        flag3 = false;
-                        flag1 = true;
-                        flag4 = true;
-                        var num3 = lower1.IndexOf(">");
-                        if (num3 > 0)
+                        inQuestion = false;
+                        hasPartTags = true;
+                        isInPart = true;
+                        var gtPos = lineText.IndexOf(">");
+                        if (gtPos > 0)
                         {
                             // The tag body is split on '#': "g3#2" gives type 2 and "g3#3" gives
                             // type 3, "g2" gives 2, "g1" gives 3.
-                            string[] strArray1 = lower1.Substring(1, num3 - 1).Split('#');
+                            string[] tagParts = lineText.Substring(1, gtPos - 1).Split('#');
                             int part_type = 1;
-                            string tagName = strArray1.FirstOrDefault(x => x.Length > 0)?.ToLower();
-                            if (strArray1.Length == 2)
+                            string tagName = tagParts.FirstOrDefault(x => x.Length > 0)?.ToLower();
+                            if (tagParts.Length == 2)
                             {
-                                if (tagName == "g3" && strArray1[1].Trim() == "2")
+                                if (tagName == "g3" && tagParts[1].Trim() == "2")
                                     part_type = 2;
-                                else if (tagName == "g3" && strArray1[1].Trim() == "3")
+                                else if (tagName == "g3" && tagParts[1].Trim() == "3")
                                     part_type = 3;
                             }
                             else if (tagName == "g2")
                                 part_type = 2;
                             else if (tagName == "g1")
                                 part_type = 3;
-                            else if (strArray1.Length == 1 && strArray1[0] == "pr")
+                            else if (tagParts.Length == 1 && tagParts[0] == "pr")
                                 part_type = PartPr;
-                            else if (strArray1.Length == 1 && (strArray1[0] == "mpr" || strArray1[0] == "dvt"))
+                            else if (tagParts.Length == 1 && (tagParts[0] == "mpr" || tagParts[0] == "dvt"))
                                 part_type = PartMixedPr;
-                            else if (strArray1.Length == 1 && strArray1[0] == "ud")
+                            else if (tagParts.Length == 1 && tagParts[0] == "ud")
                                 part_type = 99;
-                            intArrayList.Add(new[] { index3, part_type });
+                            ranges.Add(new[] { nodeIndex, part_type });
 
                             // A generic part (type 1) is refined by reading ahead until a type
-                            // keyword or the first question title. A title steps index3 back so
+                            // keyword or the first question title. A title steps nodeIndex back so
                             // that line is handled as a question. A PR open tag met while reading
                             // ahead is recorded as its own entry.
                             if (part_type == 1)
                             {
                                 while (true)
                                 {
-                                    if (IsPartDungSai(lower2))
+                                    if (IsPartDungSai(asciiKey))
                                     {
-                                        intArrayList[intArrayList.Count - 1][1] = 2;
+                                        ranges[ranges.Count - 1][1] = 2;
                                         break;
                                     }
-                                    if (IsPartTuLuan(lower2))
+                                    if (IsPartTuLuan(asciiKey))
                                     {
-                                        intArrayList[intArrayList.Count - 1][1] = 4;
+                                        ranges[ranges.Count - 1][1] = 4;
                                         break;
                                     }
-                                    if (IsPartTraLoiNgan(lower2))
+                                    if (IsPartTraLoiNgan(asciiKey))
                                     {
-                                        intArrayList[intArrayList.Count - 1][1] = 3;
+                                        ranges[ranges.Count - 1][1] = 3;
                                         break;
                                     }
-                                    if (TitlePattern.IsMatch(lower1) || regex1.IsMatch(lower1) || regex3.IsMatch(lower1) || AltTitlePattern.IsMatch(lower1))
+                                    if (titlePattern.IsMatch(lineText) || bareTitlePattern.IsMatch(lineText) || scoredTitlePattern.IsMatch(lineText) || jumpTitlePattern.IsMatch(lineText))
                                     {
-                                        --index3;
+                                        --nodeIndex;
                                         break;
                                     }
-                                    if (index3 >= nodeList1.Count - 1)
+                                    if (nodeIndex >= nodes.Count - 1)
                                         break;
-                                    ++index3;
-                                    lower1 = nodeList1[index3].GetText().Trim();
-                                    if (IsPrOpenTag(lower1))
-                                        intArrayList.Add(new[] { index3, IsMixedPrOpenTag(lower1) ? PartMixedPr : PartPr });
-                                    lower2 = LegacyShims.ConvertAsc(lower1.ToLower()).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "");
+                                    ++nodeIndex;
+                                    lineText = nodes[nodeIndex].GetText().Trim();
+                                    if (IsPrOpenTag(lineText))
+                                        ranges.Add(new[] { nodeIndex, IsMixedPrOpenTag(lineText) ? PartMixedPr : PartPr });
+                                    asciiKey = LegacyShims.ConvertAsc(lineText.ToLower()).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "");
                                 }
                             }
                         }
                     }
                     else
                     {
-                        Match match1 = TitlePattern.Match(lower1);
-                        var match2 = AltTitlePattern.Match(lower1);
-                        Match match3 = regex1.Match(lower1);
-                        // A question line matched only by regex1 (no ":" or "." after the number)
+                        Match titleMatch = titlePattern.Match(lineText);
+                        var jumpMatch = jumpTitlePattern.Match(lineText);
+                        Match bareTitleMatch = bareTitlePattern.Match(lineText);
+                        // A question line matched only by bareTitlePattern (no ":" or "." after the number)
                         // is accepted just when its number is one more than the highest seen so
                         // far. This keeps in-text references such as "Question 5" from starting a
                         // new question.
-                        if (match2.Success || match1.Success || match3.Success && (int) TestHelper.GetScoreFromText(match3.Value) == by + 1)
+                        if (jumpMatch.Success || titleMatch.Success || bareTitleMatch.Success && (int) TestHelper.GetScoreFromText(bareTitleMatch.Value) == maxQuestionNumber + 1)
                         {
-                            if (match3.Success)
-                                by = Math.Max((int) TestHelper.GetScoreFromText(match3.Value), by);
-                            intArrayList.Add(new[] { index3, 0 });
-                            flag2 = false;
-                            flag4 = false;
-                            flag3 = true;
+                            if (bareTitleMatch.Success)
+                                maxQuestionNumber = Math.Max((int) TestHelper.GetScoreFromText(bareTitleMatch.Value), maxQuestionNumber);
+                            ranges.Add(new[] { nodeIndex, 0 });
+                            headingMayFollow = false;
+                            isInPart = false;
+                            inQuestion = true;
                         }
-                        else if (!flag4)
+                        else if (!isInPart)
                         {
-                            bool flag5 = false;
+                            bool isOptionLine = false;
                             // Inside a question, option lines and true/false key lines stay with
                             // that question and mark that a part heading may follow.
-                            if (flag3)
+                            if (inQuestion)
                             {
-                                foreach (Regex regex5 in regexList)
+                                foreach (Regex optionPattern in optionLinePatterns)
                                 {
-                                    if (regex5.IsMatch(lower1))
+                                    if (optionPattern.IsMatch(lineText))
                                     {
-                                        flag5 = true;
-                                        flag2 = true;
+                                        isOptionLine = true;
+                                        headingMayFollow = true;
                                         break;
                                     }
                                 }
-                                if (!flag5 && TrueFalseKeyLine.IsMatch(lower1))
+                                if (!isOptionLine && TrueFalseKeyLine.IsMatch(lineText))
                                 {
-                                    flag5 = true;
-                                    flag2 = true;
+                                    isOptionLine = true;
+                                    headingMayFollow = true;
                                 }
                             }
 
-                            if (!flag5)
+                            if (!isOptionLine)
                             {
-                                bool flag6 = false;
-                                string empty = "";
+                                bool isPartHeading = false;
+                                string partToken = "";
                                 // For "Phần X" or "Part X", the word after the keyword is taken up
                                 // to a space, ':' or '.'. A number or roman numeral there makes
                                 // the line a part heading.
-                                if (lower1.ToLower().StartsWith("phần ") || lower1.ToLower().StartsWith("part "))
+                                if (lineText.ToLower().StartsWith("phần ") || lineText.ToLower().StartsWith("part "))
                                 {
-                                    int index4 = 4;
-                                    if (index4 < lower1.Length && lower1[index4] == ' ')
-                                        ++index4;
-                                    int index5;
-                                    for (index5 = index4; index5 < lower1.Length && lower1[index5] != ' ' && lower1[index5] != ':' && lower1[index5] != '.'; ++index5)
+                                    int tokenStart = 4;
+                                    if (tokenStart < lineText.Length && lineText[tokenStart] == ' ')
+                                        ++tokenStart;
+                                    int tokenEnd;
+                                    for (tokenEnd = tokenStart; tokenEnd < lineText.Length && lineText[tokenEnd] != ' ' && lineText[tokenEnd] != ':' && lineText[tokenEnd] != '.'; ++tokenEnd)
                                     {
                                     }
 
-                                    empty = lower1.Substring(index4, index5 - index4).ToLower();
+                                    partToken = lineText.Substring(tokenStart, tokenEnd - tokenStart).ToLower();
                                 }
-                                else if (flag2)
+                                else if (headingMayFollow)
                                 {
-                                    foreach (string roman in strArray)
+                                    foreach (string roman in romanNumerals)
                                     {
-                                        if (lower1.StartsWith(roman.ToUpper() + ":") || lower1.StartsWith(roman.ToUpper() + ".") || lower1.StartsWith(roman.ToUpper() + "/") || lower1.StartsWith(roman.ToUpper() + " :") || lower1.StartsWith(roman.ToUpper() + " .") || lower1.StartsWith(roman.ToUpper() + " /"))
+                                        if (lineText.StartsWith(roman.ToUpper() + ":") || lineText.StartsWith(roman.ToUpper() + ".") || lineText.StartsWith(roman.ToUpper() + "/") || lineText.StartsWith(roman.ToUpper() + " :") || lineText.StartsWith(roman.ToUpper() + " .") || lineText.StartsWith(roman.ToUpper() + " /"))
                                         {
-                                            flag6 = true;
+                                            isPartHeading = true;
                                             break;
                                         }
                                     }
@@ -423,82 +423,82 @@ public partial class ConvertHelper
                                 // Solution and answer lines ("loigiai", "baigiai", "dapan",
                                 // "dapso") are never part headings, and they end the current
                                 // question context.
-                                if (!lower2.Trim().StartsWith("loigiai") && !lower2.Trim().StartsWith("baigiai") && !lower2.Trim().StartsWith("dapan") && !lower2.Trim().StartsWith("dapso"))
+                                if (!asciiKey.Trim().StartsWith("loigiai") && !asciiKey.Trim().StartsWith("baigiai") && !asciiKey.Trim().StartsWith("dapan") && !asciiKey.Trim().StartsWith("dapso"))
                                 {
                                     // An untagged line right after options becomes a part heading
                                     // only when the document has no tags and the last part was not
                                     // short-answer (3) or essay (4). Any part-type keyword also
                                     // qualifies.
-                                    if (flag2 && !flag1 && last_part_type != 3 && last_part_type != 4 || IsPartDungSai(lower2) || IsPartTuLuan(lower2) || IsPartTraLoiNgan(lower2) || IsPartCauHoiLuaChon(lower2) || int.TryParse(empty, out _) || ((IEnumerable<string>) strArray).Contains(empty))
-                                        flag6 = true;
+                                    if (headingMayFollow && !hasPartTags && last_part_type != 3 && last_part_type != 4 || IsPartDungSai(asciiKey) || IsPartTuLuan(asciiKey) || IsPartTraLoiNgan(asciiKey) || IsPartCauHoiLuaChon(asciiKey) || int.TryParse(partToken, out _) || ((IEnumerable<string>) romanNumerals).Contains(partToken))
+                                        isPartHeading = true;
                                 }
                                 else
-                                    flag3 = false;
-                                if (flag6)
+                                    inQuestion = false;
+                                if (isPartHeading)
                                 {
-                                    flag3 = false;
-                                    flag4 = true;
-                                    intArrayList.Add(new[] { index3, 1 });
-                                    string str4 = "";
-                                    int i = index3;
+                                    inQuestion = false;
+                                    isInPart = true;
+                                    ranges.Add(new[] { nodeIndex, 1 });
+                                    string headingText = "";
+                                    int i = nodeIndex;
                                     while (true)
                                     {
                                         // Keeps the part scan from crossing into the moved title
                                         // block at its boundary.
-                                        if (firstPrTitleCount > 0 && i < firstPrTitleCount && index3 == firstPrTitleCount)
+                                        if (firstPrTitleCount > 0 && i < firstPrTitleCount && nodeIndex == firstPrTitleCount)
                                         {
-                                            --index3;
+                                            --nodeIndex;
                                             break;
                                         }
-                                        if (IsPartDungSai(lower2))
+                                        if (IsPartDungSai(asciiKey))
                                         {
-                                            intArrayList[intArrayList.Count - 1][1] = 2;
+                                            ranges[ranges.Count - 1][1] = 2;
                                             break;
                                         }
-                                        if (IsPartTuLuan(lower2))
+                                        if (IsPartTuLuan(asciiKey))
                                         {
-                                            intArrayList[intArrayList.Count - 1][1] = 4;
+                                            ranges[ranges.Count - 1][1] = 4;
                                             break;
                                         }
-                                        if (IsPartTraLoiNgan(lower2))
+                                        if (IsPartTraLoiNgan(asciiKey))
                                         {
-                                            intArrayList[intArrayList.Count - 1][1] = 3;
+                                            ranges[ranges.Count - 1][1] = 3;
                                             break;
                                         }
-                                        if (IsPrOpenTag(lower1) || IsPrCloseTag(lower1))
+                                        if (IsPrOpenTag(lineText) || IsPrCloseTag(lineText))
                                         {
-                                            --index3;
+                                            --nodeIndex;
                                             break;
                                         }
-                                        if (regex1.IsMatch(lower1))
+                                        if (bareTitlePattern.IsMatch(lineText))
                                         {
                                             // An untagged part whose text runs over 50 characters
                                             // and holds a bracketed number is turned into a
                                             // passage (PartPr) when the first question is reached.
-                                            if (str4.Length > 50 && intArrayList[intArrayList.Count - 1][1] == 1 && regex4.IsMatch(str4))
-                                                intArrayList[intArrayList.Count - 1][1] = PartPr;
-                                            --index3;
+                                            if (headingText.Length > 50 && ranges[ranges.Count - 1][1] == 1 && numberedMarkPattern.IsMatch(headingText))
+                                                ranges[ranges.Count - 1][1] = PartPr;
+                                            --nodeIndex;
                                             break;
                                         }
-                                        str4 += lower1;
-                                        if (index3 >= nodeList1.Count - 1)
+                                        headingText += lineText;
+                                        if (nodeIndex >= nodes.Count - 1)
                                             break;
-                                        ++index3;
-                                        lower1 = nodeList1[index3].GetText().Trim();
+                                        ++nodeIndex;
+                                        lineText = nodes[nodeIndex].GetText().Trim();
                                         // A later heading line can name the part type too. A
                                         // question or pr tag line keeps the old text, so it is left
                                         // to the checks above.
-                                        if (!regex1.IsMatch(lower1) && !IsPrOpenTag(lower1) && !IsPrCloseTag(lower1))
-                                            lower2 = LegacyShims.ConvertAsc(lower1).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
+                                        if (!bareTitlePattern.IsMatch(lineText) && !IsPrOpenTag(lineText) && !IsPrCloseTag(lineText))
+                                            asciiKey = LegacyShims.ConvertAsc(lineText).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
                                     }
 
-                                    last_part_type = intArrayList[intArrayList.Count - 1][1];
+                                    last_part_type = ranges[ranges.Count - 1][1];
                                 }
                                 else
-                                    flag2 = false;
+                                    headingMayFollow = false;
                             }
                             else
-                                flag4 = false;
+                                isInPart = false;
                         }
                     }
                 }
@@ -506,96 +506,96 @@ public partial class ConvertHelper
         }
         logs.Add("Add question rows");
         int last_level = 1;
-        bool flag7 = false;
-        for (int j = 0; j < intArrayList.Count; j++)
+        bool isInPr = false;
+        for (int j = 0; j < ranges.Count; j++)
         {
-            int i1 = intArrayList[j][0];
-            int n1 = intArrayList[j][1];
+            int startIndex = ranges[j][0];
+            int partKind = ranges[j][1];
             // Each entry owns the nodes up to the next entry's start, or to the end of the list
             // for the last one. For example, entries at 3 and 7 give the first entry 4 nodes.
-            int n2 = (j == intArrayList.Count - 1 ? nodeList1.Count : intArrayList[j + 1][0]) - i1;
-            if (n1 == 101)
+            int count = (j == ranges.Count - 1 ? nodes.Count : ranges[j + 1][0]) - startIndex;
+            if (partKind == 101)
             {
                 logs.Add("Close PR package");
-                AppendLeftover(question, row1, doc, nodeList1.GetRange(i1, n2));
+                AppendLeftover(question, row1, doc, nodes.GetRange(startIndex, count));
                 // Passage rows are closed with an end row exactly once, either at an explicit
                 // close, at the next part, or at the end of the document.
-                if (flag7)
+                if (isInPr)
                     AddPassageEndRow(question);
-                flag7 = false;
+                isInPr = false;
             }
-            else if (n1 == 0)
+            else if (partKind == 0)
             {
-                logs.Add("Add qs:" + iIndex);
-                row1 = AddQuestionRow(last_level, asTitle, asSign, question, nodeList1.GetRange(i1, n2), TitlePattern, regex1, regex3, AltTitlePattern, ref iIndex, ref num1);
-                logs.Add("End:" + iIndex);
+                logs.Add("Add qs:" + questionNumber);
+                row1 = AddQuestionRow(last_level, asTitle, asSign, question, nodes.GetRange(startIndex, count), titlePattern, bareTitlePattern, scoredTitlePattern, jumpTitlePattern, ref questionNumber, ref subNumber);
+                logs.Add("End:" + questionNumber);
             }
             else
             {
                 logs.Add("Add Part");
-                if (flag7)
+                if (isInPr)
                     AddPassageEndRow(question);
-                flag7 = false;
+                isInPr = false;
                 row1 = new Row(doc);
                 question.Rows.Add(row1);
                 AddCells(row1, 6, false, true);
-                ((CompositeNode) row1.Cells[2]).GetChildNodes(NodeType.Any, false).Clear();
-                bool flag8 = true;
-                foreach (Node nodeList2 in nodeList1.GetRange(i1, n2))
+                row1.Cells[2].GetChildNodes(NodeType.Any, false).Clear();
+                bool isStripTag = true;
+                foreach (Node srcNode in nodes.GetRange(startIndex, count))
                 {
                     // Leading empty paragraphs are skipped unless they hold visible content such
                     // as images. After the first content, everything is copied.
-                    if (nodeList2.GetText().Trim().Length != 0 || !flag8 || HasVisibleNode(nodeList2))
+                    if (srcNode.GetText().Trim().Length != 0 || !isStripTag || HasVisibleNode(srcNode))
                     {
-                        Node node = doc.ImportNode(nodeList2, true, ImportFormatMode.KeepSourceFormatting);
-                        ((CompositeNode) row1.Cells[2]).GetChildNodes(NodeType.Any, false).Add(node);
-                        if (flag8 && node.NodeType == NodeType.Paragraph)
+                        Node node = doc.ImportNode(srcNode, true, ImportFormatMode.KeepSourceFormatting);
+                        row1.Cells[2].GetChildNodes(NodeType.Any, false).Add(node);
+                        if (isStripTag && node.NodeType == NodeType.Paragraph)
                         {
                             Paragraph paragraph = (Paragraph) node;
-                            string str = "<g";
-                            if (IsPrPart(n1))
-                                str = PrTagPrefix(n1, paragraph);
-                            else if (n1 == 99)
-                                str = "<ud";
+                            string tagPrefix = "<g";
+                            if (IsPrPart(partKind))
+                                tagPrefix = PrTagPrefix(partKind, paragraph);
+                            else if (partKind == 99)
+                                tagPrefix = "<ud";
                             // Only the opening tag in the first content paragraph is stripped, up
                             // to ">". If ">" is in a later run, removal goes on across runs. A
                             // paragraph left empty is removed.
-                            Run run = FindRun(paragraph, str, null, true, false, true);
+                            Run run = FindRun(paragraph, tagPrefix, null, true, false, true);
                             if (run == null)
                                 run = FindRun(paragraph, "<#", null, true, false, true);
                             if (null != run)
                             {
-                                int num4 = run.Text.IndexOf(">");
-                                if (num4 > 0)
+                                int gtPos = run.Text.IndexOf(">");
+                                if (gtPos > 0)
                                 {
-                                    run.Text = run.Text.Substring(num4 + 1);
+                                    run.Text = run.Text.Substring(gtPos + 1);
                                     if (string.IsNullOrWhiteSpace(run.Text))
                                         run.Remove();
                                 }
                                 else
                                     RemoveFirstTextTo(paragraph, ">", true);
-                                if (((CompositeNode) paragraph).GetChildNodes(NodeType.Any, false).Count == 0)
-                                    ((Node) paragraph).Remove();
-                                flag8 = false;
+                                if (paragraph.GetChildNodes(NodeType.Any, false).Count == 0)
+                                    paragraph.Remove();
+                                isStripTag = false;
                             }
                         }
                     }
                 }
-                ((CompositeNode) row1.Cells[4]).FirstParagraph.Runs.Add(new Run(doc, n1 == PartMixedPr ? "MPR" : n1 == PartPr ? "PR" : IsFixedPartHeading(nodeList1[i1]) ? "FGR" : "GR"));
+                row1.Cells[4].FirstParagraph.Runs.Add(new Run(doc, partKind == PartMixedPr ? "MPR" : partKind == PartPr ? "PR" : IsFixedPartHeading(nodes[startIndex]) ? "FGR" : "GR"));
                 CenterNarrowColumns(row1);
                 // Passages leave last_level unchanged, so questions inside a passage take the
                 // level of the surrounding part.
-                if (IsPrPart(n1))
+                if (IsPrPart(partKind))
                 {
-                    flag7 = true;
+                    isInPr = true;
                 }
                 else
-                    last_level = n1;
+                    last_level = partKind;
                 logs.Add("End part");
             }
         }
 
-        if (flag7)
+        if (isInPr)
             AddPassageEndRow(question);
         // Page setup and width are applied again at the end, after all rows have been added.
         doc.FirstSection.PageSetup.Orientation = Orientation.Landscape;

@@ -131,7 +131,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 
                 logs.Add("find symbol");
                 var regex = new Regex("^" + Regex.Escape("<$>"));
-                if (TestHelper.FindRange(src, regex) != null)
+                if (TestHelper.FindParagraph(src, regex) != null)
                 {
                     logs.Add("Convert symbol format");
                     return ConvertDeThiSymbol(src, qsTitle, asTitle, asSign, lang);
@@ -320,15 +320,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
                 var rawColors = new System.Collections.Generic.HashSet<int>();
                 for (int i = 0; i < n; i++)
                 {
-                    int a = m.Markers[i].Index, oldEnd = a + m.Markers[i].Length;
+                    int spanStart = m.Markers[i].Index, oldEnd = spanStart + m.Markers[i].Length;
                     // Each option's span runs from its label to the next label, or for the last
                     // option to the end of its line (or the text's end). For example, labels at 0
                     // and 12 on a line ending at 30 give spans 0..12 and 12..30.
-                    int z = (i + 1 < n) ? m.Markers[i + 1].Index : (s.IndexOf('\n', oldEnd) is int e && e >= 0 ? e : s.Length);
-                    m.Spans[i] = (a, z, oldEnd);
+                    int spanEnd = (i + 1 < n) ? m.Markers[i + 1].Index : (s.IndexOf('\n', oldEnd) is int e && e >= 0 ? e : s.Length);
+                    m.Spans[i] = (spanStart, spanEnd, oldEnd);
                     bool red = false, under = false;
                     int letters = 0, redLetters = 0, underLetters = 0, rawColor = -1;
-                    for (int c = a; c < z; c++)
+                    for (int c = spanStart; c < spanEnd; c++)
                     {
                         if (m.Owner[c] < 0 || char.IsWhiteSpace(s[c])) continue;
                         var run = m.Runs[m.Owner[c]];

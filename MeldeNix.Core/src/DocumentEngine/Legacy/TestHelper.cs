@@ -160,11 +160,11 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             {
                 return;
             }
-            foreach (var run in Enumerable.Range(0, ranges.Count)
+            foreach (var sizeGroup in Enumerable.Range(0, ranges.Count)
                          .Where(i => !ranges[i].keepPosition)
                          .GroupBy(i => sizes.TryGetValue(stts[i], out int size) ? size : 1))
             {
-                var slots = run.ToList();
+                var slots = sizeGroup.ToList();
                 int[] order = ShuffledOrder(slots.Count, rand);
                 var shuffledRanges = order.Select(o => ranges[slots[o]]).ToList();
                 var shuffledStts = order.Select(o => stts[slots[o]]).ToList();
@@ -394,7 +394,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 string typeText = VisibleText(row.Cells[4]);
                 if (IsPrCode(LegacyShims.ConvertAsc(typeText.ToUpper())))
                 {
-                    Paragraph? firstContent = ((CompositeNode)row.Cells[2]).GetChildNodes(NodeType.Paragraph, false)
+                    Paragraph? firstContent = row.Cells[2].GetChildNodes(NodeType.Paragraph, false)
                         .Cast<Paragraph>().FirstOrDefault(p => p.GetText().Trim().Length > 0);
                     if (detectParts && firstContent != null && IsInstructionLine(firstContent.GetText()))
                     {
@@ -420,17 +420,17 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     }
                     List<string> childTypes;
                     int tieuDeDoanEnd = ReadPassageGroup(table, i, 4, out childTypes, out _);
-                    List<string> markers = Enumerable.Range(i + 1, tieuDeDoanEnd - i)
+                    List<string> childCodes = Enumerable.Range(i + 1, tieuDeDoanEnd - i)
                         .Select(k => VisibleText(table.Rows[k].Cells[1])).ToList();
                     // A label and placeholder mapping are applied only when every child row has a
                     // code, so a partial list never produces a wrong range.
-                    if (markers.Count > 0 && !markers.Any(c => c.Length == 0))
+                    if (childCodes.Count > 0 && !childCodes.Any(c => c.Length == 0))
                     {
                         if (VisibleText(row.Cells[1]).Length == 0)
                         {
                             // Label "first-last" from the child codes, e.g. "Q12-Q15". An existing
                             // code is kept.
-                            SetCellText(row.Cells[1], markers[0] + "-" + markers[markers.Count - 1]);
+                            SetCellText(row.Cells[1], childCodes[0] + "-" + childCodes[childCodes.Count - 1]);
                         }
                         var placeholders = row.Cells[2].GetChildNodes(NodeType.Paragraph, true).Cast<Paragraph>()
                             .SelectMany(p => ClozeBlank.Matches(RunsText(p)).Cast<Match>()
@@ -439,7 +439,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         // Placeholders are renamed only when their numbers are distinct,
                         // consecutive and as many as the children. Example: blanks (31)..(34) with
                         // 4 children map 31→child 0 … 34→child 3.
-                        if (positions.Count == markers.Count && positions.Distinct().Count() == positions.Count
+                        if (positions.Count == childCodes.Count && positions.Distinct().Count() == positions.Count
                             && positions[positions.Count - 1] - positions[0] == positions.Count - 1)
                         {
                             // Replaced in descending index order, so that earlier match offsets in
@@ -447,7 +447,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             foreach (var item in placeholders.OrderByDescending(b => b.match.Index))
                             {
                                 ReplaceRunSpan(item.para, item.match.Index, item.match.Length,
-                                    "(" + markers[int.Parse(item.match.Groups["n"].Value) - positions[0]] + ")");
+                                    "(" + childCodes[int.Parse(item.match.Groups["n"].Value) - positions[0]] + ")");
                             }
                         }
                     }
@@ -456,18 +456,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             // Drop an empty part-header row that is directly followed by another part header (or ends the table).
             for (int i = table.Rows.Count - 1; detectParts && i >= 1; i--)
             {
-                Row marker = table.Rows[i];
-                if (marker.Cells.Count > 4 &&
-                    IsPartHeaderCode(VisibleText(marker.Cells[4])) &&
-                    IsBlankContent(marker.Cells[2]))
+                Row headerRow = table.Rows[i];
+                if (headerRow.Cells.Count > 4 &&
+                    IsPartHeaderCode(VisibleText(headerRow.Cells[4])) &&
+                    IsBlankContent(headerRow.Cells[2]))
                 {
                     Row next = i + 1 < table.Rows.Count ? table.Rows[i + 1] : null;
                     if (next == null || (next.Cells.Count > 4 && IsPartHeaderCode(VisibleText(next.Cells[4]))))
                     {
                         // If we're removing a FGR the next GR must become FGR to stay fixed.
-                        if (next != null && VisibleText(marker.Cells[4]).ToUpper() == "FGR")
+                        if (next != null && VisibleText(headerRow.Cells[4]).ToUpper() == "FGR")
                             SetCellText(next.Cells[4], "FGR");
-                        marker.Remove();
+                        headerRow.Remove();
                     }
                 }
             }
@@ -487,13 +487,13 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                .Where(p => p.GetText().Trim().Equals("</qg>", StringComparison.OrdinalIgnoreCase))
                                                .ToList())
                     p.Remove();
-                Paragraph? qgF = content.GetChildNodes(NodeType.Paragraph, false).Cast<Paragraph>()
+                Paragraph? openTagParagraph = content.GetChildNodes(NodeType.Paragraph, false).Cast<Paragraph>()
                                         .FirstOrDefault(p => QuestionGroupOpenTag.IsMatch(p.GetText()));
-                if (qgF == null) continue;
+                if (openTagParagraph == null) continue;
                 var suffix = new List<Node>();
                 // The suffix is collected before any node moves, because Remove would break the
                 // NextSibling walk.
-                for (Node? n = qgF; n != null; n = n.NextSibling) suffix.Add(n);
+                for (Node? n = openTagParagraph; n != null; n = n.NextSibling) suffix.Add(n);
                 Row splitRow = (Row)row.Clone(true);
                 for (int col = 0; col < splitRow.Cells.Count; col++)
                     SetCellText(splitRow.Cells[col], col == 4 ? "QG" : "");
@@ -573,10 +573,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
         /// count). Part headers open a new part. A passage opens one only while no header has been
         /// seen yet. The count only works when the first row has more than 5 cells.
         /// </summary>
-        int CalculateQuestionCount(ZalbeTra.Words.Document doc1)
+        int CalculateQuestionCount(ZalbeTra.Words.Document doc)
         {
             int count = 0;
-            Node n = doc1.GetChild(NodeType.Table, 0, true);
+            Node n = doc.GetChild(NodeType.Table, 0, true);
             if (n != null)
             {
                 Table t = (Table)n;
@@ -639,30 +639,30 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 // Counts the nodes before and after the table by walking up to parents whenever a
                 // sibling chain ends. With more than 20 surrounding nodes the table is not treated
                 // as the question bank, and the document is parsed as free text.
-                int old = 0;
-                Node n1 = tbl;
-                while (n1 != null)
+                int surroundingNodeCount = 0;
+                Node node = tbl;
+                while (node != null)
                 {
-                    if (n1.PreviousSibling == null && n1.ParentNode != null)
-                        n1 = n1.ParentNode;
+                    if (node.PreviousSibling == null && node.ParentNode != null)
+                        node = node.ParentNode;
                     else
                     {
-                        n1 = n1.PreviousSibling;
-                        old++;
+                        node = node.PreviousSibling;
+                        surroundingNodeCount++;
                     }
                 }
-                n1 = tbl;
-                while (n1 != null)
+                node = tbl;
+                while (node != null)
                 {
-                    if (n1.NextSibling == null && n1.ParentNode != null)
-                        n1 = n1.ParentNode;
+                    if (node.NextSibling == null && node.ParentNode != null)
+                        node = node.ParentNode;
                     else
                     {
-                        n1 = n1.NextSibling;
-                        old++;
+                        node = node.NextSibling;
+                        surroundingNodeCount++;
                     }
                 }
-                if (old > 20)
+                if (surroundingNodeCount > 20)
                 {
                     tbl = null;
                 }
@@ -672,21 +672,21 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             // to a table.
             if (tbl == null || ((Table)tbl).FirstRow.Cells.Count < 5)
             {
-                string textK = "Câu";
-                string apx = "[ |\u00A0|\\s|\t]+[0-9]";
-                Regex reg = new Regex("^(?:#\\s*)?" + textK + apx);
-                Paragraph cau = FindRange(src, reg);
+                string keyword = "Câu";
+                string numberPattern = "[ |\u00A0|\\s|\t]+[0-9]";
+                Regex reg = new Regex("^(?:#\\s*)?" + keyword + numberPattern);
+                Paragraph cau = FindParagraph(src, reg);
                 if (cau == null)
                 {
-                    textK = "Câu hỏi";
-                    reg = new Regex("^(?:#\\s*)?" + textK + apx);
-                    cau = FindRange(src, reg);
+                    keyword = "Câu hỏi";
+                    reg = new Regex("^(?:#\\s*)?" + keyword + numberPattern);
+                    cau = FindParagraph(src, reg);
                 }
                 if (cau == null)
                 {
-                    textK = "Question";
-                    reg = new Regex("^(?:#\\s*)?" + textK + apx);
-                    cau = FindRange(src, reg);
+                    keyword = "Question";
+                    reg = new Regex("^(?:#\\s*)?" + keyword + numberPattern);
+                    cau = FindParagraph(src, reg);
                     // Without a Vietnamese keyword the language is English. Reaching the
                     // blank-keyword fallback also leaves lang at "en".
                     lang = "en";
@@ -697,20 +697,20 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 }
                 if (cau == null)
                 {
-                    textK = "";
-                    reg = new Regex("^" + textK + apx);
-                    cau = FindRange(src, reg);
+                    keyword = "";
+                    reg = new Regex("^" + keyword + numberPattern);
+                    cau = FindParagraph(src, reg);
                 }
                 else
                 {
                     // More than one "… 1:" or "… 1." heading means numbering restarts in each
                     // section, so question numbering resets.
-                    int old = FindCount(src, textK + " 1:");
-                    if (old <= 1)
+                    int firstQuestionHeadingCount = FindCount(src, keyword + " 1:");
+                    if (firstQuestionHeadingCount <= 1)
                     {
-                        old += FindCount(src, textK + " 1.");
+                        firstQuestionHeadingCount += FindCount(src, keyword + " 1.");
                     }
-                    if (old > 1)
+                    if (firstQuestionHeadingCount > 1)
                     {
                         resetIndex = true;
                     }
@@ -720,12 +720,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 src = new ConvertHelper()
                 {
                     logs = this.logs
-                }.ConvertDeThi(src, textK, 0, ".", lang);
+                }.ConvertDeThi(src, keyword, 0, ".", lang);
             }
             else
             {
                 logs.Add("replace enter table");
-                Table t = ((Table)tbl);
+                Table t = (Table)tbl;
 
                 // Table path: rewrites the various spacings of the "&l"/"&p" option-line markers
                 // and of tab/three-space separated options B–E into the compact "&pX." form, so
@@ -778,7 +778,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
         }
         public string statusText = "";
         Dictionary<int, int> dicParts = new Dictionary<int, int>();
-        public bool isSuccessed = true;
+        public bool isSucceeded = true;
         public bool isFinished = true;
 
         public List<string> logs = new List<string>();
@@ -791,17 +791,17 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             // round (extract = 1) picks the questions and writes the base exam, solution and key.
             // Then every variant reshuffles parts, ranges and options and writes its file, its
             // mixing rows and the answer-sheet rows.
-            int TYPE = 0;
+            int answerStyle = 0;
 
             isStop = false;
-            isSuccessed = true;
+            isSucceeded = true;
             isFinished = false;
-            int cc = 0;
+            int variantNumber = 0;
 
-            ZalbeTra.Words.Document doc1 = null;
-            ZalbeTra.Words.Document doc2 = null;
-            ZalbeTra.Words.Document doc3 = null;
-            ZalbeTra.Words.Document doc4 = null;
+            ZalbeTra.Words.Document solutionDoc = null;
+            ZalbeTra.Words.Document examDoc = null;
+            ZalbeTra.Words.Document keyDoc = null;
+            ZalbeTra.Words.Document variantDoc = null;
             ResultTestFiles.Clear();
             ResultAnswerFiles.Clear();
             var resultTestFiles = ResultTestFiles;
@@ -821,32 +821,32 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 Regex regexMaxAnswer = new Regex(textMaxAnswer);
                 Regex regexMaxAnswerAll = new Regex(textMaxAnswerAll);
 
-                string constQustionStr = qsTitle; //"Câu ";
-                string constQuestionSign = qsSign; // ".";
-                if (constQustionStr.Trim().Length > 0 && constQustionStr[constQustionStr.Length - 1] != ' ')
+                string questionTitle = qsTitle; //"Câu ";
+                string questionSign = qsSign; // ".";
+                if (questionTitle.Trim().Length > 0 && questionTitle[questionTitle.Length - 1] != ' ')
                 {
-                    constQustionStr += " ";
+                    questionTitle += " ";
                 }
-                int o = 0;
+                int separatorStyle = 0;
 
 
-                // TYPE is 0, so options are always read with upper-case bullets ('A') and "." (o
-                // is 0).
-                int bulletBegin = TYPE < 2 ? 'A' : 'a';
-                int AtoBulletBegin = testCount;
+                // answerStyle is 0, so options are always read with upper-case bullets ('A') and "."
+                // (separatorStyle is 0).
+                int bulletBegin = answerStyle < 2 ? 'A' : 'a';
+                int variantCount = testCount;
                 int extract = 1;
-                string bulletSymbol = o % 2 == 0 ? "." : ")";
+                string bulletSymbol = separatorStyle % 2 == 0 ? "." : ")";
 
-                // groups is true only when no parts were counted. Then all ranges are shuffled as
-                // one pool, not per part.
-                bool groups = dicParts.Count < 1;
-                HashSet<int> groupParts = new HashSet<int>();
+                // shuffleAsOnePool is true only when no parts were counted. Then all ranges are
+                // shuffled as one pool, not per part.
+                bool shuffleAsOnePool = dicParts.Count < 1;
+                HashSet<int> fixedOrderParts = new HashSet<int>();
                 HashSet<int> fixedRows = new HashSet<int>();
 
                 int extractEnd = extract;
 
                 StringBuilder sbError = new StringBuilder();
-                List<string> converted = new List<string>();
+                List<string> reportedKeys = new List<string>();
                 sbError.Append("<html><head><meta charset='utf-8'/><style>.cell-h-l{border:1px solid #000} .cell-h{border-top:1px solid #000;border-bottom:1px solid #000;border-right:1px solid #000} .cell-l{border-bottom:1px solid #000;border-right:1px solid #000;border-left:1px solid #000} .cell{border-bottom:1px solid #000;border-right:1px solid #000}</style></head><body><table style='width:100%'><tr><th class='cell-h-l'>" + LegacyShims.Tr("question_code", lang) + "</th><th class='cell-h'>" + LegacyShims.Tr("error", lang) + "</th></tr>");
                 List<string> allOriginalPartCode = new List<string>();
                 List<string> allExportCode = new List<string>();
@@ -873,24 +873,24 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 for (int t = firstTest; t < firstTest + extractEnd; t++)
                 {
                     logs.Add("BatDau:" + t.ToString());
-                    DataTable dt1 = new DataTable();
-                    dt1.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
-                    dt1.Columns.Add("MADE").Caption = LegacyShims.Tr("test_col", lang);
-                    dt1.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("mixed_question_col", lang);
-                    dt1.Columns.Add("CAUTRON").Caption = LegacyShims.Tr("question_col", lang);
-                    dt1.Columns.Add("TRONCL1").Caption = LegacyShims.Tr("mixed_answer_col1", lang);
-                    dt1.Columns.Add("TRONCL2").Caption = LegacyShims.Tr("mixed_answer_col2", lang);
-                    dt1.Columns.Add("TRONCL3").Caption = LegacyShims.Tr("mixed_answer_col3", lang);
-                    dt1.Columns.Add("TRONCL4").Caption = LegacyShims.Tr("mixed_answer_col4", lang);
-                    dt1.Columns.Add("TRONCL5").Caption = LegacyShims.Tr("mixed_answer_col5", lang);
-                    dt1.Columns.Add("TRONCL6").Caption = LegacyShims.Tr("mixed_answer_col6", lang);
-                    dt1.Columns.Add("TRONCL7").Caption = LegacyShims.Tr("mixed_answer_col7", lang);
-                    dt1.Columns.Add("TRONCL8").Caption = LegacyShims.Tr("mixed_answer_col8", lang);
+                    DataTable mixRuleTable = new DataTable();
+                    mixRuleTable.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
+                    mixRuleTable.Columns.Add("MADE").Caption = LegacyShims.Tr("test_col", lang);
+                    mixRuleTable.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("mixed_question_col", lang);
+                    mixRuleTable.Columns.Add("CAUTRON").Caption = LegacyShims.Tr("question_col", lang);
+                    mixRuleTable.Columns.Add("TRONCL1").Caption = LegacyShims.Tr("mixed_answer_col1", lang);
+                    mixRuleTable.Columns.Add("TRONCL2").Caption = LegacyShims.Tr("mixed_answer_col2", lang);
+                    mixRuleTable.Columns.Add("TRONCL3").Caption = LegacyShims.Tr("mixed_answer_col3", lang);
+                    mixRuleTable.Columns.Add("TRONCL4").Caption = LegacyShims.Tr("mixed_answer_col4", lang);
+                    mixRuleTable.Columns.Add("TRONCL5").Caption = LegacyShims.Tr("mixed_answer_col5", lang);
+                    mixRuleTable.Columns.Add("TRONCL6").Caption = LegacyShims.Tr("mixed_answer_col6", lang);
+                    mixRuleTable.Columns.Add("TRONCL7").Caption = LegacyShims.Tr("mixed_answer_col7", lang);
+                    mixRuleTable.Columns.Add("TRONCL8").Caption = LegacyShims.Tr("mixed_answer_col8", lang);
 
-                    DataTable dt2 = new DataTable();
-                    dt2.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
-                    dt2.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("question_col", lang);
-                    dt2.Columns.Add("DAPAN").Caption = LegacyShims.Tr("correct_col", lang);
+                    DataTable keyTable = new DataTable();
+                    keyTable.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
+                    keyTable.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("question_col", lang);
+                    keyTable.Columns.Add("DAPAN").Caption = LegacyShims.Tr("correct_col", lang);
 
                     List<string> arrayFixed = new List<string>();
                     if (isStop)
@@ -898,78 +898,78 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         break;
                     }
 
-                    List<string> lsAllAnswers = new List<string>();
+                    List<string> drawnCodes = new List<string>();
 
                     //tao file de
-                    string filename1 = System.IO.Path.Combine(folder.ToString(), LegacyShims.Tr("original_test", lang) + t.ToString() + ".docx");
-                    if (System.IO.File.Exists(filename1))
+                    string examFile = System.IO.Path.Combine(folder.ToString(), LegacyShims.Tr("original_test", lang) + t.ToString() + ".docx");
+                    if (System.IO.File.Exists(examFile))
                     {
-                        System.IO.File.Delete(filename1);
+                        System.IO.File.Delete(examFile);
                     }
-                    System.IO.File.Copy(templateFile, filename1);
-                    doc2 = new ZalbeTra.Words.Document(filename1);
-                    doc1 = new ZalbeTra.Words.Document(filename1);
-                    string filename2 = System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("original_test_key", lang) + t.ToString() + ".docx");
-                    if (System.IO.File.Exists(filename2.ToString()))
+                    System.IO.File.Copy(templateFile, examFile);
+                    examDoc = new ZalbeTra.Words.Document(examFile);
+                    solutionDoc = new ZalbeTra.Words.Document(examFile);
+                    string keyFile = System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("original_test_key", lang) + t.ToString() + ".docx");
+                    if (System.IO.File.Exists(keyFile))
                     {
-                        System.IO.File.Delete(filename2.ToString());
+                        System.IO.File.Delete(keyFile);
                     }
-                    System.IO.File.Copy(templateAnswerFile, filename2.ToString());
-                    doc3 = new ZalbeTra.Words.Document(filename2);
+                    System.IO.File.Copy(templateAnswerFile, keyFile);
+                    keyDoc = new ZalbeTra.Words.Document(keyFile);
 
                     // FixLength with fixTyped 0 pads to 3 characters with a leading '0'. Example:
                     // 1 → "001".
                     string madeTest = FixLength(t.ToString(), 3, 0, new List<int>());
-                    CompositeNode body = GetBody(doc2);
+                    CompositeNode examBody = GetBody(examDoc);
 
 
-                    ReplaceAll(doc2, "{MADE}", madeTest, true);
-                    ReplaceAll(doc2, "{CODE}", madeTest, true);
-                    ReplaceAll(doc2, "{DURATION}", duration.ToString(), true);
-                    ReplaceAll(doc2, "{THOI_GIAN}", duration.ToString(), true);
-                    ReplaceAll(doc2, "{ORGANIZATION}", org, true);
-                    ReplaceAll(doc2, "{PARENT_ORG}", manageOrg, true);
-                    ReplaceAll(doc2, "{DON_VI}", org, true);
-                    ReplaceAll(doc2, "{BO_QUAN_LY}", manageOrg, true);
-                    ReplaceAll(doc2, "{SUBJECT}", subject, true);
-                    ReplaceAll(doc2, "{MON_THI}", subject, true);
-                    ReplaceAll(doc2, "{TITLE}", examTitle, true);
-                    ReplaceAll(doc2, "{KY_THI}", examTitle, true);
+                    ReplaceAll(examDoc, "{MADE}", madeTest, true);
+                    ReplaceAll(examDoc, "{CODE}", madeTest, true);
+                    ReplaceAll(examDoc, "{DURATION}", duration.ToString(), true);
+                    ReplaceAll(examDoc, "{THOI_GIAN}", duration.ToString(), true);
+                    ReplaceAll(examDoc, "{ORGANIZATION}", org, true);
+                    ReplaceAll(examDoc, "{PARENT_ORG}", manageOrg, true);
+                    ReplaceAll(examDoc, "{DON_VI}", org, true);
+                    ReplaceAll(examDoc, "{BO_QUAN_LY}", manageOrg, true);
+                    ReplaceAll(examDoc, "{SUBJECT}", subject, true);
+                    ReplaceAll(examDoc, "{MON_THI}", subject, true);
+                    ReplaceAll(examDoc, "{TITLE}", examTitle, true);
+                    ReplaceAll(examDoc, "{KY_THI}", examTitle, true);
 
-                    Paragraph ndPara = GetParagraph(doc2, "{NOIDUNG}");
+                    Paragraph ndPara = GetParagraph(examDoc, "{NOIDUNG}");
                     if (ndPara == null)
                     {
-                        ndPara = GetParagraph(doc2, "{CONTENT}");
+                        ndPara = GetParagraph(examDoc, "{CONTENT}");
                     }
                     // The content of each generated document is inserted before the node that
                     // followed the {NOIDUNG}/{CONTENT} placeholder, which is removed. A template
                     // without either placeholder throws here.
-                    body = ndPara.ParentNode;
-                    Node nextNode = ndPara.NextSibling;
+                    examBody = ndPara.ParentNode;
+                    Node examNextNode = ndPara.NextSibling;
                     ndPara.Remove();
 
-                    CompositeNode body1 = GetBody(doc1);
+                    CompositeNode solutionBody = GetBody(solutionDoc);
 
-                    ReplaceAll(doc1, "{MADE}", madeTest, true);
-                    ReplaceAll(doc1, "{CODE}", madeTest, true);
-                    ReplaceAll(doc1, "{DURATION}", duration.ToString(), true);
-                    ReplaceAll(doc1, "{THOI_GIAN}", duration.ToString(), true);
-                    ReplaceAll(doc1, "{ORGANIZATION}", org, true);
-                    ReplaceAll(doc1, "{PARENT_ORG}", manageOrg, true);
-                    ReplaceAll(doc1, "{DON_VI}", org, true);
-                    ReplaceAll(doc1, "{BO_QUAN_LY}", manageOrg, true);
-                    ReplaceAll(doc1, "{SUBJECT}", subject, true);
-                    ReplaceAll(doc1, "{MON_THI}", subject, true);
-                    ReplaceAll(doc1, "{TITLE}", examTitle, true);
-                    ReplaceAll(doc1, "{KY_THI}", examTitle, true);
+                    ReplaceAll(solutionDoc, "{MADE}", madeTest, true);
+                    ReplaceAll(solutionDoc, "{CODE}", madeTest, true);
+                    ReplaceAll(solutionDoc, "{DURATION}", duration.ToString(), true);
+                    ReplaceAll(solutionDoc, "{THOI_GIAN}", duration.ToString(), true);
+                    ReplaceAll(solutionDoc, "{ORGANIZATION}", org, true);
+                    ReplaceAll(solutionDoc, "{PARENT_ORG}", manageOrg, true);
+                    ReplaceAll(solutionDoc, "{DON_VI}", org, true);
+                    ReplaceAll(solutionDoc, "{BO_QUAN_LY}", manageOrg, true);
+                    ReplaceAll(solutionDoc, "{SUBJECT}", subject, true);
+                    ReplaceAll(solutionDoc, "{MON_THI}", subject, true);
+                    ReplaceAll(solutionDoc, "{TITLE}", examTitle, true);
+                    ReplaceAll(solutionDoc, "{KY_THI}", examTitle, true);
 
-                    ndPara = GetParagraph(doc1, "{NOIDUNG}");
+                    ndPara = GetParagraph(solutionDoc, "{NOIDUNG}");
                     if (ndPara == null)
                     {
-                        ndPara = GetParagraph(doc1, "{CONTENT}");
+                        ndPara = GetParagraph(solutionDoc, "{CONTENT}");
                     }
-                    body1 = ndPara.ParentNode;
-                    Node nextNode1 = ndPara.NextSibling;
+                    solutionBody = ndPara.ParentNode;
+                    Node solutionNextNode = ndPara.NextSibling;
                     ndPara.Remove();
                     Dictionary<int, List<QuestionRange>> procResult = new Dictionary<int, List<QuestionRange>>();
 
@@ -983,69 +983,69 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         onReport(this, new EventArgs());
                     }
 
-                    ReplaceAll(doc3, "{MADE}", madeTest, true);
-                    ReplaceAll(doc3, "{CODE}", madeTest, true);
-                    ReplaceAll(doc3, "{DURATION}", duration.ToString(), true);
-                    ReplaceAll(doc3, "{THOI_GIAN}", duration.ToString(), true);
-                    ReplaceAll(doc3, "{ORGANIZATION}", org, true);
-                    ReplaceAll(doc3, "{PARENT_ORG}", manageOrg, true);
-                    ReplaceAll(doc3, "{DON_VI}", org, true);
-                    ReplaceAll(doc3, "{BO_QUAN_LY}", manageOrg, true);
-                    ReplaceAll(doc3, "{SUBJECT}", subject, true);
-                    ReplaceAll(doc3, "{MON_THI}", subject, true);
-                    ReplaceAll(doc3, "{TITLE}", examTitle, true);
-                    ReplaceAll(doc3, "{KY_THI}", examTitle, true);
+                    ReplaceAll(keyDoc, "{MADE}", madeTest, true);
+                    ReplaceAll(keyDoc, "{CODE}", madeTest, true);
+                    ReplaceAll(keyDoc, "{DURATION}", duration.ToString(), true);
+                    ReplaceAll(keyDoc, "{THOI_GIAN}", duration.ToString(), true);
+                    ReplaceAll(keyDoc, "{ORGANIZATION}", org, true);
+                    ReplaceAll(keyDoc, "{PARENT_ORG}", manageOrg, true);
+                    ReplaceAll(keyDoc, "{DON_VI}", org, true);
+                    ReplaceAll(keyDoc, "{BO_QUAN_LY}", manageOrg, true);
+                    ReplaceAll(keyDoc, "{SUBJECT}", subject, true);
+                    ReplaceAll(keyDoc, "{MON_THI}", subject, true);
+                    ReplaceAll(keyDoc, "{TITLE}", examTitle, true);
+                    ReplaceAll(keyDoc, "{KY_THI}", examTitle, true);
 
-                    ndPara = GetParagraph(doc3, "{NOIDUNG}");
+                    ndPara = GetParagraph(keyDoc, "{NOIDUNG}");
                     if (ndPara == null)
                     {
-                        ndPara = GetParagraph(doc3, "{CONTENT}");
+                        ndPara = GetParagraph(keyDoc, "{CONTENT}");
                     }
-                    CompositeNode consBody = ndPara.ParentNode;
-                    Node nNObody = ndPara.NextSibling;
+                    CompositeNode keyBody = ndPara.ParentNode;
+                    Node keyNextNode = ndPara.NextSibling;
                     ndPara.Remove();
 
                     //Ghi table header vao answer key file
-                    ZalbeTra.Words.Tables.Table tableAnswers = new ZalbeTra.Words.Tables.Table(doc3);
-                    consBody.InsertBefore(tableAnswers, nNObody);
+                    ZalbeTra.Words.Tables.Table tableAnswers = new ZalbeTra.Words.Tables.Table(keyDoc);
+                    keyBody.InsertBefore(tableAnswers, keyNextNode);
 
-                    Row rowa = new Row(doc3);
-                    tableAnswers.Rows.Add(rowa);
-                    AddCells(rowa, 3, true, true);
-                    ndPara = (Paragraph)rowa.Cells[0].FirstChild;
+                    Row keyHeaderRow = new Row(keyDoc);
+                    tableAnswers.Rows.Add(keyHeaderRow);
+                    AddCells(keyHeaderRow, 3, true, true);
+                    ndPara = (Paragraph)keyHeaderRow.Cells[0].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("question_col_index", lang);
                     ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                    ndPara = (Paragraph)rowa.Cells[1].FirstChild;
+                    ndPara = (Paragraph)keyHeaderRow.Cells[1].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("correct_col_label", lang);
                     ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                    ndPara = (Paragraph)rowa.Cells[2].FirstChild;
+                    ndPara = (Paragraph)keyHeaderRow.Cells[2].FirstChild;
                     ((Run)ndPara.FirstChild).Text = LegacyShims.Tr("score", lang);
                     ndPara.Runs[0].Font.Bold = true;
                     ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                    BorderCell(rowa.Cells[0]);
-                    BorderCell(rowa.Cells[1]);
-                    BorderCell(rowa.Cells[2]);
-                    rowa.Cells[0].CellFormat.Width = 40;
-                    rowa.Cells[2].CellFormat.Width = 40;
+                    BorderCell(keyHeaderRow.Cells[0]);
+                    BorderCell(keyHeaderRow.Cells[1]);
+                    BorderCell(keyHeaderRow.Cells[2]);
+                    keyHeaderRow.Cells[0].CellFormat.Width = 40;
+                    keyHeaderRow.Cells[2].CellFormat.Width = 40;
                     tableAnswers.PreferredWidth = PreferredWidth.FromPercent(100);
                     var orderedQuestions = new List<string[]>();
-                    Dictionary<string, List<string>> anserPartCode = new Dictionary<string, List<string>>();
+                    Dictionary<string, List<string>> usedAnswerKeys = new Dictionary<string, List<string>>();
                     if (resetIndex)
                     {
                         // STT is 0 here, so tuCau becomes 1.
                         tuCau = -STT + 1;
                     }
-                    List<string> shuffedParentCode = new List<string>();
+                    List<string> shuffledParentCodes = new List<string>();
 
                     Node nodeNDDeThi = GetBody(docSourceQuestions).GetChild(NodeType.Table, 0, true);
                     Dictionary<int, List<object[]>> partRange = new Dictionary<int, List<object[]>>();
                     Table tableSrcQuestions = null;
-                    int defaultScore = 0, defaultScore1 = 0;
-                    int totalCountQusetions = 0;
+                    int fillCount = 0, trueFalseCount = 0;
+                    int totalQuestionCount = 0;
                     logs.Add("Lay danh sach cau hoi");
-                    Dictionary<int, string> dicParts2 = new Dictionary<int, string>();
+                    Dictionary<int, string> partScores = new Dictionary<int, string>();
                     if (nodeNDDeThi != null)
                     {
 
@@ -1055,7 +1055,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         fixedRows = TakeFixedQuestionRows(tableSrcQuestions, 1);
                         int rowCount = tableSrcQuestions.Rows.Count;
                         int part = -1;
-                        bool havePRMark = false;
+                        bool seenPartHeader = false;
                         for (int i = 1; i < rowCount; i++)
                         {
                             Row r = tableSrcQuestions.Rows[i];
@@ -1070,21 +1070,21 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             {
                                 string ndCauhoi = RemoveControlChar(r.Cells[1].Range.Text).Trim();
                                 string dapan = "";
-                                string shcCode = "";
-                                shcCode = LegacyShims.ConvertAsc(RemoveControlChar(r.Cells[cotLoai].Range.Text).Trim().ToUpper());
+                                string typeCode = "";
+                                typeCode = LegacyShims.ConvertAsc(RemoveControlChar(r.Cells[cotLoai].Range.Text).Trim().ToUpper());
 
-                                bool partHeader = IsPartHeaderCode(shcCode);
-                                bool passageParent = IsPrCode(shcCode);
+                                bool partHeader = IsPartHeaderCode(typeCode);
+                                bool passageParent = IsPrCode(typeCode);
                                 // Until the first header row, every passage row starts a new part.
                                 // After that, only headers start parts.
-                                if (partHeader || (passageParent && !havePRMark))
+                                if (partHeader || (passageParent && !seenPartHeader))
                                 {
                                     part++;
                                     // `FGR` marks a part whose questions keep their order.
-                                    if (shcCode == "FGR") groupParts.Add(part);
+                                    if (typeCode == "FGR") fixedOrderParts.Add(part);
                                     // Column 3 of the header row gives the score used for every
                                     // question in that part.
-                                    dicParts2[part] = RemoveControlChar(r.Cells[3].Range.Text).Trim();
+                                    partScores[part] = RemoveControlChar(r.Cells[3].Range.Text).Trim();
                                 }
                                 else if (part < 0)
                                 {
@@ -1092,26 +1092,26 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                 }
                                 if (partHeader)
                                 {
-                                    havePRMark = true;
+                                    seenPartHeader = true;
                                 }
-                                if (shcCode == "DS" || shcCode == "TF")
-                                    defaultScore1++;
-                                else if (shcCode == "DT" || shcCode == "FILL")
-                                    defaultScore++;
+                                if (typeCode == "DS" || typeCode == "TF")
+                                    trueFalseCount++;
+                                else if (typeCode == "DT" || typeCode == "FILL")
+                                    fillCount++;
                                 if (!partRange.ContainsKey(part))
                                     partRange.Add(part, new List<object[]>());
                                 if (passageParent)
                                 {
                                     List<string> childTypes;
                                     int lastRow;
-                                    int groupEnd = ReadPassageGroup(tableSrcQuestions, i, 4, out childTypes, out lastRow);
+                                    int groupEnd = ReadPassageGroup(tableSrcQuestions, i, cotLoai, out childTypes, out lastRow);
                                     // Passage entry: {first row, last child row, code, mode,
                                     // answer, type, child types}. Index 6 is present only for
                                     // passages.
-                                    partRange[part].Add(new object[] { i, groupEnd, ndCauhoi, "1", dapan, shcCode, childTypes });
+                                    partRange[part].Add(new object[] { i, groupEnd, ndCauhoi, "1", dapan, typeCode, childTypes });
                                     // Counts only the child rows, because the passage row itself
                                     // is not a numbered question.
-                                    totalCountQusetions += groupEnd - i;
+                                    totalQuestionCount += groupEnd - i;
                                     // Continue after the group, including any trailing empty end
                                     // row.
                                     i = lastRow;
@@ -1124,7 +1124,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     int sumEnd = i + 1;
                                     for (; sumEnd < tableSrcQuestions.Rows.Count; sumEnd++)
                                     {
-                                        string sc = RemoveControlChar(tableSrcQuestions.Rows[sumEnd].Cells[4].Range.Text).Trim();
+                                        string sc = RemoveControlChar(tableSrcQuestions.Rows[sumEnd].Cells[cotLoai].Range.Text).Trim();
                                         if (IsPartHeaderCode(sc) || IsPrCode(sc)) break;
                                     }
                                     // Back off to the last row before the next header or passage.
@@ -1134,10 +1134,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         Row kr = tableSrcQuestions.Rows[k];
                                         if (kr.Cells[0].CellFormat.VerticalMerge == CellMerge.Previous || IsEmptyEndRow(kr))
                                             continue;
-                                        shcCode = LegacyShims.ConvertAsc(RemoveControlChar(kr.Cells[cotLoai].Range.Text).Trim().ToUpper());
+                                        typeCode = LegacyShims.ConvertAsc(RemoveControlChar(kr.Cells[cotLoai].Range.Text).Trim().ToUpper());
                                         ndCauhoi = RemoveControlChar(kr.Cells[1].Range.Text).Trim();
-                                        partRange[part].Add(new object[] { k, k, ndCauhoi, "1", dapan, shcCode });
-                                        totalCountQusetions++;
+                                        partRange[part].Add(new object[] { k, k, ndCauhoi, "1", dapan, typeCode });
+                                        totalQuestionCount++;
                                     }
                                     // The header's question rows are already queued, so the scan
                                     // resumes after them.
@@ -1147,8 +1147,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                 {
                                     if (IsEmptyEndRow(r))
                                         continue;
-                                    partRange[part].Add(new object[] { i, i, ndCauhoi, "1", dapan, shcCode });
-                                    totalCountQusetions++;
+                                    partRange[part].Add(new object[] { i, i, ndCauhoi, "1", dapan, typeCode });
+                                    totalQuestionCount++;
                                 }
                             }
                         }
@@ -1173,18 +1173,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         if (host >= 0) dicParts[host] += dicParts[k];
                         dicParts.Remove(k);
                     }
-                    string defaultScoreStr = "1", listScoreDefault = "0 0.25 0.5 1", defaultScoreStr1 = "0.5";
-                    if (defaultScore1 > 0)
+                    string defaultScoreStr = "1", listScoreDefault = "0 0.25 0.5 1", fillScoreStr = "0.5";
+                    if (trueFalseCount > 0)
                     {
                         // With true/false (DS/TF) items present, the remainder of a 10-point total
                         // is spread over the ordinary questions. Example: 4 DS and 2 DT with 30
-                        // questions gives d = 5 and (10−5)/24 ≈ 0.2083 each. From d ≥ 10 on, a
+                        // questions gives reservedScore = 5 and (10−5)/24 ≈ 0.2083 each. From 10 on, a
                         // flat 0.25 is used.
-                        double d = defaultScore1 + (defaultScore * 0.5d);
-                        if (d < 10)
+                        double reservedScore = trueFalseCount + (fillCount * 0.5d);
+                        if (reservedScore < 10)
                         {
-                            double d2 = (10d - d) / (totalCountQusetions - defaultScore1 - defaultScore);
-                            defaultScoreStr = d2.ToString();
+                            double perQuestionScore = (10d - reservedScore) / (totalQuestionCount - trueFalseCount - fillCount);
+                            defaultScoreStr = perQuestionScore.ToString();
                         }
                         else
                             defaultScoreStr = "0.25";
@@ -1206,43 +1206,43 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         int stt = dicParts[key];
                         int dem = 0;
                         if (partRange.ContainsKey(key))
-                            foreach (object[] trans in partRange[key])
+                            foreach (object[] entry in partRange[key])
                             {
                                 // Number of questions in an entry: 1 for a single row, and for a
                                 // passage the span minus the passage row itself.
-                                int tamStt = (int)trans[1] - (int)trans[0] + 1;
+                                int tamStt = (int)entry[1] - (int)entry[0] + 1;
                                 if (tamStt > 1)
                                     tamStt--;
                                 dem += tamStt;
                             }
-                        List<int> sorted = new List<int>();
+                        List<int> undrawn = new List<int>();
                         for (int i = 0; i < partRange[key].Count; i++)
-                            sorted.Add(i);
+                            undrawn.Add(i);
 
                         List<int> partSorted = new List<int>();
                         List<int> partTaken = new List<int>();
-                        List<int> partTakenSeqence = new List<int>();
+                        List<int> partTakenSequence = new List<int>();
                         for (int i = 0; i < partRange[key].Count; i++)
                         {
-                            object[] oB = partRange[key][i];
-                            if (oB[3].ToString() == "FIXED")
+                            object[] entry = partRange[key][i];
+                            if (entry[3].ToString() == "FIXED")
                             {
                                 partSorted.Add(i);
-                                partTakenSeqence.Add(partSorted.Count - 1);
+                                partTakenSequence.Add(partSorted.Count - 1);
                                 continue;
                             }
-                            string code = oB[2].ToString().ToLower();
+                            string code = entry[2].ToString().ToLower();
                             if (alreadyShuffleCode.Contains(code))
-                                shuffedParentCode.Add(code);
+                                shuffledParentCodes.Add(code);
                             if ((allOriginalPartCode.Count > 0 && !allOriginalPartCode.Contains(code))
                                 || (allExportCode.Count > 0 && !allExportCode.Contains(code)))
                             {
                                 partTaken.Add(i);
                             }
-                            if (shuffedParentCode.Count > 0 && shuffedParentCode.Contains(code))
+                            if (shuffledParentCodes.Count > 0 && shuffledParentCodes.Contains(code))
                             {
                                 partSorted.Add(i);
-                                partTakenSeqence.Add(shuffedParentCode.IndexOf(code));
+                                partTakenSequence.Add(shuffledParentCodes.IndexOf(code));
                             }
                         }
 
@@ -1251,21 +1251,21 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         {
                             for (int i = 0; i < partRange[key].Count; i++)
                             {
-                                object[] oB = partRange[key][i];
-                                string stMa = oB[2].ToString().ToLower();
+                                object[] entry = partRange[key][i];
+                                string stMa = entry[2].ToString().ToLower();
                                 allOriginalPartCode.RemoveAll(s => stMa.Equals(s));
                                 partTaken.Add(i);
                             }
                         }
                         // Skips entries whose answer key has already been used, unless that would
                         // leave none.
-                        if (anserPartCode.Count > 0)
+                        if (usedAnswerKeys.Count > 0)
                         {
                             var take = new List<int>(partTaken);
                             for (var i = 0; i < take.Count; i++)
                             {
-                                object[] oTrans = partRange[key][take[i]];
-                                if (oTrans[4].ToString() != "" && anserPartCode.ContainsKey(oTrans[4].ToString()))
+                                object[] entry = partRange[key][take[i]];
+                                if (entry[4].ToString() != "" && usedAnswerKeys.ContainsKey(entry[4].ToString()))
                                 {
                                     take.RemoveAt(i);
                                     i--;
@@ -1279,25 +1279,25 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         logs.Add("Chon cau hoi");
                         // Stable ordering of partSorted by the sequence value (selection-style
                         // swap).
-                        for (int i = 0; i < partTakenSeqence.Count - 1; i++)
+                        for (int i = 0; i < partTakenSequence.Count - 1; i++)
                         {
                             if (isStop)
                             {
                                 break;
                             }
 
-                            for (var j = i + 1; j < partTakenSeqence.Count; j++)
+                            for (var j = i + 1; j < partTakenSequence.Count; j++)
                             {
                                 if (isStop)
                                 {
                                     break;
                                 }
 
-                                if (partTakenSeqence[i] > partTakenSeqence[j])
+                                if (partTakenSequence[i] > partTakenSequence[j])
                                 {
-                                    int tam = partTakenSeqence[i];
-                                    partTakenSeqence[i] = partTakenSeqence[j];
-                                    partTakenSeqence[j] = tam;
+                                    int tam = partTakenSequence[i];
+                                    partTakenSequence[i] = partTakenSequence[j];
+                                    partTakenSequence[j] = tam;
                                     tam = partSorted[i];
                                     partSorted[i] = partSorted[j];
                                     partSorted[j] = tam;
@@ -1306,64 +1306,64 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         }
 
                         // A part with a fixed question (or an FGR part) takes its questions in source order.
-                        bool keepOrderPart = groupParts.Contains(key) ||
+                        bool keepOrderPart = fixedOrderParts.Contains(key) ||
                             partRange[key].Any(a => fixedRows.Contains((int)a[0]));
 
                         // Draws ranges until the part's quota is used up or the candidates run
                         // out.
-                        while (sorted.Count > 0 && partRange[key].Count > 0 && stt > 0)
+                        while (undrawn.Count > 0 && partRange[key].Count > 0 && stt > 0)
                         {
                             if (isStop)
                             {
                                 break;
                             }
 
-                            string strKeys = "";
-                            int tam1 = keepOrderPart ? 0 : rand.Next(sorted.Count);
-                            int iKeys = sorted[tam1];
+                            string entryCode = "";
+                            int sortedPick = keepOrderPart ? 0 : rand.Next(undrawn.Count);
+                            int entryIndex = undrawn[sortedPick];
                             if (partSorted.Count > 0)
                             {
-                                iKeys = partSorted[0];
-                                strKeys = partRange[key][iKeys][2].ToString().Trim();
-                                partSorted.Remove(iKeys);
-                                partTaken.Remove(iKeys);
-                                sorted.Remove(iKeys);
+                                entryIndex = partSorted[0];
+                                entryCode = partRange[key][entryIndex][2].ToString().Trim();
+                                partSorted.Remove(entryIndex);
+                                partTaken.Remove(entryIndex);
+                                undrawn.Remove(entryIndex);
                             }
                             else if (partTaken.Count > 0)
                             {
-                                int tam2 = keepOrderPart ? 0 : rand.Next(partTaken.Count);
-                                iKeys = partTaken[tam2];
-                                strKeys = partRange[key][iKeys][2].ToString().Trim();
-                                partTaken.Remove(iKeys);
-                                sorted.Remove(iKeys);
+                                int takenPick = keepOrderPart ? 0 : rand.Next(partTaken.Count);
+                                entryIndex = partTaken[takenPick];
+                                entryCode = partRange[key][entryIndex][2].ToString().Trim();
+                                partTaken.Remove(entryIndex);
+                                undrawn.Remove(entryIndex);
                             }
                             else
                             {
-                                strKeys = partRange[key][iKeys][2].ToString().Trim();
-                                sorted.Remove(iKeys);
+                                entryCode = partRange[key][entryIndex][2].ToString().Trim();
+                                undrawn.Remove(entryIndex);
                             }
 
-                            arrayFixed.Add(strKeys);
-                            strKeys = partRange[key][iKeys][2].ToString().Trim();
-                            lsAllAnswers.Add(strKeys);
+                            arrayFixed.Add(entryCode);
+                            entryCode = partRange[key][entryIndex][2].ToString().Trim();
+                            drawnCodes.Add(entryCode);
                             var readyForMixContent = new List<QuestionRangeContent>();
                             //Chen cau hoi tron
 
-                            if (!anserPartCode.ContainsKey(partRange[key][iKeys][4].ToString().Trim()))
+                            if (!usedAnswerKeys.ContainsKey(partRange[key][entryIndex][4].ToString().Trim()))
                             {
-                                anserPartCode.Add(partRange[key][iKeys][4].ToString().Trim(), new List<string>());
+                                usedAnswerKeys.Add(partRange[key][entryIndex][4].ToString().Trim(), new List<string>());
                             }
 
                             // Header rows and multi-row entries (passages) are "pass" entries, and
                             // their first row is not numbered. copyRow is then the number of child
                             // rows.
-                            bool isPass = IsGroupCode(partRange[key][iKeys][5].ToString())
-                                          || partRange[key][iKeys][5].ToString() == "NH"
-                                          || (int)partRange[key][iKeys][0] < (int)partRange[key][iKeys][1];
+                            bool isPass = IsGroupCode(partRange[key][entryIndex][5].ToString())
+                                          || partRange[key][entryIndex][5].ToString() == "NH"
+                                          || (int)partRange[key][entryIndex][0] < (int)partRange[key][entryIndex][1];
                             int copyRow = 1;
                             if (isPass)
                             {
-                                copyRow = (int)partRange[key][iKeys][1] - (int)partRange[key][iKeys][0];
+                                copyRow = (int)partRange[key][entryIndex][1] - (int)partRange[key][entryIndex][0];
                             }
 
                             // copyRow is 0 only for a header/passage entry without children. Such
@@ -1371,13 +1371,13 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             // sub-questions.
                             if (copyRow != 0)
                             {
-                                int i0 = (int)partRange[key][iKeys][0];
+                                int i0 = (int)partRange[key][entryIndex][0];
                                 // Placeholders of the whole passage, filled once after the inner loop closes.
                                 List<Node> passagePlaceholderSrc = null;
                                 List<(string bankCode, int stt)> passageChildren = new List<(string bankCode, int stt)>();
-                                List<string> originalChildTypes = partRange[key][iKeys].Length > 6
-                                    ? (List<string>)partRange[key][iKeys][6] : null;
-                                for (int i = i0; i <= (int)partRange[key][iKeys][1]; i++)
+                                List<string> originalChildTypes = partRange[key][entryIndex].Length > 6
+                                    ? (List<string>)partRange[key][entryIndex][6] : null;
+                                for (int i = i0; i <= (int)partRange[key][entryIndex][1]; i++)
                                 {
                                     if (isStop)
                                     {
@@ -1388,40 +1388,40 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     // A passage child takes its own type from the child-types
                                     // list, offset by the passage row.
                                     if (i > i0
-                                        && (IsPrCode(partRange[key][iKeys][5] as string)
-                                            || (string)partRange[key][iKeys][5] == "ĐV"
-                                            || (string)partRange[key][iKeys][5] == "DV"))
+                                        && (IsPrCode(partRange[key][entryIndex][5] as string)
+                                            || (string)partRange[key][entryIndex][5] == "ĐV"
+                                            || (string)partRange[key][entryIndex][5] == "DV"))
                                     {
                                         content.qtype = originalChildTypes[i - i0 - 1];
                                     }
                                     else
                                     {
-                                        content.qtype = (string)partRange[key][iKeys][5];
+                                        content.qtype = (string)partRange[key][entryIndex][5];
                                     }
                                     content.code = RemoveControlChar(tableSrcQuestions.Rows[i].Cells[1].Range.Text).Trim();
                                     readyForMixContent.Add(content);
-                                    Row rowb = new Row(tableAnswers.Document);
-                                    tableAnswers.Rows.Add(rowb);
-                                    AddCells(rowb, 3, true, true);
-                                    Row rowr = tableSrcQuestions.Rows[i];
-                                    string dd = "";
+                                    Row keyTableRow = new Row(tableAnswers.Document);
+                                    tableAnswers.Rows.Add(keyTableRow);
+                                    AddCells(keyTableRow, 3, true, true);
+                                    Row sourceRow = tableSrcQuestions.Rows[i];
+                                    string score = "";
                                     // Score from the part header row, else by question type or the row's own score (column D).
-                                    if (dicParts2.ContainsKey(key) && !string.IsNullOrWhiteSpace(dicParts2[key]))
+                                    if (partScores.ContainsKey(key) && !string.IsNullOrWhiteSpace(partScores[key]))
                                     {
-                                        dd = dicParts2[key];
+                                        score = partScores[key];
                                     }
                                     else
                                     {
-                                        dd = content.qtype == "DS" || content.qtype == "TF" ? listScoreDefault
-                                            : content.qtype == "DT" || content.qtype == "FILL" ? defaultScoreStr1 : defaultScoreStr;
+                                        score = content.qtype == "DS" || content.qtype == "TF" ? listScoreDefault
+                                            : content.qtype == "DT" || content.qtype == "FILL" ? fillScoreStr : defaultScoreStr;
                                         if (content.qtype != "DS" && content.qtype != "TF"
                                             && content.qtype != "DT" && content.qtype != "FILL")
                                         {
-                                            double paperScore = GetScoreFromText(rowr.Cells[3].GetText().Trim());
-                                            if (paperScore > 0) dd = paperScore.ToString();
+                                            double paperScore = GetScoreFromText(sourceRow.Cells[3].GetText().Trim());
+                                            if (paperScore > 0) score = paperScore.ToString();
                                         }
                                     }
-                                    List<List<Node>> content1 = ParseQuestionContent(rowr.Cells[2]);
+                                    List<List<Node>> questionParts = ParseQuestionContent(sourceRow.Cells[2]);
                                     if (!isPass)
                                     {
                                         STT++;
@@ -1430,136 +1430,131 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         passageChildren.Add((content.code, STT + tuCau - 1));
 
                                         //Ghi ra file dap an (diem)
-                                        ndPara = rowb.Cells[0].FirstParagraph;
-                                        var refRun = ndPara.Runs[0];
-                                        refRun.Text = constQustionStr + (STT + tuCau - 1);
+                                        ndPara = keyTableRow.Cells[0].FirstParagraph;
+                                        ndPara.Runs[0].Text = questionTitle + (STT + tuCau - 1);
                                         ndPara.Runs[0].Font.Bold = true;
-                                        ndPara = rowb.Cells[2].FirstParagraph;
-                                        ndPara.Runs[0].Text = dd;
+                                        ndPara = keyTableRow.Cells[2].FirstParagraph;
+                                        ndPara.Runs[0].Text = score;
                                         ndPara.Runs[0].Font.Bold = true;
 
-                                        BorderCell(rowb.Cells[0]);
-                                        BorderCell(rowb.Cells[1]);
-                                        BorderCell(rowb.Cells[2]);
+                                        BorderCell(keyTableRow.Cells[0]);
+                                        BorderCell(keyTableRow.Cells[1]);
+                                        BorderCell(keyTableRow.Cells[2]);
 
                                         //Ghi ra file de thi
-                                        ndPara = AddParagraph(body, constQustionStr + (STT + tuCau - 1) + constQuestionSign, nextNode);
+                                        ndPara = AddParagraph(examBody, questionTitle + (STT + tuCau - 1) + questionSign, examNextNode);
                                         ndPara.Runs[0].Font.Bold = true;
                                         //Ghi ra file loi giai
-                                        ndPara = AddParagraph(body1, constQustionStr + (STT + tuCau - 1) + constQuestionSign, nextNode1);
+                                        ndPara = AddParagraph(solutionBody, questionTitle + (STT + tuCau - 1) + questionSign, solutionNextNode);
                                         ndPara.Runs[0].Font.Bold = true;
                                         ndPara.ParagraphFormat.Alignment = ParagraphAlignment.Left;
                                     }
 
-                                    List<Node> rng11 = new List<Node>();
+                                    List<Node> questionNodes = new List<Node>();
                                     //Ghi noi dung cot 2
-                                    for (int j = 0; j < content1[0].Count; j++)
+                                    for (int j = 0; j < questionParts[0].Count; j++)
                                     {
-                                        Node item_j = content1[0][j];
-
-                                        Node itemChil_j = ImportNode(body, item_j, nextNode);
-                                        rng11.Add(itemChil_j);
+                                        questionNodes.Add(ImportNode(examBody, questionParts[0][j], examNextNode));
                                     }
-                                    for (int j = 0; j < content1[1].Count; j++)
+                                    for (int j = 0; j < questionParts[1].Count; j++)
                                     {
-                                        Node item_j = content1[1][j];
-                                        ImportNode(body1, item_j, nextNode1);
+                                        ImportNode(solutionBody, questionParts[1][j], solutionNextNode);
                                     }
                                     // The first row of a pass entry is the passage text, so option
                                     // parsing runs only for question rows.
-                                    if (!isPass || i != (int)partRange[key][iKeys][0])
+                                    if (!isPass || i != (int)partRange[key][entryIndex][0])
                                     {
                                         content.answers = new List<AnswerContent>();
-                                        int dapAnIndex = FindAnswer(rng11, bulletBegin, bulletSymbol, content.answers);
+                                        int dapAnIndex = FindAnswer(questionNodes, bulletBegin, bulletSymbol, content.answers);
                                         if (content.qtype == "DS" || content.qtype == "TF")
                                         {
                                             if (content.answers.Count == 0 && bulletBegin < 97)
                                             {
-                                                dapAnIndex = FindAnswer(rng11, bulletBegin + 32, ")", content.answers);
+                                                dapAnIndex = FindAnswer(questionNodes, bulletBegin + 32, ")", content.answers);
                                                 if (content.answers.Count == 0)
                                                 {
-                                                    dapAnIndex = FindAnswer(rng11, bulletBegin + 32, ".", content.answers);
+                                                    dapAnIndex = FindAnswer(questionNodes, bulletBegin + 32, ".", content.answers);
                                                 }
                                             }
                                         }
 
                                         if (dapAnIndex >= 0)
                                         {
-                                            content.contents = rng11.GetRange(0, dapAnIndex);
+                                            content.contents = questionNodes.GetRange(0, dapAnIndex);
                                         }
                                         else
                                         {
-                                            content.contents = rng11;
+                                            content.contents = questionNodes;
                                         }
                                     }
                                     else
                                     {
                                         content.answers = new List<AnswerContent>();
-                                        passagePlaceholderSrc = rng11;
+                                        passagePlaceholderSrc = questionNodes;
                                         // The passage keeps a clone for the variants, so filling
                                         // the cloze blanks in the base exam does not change what
                                         // the variants copy.
-                                        content.contents = rng11.Select(n => n.Clone(true)).ToList<Node>();
+                                        content.contents = questionNodes.Select(n => n.Clone(true)).ToList<Node>();
                                     }
-                                    if (content1[1].Count > 0)
+                                    if (questionParts[1].Count > 0)
                                     {
-                                        rowb = new Row(rowb.Document);
-                                        tableAnswers.Rows.Add(rowb);
-                                        AddCells(rowb, 3, true, true);
-                                        rowb.Cells[0].FirstParagraph.Runs[0].Text = "1";
-                                        rowb.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
-                                        for (int j = 1; j < content1[1].Count; j++)
+                                        keyTableRow = new Row(keyTableRow.Document);
+                                        tableAnswers.Rows.Add(keyTableRow);
+                                        AddCells(keyTableRow, 3, true, true);
+                                        keyTableRow.Cells[0].FirstParagraph.Runs[0].Text = "1";
+                                        keyTableRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                        for (int j = 1; j < questionParts[1].Count; j++)
                                         {
-                                            rowb.Cells[1].AppendChild(rowb.Document.ImportNode(content1[1][j], true, ImportFormatMode.KeepSourceFormatting));
+                                            keyTableRow.Cells[1].AppendChild(keyTableRow.Document.ImportNode(questionParts[1][j], true, ImportFormatMode.KeepSourceFormatting));
                                         }
                                     }
                                     else
                                     {
                                         logs.Add("Chen dap an cho de goc");
-                                        if (partRange[key][iKeys][3].ToString() == "1" || partRange[key][iKeys][3].ToString() == "FIXED")
+                                        if (partRange[key][entryIndex][3].ToString() == "1" || partRange[key][entryIndex][3].ToString() == "FIXED")
                                         {
-                                            rowb.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
-                                            foreach (Node transNode in rowr.Cells[2].GetChildNodes(NodeType.Any, false))
+                                            keyTableRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                            foreach (Node transNode in sourceRow.Cells[2].GetChildNodes(NodeType.Any, false))
                                             {
-                                                rowb.Cells[1].AppendChild(rowb.Document.ImportNode(transNode, true, ImportFormatMode.KeepSourceFormatting));
+                                                keyTableRow.Cells[1].AppendChild(keyTableRow.Document.ImportNode(transNode, true, ImportFormatMode.KeepSourceFormatting));
                                             }
                                         }
                                         else
                                         {
                                             // Copy the answer rows merged below the question row.
-                                            int conCount = 0;
+                                            int mergeOffset = 0;
                                             // Copies the answer rows merged below the question.
                                             // The first merged row reuses the key row just added,
                                             // and each continuation adds its own row. The scan
                                             // stops at the first row that is neither.
-                                            for (bool trans3Con = true; conCount + i < tableSrcQuestions.Rows.Count; conCount++)
+                                            for (bool isFirstMergedRow = true; mergeOffset + i < tableSrcQuestions.Rows.Count; mergeOffset++)
                                             {
                                                 try
                                                 {
-                                                    Row? rowCon = tableSrcQuestions.Rows[conCount + i];
+                                                    Row? mergedRow = tableSrcQuestions.Rows[mergeOffset + i];
 
-                                                    if ((rowCon.Cells[0].CellFormat.VerticalMerge == CellMerge.First & trans3Con)
-                                                        || rowCon.Cells[0].CellFormat.VerticalMerge == CellMerge.Previous)
+                                                    if ((mergedRow.Cells[0].CellFormat.VerticalMerge == CellMerge.First && isFirstMergedRow)
+                                                        || mergedRow.Cells[0].CellFormat.VerticalMerge == CellMerge.Previous)
                                                     {
-                                                        if (!trans3Con)
+                                                        if (!isFirstMergedRow)
                                                         {
-                                                            rowb = new Row(tableAnswers.Document);
-                                                            tableAnswers.Rows.Add(rowb);
-                                                            AddCells(rowb, 3, true, true);
-                                                            ((Paragraph)rowb.Cells[0].FirstParagraph).Runs[0].Text = conCount.ToString();
+                                                            keyTableRow = new Row(tableAnswers.Document);
+                                                            tableAnswers.Rows.Add(keyTableRow);
+                                                            AddCells(keyTableRow, 3, true, true);
+                                                            keyTableRow.Cells[0].FirstParagraph.Runs[0].Text = mergeOffset.ToString();
                                                         }
                                                         else
                                                         {
-                                                            trans3Con = false;
-                                                            rowb = tableAnswers.Rows[tableAnswers.Rows.Count - 1];
+                                                            isFirstMergedRow = false;
+                                                            keyTableRow = tableAnswers.Rows[tableAnswers.Rows.Count - 1];
                                                         }
 
-                                                        rowb.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
-                                                        foreach (Node transNode in rowCon.Cells[2].GetChildNodes(NodeType.Any, false))
+                                                        keyTableRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                                        foreach (Node transNode in mergedRow.Cells[2].GetChildNodes(NodeType.Any, false))
                                                         {
-                                                            rowb.Cells[1].AppendChild(rowb.Document.ImportNode(transNode, true, ImportFormatMode.KeepSourceFormatting));
+                                                            keyTableRow.Cells[1].AppendChild(keyTableRow.Document.ImportNode(transNode, true, ImportFormatMode.KeepSourceFormatting));
                                                         }
-                                                        ((Paragraph)rowb.Cells[2].FirstParagraph).Runs[0].Text = rowCon.Cells[3].Range.Text; //lay thong tin diem
+                                                        keyTableRow.Cells[2].FirstParagraph.Runs[0].Text = mergedRow.Cells[3].Range.Text; //lay thong tin diem
                                                     }
                                                     else
                                                     {
@@ -1574,8 +1569,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     }
                                     if (!isPass)
                                     {
-                                        string ket = content.qtype.ToUpper();
-                                        orderedQuestions.Add(new string[] { RemoveControlChar(tableSrcQuestions.Rows[i].Cells[3].Range.Text).Trim(), ket, dd, (content.answers.Count).ToString() });
+                                        string questionType = content.qtype.ToUpper();
+                                        orderedQuestions.Add(new string[] { RemoveControlChar(tableSrcQuestions.Rows[i].Cells[3].Range.Text).Trim(), questionType, score, content.answers.Count.ToString() });
                                     }
                                     // Only the first row of a pass entry is treated as the
                                     // passage, and every later row is numbered.
@@ -1596,16 +1591,16 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             {
                                 id = startPoint,
                                 subQuestions = readyForMixContent,
-                                mixChildren = IsMixedPrCode((string)partRange[key][iKeys][5]),
-                                keepPosition = fixedRows.Contains((int)partRange[key][iKeys][0]),
-                                type = (string)partRange[key][iKeys][3],
-                                contents = copyRow == 0 ? ((CompositeNode)tableSrcQuestions.Rows[int.Parse(partRange[key][iKeys][0].ToString())].Cells[2]).GetChildNodes(NodeType.Any, false).Cast<Node>().ToList() : new List<Node>()
+                                mixChildren = IsMixedPrCode((string)partRange[key][entryIndex][5]),
+                                keepPosition = fixedRows.Contains((int)partRange[key][entryIndex][0]),
+                                type = (string)partRange[key][entryIndex][3],
+                                contents = copyRow == 0 ? tableSrcQuestions.Rows[int.Parse(partRange[key][entryIndex][0].ToString())].Cells[2].GetChildNodes(NodeType.Any, false).ToList() : new List<Node>()
                             });
                             // Ids step by copyRow + 5, so ids of different ranges never collide.
                             startPoint += copyRow + 5;
                         }
                     }
-                    string filename3 = "";
+                    string variantFile = "";
                     if (procResult.Count > 0)
                     {
                         if (dtAnswerHorizontal == null)
@@ -1628,18 +1623,18 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             dtAnswerVertical.Columns.Add("Đáp án").Caption = LegacyShims.Tr("correct_col_label", lang);
                             dtAnswerVertical.Columns.Add("Điểm").Caption = LegacyShims.Tr("score", lang);
                         }
-                        // One pass per variant. AtoBulletBegin is testCount.
-                        for (int subTest = 1; subTest <= AtoBulletBegin; subTest++)
+                        // One pass per variant. variantCount is testCount.
+                        for (int subTest = 1; subTest <= variantCount; subTest++)
                         {
                             logs.Add("Tron de con:" + subTest.ToString());
                             if (isStop)
                             {
                                 break;
                             }
-                            cc++;
+                            variantNumber++;
                             // Supplied test codes are used in order, and after those run out, a
-                            // 3-digit number from the running counter cc.
-                            string testCode = resultIndex < testCodes.Count ? testCodes[resultIndex] : FixLength(cc.ToString(), 3, 0, new List<int>());
+                            // 3-digit number from the running counter variantNumber.
+                            string testCode = resultIndex < testCodes.Count ? testCodes[resultIndex] : FixLength(variantNumber.ToString(), 3, 0, new List<int>());
                             resultIndex++;
                             string columnName = "Đề " + testCode;
                             // Duplicate codes get a "_subTest" suffix on the column name, and
@@ -1651,36 +1646,36 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             dtAnswerHorizontal.Columns.Add(columnName).Caption = testCode;
                             bool noAnswers = false;
                             STT = 1;
-                            filename3 = System.IO.Path.Combine(folder.ToString(), t.ToString() + "." + subTest.ToString() + "_" + testCode + ".docx");
-                            if (System.IO.File.Exists(filename3))
+                            variantFile = System.IO.Path.Combine(folder.ToString(), t.ToString() + "." + subTest.ToString() + "_" + testCode + ".docx");
+                            if (System.IO.File.Exists(variantFile))
                             {
-                                System.IO.File.Delete(filename3);
+                                System.IO.File.Delete(variantFile);
                             }
-                            System.IO.File.Copy(templateFile, filename3);
-                            doc4 = new ZalbeTra.Words.Document(filename3);
+                            System.IO.File.Copy(templateFile, variantFile);
+                            variantDoc = new ZalbeTra.Words.Document(variantFile);
                             if (isOneFileOutput)
                             {
-                                resultTestFiles.Add(filename3);
+                                resultTestFiles.Add(variantFile);
                             }
-                            ReplaceAll(doc4, "{MADE}", testCode, true);
-                            ReplaceAll(doc4, "{CODE}", testCode, true);
-                            ReplaceAll(doc4, "{DURATION}", duration.ToString(), true);
-                            ReplaceAll(doc4, "{THOI_GIAN}", duration.ToString(), true);
-                            ReplaceAll(doc4, "{ORGANIZATION}", org, true);
-                            ReplaceAll(doc4, "{PARENT_ORG}", manageOrg, true);
-                            ReplaceAll(doc4, "{DON_VI}", org, true);
-                            ReplaceAll(doc4, "{BO_QUAN_LY}", manageOrg, true);
-                            ReplaceAll(doc4, "{SUBJECT}", subject, true);
-                            ReplaceAll(doc4, "{MON_THI}", subject, true);
-                            ReplaceAll(doc4, "{TITLE}", examTitle, true);
-                            ReplaceAll(doc4, "{KY_THI}", examTitle, true);
-                            ndPara = GetParagraph(doc4, "{NOIDUNG}");
+                            ReplaceAll(variantDoc, "{MADE}", testCode, true);
+                            ReplaceAll(variantDoc, "{CODE}", testCode, true);
+                            ReplaceAll(variantDoc, "{DURATION}", duration.ToString(), true);
+                            ReplaceAll(variantDoc, "{THOI_GIAN}", duration.ToString(), true);
+                            ReplaceAll(variantDoc, "{ORGANIZATION}", org, true);
+                            ReplaceAll(variantDoc, "{PARENT_ORG}", manageOrg, true);
+                            ReplaceAll(variantDoc, "{DON_VI}", org, true);
+                            ReplaceAll(variantDoc, "{BO_QUAN_LY}", manageOrg, true);
+                            ReplaceAll(variantDoc, "{SUBJECT}", subject, true);
+                            ReplaceAll(variantDoc, "{MON_THI}", subject, true);
+                            ReplaceAll(variantDoc, "{TITLE}", examTitle, true);
+                            ReplaceAll(variantDoc, "{KY_THI}", examTitle, true);
+                            ndPara = GetParagraph(variantDoc, "{NOIDUNG}");
                             if (ndPara == null)
                             {
-                                ndPara = GetParagraph(doc4, "{CONTENT}");
+                                ndPara = GetParagraph(variantDoc, "{CONTENT}");
                             }
-                            CompositeNode body2 = ndPara.ParentNode;
-                            Node nextNode2 = ndPara.NextSibling;
+                            CompositeNode variantBody = ndPara.ParentNode;
+                            Node variantNextNode = ndPara.NextSibling;
                             ndPara.Remove();
 
                             List<QuestionRange> mixedRanges = new List<QuestionRange>();
@@ -1688,7 +1683,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             mixedAnswers.AddRange(orderedQuestions.Select(x => x[0]));
                             List<int> partStarts = new List<int>();
                             List<int> mixedStts = new List<int>();
-                            int mixRuleStart = dt1.Rows.Count;
+                            int mixRuleStart = mixRuleTable.Rows.Count;
                             List<DataRow> mixRows = new List<DataRow>();
                             int sttIndex = 1;
                             Dictionary<int, int> sizes = new Dictionary<int, int>();
@@ -1750,10 +1745,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         {
                                             break;
                                         }
-                                        DataRow mixRow = dt1.NewRow();
-                                        dt1.Rows.Add(mixRow);
+                                        DataRow mixRow = mixRuleTable.NewRow();
+                                        mixRuleTable.Rows.Add(mixRow);
                                         mixRow["MAMON"] = "TN";
-                                        mixRow["MADE"] = cc.ToString();
+                                        mixRow["MADE"] = variantNumber.ToString();
                                         // CAUTRON is the number printed in this variant. CAUHOI is
                                         // overwritten below with the source number once the order
                                         // is known.
@@ -1772,13 +1767,13 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     }
                                 }
                                 // Parts are shuffled one at a time, except FGR parts and the case
-                                // where groups is true, where the shuffle runs after all parts are
+                                // where shuffleAsOnePool is true, where the shuffle runs after all parts are
                                 // concatenated.
-                                if (!groups && stts.Count > 0 && !groupParts.Contains(partKey) && ranges.Any(q => q.keepPosition))
+                                if (!shuffleAsOnePool && stts.Count > 0 && !fixedOrderParts.Contains(partKey) && ranges.Any(q => q.keepPosition))
                                 {
                                     ShuffleAroundFixed(ranges, stts, sizes, rand);
                                 }
-                                else if (!groups && stts.Count > 0 && !groupParts.Contains(partKey))
+                                else if (!shuffleAsOnePool && stts.Count > 0 && !fixedOrderParts.Contains(partKey))
                                 {
                                     var shuffledRanges = new List<QuestionRange>();
                                     var remainingStts = new List<int>(stts);
@@ -1828,7 +1823,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                 if (ShuffleParts)
                                 {
                                     var label = FindPartLabel(headers.SelectMany(h =>
-                                        ((CompositeNode)tableSrcQuestions.Rows[dicHeader[h]].Cells[2]).GetChildNodes(NodeType.Paragraph, true).Cast<Paragraph>()));
+                                        tableSrcQuestions.Rows[dicHeader[h]].Cells[2].GetChildNodes(NodeType.Paragraph, true).Cast<Paragraph>()));
                                     if (label.HasValue)
                                     {
                                         partNumbers[currentPart] = label.Value.Item2.Value;
@@ -1837,11 +1832,11 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             }
                             List<int> labeledParts = originalParts.Where(partNumbers.ContainsKey).ToList();
                             List<int> labeledOrder = partOrder.Where(partNumbers.ContainsKey).ToList();
-                            if (groups && mixedRanges.Any(q => q.keepPosition))
+                            if (shuffleAsOnePool && mixedRanges.Any(q => q.keepPosition))
                             {
                                 ShuffleAroundFixed(mixedRanges, mixedStts, sizes, rand);
                             }
-                            else if (groups)
+                            else if (shuffleAsOnePool)
                             {
                                 var shuffledRanges = new List<QuestionRange>();
                                 var shuffledStts = new List<int>();
@@ -1876,7 +1871,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     {
                                         break;
                                     }
-                                    dt1.Rows[mixRowIndex]["CAUHOI"] = firstStt + (childOrder != null ? childOrder[s] : s) + (resetIndex ? 0 : tuCau - 1);
+                                    mixRuleTable.Rows[mixRowIndex]["CAUHOI"] = firstStt + (childOrder != null ? childOrder[s] : s) + (resetIndex ? 0 : tuCau - 1);
                                     mixRowIndex++;
                                 }
                             }
@@ -1895,7 +1890,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     subQuestions = new List<QuestionRangeContent>() { subs[0] };
                                     subQuestions.AddRange(childOrder.Select(o2 => subs[1 + o2]));
                                 }
-                                if (!groups)
+                                if (!shuffleAsOnePool)
                                 {
                                     // A header/passage without children is output as-is and not
                                     // numbered.
@@ -1903,7 +1898,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     {
                                         foreach (Node node in mixedRanges[r].contents)
                                         {
-                                            Node imported = ImportNode(body2, node, nextNode2);
+                                            Node imported = ImportNode(variantBody, node, variantNextNode);
                                             if (imported.NodeType == NodeType.Paragraph)
                                             {
                                                 Paragraph para = (Paragraph)imported;
@@ -1928,7 +1923,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             {
                                                 foreach (Node node in headerRow.Cells[2].GetChildNodes(NodeType.Any, false))
                                                 {
-                                                    Node imported = ImportNode(body2, node, nextNode2);
+                                                    Node imported = ImportNode(variantBody, node, variantNextNode);
                                                     if (imported.NodeType == NodeType.Paragraph)
                                                     {
                                                         Paragraph para = (Paragraph)imported;
@@ -1960,16 +1955,16 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         }
                                     }
                                 }
-                                int subCount = subQuestions.Count >= 1 ? subQuestions.Count : 0;
+                                int subCount = subQuestions.Count;
                                 int firstSub = 0;
                                 if (subCount > 1)
                                 {
                                     firstSub = 1;
-                                    AddParagraph(body2, "", nextNode2);
+                                    AddParagraph(variantBody, "", variantNextNode);
                                     var passageNodes = new List<Node>();
                                     foreach (Node node in subQuestions[0].contents)
                                     {
-                                        Node imported = ImportNode(body2, node, nextNode2);
+                                        Node imported = ImportNode(variantBody, node, variantNextNode);
                                         if (imported.NodeType == NodeType.Paragraph)
                                         {
                                             Paragraph para = (Paragraph)imported;
@@ -2074,17 +2069,17 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                     bool firstNode = true;
                                     if (noAnswers && hasContent && contentTable != null)
                                     {
-                                        AddParagraph(body2, "", nextNode2);
+                                        AddParagraph(variantBody, "", variantNextNode);
                                     }
                                     if (hasContent)
                                     {
                                         if (subCount > 1 && s == firstSub)
                                         {
-                                            AddParagraph(body2, "", nextNode2);
+                                            AddParagraph(variantBody, "", variantNextNode);
                                         }
                                         if (contentTable == null)
                                         {
-                                            ndPara = AddParagraph(body2, constQustionStr + (STT + tuCau - 1) + constQuestionSign, nextNode2);
+                                            ndPara = AddParagraph(variantBody, questionTitle + (STT + tuCau - 1) + questionSign, variantNextNode);
                                             ndPara.ParagraphFormat.SpaceBefore = (float)spaceQ;
                                             ndPara.ParagraphFormat.LineSpacingRule = LineSpacingRule.Multiple;
                                             ndPara.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
@@ -2096,7 +2091,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         }
                                         else
                                         {
-                                            ndPara = AddParagraph(body2, constQustionStr + (STT + tuCau - 1) + constQuestionSign, nextNode2);
+                                            ndPara = AddParagraph(variantBody, questionTitle + (STT + tuCau - 1) + questionSign, variantNextNode);
                                             ndPara.ParagraphFormat.SpaceBefore = (float)spaceQ;
                                             ndPara.ParagraphFormat.LineSpacingRule = LineSpacingRule.Multiple;
                                             ndPara.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
@@ -2114,7 +2109,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             }
                                             else
                                             {
-                                                ImportNode(body2, node, nextNode2);
+                                                ImportNode(variantBody, node, variantNextNode);
                                             }
                                             firstNode = false;
                                         }
@@ -2128,14 +2123,14 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             {
                                                 break;
                                             }
-                                            if (!dt1.Columns.Contains("TRONCL" + (a + 1)))
+                                            if (!mixRuleTable.Columns.Contains("TRONCL" + (a + 1)))
                                             {
-                                                dt1.Columns.Add("TRONCL" + (a + 1));
+                                                mixRuleTable.Columns.Add("TRONCL" + (a + 1));
                                             }
                                             // DT/CAL answers are not shuffled. The identity
                                             // letters are recorded for the row of this printed
                                             // number.
-                                            dt1.Rows[mixRuleStart + STT - 1]["TRONCL" + (a + 1)] = ((char)(bulletBegin + a)).ToString();
+                                            mixRuleTable.Rows[mixRuleStart + STT - 1]["TRONCL" + (a + 1)] = ((char)(bulletBegin + a)).ToString();
                                         }
                                     }
                                     else
@@ -2236,23 +2231,23 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                 columns++;
                                                 col = 1;
                                             }
-                                            Table answerTable = new Table(body2.Document);
+                                            Table answerTable = new Table(variantBody.Document);
                                             // GC/UD answer tables are never inserted, so the
                                             // removeTable conversion below skips them.
                                             if (question.qtype != "GC" && question.qtype != "UD")
                                             {
-                                                if (nextNode2 != null)
+                                                if (variantNextNode != null)
                                                 {
-                                                    body2.InsertBefore(answerTable, nextNode2);
+                                                    variantBody.InsertBefore(answerTable, variantNextNode);
                                                 }
                                                 else
                                                 {
-                                                    body2.AppendChild(answerTable);
+                                                    variantBody.AppendChild(answerTable);
                                                 }
                                             }
                                             for (int a = 0; a < rows; a++)
                                             {
-                                                Row answerRow = new Row(body2.Document);
+                                                Row answerRow = new Row(variantBody.Document);
                                                 answerTable.Rows.Add(answerRow);
                                                 AddCells(answerRow, columns, true, true);
                                                 foreach (Cell cell in answerRow.Cells)
@@ -2276,8 +2271,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             if (!hasContent)
                                             {
                                                 answerTable.Rows[0].Cells[0].GetChildNodes(NodeType.Any, false).Clear();
-                                                answerTable.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + constQustionStr.Length * 5);
-                                                ndPara = AddParagraph(answerTable.Rows[0].Cells[0], constQustionStr + (STT + tuCau - 1) + constQuestionSign);
+                                                answerTable.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + questionTitle.Length * 5);
+                                                ndPara = AddParagraph(answerTable.Rows[0].Cells[0], questionTitle + (STT + tuCau - 1) + questionSign);
                                                 ndPara.Runs[0].Font.Bold = true;
                                             }
                                             List<AnswerContent> shuffledAnswers = new List<AnswerContent>(answers.ToArray());
@@ -2385,7 +2380,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                 answerCell.CellFormat.VerticalAlignment = CellVerticalAlignment.Center;
                                                 if (!hasContent)
                                                 {
-                                                    answerCell.CellFormat.PreferredWidth = PreferredWidth.FromPercent((97 - constQustionStr.Length * 2) / (columns - 1));
+                                                    answerCell.CellFormat.PreferredWidth = PreferredWidth.FromPercent((97 - questionTitle.Length * 2) / (columns - 1));
                                                 }
                                                 else
                                                 {
@@ -2513,7 +2508,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                                     linePara.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
                                                     if (answerRow.Cells.Count > 1)
                                                     {
-                                                        Section section = doc4.FirstSection;
+                                                        Section section = variantDoc.FirstSection;
                                                         double pageWidth = section.PageSetup.PageWidth - (section.PageSetup.LeftMargin + section.PageSetup.RightMargin);
                                                         int cellCount = answerRow.Cells.Count;
                                                         double tabWidth = pageWidth / cellCount;
@@ -2596,21 +2591,21 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             {
                                                 break;
                                             }
-                                            if (!dt1.Columns.Contains("TRONCL" + (a + 1)))
+                                            if (!mixRuleTable.Columns.Contains("TRONCL" + (a + 1)))
                                             {
-                                                dt1.Columns.Add("TRONCL" + (a + 1));
+                                                mixRuleTable.Columns.Add("TRONCL" + (a + 1));
                                             }
                                             // The letter of the source option is recorded for each
                                             // printed position, e.g. "C" in TRONCL1 when source
                                             // option C is printed first.
-                                            dt1.Rows[mixRuleStart + STT - 1]["TRONCL" + (a + 1)] = ((char)(bulletBegin + chosenOrder[a])).ToString();
+                                            mixRuleTable.Rows[mixRuleStart + STT - 1]["TRONCL" + (a + 1)] = ((char)(bulletBegin + chosenOrder[a])).ToString();
                                         }
                                     }
                                     STT++;
                                 }
                                 if (mixedRanges[r].type == "0")
                                 {
-                                    AddParagraph(body2, "", nextNode2);
+                                    AddParagraph(variantBody, "", variantNextNode);
                                 }
                             }
                             for (int r = 0; r < mixRows.Count; r++)
@@ -2648,9 +2643,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                         char[] mixedLetters = new char[keyLetters.Length];
                                         for (int c = 1; c <= keyLetters.Length; c++)
                                         {
-                                            if (!dt1.Columns.Contains("TRONCL" + c))
+                                            if (!mixRuleTable.Columns.Contains("TRONCL" + c))
                                             {
-                                                dt1.Columns.Add("TRONCL" + c);
+                                                mixRuleTable.Columns.Add("TRONCL" + c);
                                             }
                                             string mixedLetter = mixRow["TRONCL" + c].ToString();
                                             // Each true/false letter follows its statement's new
@@ -2661,9 +2656,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             if (sourceIndex < 0 || sourceIndex >= keyLetters.Length)
                                             {
                                                 sourceIndex = c - 1;
-                                                if (!converted.Contains(questionInfo[0]))
+                                                if (!reportedKeys.Contains(questionInfo[0]))
                                                 {
-                                                    converted.Add(questionInfo[0]);
+                                                    reportedKeys.Add(questionInfo[0]);
                                                     sbError.Append("<tr><td class='cell-l'>");
                                                     sbError.Append(questionNo.ToString());
                                                     sbError.Append("</td><td class='cell'>");
@@ -2695,9 +2690,9 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                             {
                                                 break;
                                             }
-                                            if (!dt1.Columns.Contains("TRONCL" + c))
+                                            if (!mixRuleTable.Columns.Contains("TRONCL" + c))
                                             {
-                                                dt1.Columns.Add("TRONCL" + c);
+                                                mixRuleTable.Columns.Add("TRONCL" + c);
                                             }
                                             // Marks the printed letters whose source letter
                                             // appears in the key. Only the first is exported.
@@ -2724,20 +2719,20 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                                 }
                                 dtAnswerVertical.Rows.Add(answerRow);
                             }
-                            doc4.UpdateFields();
-                            doc4.Save(filename3);
-                            doc4 = null;
+                            variantDoc.UpdateFields();
+                            variantDoc.Save(variantFile);
+                            variantDoc = null;
                         }
                         logs.Add("Luu file");
-                        doc2.UpdateFields();
-                        doc2.Save(filename1);
-                        doc1.UpdateFields();
+                        examDoc.UpdateFields();
+                        examDoc.Save(examFile);
+                        solutionDoc.UpdateFields();
                         // The solution file goes next to the key, named "LoiGiai-<code>".
-                        string solutionFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filename2), "LoiGiai-" + madeTest + ".docx");
-                        doc1.Save(solutionFile);
+                        string solutionFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(keyFile), "LoiGiai-" + madeTest + ".docx");
+                        solutionDoc.Save(solutionFile);
                         answerStrings.Add(madeTest + string.Join("", orderedQuestions.Select(x => x[0]).ToArray()));
-                        selectedCodes.Add(madeTest + string.Join(",", lsAllAnswers.ToArray()));
-                        foreach (string code in lsAllAnswers)
+                        selectedCodes.Add(madeTest + string.Join(",", drawnCodes.ToArray()));
+                        foreach (string code in drawnCodes)
                         {
                             if (isStop)
                             {
@@ -2753,27 +2748,27 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             {
                                 break;
                             }
-                            DataRow keyRow = dt2.NewRow();
+                            DataRow keyRow = keyTable.NewRow();
                             keyRow["MAMON"] = "TN";
                             keyRow["CAUHOI"] = i + (resetIndex ? 1 : tuCau);
                             keyRow["DAPAN"] = orderedQuestions[i][0];
-                            dt2.Rows.Add(keyRow);
+                            keyTable.Rows.Add(keyRow);
                         }
-                        doc3.UpdateFields();
-                        doc3.Save(filename2);
-                        if (dt1.Rows.Count > 0)
+                        keyDoc.UpdateFields();
+                        keyDoc.Save(keyFile);
+                        if (mixRuleTable.Rows.Count > 0)
                         {
-                            dt1.TableName = LegacyShims.Tr("mix_rule", lang);
-                            ExcelHelper.SaveExcel(System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("mix_rule", lang) + "_" + t.ToString() + ".xlsx"), dt1);
+                            mixRuleTable.TableName = LegacyShims.Tr("mix_rule", lang);
+                            ExcelHelper.SaveExcel(System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("mix_rule", lang) + "_" + t.ToString() + ".xlsx"), mixRuleTable);
                         }
-                        if (dt2.Rows.Count > 0)
+                        if (keyTable.Rows.Count > 0)
                         {
-                            dt2.TableName = LegacyShims.Tr("answer_key", lang);
-                            ExcelHelper.SaveExcel(System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("answer_key", lang) + "_" + t.ToString() + ".xlsx"), dt2);
+                            keyTable.TableName = LegacyShims.Tr("answer_key", lang);
+                            ExcelHelper.SaveExcel(System.IO.Path.Combine(directoryExport.ToString(), LegacyShims.Tr("answer_key", lang) + "_" + t.ToString() + ".xlsx"), keyTable);
                         }
-                        doc2 = null;
-                        doc3 = null;
-                        body = null;
+                        examDoc = null;
+                        keyDoc = null;
+                        examBody = null;
                     }
                 }
                 if (!isStop)
@@ -2788,7 +2783,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         dtAnswerVertical.TableName = LegacyShims.Tr("answer_key", lang);
                         ExcelHelper.SaveExcel(System.IO.Path.Combine(directoryExport, LegacyShims.Tr("vertical_answer_key", lang) + ".xlsx"), dtAnswerVertical);
                     }
-                    if (converted.Count > 0)
+                    if (reportedKeys.Count > 0)
                     {
                         sbError.Append("</table></body>");
                         using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(sbError.ToString())))
@@ -2798,21 +2793,21 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     {
                         // The first variant file is renamed to the merged name and the remaining
                         // ones are appended to it, then the part files are deleted.
-                        string tam2 = System.IO.Path.Combine(folder, LegacyShims.Tr("tests", lang) + System.IO.Path.GetExtension(resultTestFiles[0]));
-                        if (System.IO.File.Exists(tam2)) { System.IO.File.Delete(tam2); }
-                        System.IO.File.Move(resultTestFiles[0], tam2);
-                        var docMerge = new ZalbeTra.Words.Document(tam2);
+                        string mergedFile = System.IO.Path.Combine(folder, LegacyShims.Tr("tests", lang) + System.IO.Path.GetExtension(resultTestFiles[0]));
+                        if (System.IO.File.Exists(mergedFile)) { System.IO.File.Delete(mergedFile); }
+                        System.IO.File.Move(resultTestFiles[0], mergedFile);
+                        var docMerge = new ZalbeTra.Words.Document(mergedFile);
                         MergeDocs(docMerge, resultTestFiles);
-                        docMerge.Save(tam2);
+                        docMerge.Save(mergedFile);
 
                         if (resultAnswerFiles.Count > 0)
                         {
-                            tam2 = System.IO.Path.Combine(directoryExport, LegacyShims.Tr("answer_key", lang) + System.IO.Path.GetExtension(resultAnswerFiles[0]));
-                            if (System.IO.File.Exists(tam2)) { System.IO.File.Delete(tam2); }
-                            System.IO.File.Move(resultAnswerFiles[0], tam2);
-                            var docMerge1 = new ZalbeTra.Words.Document(tam2);
+                            mergedFile = System.IO.Path.Combine(directoryExport, LegacyShims.Tr("answer_key", lang) + System.IO.Path.GetExtension(resultAnswerFiles[0]));
+                            if (System.IO.File.Exists(mergedFile)) { System.IO.File.Delete(mergedFile); }
+                            System.IO.File.Move(resultAnswerFiles[0], mergedFile);
+                            var docMerge1 = new ZalbeTra.Words.Document(mergedFile);
                             MergeDocs(docMerge1, resultAnswerFiles);
-                            docMerge1.Save(tam2);
+                            docMerge1.Save(mergedFile);
                         }
                         foreach (var item in resultTestFiles)
                         {
@@ -2839,7 +2834,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             }
             catch (Exception ex)
             {
-                isSuccessed = false;
+                isSucceeded = false;
                 LegacyShims.LogError(ex.ToString());
                 logs.Add("Lỗi trộn: " + ex.Message);
                 statusText = string.Format(LegacyShims.Tr("error_message", lang), ex.Message);
@@ -2848,7 +2843,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                     onReport(this, new EventArgs());
                 }
             }
-            if (isSuccessed && !isStop)
+            if (isSucceeded && !isStop)
             {
                 statusText = LegacyShims.Tr("generate_test_success_message", lang);
                 if (onReport != null)
@@ -3058,8 +3053,8 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             {
                 ZalbeTra.Words.Document rtfDoc = new ZalbeTra.Words.Document(rtfMemStream);
                 CompositeNode body = GetBody(rtfDoc);
-                NodeCollection nCol = body.GetChildNodes(NodeType.Any, false);
-                foreach (Node n in nCol)
+                NodeCollection children = body.GetChildNodes(NodeType.Any, false);
+                foreach (Node n in children)
                 {
                     if (beforeThisNode != null)
                     {
@@ -3106,20 +3101,20 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             return rtn;
         }
 
-        public static void AddCells(Row node, int count, bool addParagraph = true, bool addRun = true)
+        public static void AddCells(Row row, int count, bool addParagraph = true, bool addRun = true)
         {
             for (int i = 0; i < count; i++)
             {
-                Cell nCell = new Cell(node.Document);
-                node.Cells.Add(nCell);
+                Cell cell = new Cell(row.Document);
+                row.Cells.Add(cell);
                 if (addParagraph || addRun)
                 {
-                    Paragraph para = new Paragraph(node.Document);
-                    nCell.AppendChild(para);
+                    Paragraph para = new Paragraph(row.Document);
+                    cell.AppendChild(para);
                     if (addRun)
                     {
-                        Run nRun = new Run(node.Document);
-                        para.AppendChild(nRun);
+                        Run run = new Run(row.Document);
+                        para.AppendChild(run);
                     }
                 }
             }
@@ -3146,7 +3141,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             }
             return count;
         }
-        public static Paragraph FindRange(CompositeNode node, string text, bool isCaseSensitive = true)
+        public static Paragraph FindParagraph(CompositeNode node, string text, bool isCaseSensitive = true)
         {
             NodeCollection nodeCollection = node.GetChildNodes(NodeType.Any, false);
             Paragraph rtn = null;
@@ -3163,7 +3158,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 }
                 else if (n is CompositeNode)
                 {
-                    rtn = FindRange((CompositeNode)n, text, isCaseSensitive);
+                    rtn = FindParagraph((CompositeNode)n, text, isCaseSensitive);
                     if (rtn != null)
                     {
                         break;
@@ -3172,7 +3167,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             }
             return rtn;
         }
-        public static Paragraph FindRange(CompositeNode node, Regex regex)
+        public static Paragraph FindParagraph(CompositeNode node, Regex regex)
         {
             NodeCollection nodeCollection = node.GetChildNodes(NodeType.Any, false);
             Paragraph rtn = null;
@@ -3189,7 +3184,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 }
                 else if (n is CompositeNode)
                 {
-                    rtn = FindRange((CompositeNode)n, regex);
+                    rtn = FindParagraph((CompositeNode)n, regex);
                     if (rtn != null)
                     {
                         break;
@@ -3206,44 +3201,44 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
         /// </summary>
         public static List<List<Node>> ParseQuestionContent(Cell contentCell)
         {
-            List<List<Node>> content1 = new List<List<Node>>();
-            content1.Add(new List<Node>());
-            content1.Add(new List<Node>());
+            List<List<Node>> parts = new List<List<Node>>();
+            parts.Add(new List<Node>());
+            parts.Add(new List<Node>());
             string textBoundary = null;
             foreach (var item in new string[] { "#DAPAN", "Đáp án:", "Đáp số:", "Lời giải:", "Bài giải:", "Bài làm:", "Hướng dẫn:" })
             {
-                if (FindRange(contentCell, item, false) != null)
+                if (FindParagraph(contentCell, item, false) != null)
                 {
                     textBoundary = item;
                     break;
                 }
             }
-            bool flag = textBoundary == "Đáp án:" || textBoundary == "Đáp số:";
-            bool isDiv1 = false;
+            bool keepMarker = textBoundary == "Đáp án:" || textBoundary == "Đáp số:";
+            bool inSolution = false;
             NodeCollection nodeCollection = contentCell.GetChildNodes(NodeType.Any, false);
-            foreach (var item0 in nodeCollection)
+            foreach (var node in nodeCollection)
             {
-                if (!isDiv1 && textBoundary != null)
+                if (!inSolution && textBoundary != null)
                 {
-                    if (item0 is Paragraph)
+                    if (node is Paragraph)
                     {
-                        if (((Paragraph)(item0)).GetText().Trim().StartsWith(textBoundary, StringComparison.CurrentCultureIgnoreCase))
+                        if (((Paragraph)node).GetText().Trim().StartsWith(textBoundary, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            isDiv1 = true;
-                            if (!flag)
+                            inSolution = true;
+                            if (!keepMarker)
                             {
                                 continue;
                             }
                         }
                     }
                 }
-                if (isDiv1)
+                if (inSolution)
                 {
-                    content1[1].Add(item0);
+                    parts[1].Add(node);
                 }
                 else
                 {
-                    content1[0].Add(item0);
+                    parts[0].Add(node);
                 }
 
             }
@@ -3254,10 +3249,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 do
                 {
                     nextRow = (Row)nextRow.NextSibling;
-                    content1[1].AddRange(((CompositeNode)nextRow.Cells[2]).GetChildNodes(NodeType.Any, false).ToArray());
+                    parts[1].AddRange(nextRow.Cells[2].GetChildNodes(NodeType.Any, false).ToArray());
                 } while (nextRow.NextSibling != null && nextRow.NextSibling is Row && ((Row)nextRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.Previous);
             }
-            return content1;
+            return parts;
         }
         public static Table FindAnswerTable(List<Node> nodes)
         {
@@ -3285,15 +3280,15 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             if (node is CompositeNode)
             {
                 //Check images
-                NodeCollection cons = ((CompositeNode)node).GetChildNodes(NodeType.Shape, true);
-                foreach (Node item in cons)
+                NodeCollection nodes = ((CompositeNode)node).GetChildNodes(NodeType.Shape, true);
+                foreach (Node item in nodes)
                 {
                     Shape shape = (Shape)item;
                     shapes.Add(shape.BoundsInPoints);
                 }
                 // Check formulas
-                cons = ((CompositeNode)node).GetChildNodes(NodeType.OfficeMath, true);
-                foreach (Node item in cons)
+                nodes = ((CompositeNode)node).GetChildNodes(NodeType.OfficeMath, true);
+                foreach (Node item in nodes)
                 {
                     OfficeMath formula = (OfficeMath)item;
                     shapes.Add(formula.GetMathRenderer().BoundsInPoints);
@@ -3314,12 +3309,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
 
                 Random random = new Random(DateTime.Now.Millisecond);
                 int prefix = random.Next(1, 10);
-                int p0 = prefix;
+                int firstPrefix = prefix;
                 while (usedPrefix.Contains(prefix))
                 {
                     prefix++;
                     if (prefix == 10) prefix = 1;
-                    if (prefix == p0)
+                    if (prefix == firstPrefix)
                     {
                         prefix = random.Next(1, 10);
                         usedPrefix.Clear();
@@ -3329,7 +3324,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 usedPrefix.Add(prefix);
                 return prefix + ("00000000000000000000000000000000".Substring(0, len - s.Length - 1)) + s;
             }
-            return s+"";
+            return s;
         }
 
         /// <summary>
@@ -3337,7 +3332,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
         /// "B.", …). "#" marks an option as fixed, and "X ." has its spacing normalised. A solution
         /// paragraph ends the current option. Returns the index of the first option node, or −1.
         /// </summary>
-        public static int FindAnswer(List<Node> sourceNodes, int answerBullet,string dapAnEnd, List<AnswerContent> lsAnswerPos)
+        public static int FindAnswer(List<Node> sourceNodes, int answerBullet,string dapAnEnd, List<AnswerContent> answers)
         {
             int result = -1;
             AnswerContent item = null;
@@ -3347,7 +3342,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                 if (sourceNodes[j] is Paragraph)
                 {
                     string srcBullet = charBullet + dapAnEnd;
-                    string srcIndBullet = charBullet +" "+ dapAnEnd;
+                    string spacedBullet = charBullet +" "+ dapAnEnd;
                     var para = (Paragraph)sourceNodes[j];
                     // A solution paragraph ends the current answer.
                     if(regexSolution.IsMatch(para.Range.Text.TrimStart()))
@@ -3363,7 +3358,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                         {
                             item.isFixed = true;
                         }
-                        lsAnswerPos.Add(item);
+                        answers.Add(item);
                         charBullet++;
 
                         if (result < 0)
@@ -3371,20 +3366,20 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
                             result = j;
                         }
                     }
-                    else if (para.Range.Text.Trim().StartsWith(srcIndBullet) || para.Range.Text.Trim().StartsWith("#" + srcIndBullet))
+                    else if (para.Range.Text.Trim().StartsWith(spacedBullet) || para.Range.Text.Trim().StartsWith("#" + spacedBullet))
                     {
                         item = new AnswerContent();
                         item.contents = new List<Node>();
-                        lsAnswerPos.Add(item);
+                        answers.Add(item);
                         // "# A ." marks the option fixed, and the '#' goes with the spacing.
-                        if (para.Range.Text.Trim().StartsWith("#" + srcIndBullet))
+                        if (para.Range.Text.Trim().StartsWith("#" + spacedBullet))
                         {
                             item.isFixed = true;
-                            ((Paragraph)sourceNodes[j]).Range.Replace(new Regex(@"^" + Regex.Escape("#" + charBullet + " " + dapAnEnd)), srcBullet);
+                            para.Range.Replace(new Regex(@"^" + Regex.Escape("#" + charBullet + " " + dapAnEnd)), srcBullet);
                         }
                         else
                         {
-                            ((Paragraph)sourceNodes[j]).Range.Replace(new Regex(@"^" + Regex.Escape(charBullet + " " + dapAnEnd)), srcBullet);
+                            para.Range.Replace(new Regex(@"^" + Regex.Escape(charBullet + " " + dapAnEnd)), srcBullet);
                         }
 
                         charBullet++;
@@ -3449,12 +3444,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy;
             if (isWholeStory)
             {
                 HeaderFooterCollection headersFooters = doc.FirstSection.HeadersFooters;
-                HeaderFooter headerFooter = headersFooters[HeaderFooterType.HeaderFirst];
-                if (headerFooter != null)
-                    count += headerFooter.Range.Replace(findText, replaceText, opts);
-                HeaderFooter headerFooter1 = headersFooters[HeaderFooterType.HeaderPrimary];
-                if (headerFooter1 != null)
-                    count += headerFooter1.Range.Replace(findText, replaceText, opts);
+                HeaderFooter firstHeader = headersFooters[HeaderFooterType.HeaderFirst];
+                if (firstHeader != null)
+                    count += firstHeader.Range.Replace(findText, replaceText, opts);
+                HeaderFooter primaryHeader = headersFooters[HeaderFooterType.HeaderPrimary];
+                if (primaryHeader != null)
+                    count += primaryHeader.Range.Replace(findText, replaceText, opts);
             }
             return count > 0;
         }
