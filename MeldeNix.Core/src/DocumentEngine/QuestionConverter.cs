@@ -131,8 +131,7 @@ public static class QuestionConverter
 			// through unchanged.
 			string questionTitle = DetectQuestionTitle(src);
 			var helper = new ConvertHelper();
-			Document dest;
-			dest = helper.ConvertDeThi(src, questionTitle, hang, ngau, lang);
+			Document dest = helper.ConvertDeThi(src, questionTitle, hang, ngau, lang);
 
 			int count = 0;
 			int answerCount = 0;
@@ -178,7 +177,7 @@ public static class QuestionConverter
 	/// </summary>
 	private static bool IsBetter(ConvertAttempt candidate, ConvertAttempt current)
 	{
-		if ((candidate.MultipleChoiceQuestionCount == 0 && current.MultipleChoiceQuestionCount == 0))
+		if (candidate.MultipleChoiceQuestionCount == 0 && current.MultipleChoiceQuestionCount == 0)
 			return candidate.QuestionCount > current.QuestionCount;
 
 		if (candidate.AnswerCount != current.AnswerCount)
@@ -225,8 +224,8 @@ public static class QuestionConverter
 			if (row.Cells.Count <= 4)
 				continue;
 
-			string questionText = row.Cells[4].GetText().Trim('\a', '\r', '\n', ' ', '\t');
-			if (questionText.Length > 0)
+			string typeText = row.Cells[4].GetText().Trim('\a', '\r', '\n', ' ', '\t');
+			if (typeText.Length > 0)
 				continue;
 
 			multipleChoiceCount++;
@@ -258,10 +257,10 @@ public static class QuestionConverter
 
 		// Matches codes like "#X.0012" or "X.0012". The optional "#" (group 1) and the four digits
 		// (group 2) are kept, and only the prefix is replaced.
-		var synthesized = new Regex(@"^(#?)[A-Za-z0-9._-]+\.(\d{4})$");
+		var singleCodeRegex = new Regex(@"^(#?)[A-Za-z0-9._-]+\.(\d{4})$");
 		// This is checked first because a paired "A.0001-B.0002" code keeps both numbers. Each
 		// half gets the new prefix, for example CH.0001-CH.0002.
-		var existingClozePrefix = new Regex(@"^[A-Za-z0-9._]+\.(\d{4})-[A-Za-z0-9._]+\.(\d{4})$");
+		var pairedCodeRegex = new Regex(@"^[A-Za-z0-9._]+\.(\d{4})-[A-Za-z0-9._]+\.(\d{4})$");
 		var changedCodes = new List<(string OldCode, string NewCode)>();
 
 		for (int r = 1; r < table.Rows.Count; r++)
@@ -269,20 +268,20 @@ public static class QuestionConverter
 			var row = table.Rows[r];
 			if (row.Cells.Count <= 1) continue;
 			var idCell = row.Cells[1];
-			string txt = idCell.GetText().Trim('\a', '\r', '\n', ' ', '\t');
-			var existingMatch = existingClozePrefix.Match(txt);
-			var match = synthesized.Match(txt);
-			if (!existingMatch.Success && !match.Success) continue;
-			string newCode = existingMatch.Success
-				? $"{prefix}.{existingMatch.Groups[1].Value}-{prefix}.{existingMatch.Groups[2].Value}"
-				: match.Groups[1].Value + prefix + "." + match.Groups[2].Value;
+			string oldCode = idCell.GetText().Trim('\a', '\r', '\n', ' ', '\t');
+			var pairedMatch = pairedCodeRegex.Match(oldCode);
+			var singleMatch = singleCodeRegex.Match(oldCode);
+			if (!pairedMatch.Success && !singleMatch.Success) continue;
+			string newCode = pairedMatch.Success
+				? $"{prefix}.{pairedMatch.Groups[1].Value}-{prefix}.{pairedMatch.Groups[2].Value}"
+				: singleMatch.Groups[1].Value + prefix + "." + singleMatch.Groups[2].Value;
 			// The cell's content is replaced with one paragraph holding only the new code, so any
 			// former formatting is lost.
 			idCell.GetChildNodes(NodeType.Any, false).Clear();
 			var para = new Paragraph(doc);
 			idCell.AppendChild(para);
 			para.AppendChild(new Run(doc, newCode));
-			changedCodes.Add((txt, newCode));
+			changedCodes.Add((oldCode, newCode));
 		}
 		// The old-to-new pairs are passed on so other references to renamed codes can follow. The
 		// list may be empty.

@@ -17,12 +17,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 		/// when the file cannot be read.
 		/// Extensions other than .xlsx are read as the older binary format.
 		/// </summary>
-		public static IWorkbook OpenWorkBook(string FileName)
+		public static IWorkbook OpenWorkBook(string fileName)
 		{
 			IWorkbook workbook;
-			using FileStream fileStream = new FileStream(FileName, FileMode.Open);
+			using FileStream fileStream = new FileStream(fileName, FileMode.Open);
 			fileStream.Position = 0;
-			if (Path.GetExtension(FileName).ToLower() == ".xlsx")
+			if (Path.GetExtension(fileName).ToLower() == ".xlsx")
 			{
 				workbook = new XSSFWorkbook(fileStream);
 			}
@@ -33,12 +33,12 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 			return workbook;
 		}
 
-		public static IWorkbook OpenWorkBook(Stream stream, string FileName)
+		public static IWorkbook OpenWorkBook(Stream stream, string fileName)
 		{
 			stream.Position = 0;
 			IWorkbook workbook;
 
-			if (Path.GetExtension(FileName).ToLower() == ".xlsx")
+			if (Path.GetExtension(fileName).ToLower() == ".xlsx")
 			{
 				workbook = new XSSFWorkbook(stream);
 			}
@@ -83,10 +83,10 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 									{
 										// Line breaks are removed from header names. A failure on
 										// a cell stops reading the rest of that header row.
-										string Value = Convert.ToString(firstRow.GetCell(i)).Replace("\r", "").Replace("\n", "");
-										if (Value != null && Value.Trim() != "")
+										string value = Convert.ToString(firstRow.GetCell(i)).Replace("\r", "").Replace("\n", "");
+										if (value != null && value.Trim() != "")
 										{
-											sheetinfo.Columns.Add(new ExcelColumnInfo { Index = i, Name = Value });
+											sheetinfo.Columns.Add(new ExcelColumnInfo { Index = i, Name = value });
 										}
 									}
 									catch
@@ -137,8 +137,7 @@ namespace MeldeNix.Core.DocumentEngine.Legacy
 						{
 							try
 							{
-								var str = cell.DateCellValue?.ToString(dateFormat);
-								return str == null ? "" : str;
+								return cell.DateCellValue?.ToString(dateFormat) ?? "";
 							}
 							catch
 							{
